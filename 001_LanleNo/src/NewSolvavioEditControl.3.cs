@@ -1,0 +1,921 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.ComponentModel;
+using System.Windows.Forms;
+using SS3Core;
+using System.Drawing.Imaging;
+using MediaCore;
+
+
+namespace LanleNo
+{
+    public partial class NewSolvavioEditControl : System.Windows.Forms.UserControl
+    {
+        /// <summary>
+        /// Pixelates the part of the frame inside the region (or restores it, for an exclude) in
+        /// 4x4 blocks. Each block takes the average colour of a (2*blurFactor+1)-square window
+        /// clipped to bounds; for example, blurFactor 3 averages up to 7x7 = 49 pixels. All three
+        /// bitmaps are locked in 24bpp at full frame size, so bounds must lie inside the frame.
+        /// </summary>
+        private unsafe void ApplyBlurToArea(Bitmap source, Bitmap editBitmap, Rectangle bounds, NewSolvavioEditControl.ObfuscationType type, bool exclude)
+        {
+            // Serialises access to editBitmap, which is written in place while other calls may
+            // also render into it.
+            lock (editBitmap)
+            {
+                // Averages are written to this private copy, so a block's average is never
+                // computed from pixels that were already pixelated.
+                Bitmap bitmap = (Bitmap)source.Clone();
+                BitmapData bitmapData = bitmap.LockBits(new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
+                IntPtr scan0_3 = bitmapData.Scan0;
+                BitmapData bitmapData2 = source.LockBits(new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+                IntPtr scan0 = bitmapData2.Scan0;
+                BitmapData bitmapData3 = editBitmap.LockBits(new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
+                IntPtr scan0_2 = bitmapData3.Scan0;
+
+                try
+                {
+                    // ptr reads the untouched source frame, ptr2 writes the frame being edited,
+                    // and ptr3 holds the block averages.
+                    byte* ptr = (byte*)scan0.ToPointer();
+                    byte* ptr2 = (byte*)scan0_2.ToPointer();
+                    byte* ptr3 = (byte*)scan0_3.ToPointer();
+
+                    // blur the outside of the area if it's an exclude, otherwise blur the inside
+                    if (!exclude)
+                    {
+                        // blur the area inside the boundaries
+                        for (int i = bounds.Left; i < bounds.Right; i += 4)
+                        {
+                            // Only the top-left pixel of each 4x4 block gets an average. The
+                            // second pass copies that value to the other 15 pixels.
+                            for (int j = bounds.Top; j < bounds.Bottom; j += 4)
+                            {
+                                // Row offsets assume 3 bytes per pixel with rows packed at 3 *
+                                // m_FRAME_WIDTH bytes.
+                                int num = 3 * (this.m_FRAME_WIDTH * j + i);
+                                int num2 = 0;
+                                int num3 = 0;
+                                int num4 = 0;
+                                int num5 = 0;
+                                // Rows of the window that fall outside bounds are skipped, so
+                                // blocks on an edge average fewer pixels.
+                                for (int k = -this.blurFactor; k <= this.blurFactor; k++)
+                                {
+                                    if (j + k >= bounds.Top && j + k < bounds.Bottom)
+                                    {
+                                        // Starts at the left edge of the window row. Columns left
+                                        // of bounds only advance the offset so it stays aligned.
+                                        int num6 = 3 * (this.m_FRAME_WIDTH * (j + k) + i - this.blurFactor);
+                                        for (int l = -this.blurFactor; l <= this.blurFactor; l++)
+                                        {
+                                            if (i + l < bounds.Left)
+                                            {
+                                                num6 += 3;
+                                            }
+                                            else if (i + l >= bounds.Left && i + l < bounds.Right)
+                                            {
+                                                // Format24bppRgb stores each pixel as blue, green,
+                                                // red. Channels are summed in that byte order and
+                                                // written back in the same order.
+                                                num4 += (int)ptr[num6++];
+                                                num5 += (int)ptr[num6++];
+                                                num3 += (int)ptr[num6++];
+                                                num2++;
+                                            }
+                                        }
+                                    }
+                                }
+                                // num2 is the number of pixels actually sampled. If none fall
+                                // inside bounds, the block is written black instead of dividing by
+                                // zero.
+                                if (num2 > 0)
+                                {
+                                    ptr3[num++] = (byte)(num4 / num2);
+                                    ptr3[num++] = (byte)(num5 / num2);
+                                    ptr3[num++] = (byte)(num3 / num2);
+                                }
+                                else
+                                {
+                                    ptr3[num++] = 0;
+                                    ptr3[num++] = 0;
+                                    ptr3[num++] = 0;
+                                }
+                            }
+                        }
+                    }
+
+                    // Half width and half height are the ellipse semi-axes, measured from the
+                    // centre of bounds. They are long so that the products below cannot overflow
+                    // int.
+                    long num7 = bounds.Width / 2;
+                    long num8 = bounds.Height / 2;
+                    int num9 = 0;
+                    int num11;
+                    // num10/num13 walk every pixel, while num11/num14 stay on the top-left corner
+                    // of the current 4x4 block and jump by 4 after every 4 pixels. Every pixel
+                    // therefore reads its block's average from ptr3.
+                    int num10 = num11 = bounds.Left;
+                    while (num10 < bounds.Right)
+                    {
+                        if (num9 > 3)
+                        {
+                            num9 = 0;
+                            num11 += 4;
+                        }
+                        int num12 = 0;
+                        int num14;
+                        int num13 = num14 = bounds.Top;
+                        while (num13 < bounds.Bottom)
+                        {
+                            if (num12 > 3)
+                            {
+                                num12 = 0;
+                                num14 += 4;
+                            }
+                            // Offset of the block's averaged pixel in ptr3. num16 is the offset of
+                            // the pixel being written.
+                            int num15 = 3 * (this.m_FRAME_WIDTH * num14 + num11);
+                            int num16 = 3 * (this.m_FRAME_WIDTH * num13 + num10);
+                            if (num10 >= bounds.Left && num10 < bounds.Right && num13 >= bounds.Top && num13 < bounds.Bottom)
+                            {
+                                if (type == NewSolvavioEditControl.ObfuscationType.Rectangle)
+                                {
+                                    if (!exclude)
+                                    {
+                                        // Include mode: the averaged block colour replaces the
+                                        // pixel.
+                                        ptr2[num16++] = ptr3[num15];
+                                        ptr2[num16++] = ptr3[num15 + 1];
+                                        ptr2[num16++] = ptr3[num15 + 2];
+                                    }
+                                    else
+                                    {
+                                        // Exclude mode: the untouched source pixel is copied back,
+                                        // which undoes an earlier whole-frame blur inside the
+                                        // region.
+                                        ptr2[num16] = ptr[num16++];
+                                        ptr2[num16] = ptr[num16++];
+                                        ptr2[num16] = ptr[num16++];
+                                    }
+                                }
+                                else
+                                {
+                                    // work out if we're inside the ellipse first
+                                    long num17 = (long)(num10 - bounds.Left) - num7;
+                                    // Uses the integer ellipse test b²x² + a²y² <= a²b², which
+                                    // avoids division. For example, with a=10, b=5, the point
+                                    // (10,0) gives 25*100 = 2500 <= 100*25 and is inside.
+                                    long num18 = (long)(num13 - bounds.Top) - num8;
+                                    long num19 = num8 * num8 * num17 * num17;
+                                    long num20 = num7 * num7 * num18 * num18;
+                                    long num21 = num7 * num7 * num8 * num8;
+                                    // Pixels outside the ellipse but inside bounds are left
+                                    // unchanged.
+                                    if (num19 + num20 <= num21)
+                                    {
+                                        if (!exclude)
+                                        {
+                                            ptr2[num16++] = ptr3[num15];
+                                            ptr2[num16++] = ptr3[num15 + 1];
+                                            ptr2[num16++] = ptr3[num15 + 2];
+                                        }
+                                        else
+                                        {
+                                            ptr2[num16] = ptr[num16++];
+                                            ptr2[num16] = ptr[num16++];
+                                            ptr2[num16] = ptr[num16++];
+                                        }
+                                    }
+                                }
+                            }
+                            num13++;
+                            num12++;
+                        }
+                        num10++;
+                        num9++;
+                    }
+                }
+                catch
+                {
+                }
+                finally
+                {
+                    // Every lock is released and the clone disposed even if the pixel loops throw.
+                    // A failure to unlock is swallowed so the outer lock is still left cleanly.
+                    try
+                    {
+                        source.UnlockBits(bitmapData2);
+                        editBitmap.UnlockBits(bitmapData3);
+                        bitmap.UnlockBits(bitmapData);
+                        bitmap.Dispose();
+                    }
+                    catch
+                    {
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Linear interpolation of position and size between rectangle r1 at time d1 and rectangle
+        /// r2 at time d2. For example, Left 10 at 0 s and 30 at 2 s gives 20 at 1 s. A result with
+        /// a negative Left or Top is clamped to 0, and its width or height shrinks by the same
+        /// amount so the far edge stays put.
+        /// </summary>
+        private Rectangle ScaleRect(Rectangle r1, DateTime d1, Rectangle r2, DateTime d2, DateTime thisdate)
+        {
+            int num = (int)((double)r1.Left + (thisdate - d1).TotalMilliseconds / (d2 - d1).TotalMilliseconds * (double)(r2.Left - r1.Left));
+            int num2 = (int)((double)r1.Top + (thisdate - d1).TotalMilliseconds / (d2 - d1).TotalMilliseconds * (double)(r2.Top - r1.Top));
+            int num3 = (int)((double)r1.Width + (thisdate - d1).TotalMilliseconds / (d2 - d1).TotalMilliseconds * (double)(r2.Width - r1.Width));
+            int num4 = (int)((double)r1.Height + (thisdate - d1).TotalMilliseconds / (d2 - d1).TotalMilliseconds * (double)(r2.Height - r1.Height));
+            // With Left -5 and Width 40, the result becomes Left 0 and Width 35.
+            if (num < 0)
+            {
+                num3 += num;
+                num = 0;
+            }
+            if (num2 < 0)
+            {
+                num4 += num2;
+                num2 = 0;
+            }
+            return new Rectangle(num, num2, num3, num4);
+        }
+
+        /// <summary>
+        /// Classifies a point, in target space, against the regions at the current time: a resize
+        /// handle, Middle for a move, or Miss. The list is searched from the end, so the most
+        /// recently added region wins where regions overlap.
+        /// </summary>
+        private NewSolvavioEditControl.Compass HitTest(Point point, out long selected_id)
+        {
+            // selected_id is overwritten for each region at the current time that is examined. It
+            // can therefore hold an id even when the result is Miss.
+            selected_id = -1L;
+
+            // Points beyond the frame never hit. Negative coordinates are not filtered here.
+            if (point.X >= this.m_FRAME_WIDTH || point.Y >= this.m_FRAME_HEIGHT)
+            {
+                return NewSolvavioEditControl.Compass.Miss;
+            }
+
+            // important: find the last item created, so that new items take precedence
+            NewSolvavioEditControl.ObfuscationDetails od = null;
+            for (int i = this.m_ObfuscationDetails.Count - 1; i >= 0; --i)
+            {
+                if (m_ObfuscationDetails[i].time == CurrentAveragedTime)
+                {
+                    od = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[i].Clone();
+                    Rectangle rect;
+                    rect = this.m_ObfuscationDetails[i].rect;
+                    // The inner rectangle is 8 pixels smaller on each side. The 8-pixel band
+                    // between it and the region's rect is the grab area for resizing.
+                    rect.Inflate(-8, -8);
+                    Rectangle rect2;
+                    rect2 = this.m_ObfuscationDetails[i].rect;
+                    selected_id = this.m_ObfuscationDetails[i].id;
+                    if (rect2.Contains(point))
+                    {
+                        // The ±4 margins keep the ends of each edge band for the corner handles
+                        // and not the side handles.
+                        if (point.X >= rect.Left + 4 && point.X <= rect.Right - 4)
+                        {
+                            if (point.Y < rect.Top)
+                            {
+                                return NewSolvavioEditControl.Compass.N;
+                            }
+                            if (point.Y >= rect.Bottom)
+                            {
+                                return NewSolvavioEditControl.Compass.S;
+                            }
+                        }
+                        else if (point.Y >= rect.Top + 4 && point.Y <= rect.Bottom - 4)
+                        {
+                            if (point.X < rect.Left)
+                            {
+                                return NewSolvavioEditControl.Compass.W;
+                            }
+                            if (point.X >= rect.Right)
+                            {
+                                return NewSolvavioEditControl.Compass.E;
+                            }
+                        }
+                        else if (point.Y < rect.Top)
+                        {
+                            if (point.X >= rect.Right)
+                            {
+                                return NewSolvavioEditControl.Compass.NE;
+                            }
+                            if (point.X < rect.Left)
+                            {
+                                return NewSolvavioEditControl.Compass.NW;
+                            }
+                        }
+                        else if (point.Y >= rect.Bottom)
+                        {
+                            if (point.X >= rect.Right)
+                            {
+                                return NewSolvavioEditControl.Compass.SE;
+                            }
+                            if (point.X < rect.Left)
+                            {
+                                return NewSolvavioEditControl.Compass.SW;
+                            }
+                        }
+                        // Inside the region but not on any handle band: move the whole region.
+                        return NewSolvavioEditControl.Compass.Middle;
+                    }
+                }
+            }
+            return NewSolvavioEditControl.Compass.Miss;
+        }
+
+        private long GetFirstFreeID()
+        {
+            long num = 1L;
+            while (num < 9223372036854775807L)
+            {
+                if (!this.m_ObfuscationBounds.ContainsKey(num))
+                {
+                    return num;
+                }
+                num += 1L;
+            }
+            return -1L;
+        }
+
+        /// <summary>
+        /// Starts a create, move or resize drag on the region under the cursor, for the current
+        /// frame only. Left button only, and never during playback.
+        /// </summary>
+        private void MouseDownBlur(object sender, MouseEventArgs e)
+        {
+            this.IsBlurVisible = false;
+            if (!this.Enabled || this.CurrentControlMode != NewSolvavioEditControl.ControlMode.DFace || this.m_bPlaying)
+            {
+                return;
+            }
+            if (!this.DrawRectangle.Contains(e.Location))
+            {
+                return;
+            }
+            if (e.Button != MouseButtons.Left)
+            {
+                return;
+            }
+            this.Capture = true;
+            int num = 0;
+            // recalibrate point for top left corner = (0, 0), so that we work in "target space"
+            Point a = this.AdaptPoint(e.Location, this.DrawRectangle, new Rectangle(Point.Empty, this.TargetSize));
+
+            this.m_ptDragStart = a;
+            // All three drag modes are reset here so that exactly one of them is set by the
+            // branches below.
+            this.m_bDragSizing = (this.m_bDragMoving = (this.m_bDragCreating = false));
+            this.m_nDragSizeDirectionUpEquals0 = NewSolvavioEditControl.Compass.Middle;
+            long id;
+            // The mouse-down point in target space is kept in m_ptDragStart. Moves are measured
+            // from it.
+            NewSolvavioEditControl.Compass compass = this.HitTest(a, out id);
+            this.m_rectDragStart = Rectangle.Empty;
+            int num2 = -1;
+            NewSolvavioEditControl.ObfuscationDetails obfuscationDetails = null;
+            for (num = 0; num < this.m_ObfuscationDetails.Count; num++)
+            {
+                if (m_ObfuscationDetails[num].time == CurrentAveragedTime && m_ObfuscationDetails[num].id == id)
+                {
+                    obfuscationDetails = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[num].Clone();
+                    obfuscationDetails.locked = true;
+                    this.m_rectDragStart = obfuscationDetails.rect;
+                    num2 = num;
+                    break;
+                }
+            }
+            // The hit region is moved to the end of the list, so it is drawn last (on top) and
+            // found first by HitTest. It is marked locked, which makes this frame a keyframe for
+            // interpolation.
+            if (num2 >= 0)
+            {
+                this.m_ObfuscationDetails.RemoveAt(num2);
+                this.m_ObfuscationDetails.Add(obfuscationDetails);
+            }
+            if (compass != NewSolvavioEditControl.Compass.Miss)
+            {
+                this.SelectedObfuscation = id;
+                for (num = 0; num < this.m_ObfuscationDetails.Count; num++)
+                {
+                    if (m_ObfuscationDetails[num].id == m_selectedObfuscation && m_ObfuscationDetails[num].time == CurrentAveragedTime)
+                    {
+                        this.m_typeForNewObfuscations = this.m_ObfuscationDetails[num].shape;
+                    }
+                }
+            }
+            if (compass == NewSolvavioEditControl.Compass.Middle)
+            {
+                this.m_bDragMoving = true;
+            }
+            else if (compass == NewSolvavioEditControl.Compass.Miss)
+            {
+                // A miss starts a new region at the cursor with zero size, active from the current
+                // frame to the end of the timeline.
+                this.m_rectDragStart = new Rectangle(a.X, a.Y, 0, 0);
+                this.m_bDragCreating = true;
+                NewSolvavioEditControl.ObfuscationEffectiveBounds obfuscationEffectiveBounds = new NewSolvavioEditControl.ObfuscationEffectiveBounds();
+                obfuscationEffectiveBounds.start = this.CurrentAveragedTime;
+                obfuscationEffectiveBounds.end = this.ToAveragedTime(this.Timeline.End);
+                obfuscationEffectiveBounds.preciseStart = this.CurrentTime;
+                obfuscationEffectiveBounds.preciseEnd = this.Timeline.End;
+                NewSolvavioEditControl.ObfuscationDetails obfuscationDetails2 = new NewSolvavioEditControl.ObfuscationDetails();
+                obfuscationDetails2.id = (this.SelectedObfuscation = this.GetFirstFreeID());
+                obfuscationDetails2.time = this.CurrentAveragedTime;
+                obfuscationDetails2.locked = true;
+                obfuscationDetails2.shape = this.m_typeForNewObfuscations;
+                obfuscationDetails2.visible = true;
+                obfuscationDetails2.rect = new Rectangle(a.X, a.Y, 0, 0);
+
+                // An image region cannot be created without an image to show. The press is ignored
+                // in that case.
+                if (obfuscationDetails2.shape == NewSolvavioEditControl.ObfuscationType.Image)
+                {
+                    if (this.ImageForNewImageOverlays == null)
+                    {
+                        return;
+                    }
+                    int value = this.AddImageToList(this.ImageForNewImageOverlays);
+                    obfuscationDetails2.associatedImageIndex = value;
+                }
+                // The bounds entry and the detail entry share the new id. The drawing code looks
+                // up bounds by each detail's id.
+                this.m_ObfuscationBounds[obfuscationDetails2.id] = obfuscationEffectiveBounds;
+                this.m_ObfuscationDetails.Add(obfuscationDetails2);
+                this.SelectedObfuscation = obfuscationDetails2.id;
+            }
+            else if (compass > NewSolvavioEditControl.Compass.Miss)
+            {
+                this.m_bDragSizing = true;
+                this.m_nDragSizeDirectionUpEquals0 = compass;
+            }
+            this.ForceReCompose();
+            this.m_NumMovesSinceDown = 0;
+            return;
+        }
+
+        /// <summary>
+        /// Updates the region being dragged on the current frame, or sets the hover cursor when no
+        /// drag is in progress. nFlags 57069 is passed only from MouseUpBlur. It additionally
+        /// re-interpolates the region on the unlocked frames between the nearest locked frames
+        /// before and after this one.
+        /// </summary>
+        void MouseMoveBlur(uint nFlags, Point point)
+        {
+            try
+            {
+                if (!this.Enabled || this.CurrentControlMode != NewSolvavioEditControl.ControlMode.DFace || this.m_bPlaying)
+                {
+                    return;
+                }
+                if (!this.DrawRectangle.Contains(point))
+                {
+                    return;
+                }
+                int num = 0;
+                int num2 = 0;
+                // recalibrate point for top left corner = (0, 0), so that we work in "target space"
+                point = this.AdaptPoint(point, this.DrawRectangle, new Rectangle(Point.Empty, this.TargetSize));
+                this.m_NumMovesSinceDown++;
+                NewSolvavioEditControl.ObfuscationDetails obfuscationDetails = new NewSolvavioEditControl.ObfuscationDetails();
+                NewSolvavioEditControl.ObfuscationDetails obfuscationDetails2 = new NewSolvavioEditControl.ObfuscationDetails();
+                obfuscationDetails2.id = -1L;
+                if (this.Capture)
+                {
+                    num = 0;
+                    while (num < this.m_ObfuscationDetails.Count)
+                    {
+                        if (this.m_ObfuscationDetails[num].id == this.m_selectedObfuscation && m_ObfuscationDetails[num].time == CurrentAveragedTime)
+                        {
+                            obfuscationDetails2 = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[num].Clone();
+                            obfuscationDetails = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[num].Clone();
+                            // The rectangle grows from the press point in whichever direction the
+                            // cursor goes, so its width and height never become negative.
+                            if (this.m_bDragCreating)
+                            {
+                                int left = obfuscationDetails.rect.Left;
+                                if (point.X < this.m_rectDragStart.Left)
+                                {
+                                    left = point.X;
+                                }
+                                int top = obfuscationDetails.rect.Top;
+                                if (point.Y < this.m_rectDragStart.Top)
+                                {
+                                    top = point.Y;
+                                }
+                                int right = obfuscationDetails.rect.Right;
+                                if (point.X > this.m_rectDragStart.Left)
+                                {
+                                    right = point.X;
+                                }
+                                int bottom = obfuscationDetails.rect.Bottom;
+                                if (point.Y > this.m_rectDragStart.Top)
+                                {
+                                    bottom = point.Y;
+                                }
+                                Rectangle rect = new Rectangle(left, top, right - left, bottom - top);
+                                obfuscationDetails.rect = rect;
+                            }
+                            else if (this.m_bDragMoving)
+                            {
+                                // A move is applied to the rectangle captured at mouse-down plus
+                                // the total cursor offset. Per-move deltas are not accumulated, so
+                                // there is no drift.
+                                Point p = point;
+                                p.Offset(-this.m_ptDragStart.X, -this.m_ptDragStart.Y);
+                                obfuscationDetails.rect = this.m_rectDragStart;
+                                obfuscationDetails.rect.Offset(p);
+                                obfuscationDetails.locked = true;
+                            }
+                            else if (this.m_bDragSizing)
+                            {
+                                int top2 = obfuscationDetails.rect.Top;
+                                int left2 = obfuscationDetails.rect.Left;
+                                int bottom2 = obfuscationDetails.rect.Bottom;
+                                int right2 = obfuscationDetails.rect.Right;
+                                // Compass values are tested as bit flags, so a corner such as NE
+                                // resizes along both of its axes. If the edge is dragged past the
+                                // opposite edge, the two edges swap and the size stays positive.
+                                if ((this.m_nDragSizeDirectionUpEquals0 & NewSolvavioEditControl.Compass.S) > NewSolvavioEditControl.Compass.Miss)
+                                {
+                                    if (point.Y > this.m_rectDragStart.Bottom)
+                                    {
+                                        top2 = this.m_rectDragStart.Bottom;
+                                        bottom2 = point.Y;
+                                    }
+                                    else
+                                    {
+                                        top2 = point.Y;
+                                        bottom2 = this.m_rectDragStart.Bottom;
+                                    }
+                                }
+                                if ((this.m_nDragSizeDirectionUpEquals0 & NewSolvavioEditControl.Compass.N) > NewSolvavioEditControl.Compass.Miss)
+                                {
+                                    if (point.Y < this.m_rectDragStart.Top)
+                                    {
+                                        top2 = point.Y;
+                                        bottom2 = this.m_rectDragStart.Top;
+                                    }
+                                    else
+                                    {
+                                        top2 = this.m_rectDragStart.Top;
+                                        bottom2 = point.Y;
+                                    }
+                                }
+                                if ((this.m_nDragSizeDirectionUpEquals0 & NewSolvavioEditControl.Compass.E) > NewSolvavioEditControl.Compass.Miss)
+                                {
+                                    if (point.X > this.m_rectDragStart.Right)
+                                    {
+                                        left2 = this.m_rectDragStart.Right;
+                                        right2 = point.X;
+                                    }
+                                    else
+                                    {
+                                        left2 = point.X;
+                                        right2 = this.m_rectDragStart.Right;
+                                    }
+                                }
+                                if ((this.m_nDragSizeDirectionUpEquals0 & NewSolvavioEditControl.Compass.W) > NewSolvavioEditControl.Compass.Miss)
+                                {
+                                    if (point.X < this.m_rectDragStart.Left)
+                                    {
+                                        left2 = point.X;
+                                        right2 = this.m_rectDragStart.Left;
+                                    }
+                                    else
+                                    {
+                                        left2 = this.m_rectDragStart.Left;
+                                        right2 = point.X;
+                                    }
+                                }
+                                Rectangle rect2 = new Rectangle(left2, top2, right2 - left2, bottom2 - top2);
+                                obfuscationDetails.rect = rect2;
+                                obfuscationDetails.locked = true;
+                            }
+                            // Every edited rectangle is passed through ConstrainRect before it is
+                            // stored.
+                            obfuscationDetails.rect = this.ConstrainRect(obfuscationDetails.rect);
+                            this.m_ObfuscationDetails[num] = obfuscationDetails;
+                            break;
+                        }
+                        num++;
+                    }
+                    this.ForceReCompose();
+                    if (nFlags == 57069u && obfuscationDetails2.id >= 0L && (this.m_bDragSizing || this.m_bDragMoving))
+                    {
+                        NewSolvavioEditControl.ObfuscationDetails obfuscationDetails3 = new NewSolvavioEditControl.ObfuscationDetails();
+                        obfuscationDetails3.time = -1.0;
+                        // Finds the latest locked frame of this region before the current one.
+                        // time -1 means none was found.
+                        for (num2 = 0; num2 < this.m_ObfuscationDetails.Count; num2++)
+                        {
+                            if (this.m_ObfuscationDetails[num2].id == obfuscationDetails2.id && m_ObfuscationDetails[num2].time < CurrentAveragedTime)
+                            {
+                                if (this.m_ObfuscationDetails[num2].locked && this.m_ObfuscationDetails[num2].time > obfuscationDetails3.time)
+                                {
+                                    obfuscationDetails3 = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[num2].Clone();
+                                }
+                            }
+                        }
+
+                        if (obfuscationDetails3.time >= -1.0)
+                        {
+                            // If no earlier locked frame was found, the start point is treated as
+                            // time 0.
+                            obfuscationDetails3.time = Math.Max(obfuscationDetails3.time, 0.0);
+                            Rectangle rect3 = obfuscationDetails3.rect;
+                            Rectangle rect4 = obfuscationDetails2.rect;
+                            DateTime d = DateTime.MinValue.AddSeconds(obfuscationDetails3.time);
+                            DateTime d2 = DateTime.MinValue.AddSeconds(this.m_currentTime);
+                            for (num2 = 0; num2 < this.m_ObfuscationDetails.Count; num2++)
+                            {
+                                if (this.m_ObfuscationDetails[num2].id == obfuscationDetails2.id && m_ObfuscationDetails[num2].time > obfuscationDetails3.time && m_ObfuscationDetails[num2].time < CurrentAveragedTime)
+                                {
+                                    NewSolvavioEditControl.ObfuscationDetails obfuscationDetails4 = this.m_ObfuscationDetails[num2];
+                                    DateTime d3 = DateTime.MinValue.AddSeconds(obfuscationDetails4.time);
+
+                                    // Frames strictly between the earlier keyframe and this one
+                                    // are moved onto the straight line between the two rectangles.
+                                    obfuscationDetails4.rect = this.ScaleRect(rect3, d, rect4, d2, d3);
+                                    this.m_ObfuscationDetails[num2] = obfuscationDetails4;
+                                }
+                            }
+                        }
+                    }
+                    if (nFlags == 57069u && obfuscationDetails2.id >= 0L && (this.m_bDragSizing || this.m_bDragMoving))
+                    {
+                        NewSolvavioEditControl.ObfuscationDetails obfuscationDetails3 = new NewSolvavioEditControl.ObfuscationDetails();
+                        // 999999999 is the "no later locked frame" sentinel for the next search.
+                        obfuscationDetails3.time = 999999999.0;
+                        for (num2 = 0; num2 < this.m_ObfuscationDetails.Count; num2++)
+                        {
+                            if (this.m_ObfuscationDetails[num2].id == obfuscationDetails2.id && m_ObfuscationDetails[num2].time > CurrentAveragedTime)
+                            {
+                                if (this.m_ObfuscationDetails[num2].locked && this.m_ObfuscationDetails[num2].time < obfuscationDetails3.time)
+                                {
+                                    obfuscationDetails3 = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[num2].Clone();
+                                }
+                            }
+                        }
+                        if (obfuscationDetails3.time < 999999999.0)
+                        {
+                            Rectangle rect5 = obfuscationDetails3.rect;
+                            // Uses the rectangle as just stored in the list by the drag, not the
+                            // copy taken before the edit.
+                            Rectangle rect6 = this.m_ObfuscationDetails[num].rect;
+                            DateTime d = DateTime.MinValue.AddSeconds(obfuscationDetails3.time);
+                            DateTime d2 = DateTime.MinValue.AddSeconds(this.m_currentTime);
+                            for (num2 = 0; num2 < this.m_ObfuscationDetails.Count; num2++)
+                            {
+                                if (this.m_ObfuscationDetails[num2].id == obfuscationDetails2.id && m_ObfuscationDetails[num2].time < obfuscationDetails3.time && m_ObfuscationDetails[num2].time > CurrentAveragedTime)
+                                {
+                                    NewSolvavioEditControl.ObfuscationDetails obfuscationDetails5 = this.m_ObfuscationDetails[num2];
+                                    DateTime d3 = DateTime.MinValue.AddSeconds(obfuscationDetails5.time);
+                                    obfuscationDetails5.rect = this.ScaleRect(rect5, d, rect6, d2, d3);
+                                    this.m_ObfuscationDetails[num2] = obfuscationDetails5;
+                                }
+                            }
+                        }
+                        else
+                        {
+                            // With no later keyframe, every following frame takes the same
+                            // rectangle.
+                            for (num2 = 0; num2 < this.m_ObfuscationDetails.Count; num2++)
+                            {
+                                if (this.m_ObfuscationDetails[num2].id == obfuscationDetails2.id && m_ObfuscationDetails[num2].time > CurrentAveragedTime)
+                                {
+                                    NewSolvavioEditControl.ObfuscationDetails obfuscationDetails5 = this.m_ObfuscationDetails[num2];
+                                    obfuscationDetails5.rect = obfuscationDetails2.rect;
+                                    this.m_ObfuscationDetails[num2] = obfuscationDetails5;
+                                }
+                            }
+                        }
+                    }
+                }
+                else
+                {
+                    // No drag in progress: the cursor shape only previews what a press at this
+                    // point would do.
+                    long num3 = 0L;
+                    NewSolvavioEditControl.Compass compass = this.HitTest(point, out num3);
+                    if (compass == NewSolvavioEditControl.Compass.Middle)
+                    {
+                        Cursor.Current = Cursors.SizeAll;
+                    }
+                    else if (compass == NewSolvavioEditControl.Compass.Miss)
+                    {
+                        Cursor.Current = Cursors.Cross;
+                    }
+                    else if (compass == NewSolvavioEditControl.Compass.N || compass == NewSolvavioEditControl.Compass.S)
+                    {
+                        Cursor.Current = Cursors.SizeNS;
+                    }
+                    else if (compass == NewSolvavioEditControl.Compass.W || compass == NewSolvavioEditControl.Compass.E)
+                    {
+                        Cursor.Current = Cursors.SizeWE;
+                    }
+                    else if (compass == NewSolvavioEditControl.Compass.NE || compass == NewSolvavioEditControl.Compass.SW)
+                    {
+                        Cursor.Current = Cursors.SizeNESW;
+                    }
+                    else if (compass == NewSolvavioEditControl.Compass.NW || compass == NewSolvavioEditControl.Compass.SE)
+                    {
+                        Cursor.Current = Cursors.SizeNWSE;
+                    }
+                    else
+                    {
+                        Cursor.Current = Cursors.Arrow;
+                    }
+                }
+            }
+            catch { }
+            return;
+        }
+        
+        /// <summary>
+        /// Ends a drag. A newly drawn region smaller than 2 pixels in either direction is discarded
+        /// together with its bounds. Otherwise it is copied onto every later frame.
+        /// </summary>
+        private void MouseUpBlur(object sender, MouseEventArgs e)
+        {
+            if (!this.Enabled || this.CurrentControlMode != NewSolvavioEditControl.ControlMode.DFace)
+            {
+                return;
+            }
+            if (this.m_bPlaying)
+            {
+                return;
+            }
+            if (e.Button != MouseButtons.Left)
+            {
+                return;
+            }
+            if (this.m_bDragCreating)
+            {   
+                for (int i = 0; i < this.m_ObfuscationDetails.Count; i++)
+                {
+                    if (this.m_ObfuscationDetails[i].id == this.m_selectedObfuscation && m_ObfuscationDetails[i].time == CurrentAveragedTime)
+                    {
+                        if (m_ObfuscationDetails[i].rect.Width < 2 || m_ObfuscationDetails[i].rect.Height < 2)
+                        {
+                            // i is stepped back so the loop stays consistent after the removal,
+                            // although the method returns straight after.
+                            this.m_ObfuscationDetails.RemoveAt(i--);
+                            if (this.m_ObfuscationBounds.ContainsKey(this.m_selectedObfuscation))
+                            {
+                                this.m_ObfuscationBounds.Remove(this.m_selectedObfuscation);
+                            }
+                            Capture = false;
+
+                            SelectedObfuscation = -1;
+
+                            this.m_bDragSizing = (this.m_bDragMoving = (this.m_bDragCreating = false));
+                            this.ForceReCompose();
+                            return;
+                        }
+                        double num = 0d;
+                        // One unlocked copy is made per frame until the end of the timeline. Only
+                        // the drawn frame is locked, so later frames follow interpolation.
+                        for (double num2 = this.CurrentAveragedTime + this.SecondsPerFrame; num2 < this.Timeline.TotalDuration; num2 += this.SecondsPerFrame)
+                        {
+                            NewSolvavioEditControl.ObfuscationDetails obfuscationDetails = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[i].Clone();
+                            // Times are rounded to 3 decimals so that they compare equal to
+                            // CurrentAveragedTime, which every lookup matches with ==.
+                            double num3 = Math.Round(num2, 3);
+                            obfuscationDetails.time = num3;
+                            obfuscationDetails.locked = false;
+                            this.m_ObfuscationDetails.Add(obfuscationDetails);
+                            num = num3;
+                        }
+                        NewSolvavioEditControl.ObfuscationEffectiveBounds obfuscationEffectiveBounds = (NewSolvavioEditControl.ObfuscationEffectiveBounds)this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id].Clone();
+                        // The region's end becomes the time of its last copied frame. If no frame
+                        // follows, it stays 0.
+                        obfuscationEffectiveBounds.end = num;
+                        obfuscationEffectiveBounds.preciseEnd = num;
+                        this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id] = obfuscationEffectiveBounds;
+                    }
+                }
+            }
+            if (this.m_NumMovesSinceDown != 0)
+            {
+                // The final mouse position is replayed with the interpolation flag, so
+                // neighbouring frames are updated once per drag and not on every move.
+                MouseMoveBlur(57069u, e.Location);
+            }
+            this.IsBlurVisible = true;
+            this.ForceReCompose();
+            Capture = false;
+            this.m_bDragSizing = (this.m_bDragMoving = (this.m_bDragCreating = false));
+            return;
+        }
+
+        /// <summary>
+        /// Draws the regions of the current frame onto bmp, or into gView when that is given. In
+        /// exclude mode (DFaceIncludeArea false), the whole frame is blurred first and each region
+        /// then restores its own area.
+        /// </summary>
+        private void DrawObfuscationBounds(Bitmap bmp, bool isFrameChange, Graphics gView)
+        {
+            Bitmap bitmap = null;
+
+            try
+            {
+                if (CurrentControlMode == NewSolvavioEditControl.ControlMode.DFace || this.IsBlurVisible)
+                {
+                    if (this.IsBlurVisible && gView == null)
+                    {
+                        if (bmp != null)
+                        {
+                            // The unblurred copy is taken before the whole-frame blur. It serves
+                            // as the source for restoring the region areas.
+                            bitmap = (Bitmap)bmp.Clone();
+                        }
+                        if (!this.DFaceIncludeArea)
+                        {
+                            bool flag = false;
+                            foreach (NewSolvavioEditControl.ObfuscationEffectiveBounds obfuscationEffectiveBounds in this.m_ObfuscationBounds.Values)
+                            {
+                                if (obfuscationEffectiveBounds.start <= CurrentAveragedTime && obfuscationEffectiveBounds.end >= CurrentAveragedTime)
+                                {
+                                    flag = true;
+                                    break;
+                                }
+                            }
+                            // With no region active at this time, the frame is left unblurred and
+                            // nothing is drawn.
+                            if (flag)
+                            {
+                                this.ApplyBlurToArea(bitmap, bmp, new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), NewSolvavioEditControl.ObfuscationType.Rectangle, false);
+                            }
+                            else
+                            {
+                                return;
+                            }
+                        }
+                    }
+                    
+                    bool flag2 = false;
+                    long num = -1L;
+                    int index = -1;
+                    Graphics gDrawMask = null;
+
+                    if (bmp != null)
+                    {
+                        gDrawMask = Graphics.FromImage(bmp);
+                    }
+
+                    for (int i = 0; i < this.m_ObfuscationDetails.Count; i++)
+                    {
+                        if (m_ObfuscationDetails[i].time == CurrentAveragedTime)
+                        {
+                            if (this.m_ObfuscationDetails[i].id == this.m_selectedObfuscation)
+                            {
+                                DrawObfuscation(gDrawMask, bmp, bitmap, CurrentAveragedTime, this.m_ObfuscationDetails[i], this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id], true, gView);
+                                flag2 = true;
+                            }
+                            else
+                            {
+                                DrawObfuscation(gDrawMask, bmp, bitmap, CurrentAveragedTime, this.m_ObfuscationDetails[i], this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id], false, gView);
+                            }
+                            // Remembers the first region at this time, for use as a fallback
+                            // selection.
+                            if (num == -1L)
+                            {
+                                num = this.m_ObfuscationDetails[i].id;
+                                index = i;
+                            }
+                        }
+                    }
+                    // After a frame change, the selection is kept if the selected region exists on
+                    // this frame. Otherwise the first region on the frame is selected, or -1 if
+                    // there is none, and the newly selected region is drawn again as selected.
+                    if (isFrameChange)
+                    {
+                        if (flag2)
+                        {
+                            this.SelectedObfuscation = m_selectedObfuscation;
+                        }
+                        else
+                        {
+                            this.SelectedObfuscation = num;
+                            if (num > -1L)
+                            {
+                                this.DrawObfuscation(gDrawMask, bmp, bitmap, CurrentAveragedTime, this.m_ObfuscationDetails[index], this.m_ObfuscationBounds[this.m_selectedObfuscation], true, gView);
+                                flag2 = true;
+                            }
+                        }
+                    }
+                }
+            }
+            catch { }
+        }
+    }
+}
