@@ -1,0 +1,10 @@
+using Xunit;
+
+public class SmokeTests
+{
+    [Fact]
+    public void ObjectBrokerStartsEmpty()
+    {
+        Assert.Null(Solvavio.Interfaces.ObjectBroker.LicenseManager);
+    }
+}
