@@ -27,10 +27,17 @@ namespace Solvavio.Interfaces
 	{
         /// <summary>The product is purchased and fully-licensed.</summary>
 		Full,
+		Licensed = Full,
+		Registered = Full,
+		Register = Full,
+		FullVersion = Full,
         /// <summary>The product is unpurchased and in a trial period.</summary>
 		Trial,
         /// <summary>The product was bought but has reverted to a trial version.</summary>
-		RevertToTrial
+		RevertToTrial,
+		ReverToTrial = RevertToTrial,
+		/// <summary>The licence is not valid.</summary>
+		Invalid
     }
 
     public delegate void LicenseChangedDelegate(ILicenseManager license_manager);

@@ -9,7 +9,7 @@ namespace Braderio.UIBase
 	/// <summary>
 	/// Summary description for MessageBox.
 	/// </summary>
-	public class frmMessageBox : System.Windows.Forms.Form
+	public class StyledMessageBox : System.Windows.Forms.Form
 	{
 		private System.Windows.Forms.Label lblTitle;
 
@@ -35,7 +35,7 @@ namespace Braderio.UIBase
 
 		//---------------------------------------------------------------------
 
-		private frmMessageBox(string[] lines, string caption, MessageBoxButtons buttons, MessageBoxIcon icon)
+		private StyledMessageBox(string[] lines, string caption, MessageBoxButtons buttons, MessageBoxIcon icon)
 		{
 			//
 			// Required for Windows Form Designer support
@@ -72,7 +72,7 @@ namespace Braderio.UIBase
 		//---------------------------------------------------------------------
 
 
-		static frmMessageBox()
+		static StyledMessageBox()
 		{
 			//
 
@@ -467,6 +467,20 @@ namespace Braderio.UIBase
 
 		public static DialogResult Show(IWin32Window parent, string msg, string caption, MessageBoxButtons buttons, MessageBoxIcon icon)
 		{
+			return Show(parent, msg, caption, buttons, icon, MessageBoxDefaultButton.Button1);
+		}
+
+		//---------------------------------------------------------------------
+
+		public static DialogResult Show(string msg, string caption, MessageBoxButtons buttons, MessageBoxIcon icon)
+		{
+			return Show(null, msg, caption, buttons, icon);
+		}
+
+		//---------------------------------------------------------------------
+
+		public static DialogResult Show(IWin32Window parent, string msg, string caption, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton default_button)
+		{
 			// A null caption falls back to the LogoName feature. msg must not be null.
 			if (null == caption)
 			{
@@ -481,7 +495,7 @@ namespace Braderio.UIBase
 
 			//
 
-			frmMessageBox msgBox = new frmMessageBox(lines, caption, buttons, icon);
+			StyledMessageBox msgBox = new StyledMessageBox(lines, caption, buttons, icon);
 			
 			//
 
@@ -491,6 +505,9 @@ namespace Braderio.UIBase
 				// the screen.
 				msgBox.StartPosition = FormStartPosition.CenterScreen;
 			}
+
+			// The buttons were added last, in order; Button2 and Button3 count 256 and 512.
+			msgBox.ActiveControl = msgBox.Controls[msgBox.Controls.Count - msgBox.ButtonCount + (int)default_button / 256];
 
 			return (msgBox.ShowDialog(parent));
 		}

@@ -349,7 +349,7 @@ namespace WizardBase
 				}
 				catch(Exception ex)
 				{
-					frmMessageBox.Show(Parent, ex.Message, ApplicationConfiguration.ApplicationDefinition.StringTable["IDS_ERROR_TITLE"], MessageBoxButtons.OK, MessageBoxIcon.Error);
+					StyledMessageBox.Show(Parent, ex.Message, ApplicationConfiguration.ApplicationDefinition.StringTable["IDS_ERROR_TITLE"], MessageBoxButtons.OK, MessageBoxIcon.Error);
 				}
 			}
 
