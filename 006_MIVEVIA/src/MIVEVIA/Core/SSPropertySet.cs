@@ -243,6 +243,7 @@ namespace MIVEVIA.Core
 						bName = true;
 						propName	= new System.Text.StringBuilder();
 						propValue	= new System.Text.StringBuilder();
+						if ( i + 3 < ca.Length && ca[i+3] == ';' ) i++;
 					}
 					i += 2;
 				}
@@ -381,7 +382,7 @@ namespace MIVEVIA.Core
 				else if ( p is DateTime )
 				{
 					DateTime d = (DateTime)p;
-					str.AppendFormat( "{0:D4}{1:D2}{2:D2}{3:D2}{4:D2}{5:D2}{6:D4}", 
+					str.AppendFormat( "#{0:D4}{1:D2}{2:D2}{3:D2}{4:D2}{5:D2}{6:D4}#", 
 						d.Year, d.Month, d.Day, d.Hour, d.Minute, d.Second, d.Millisecond );
 				}
 				else

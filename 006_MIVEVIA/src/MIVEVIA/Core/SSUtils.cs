@@ -110,6 +110,7 @@ namespace MIVEVIA.Core
 			Delegate d = null;
 			Delegate[] DelegateList = null;
 			Delegate dbad = null;
+			bool failed = false;
 
 			// Firing events can be quite slow, so we can't have the Lock applying to the 
 			// whole process.		
@@ -149,6 +150,7 @@ namespace MIVEVIA.Core
 
 				if (!ok)
 				{
+					failed = true;
 					// Failed handlers are removed from the snapshot d, so dbad holds the snapshot
 					// minus all failures seen this round.
 					if (dbad == null)
@@ -158,13 +160,14 @@ namespace MIVEVIA.Core
 				}
 			}
 
-			if (dbad != null)
+			if (failed)
 			{
 				lock (this)
 				{
 					// Only written when something failed, so a round where every handler succeeds
 					// leaves the stored chain as it was.
-					events[eventKey] = dbad;
+					if (dbad != null) events[eventKey] = dbad;
+					else events.Remove(eventKey);
 				}
 			}
 		}
