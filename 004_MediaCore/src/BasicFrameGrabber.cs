@@ -283,7 +283,7 @@ namespace MediaCore
 					if (BufferLen > imageSize)
 					{
 						int offset = 0;
-						Int32 ptr = pBuffer.ToInt32();
+						long ptr = pBuffer.ToInt64();
 						int bytesPerRow = (int)(m_originalFrameWidth) * 3;
 						// Spare bytes per source row: everything past the tightly packed image,
 						// split evenly over the rows. A 638x480 frame has 1914 bytes per row; with

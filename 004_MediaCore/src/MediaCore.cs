@@ -66,13 +66,17 @@ namespace MediaCore
         {
             Video = 1,
             Audio = 2,
-            Both = (Video | Audio)
+            Both = (Video | Audio),
+            // LanleNo's names; Qedit grabs video frames through the (qedit.dll) sample grabber.
+            VideoGrab = Video, AudioGrab = Audio, AudioVideo = Both, Qedit = Video
         }
 
 		public enum BufferType
 		{
 			RGB24 = 0,
-			PCM = 1
+			PCM = 1,
+			// LanleNo's names
+			VideoSample = RGB24, VideoFrameRGB24 = RGB24, AudioSample = PCM
 		}
 
 		#endregion
@@ -751,7 +755,7 @@ namespace MediaCore
                                         if (BufferLen > origbuflen)
                                         {
                                             int pos = 0;
-                                            int addr = pBuffer.ToInt32();
+                                            long addr = pBuffer.ToInt64();
                                             int len = (int)m_originalFrameWidth * 3;
                                             // Any bytes beyond the tightly packed image are spread
                                             // evenly across the rows as per-row padding. For

@@ -205,7 +205,7 @@ namespace MediaCore
             private void ProcessMediaType(AMMediaType amt)
             {
                 // Null types, and types without a format block, leave every field at its default.
-                if (amt != null && amt.formatPtr.ToInt32() > 0)
+                if (amt != null && amt.formatPtr != IntPtr.Zero)
                 {
                     if (amt.formatType == FormatType.VideoInfo)
                     {
@@ -1484,7 +1484,7 @@ namespace MediaCore
                                 {
                                     // strip out unwanted padding
                                     int sourceOffset = 0;
-                                    int sourcePointer = pBuffer.ToInt32();
+                                    long sourcePointer = pBuffer.ToInt64();
                                     int lineLengthSource = (int)m_originalFrameWidth * 3;
                                     // The per-row source padding is estimated as the surplus bytes
                                     // spread evenly over all rows. For example, 720x480 RGB24
@@ -1647,7 +1647,7 @@ namespace MediaCore
                     {
                         AMMediaType amt = new AMMediaType();
                         mdet.get_StreamMediaType(amt);
-                        if (amt.formatPtr.ToInt32() > 0)
+                        if (amt.formatPtr != IntPtr.Zero)
                         {
                             VideoInfoHeader vih = (VideoInfoHeader)Marshal.PtrToStructure(amt.formatPtr, typeof(VideoInfoHeader));
                             int buffSize = 0;
@@ -1673,7 +1673,7 @@ namespace MediaCore
                                     // whichever is smaller: the pixel bytes or the bitmap's size.
                                     int copyLength = Math.Min(buffSize - 40, Math.Abs(bits.Stride) * bits.Height);
                                     if (copyLength > 0)
-                                        MoveMemory(ptrTo, new IntPtr(picture.ToInt32() + 40), copyLength);
+                                        MoveMemory(ptrTo, picture + 40, copyLength);
                                     bmp.UnlockBits(bits);
 
                                     if (vfi.PixelAspectRatio != 1)
@@ -1769,7 +1769,7 @@ namespace MediaCore
                             IntPtr ptrTo = bits.Scan0;
                             int copyLength = Math.Min(buffSize - 40, Math.Abs(bits.Stride) * bits.Height);
                             if (copyLength > 0)
-                                MoveMemory(ptrTo, new IntPtr(picture.ToInt32() + 40), copyLength);
+                                MoveMemory(ptrTo, picture + 40, copyLength);
                             snapShotBitmaps[snaps].UnlockBits(bits);
                             snapShotBitmaps[snaps].RotateFlip(RotateFlipType.Rotate180FlipX);
                         }
@@ -1952,7 +1952,7 @@ namespace MediaCore
                     // sample goes to the parent with its own pointer and size.
                     if (mt != null)
                     {
-                        if (mt.formatPtr.ToInt32() > 0)
+                        if (mt.formatPtr != IntPtr.Zero)
                         {
                             if (mt.formatType == FormatType.VideoInfo)
                             {
@@ -2001,7 +2001,11 @@ namespace MediaCore
             ///<summary>
             /// Player is running
             /// </summary>
-            Running
+            Running,
+            /// <summary>
+            /// Player is playing a preview of a selection (set by LanleNo, never by the player)
+            /// </summary>
+            Preview
         }
 
         public delegate void PlayerStateCallback(MediaStatus status);

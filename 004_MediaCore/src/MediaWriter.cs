@@ -2008,7 +2008,9 @@ namespace MediaCore
 		/// <summary>
 		/// all possible presets: specifies both format and pipeline.
 		/// </summary>
-		public enum OutputPreset { FLV_FFDSHOW_LAME, FLV_FFDSHOW_MP3, MP4_FFDSHOW_AAC, MKV_FFDSHOW_ADPCM, MKV_FFDSHOW_MP3, AVI_MP42_PCM, AVI_FFDSHOW_ADPCM, AVI_FFDSHOW_MP3, AVI_MJPEG_PCM, WMV, AUDIO_ONLY_WAV, AUDIO_ONLY_MP3 };
+		public enum OutputPreset { FLV_FFDSHOW_LAME, FLV_FFDSHOW_MP3, MP4_FFDSHOW_AAC, MKV_FFDSHOW_ADPCM, MKV_FFDSHOW_MP3, AVI_MP42_PCM, AVI_FFDSHOW_ADPCM, AVI_FFDSHOW_MP3, AVI_MJPEG_PCM, WMV, AUDIO_ONLY_WAV, AUDIO_ONLY_MP3,
+			// LanleNo's names, one per export format
+			DV2 = AVI_MP42_PCM, AVI_QT = AVI_MJPEG_PCM, MKV = MKV_FFDSHOW_MP3, MP4_I = MP4_FFDSHOW_AAC, FLV = FLV_FFDSHOW_LAME, WAV = AUDIO_ONLY_WAV, MP3 = AUDIO_ONLY_MP3 };
 		/// <summary>
 		/// official representation of WMVCORE.DLL version for WMCreateProfileManager
 		/// </summary>
