@@ -82,6 +82,9 @@ namespace MediaCore
 
                 int endIndex = streamURL.IndexOf('/', startIndex);
                 this.m_ip = streamURL.Substring(startIndex, endIndex - startIndex);
+                // A port in the URL (rtsp://host:port/path) is the server's; it is not part of the host.
+                int colon = m_ip.IndexOf(':');
+                if (colon >= 0) { m_port = Int32.Parse(m_ip.Substring(colon + 1)); m_ip = m_ip.Substring(0, colon); }
                 m_includeAudio = includeAudio;
                 Connect();
                 return true;
@@ -376,9 +379,8 @@ namespace MediaCore
             }
         }
         /// <summary>
-        /// Returns the text after val up to the first ';' or line break, or null when val is
-        /// absent. When neither terminator exists the end is set to Length-1, which drops the final
-        /// character.
+        /// Returns the text after val up to the first ';' or line break (or the end of the text),
+        /// or null when val is absent.
         /// </summary>
         string GetNamedValue(string txt, string val)
         {
@@ -394,9 +396,9 @@ namespace MediaCore
                     int endSemi = txt.IndexOf(';', start); //need the earliest ending character from following array
                     int endCR = txt.IndexOf(Environment.NewLine, start);
                     if (endSemi < 0)
-                        endSemi = txt.Length - 1;
+                        endSemi = txt.Length;
                     if (endCR < 0)
-                        endCR = txt.Length - 1;
+                        endCR = txt.Length;
                     int end = Math.Min(endSemi, endCR);
                     start = start + val.Length;
                     return txt.Substring(start, end - start);
@@ -654,14 +656,15 @@ namespace MediaCore
                         catch(Exception ex)
                         {
                             System.Console.WriteLine(string.Format("RTSPClient: {0} Data Receive failed",m_listenerType)+ Environment.NewLine + ex.Message);
+                            // Only a failure on the video stream marks the client Failed and so
+                            // triggers reconnection; an audio failure just stops that listener, and
+                            // a listener being stopped (Disconnect) marks nothing.
                             if (!stopStreaming)
                             {
                                 Stop();
+                                if (m_listenerType == MediaType.Video)
+                                    m_owner.m_status = ConnectionStatus.Failed;
                             }
-                            // Only a failure on the video stream marks the client Failed and so
-                            // triggers reconnection; an audio failure just stops that listener.
-                            if (m_listenerType == MediaType.Video)
-                                m_owner.m_status = ConnectionStatus.Failed;
                         }
                     }
                 }

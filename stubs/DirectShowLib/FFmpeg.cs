@@ -1,5 +1,6 @@
 // Stand-in for DirectShow on Linux: the ffprobe/ffmpeg child processes that do the stand-in's
-// real work (reading a file's properties, decoding frames and PCM, encoding the writer's output).
+// real work (reading a file's properties, decoding frames and PCM, encoding the writer's output,
+// decoding the compressed samples of a rendered GSSF).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -18,13 +19,14 @@ namespace DirectShowLib
             return "\"" + path.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
         }
 
-        internal static Process Start(string exe, string args, bool readOutput, bool readErrors)
+        internal static Process Start(string exe, string args, bool readOutput, bool readErrors, bool writeInput = false)
         {
             var psi = new ProcessStartInfo(exe, args)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = readOutput,
                 RedirectStandardError = readErrors,
+                RedirectStandardInput = writeInput,
             };
             return Process.Start(psi);
         }

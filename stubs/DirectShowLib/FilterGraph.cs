@@ -2,7 +2,8 @@
 // the file with ffprobe; running the graph decodes each stream that reaches a sample grabber
 // with an ffmpeg child process and hands the grabber its frames (RGB24, bottom-up BGR rows,
 // DWORD-aligned) or PCM, paced by the clock unless SetSyncSource(null). Streams that no grabber
-// takes are only timed. A graph built from GenericSampleSourceFilters is a writer: see Writer.
+// takes are only timed. A graph built from GenericSampleSourceFilters is a writer (see Writer) if
+// it has a file sink, otherwise a player of the compressed samples they give (see Decoder).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -48,6 +49,7 @@ namespace DirectShowLib
         private readonly Queue<EventCode> m_events = new Queue<EventCode>();
         private IntPtr m_hwnd, m_instance;
         private Writer m_writer;
+        private Decoder m_decoder;
 
         [DllImport("libc")]
         private static extern int usleep(uint usec);
@@ -107,11 +109,13 @@ namespace DirectShowLib
 
         /// <summary>Renders a file stream through an unused sample grabber of its type, if any, into an
         /// unused null renderer, else into a new default renderer ("Video Renderer" or "Default
-        /// DirectSound Device"). Only file streams are decoded here.</summary>
+        /// DirectSound Device"). File streams are decoded here, and the compressed video of a GSSF
+        /// pin that Decoder can decode.</summary>
         public int Render(IPin ppinOut)
         {
             var from = (Pin)ppinOut;
-            if (!(from.Owner is SourceFilter)) return E_NOTIMPL;
+            if (from is MediaCore.GssfPin && !Decoder.CanDecode((MediaCore.GssfPin)from)) return VFW_E_UNSUPPORTED_STREAM;
+            if (!(from.Owner is SourceFilter) && !(from is MediaCore.GssfPin)) return E_NOTIMPL;
             var grabber = (SampleGrabber)m_filters.Find(f => f is SampleGrabber && ((SampleGrabber)f).MajorType == from.Major && f.Info.In.Peer == null);
             if (grabber != null)
             {
@@ -220,6 +224,7 @@ namespace DirectShowLib
             {
                 m_state = State.Stopped;
                 StopStreams();
+                if (m_decoder != null) m_decoder.Stop();
                 return m_writer == null ? 0 : m_writer.Finish();
             }
         }
@@ -236,7 +241,10 @@ namespace DirectShowLib
         {
             if (m_filters.Exists(f => f is MediaCore.GenericSampleSourceFilter))
             {
-                (m_writer = m_writer ?? new Writer(m_filters)).Start();
+                if (m_filters.Exists(f => f is FileWriter || f is AsfWriter))
+                    (m_writer = m_writer ?? new Writer(m_filters)).Start();
+                else
+                    (m_decoder = m_decoder ?? new Decoder(m_filters)).Start();
                 return;
             }
             StopStreams();

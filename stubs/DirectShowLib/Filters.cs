@@ -381,6 +381,9 @@ namespace MediaCore
     {
         internal BitmapInfoHeader Bitmap;
         internal long TimePerFrame;
+        /// <summary>Subtype and video format given by SetMediaTypeEx (a compressed type, for Render).</summary>
+        internal Guid SubType;
+        internal VideoInfoHeader Video;
         internal WaveFormatEx Wave;
         internal int BufferSize;
         internal IGenericSampleCB Callback;
@@ -399,6 +402,9 @@ namespace MediaCore
         public int SetMediaTypeEx(AMMediaType amt, int lBufferSize)
         {
             Major = amt.majorType;
+            SubType = amt.subType;
+            if (amt.formatType == FormatType.VideoInfo && amt.formatPtr != IntPtr.Zero)
+                Video = (VideoInfoHeader)Marshal.PtrToStructure(amt.formatPtr, typeof(VideoInfoHeader));
             if (amt.formatType == FormatType.WaveEx)
                 Wave = (WaveFormatEx)Marshal.PtrToStructure(amt.formatPtr, typeof(WaveFormatEx));
             BufferSize = lBufferSize;
