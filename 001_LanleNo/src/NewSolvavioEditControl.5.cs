@@ -410,7 +410,8 @@ namespace LanleNo
 			/// <summary>
 			/// Allows preview within DFace mode.  Can't happen alongside exporting.
 			/// </summary>
-			Preview
+			Preview,
+			None = Overlay, Normal = Overlay, Compositing = Overlay, Timeline = Overlay, playback = Overlay, EditDFace = DFace, Previewing = Preview
 		}
 
 		public delegate void DoubleValueCallback(double val);
@@ -427,7 +428,8 @@ namespace LanleNo
 			/// <summary>
 			/// Fail
 			/// </summary>
-			Fail
+			Fail,
+			Failure = Fail
 		}
 
 		private delegate IntPtr HandleRetrievalCB();
@@ -502,7 +504,8 @@ namespace LanleNo
 			/// <summary>
 			/// Passive subtitle
 			/// </summary>
-			Subtitle
+			Subtitle,
+			title = StartTitle, Title = StartTitle, Slideshow = StartTitle, credits = EndCredit, Credit = EndCredit, Credits = EndCredit, subtitle = Caption, Subtitles = Subtitle
 		}
 
 		/// <summary>
@@ -546,7 +549,8 @@ namespace LanleNo
 			/// <summary>
 			/// Freezes the old clip and fades into the new one
 			/// </summary>
-			Freeze
+			Freeze,
+			Dissolve = Fade
 		}
 
 		/// <summary>

@@ -8,6 +8,7 @@ namespace LanleNo
     {
         VirtualToReal = 0,
         RealToVirtual = 1,
+        Actual = VirtualToReal,
     };
     public enum PlaybackOperationType
     {

@@ -11,6 +11,7 @@ using UIControls.StyledControls;
 using Valtania.ResourceManager;
 using ResID = UIControls.Properties.Resources;
 using Braderio.UIBase.ApplicationConfiguration;
+using ApplicationDefinition = Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition;
 using MenuItem = Valtania.ResourceManager.MenuItem;
 
 namespace UIControls

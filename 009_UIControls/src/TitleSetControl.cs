@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using UIControls.StyledControls;
 using ResID = UIControls.Properties.Resources;
 using Braderio.UIBase.ApplicationConfiguration;
+using ApplicationDefinition = Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition;
 using Braderio.UIBase;
 using Valtania.ResourceManager;
 using Solvavio.Interfaces.Properties;

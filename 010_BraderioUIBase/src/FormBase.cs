@@ -5,8 +5,8 @@ namespace Braderio.UIBase
 {
 	/// <summary>
 	/// A form whose children are built from a UI template of the application definition. The
-	/// template's events are handled by the given implementation. An empty template name builds
-	/// nothing (designer use).
+	/// template's events are handled by the given implementation, which finishes its wiring when
+	/// the form is first shown. An empty template name builds nothing (designer use).
 	/// </summary>
 	public class FormBase : System.Windows.Forms.Form
 	{
@@ -35,6 +35,19 @@ namespace Braderio.UIBase
 		public void ExplicitlyRequestHelpPage()
 		{
 			m_builder.ExplicitlyRequestHelpPage();
+		}
+
+		//---------------------------------------------------------------------
+
+		/// <summary>
+		/// The implementation finishes its wiring once the control is placed and first shown,
+		/// after the wizard has initialised it.
+		/// </summary>
+		protected override void OnCreateControl()
+		{
+			if (m_builder != null)
+				m_functionality.OnPostConstruction();
+			base.OnCreateControl();
 		}
 	}
 
@@ -69,13 +82,26 @@ namespace Braderio.UIBase
 		{
 			m_builder.ExplicitlyRequestHelpPage();
 		}
+
+		//---------------------------------------------------------------------
+
+		/// <summary>
+		/// The implementation finishes its wiring once the control is placed and first shown,
+		/// after the wizard has initialised it.
+		/// </summary>
+		protected override void OnCreateControl()
+		{
+			if (m_builder != null)
+				m_functionality.OnPostConstruction();
+			base.OnCreateControl();
+		}
 	}
 
 	internal class UIConstruction
 	{
 		/// <summary>
-		/// Builds the template's controls into the parent between the implementation's pre- and
-		/// post-construction calls; returns null when there is no template.
+		/// Builds the template's controls into the parent after the implementation's
+		/// pre-construction call; returns null when there is no template.
 		/// </summary>
 		public static ControlBuilder Build(Control parent, string ui_name, UIFunctionality ui_functionality)
 		{
@@ -83,9 +109,7 @@ namespace Braderio.UIBase
 				return null;
 
 			ui_functionality.OnPreConstruction();
-			ControlBuilder builder = new BasicControlBuilder(parent, ui_name, ui_functionality, global::ApplicationConfiguration.ApplicationDefinition);
-			ui_functionality.OnPostConstruction();
-			return builder;
+			return new BasicControlBuilder(parent, ui_name, ui_functionality, global::ApplicationConfiguration.ApplicationDefinition);
 		}
 	}
 }

@@ -14,6 +14,7 @@ using UIControls.StyledControls;
 using UIControls.HelpSystem;
 using Braderio.UIBase;
 using Braderio.UIBase.ApplicationConfiguration;
+using ApplicationDefinition = Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition;
 using System.ComponentModel.Design;
 
 using WizardBase;
@@ -26,7 +27,7 @@ namespace Wizard
 	/// <summary>
 	/// Wizard page for fixing a clip: trim, rotate, aspect ratio and anti-shake.
 	/// </summary>
-	public class wizPage4_Fix : ControlBase, WizardBase.IExtendedWizardPage
+	public class wizPage4_Fix : ControlBase, IExtendedWizardPage
 	{
 		private System.ComponentModel.IContainer components = null;
 

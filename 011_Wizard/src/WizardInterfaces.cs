@@ -18,6 +18,7 @@ namespace Wizard
     public enum WizardMode
     {
         Easy,
-        Expert
+        Expert,
+        EasyMode = Easy
     }
 }

@@ -10,9 +10,9 @@ namespace Wizard
 	
 	using Valtania.ResourceManager;
 	using Braderio.UIBase.ApplicationConfiguration;
+	using ApplicationDefinition = Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition;
 	using UIControls.StyledControls;
 	using Solvavio.Interfaces;
-	using Solvavio.Interfaces.EventsServices;
 	using UIControls.HelpSystem;
 
 	/// <summary>

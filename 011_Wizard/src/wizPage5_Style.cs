@@ -10,14 +10,15 @@ using System.Collections.Generic;
 
 using Gdi = System.Drawing;
 
-using Interfaces;
+using Solvavio.Interfaces;
 using WizardBase;
 using Braderio.UIBase;
 using Braderio.UIBase.ApplicationConfiguration;
+using ApplicationDefinition = Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition;
 using Valtania.ResourceManager;
-using VideoFinder;
-using VideoServiceProviders;
-using VideoServiceInterface;
+using Solvavio.VideoFinder;
+using Solvavio.VideoServiceProviders;
+using Solvavio.VideoServiceInterface;
 
 
 using UIControls;

@@ -10,13 +10,14 @@ using System.Globalization;
 
 using Braderio.UIBase;
 using Braderio.UIBase.ApplicationConfiguration;
+using ApplicationDefinition = Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition;
 
 using Valtania.ResourceManager;
 using UIControls;
 using UIControls.StyledControls;
 using UIControls.HelpSystem;
 using StyledControls = UIControls.StyledControls;
-using VideoServiceInterface;
+using Solvavio.VideoServiceInterface;
 using WizardBase;
 using Solvavio.Interfaces;
 using LanleNo;

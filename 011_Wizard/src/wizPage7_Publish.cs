@@ -19,6 +19,7 @@ using WizardBase;
 using FileDlgExtenders;
 using Solvavio.VideoServiceProviders;
 using LanleNo;
+using AppMode = Wizard.WizardMode;
 
 namespace Wizard
 {

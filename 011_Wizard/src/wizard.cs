@@ -9,6 +9,8 @@ using System.Runtime.InteropServices;
 using System.ComponentModel;
 using Valtania.ResourceManager;
 using Braderio.UIBase.ApplicationConfiguration;
+using Braderio.UIBase;
+using ApplicationDefinition = Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition;
 using UIControls.StyledControls;
 using System.Runtime.Serialization.Formatters.Binary;
 using UIControls;

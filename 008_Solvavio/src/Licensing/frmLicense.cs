@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using Braderio.UIBase;
+using Braderio.SharedCore;
 
 using Solvavio.Interfaces;
 using Solvavio.Licensing;

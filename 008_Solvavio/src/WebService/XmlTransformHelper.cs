@@ -25,7 +25,7 @@ namespace Solvavio.WebService
 		{
 			MemoryStream memory = new MemoryStream();
 			doc.Save(memory);
-			byte[] unencrypted = memory.GetBuffer();
+			byte[] unencrypted = memory.ToArray();
 
 			return Encryption.Encrypt(unencrypted);
 		}

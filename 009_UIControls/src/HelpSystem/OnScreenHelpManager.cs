@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using Valtania.ResourceManager;
 using System.Xml;
 using Braderio.UIBase.ApplicationConfiguration;
+using ApplicationDefinition = Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition;
 using UIControls.StyledControls;
 
 namespace UIControls.HelpSystem

@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using System.Drawing;
 using Braderio.UIBase;
 using Braderio.UIBase.ApplicationConfiguration;
+using ApplicationDefinition = Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition;
 using Valtania.ResourceManager;
 using MenuItem = Valtania.ResourceManager.MenuItem;
 

@@ -18,7 +18,8 @@ namespace UIControls.StyledControls
             Play,
             Pause,
             PreviewPlay,
-            PreviewPause
+            PreviewPause,
+            BUTTON_TYPE_FF_BACKWARD = FastBack, BUTTON_TYPE_FF_FOREWARD = FastForward, BUTTON_TYPE_STEPFRAME_BACKWARD = FrameBack, BUTTON_TYPE_STEPFRAME_FOREWARD = FrameForward, BUTTON_TYPE_PAUSED = Play, BUTTON_TYPE_PLAYING = Pause, PlayPauseButton = PreviewPlay, PauseButton = PreviewPlay, PlayButton = PreviewPause
         }
 
         private ButtonType m_mode = ButtonType.Play;
@@ -58,9 +59,9 @@ namespace UIControls.StyledControls
         {
             try
             {
-                // The enum member name forms the resource path, so renaming a member changes which
-                // bitmaps load.
-                string basepath = string.Format("Images.Buttons.Playback.{0}", m_mode.ToString());
+                // The member's own name forms the resource path (the BUTTON_TYPE_ and *Button
+                // aliases share its value, and ToString may give an alias, so the names are listed).
+                string basepath = string.Format("Images.Buttons.Playback.{0}", new[] { "FastBack", "FastForward", "FrameBack", "FrameForward", "Play", "Pause", "PreviewPlay", "PreviewPause" }[(int)m_mode]);
 
                 m_normal = Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition.Resources.GetResourceImage(
                     string.Format("{0}.normal.bmp", basepath));

@@ -146,7 +146,12 @@ namespace UIControls.StyledControls
             Fix,
             Style,
             SFX,
-            Publish
+            Publish,
+            Tick = Mode,
+            SpaceTop = Fix,
+            Frequency = Style,
+            FaceDetect = SFX,
+            MoreInfo = Publish
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Forms;
 using Braderio.UIBase;
+using Braderio.SharedCore;
 using System.Drawing;
 
 namespace UIControls.StyledControls

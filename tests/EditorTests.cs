@@ -1,0 +1,442 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using LanleNo;
+using Xunit;
+using Ed = LanleNo.NewSolvavioEditControl;
+
+[CollectionDefinition("Editor", DisableParallelization = true)]
+public class EditorCollection { }
+
+/// <summary>The editor (001) on an ffmpeg clip: testsrc 160x120, 25 fps, 3 s, a 440 Hz tone and a
+/// patch at the bottom left that is red, green, then blue, a second each.</summary>
+[Collection("Editor")]
+public class EditorTests : IDisposable
+{
+	static readonly string Dir = Path.Combine(Path.GetTempPath(), "editortests-" + Process.GetCurrentProcess().Id);
+	static string sm_clip;
+	Form m_form;
+
+	public EditorTests()
+	{
+		TestResources.Ensure();
+		Directory.CreateDirectory(Dir);
+		if (sm_clip == null)
+		{
+			string clip = Path.Combine(Dir, "clip.avi");
+			string boxes = string.Join(",", new[] { "red", "lime", "blue" }.Select((c, k) => "drawbox=x=0:y=80:w=40:h=40:t=fill:color=" + c + ":enable='between(t," + k + "," + (k + 0.999) + ")'"));
+			FFmpeg("-f lavfi -i testsrc=size=160x120:rate=25:duration=3 -f lavfi -i sine=frequency=440:duration=3 -vf \"" + boxes + "\" -c:v mpeg4 -q:v 2 -c:a pcm_s16le -shortest " + clip);
+			sm_clip = clip;
+		}
+	}
+
+	public void Dispose() { if (m_form != null) m_form.Dispose(); }
+
+	static string Run(string exe, string args)
+	{
+		using (var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+		{
+			string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+			p.WaitForExit();
+			Assert.True(p.ExitCode == 0, exe + " " + args + ": " + output);
+			return output.Trim();
+		}
+	}
+
+	static void FFmpeg(string args) => Run("ffmpeg", "-v error -y " + args);
+
+	static string Probe(string what, string file) => Run("ffprobe", "-v error -show_entries " + what + " -of csv=p=0 " + file).Replace("\n", ",");
+	static double Duration(string file) => double.Parse(Probe("format=duration", file), System.Globalization.CultureInfo.InvariantCulture);
+	static string Streams(string file) => Probe("stream=codec_type", file);
+
+	static Bitmap FrameAt(string file, double t)
+	{
+		string png = Path.Combine(Dir, Guid.NewGuid() + ".png");
+		FFmpeg("-ss " + t.ToString(System.Globalization.CultureInfo.InvariantCulture) + " -i " + file + " -frames:v 1 " + png);
+		using (var img = Image.FromFile(png))
+			return new Bitmap(img);
+	}
+
+	static bool Pump(Func<bool> done, double seconds)
+	{
+		for (var sw = Stopwatch.StartNew(); !done() && sw.Elapsed.TotalSeconds < seconds; System.Threading.Thread.Sleep(5))
+			Application.DoEvents();
+		return done();
+	}
+
+	static bool Red(Color c) => c.R > 150 && c.G < 100 && c.B < 100;
+	static bool Blue(Color c) => c.B > 150 && c.R < 100 && c.G < 100;
+	static bool Black(Color c) => c.R < 40 && c.G < 40 && c.B < 40;
+	static int Bright(Color c) => c.R + c.G + c.B;
+
+	/// <summary>A shown form holding a playable editor with the clip (or nothing) loaded.</summary>
+	SolvavioPlayableEditor Open(string file)
+	{
+		m_form = new Form { ClientSize = new Size(400, 380) };
+		var player = new SolvavioPlayableEditor { Dock = DockStyle.Fill };
+		m_form.Controls.Add(player);
+		m_form.Show();
+		Application.DoEvents();
+		if (file != null)
+		{
+			int frames = 0;
+			player.editCtrl.OnFrameChanged += t => frames++;
+			Assert.Equal(Ed.FileLoadResult.Success, player.editCtrl.ImportFile(file, true));
+			Assert.True(Pump(() => frames > 0, 10), "no first frame");
+		}
+		return player;
+	}
+
+	/// <summary>The editor as it paints itself, at its picture's size.</summary>
+	static Bitmap Shown(Ed ctrl)
+	{
+		Application.DoEvents();
+		var bmp = new Bitmap(ctrl.Width, ctrl.Height);
+		ctrl.DrawToBitmap(bmp, new Rectangle(Point.Empty, ctrl.Size));
+		var pic = new Bitmap(ctrl.TargetSize.Width, ctrl.TargetSize.Height);
+		using (var g = Graphics.FromImage(pic))
+			g.DrawImage(bmp, new Rectangle(Point.Empty, pic.Size), ctrl.DrawRectangle, GraphicsUnit.Pixel);
+		return pic;
+	}
+
+	/// <summary>Exports through a BackgroundWorker as the wizard does; returns the result.</summary>
+	static object Export(Ed ctrl, string file)
+	{
+		var bw = new BackgroundWorker { WorkerReportsProgress = true };
+		object result = null;
+		bool done = false;
+		bw.RunWorkerCompleted += (s, e) => { result = e.Error ?? e.Result; done = true; };
+		Assert.True(ctrl.ExportToFile(file, bw));
+		Assert.True(Pump(() => done, 120), "export did not finish");
+		return result;
+	}
+
+	static string Exported(Ed ctrl, string name)
+	{
+		string file = Path.Combine(Dir, name);
+		object r = Export(ctrl, file);
+		Assert.True(r == null, name + ": " + ((r as Ed.ExportErrorReport)?.Exception ?? r));
+		return file;
+	}
+
+	static Control Child(Control parent, string name) => parent.Controls.Find(name, true)[0];
+
+	[Fact]
+	public void ImportedClipShowsPlaysAndSeeks()
+	{
+		var player = Open(sm_clip);
+		Ed ctrl = player.editCtrl;
+		Assert.True(Red(Shown(ctrl).GetPixel(20, 100)), "first frame");
+
+		Control play = Child(player, "cmdPlayPause");
+		TestResources.Click(play);
+		Assert.True(ctrl.IsPlaying);
+		Assert.True(Pump(() => ctrl.CurrentTime > 1.2, 10), "playback stalled at " + ctrl.CurrentTime);
+		TestResources.Click(play);
+		Assert.False(ctrl.IsPlaying);
+
+		ctrl.CurrentTime = 0.4;
+		Pump(() => false, 0.5);
+		double t = ctrl.CurrentTime;
+		TestResources.Click(Child(player, "cmdFrameForward"));
+		Assert.Equal(t + ctrl.SecondsPerFrame, ctrl.CurrentTime, 2);
+		TestResources.Click(Child(player, "cmdFrameBack"));
+		Assert.Equal(t, ctrl.CurrentTime, 2);
+
+		TestResources.Click(Child(player, "cmdFastForward"));
+		Assert.True(Pump(() => ctrl.CurrentTime > 1.5, 10), "fast forward");
+		Assert.Equal(3.0, ctrl.PlaySpeed);
+		TestResources.Click(Child(player, "cmdFastBack"));
+		double from = ctrl.CurrentTime;
+		Assert.True(Pump(() => ctrl.CurrentTime < from - 0.5, 10), "fast back");
+		ctrl.Pause();
+
+		const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;
+		MethodInfo op = typeof(SolvavioPlayableEditor).GetMethod("playbackCtrl_PlaybackOperationEvent", Own);
+		op.Invoke(player, new object[] { PlaybackOperationType.End });
+		Assert.Equal(ctrl.Timeline.TotalDuration, ctrl.CurrentTime, 1);
+		op.Invoke(player, new object[] { PlaybackOperationType.Start });
+		Assert.Equal(0.0, ctrl.CurrentTime, 2);
+
+		// a click at 80% of the timeline view seeks to 80% of the clip
+		var view = new SolvavioTimelineView { Size = new Size(200, 20) };
+		m_form.Controls.Add(view);
+		view.EditControl = ctrl;
+		typeof(SolvavioTimelineView).GetMethod("OnMouseDown", Own).Invoke(view, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 160, 10, 0) });
+		Assert.Equal(2.4, ctrl.CurrentTime, 1);
+		Assert.True(Pump(() => Blue(Shown(ctrl).GetPixel(20, 100)), 5), "frame after the timeline click");
+	}
+
+	[Fact]
+	public void FileThatIsNotAVideoFails()
+	{
+		string text = Path.Combine(Dir, "notes.avi");
+		File.WriteAllText(text, "not a video");
+		var player = Open(null);
+		Assert.Equal(Ed.FileLoadResult.Failure, player.editCtrl.ImportFile(text, true));
+		Assert.Null(player.editCtrl.FilePath);
+		Assert.Equal(Ed.FileLoadResult.Failure, player.editCtrl.ImportFile(Path.Combine(Dir, "missing.avi"), true));
+	}
+
+	[Fact]
+	public void CutRangeThenExportKeepsTheRest()
+	{
+		Ed ctrl = Open(sm_clip).editCtrl;
+		Assert.True(ctrl.Timeline.CutRange(1.0, 2.0));
+		string file = Exported(ctrl, "cut.mkv");
+		Assert.Equal("50", Probe("stream=nb_read_frames -count_frames -select_streams v", file)); // 2 s
+		Assert.Equal("video,audio", Streams(file));
+		// the second second is gone: red is followed by blue
+		Assert.True(Red(FrameAt(file, 0.5).GetPixel(20, 100)));
+		Assert.True(Blue(FrameAt(file, 1.5).GetPixel(20, 100)));
+	}
+
+	static Ed.Overlay Text(string text, double start, double end, Ed.OverlaySubType type, Ed.Vertical v, Color back)
+	{
+		var apps = new List<Ed.Appearance> { new Ed.Appearance(
+			new Ed.AppearanceState(Ed.Horizontal.Center, v, start, 1f, 1f), new Ed.AppearanceState(Ed.Horizontal.Center, v, end, 1f, 1f), 0, false) };
+		var tp = new Ed.TextProperties(text, new Font("DejaVu Sans", 1f, FontStyle.Bold), Color.White, back, false);
+		return new Ed.Overlay(-1, SizeF.Empty, Ed.Horizontal.Center, v, Ed.OverlayType.Text, tp, null, apps, false, null, type);
+	}
+
+	static Bitmap Solid(Color c, int w, int h)
+	{
+		var b = new Bitmap(w, h);
+		using (var g = Graphics.FromImage(b)) g.Clear(c);
+		return b;
+	}
+
+	static int Count(Rectangle r, Func<int, int, bool> hit)
+	{
+		int n = 0;
+		for (int x = r.Left; x < r.Right; x++)
+			for (int y = r.Top; y < r.Bottom; y++)
+				if (hit(x, y)) n++;
+		return n;
+	}
+
+	/// <summary>Pixels of a region that differ from the reference's by more than 60 (sum of channels).</summary>
+	static int Changed(Bitmap a, Bitmap b, Rectangle r)
+	{
+		return Count(r, (x, y) => { Color p = a.GetPixel(x, y), q = b.GetPixel(x, y); return Math.Abs(p.R - q.R) + Math.Abs(p.G - q.G) + Math.Abs(p.B - q.B) > 60; });
+	}
+
+	static int Whites(Bitmap a, Rectangle r) => Count(r, (x, y) => Bright(a.GetPixel(x, y)) > 600);
+
+	[Fact]
+	public void TitlesCaptionsCreditsLogoAndLinkAreDrawnAtTheirTimes()
+	{
+		Ed ctrl = Open(sm_clip).editCtrl;
+		Assert.True(ctrl.AddOverlay(Text("TITLE", 0, 1, Ed.OverlaySubType.Title, Ed.Vertical.Center, Color.Transparent), true));
+		Assert.True(ctrl.AddOverlay(Text("CAPTION", 2, 3, Ed.OverlaySubType.Caption, Ed.Vertical.Top, Color.Black), true));
+		double end = ctrl.Timeline.TotalDuration;
+		Assert.True(ctrl.AddOverlay(Text("END", end, end + 1, Ed.OverlaySubType.Credits, Ed.Vertical.Center, Color.Transparent), true));
+		Assert.Equal(5.0, ctrl.Timeline.TotalDuration, 1);
+		ctrl.StartTransition = new Ed.TransitionProperties { type = Ed.TransitionType.Freeze };
+		ctrl.EndTransition = new Ed.TransitionProperties { type = Ed.TransitionType.Dissolve, Duration = 1.0 };
+		ctrl.Logo = TubeWizHelpers.GetLogoOverlay(ctrl, Solid(Color.Magenta, 40, 40), Ed.Horizontal.Left, Ed.Vertical.Top);
+		ctrl.Url = TubeWizHelpers.GetURLOverlay(ctrl, "www.example.com", Color.Yellow);
+		string file = Exported(ctrl, "overlays.mkv");
+		Assert.Equal(5.0, Duration(file), 0);
+
+		// title over the video's frozen first frame (Freeze)
+		var mid = new Rectangle(40, 45, 80, 30);
+		Bitmap title = FrameAt(file, 0.5);
+		Assert.True(Red(title.GetPixel(20, 100)), "frozen first frame under the title");
+		Assert.True(Whites(title, mid) > 20, "title text");
+		Assert.True(Whites(FrameAt(file, 1.5), mid) < Whites(title, mid) / 2, "title gone");
+		// caption at 2 to 3 s at the top, not before
+		Bitmap caption = FrameAt(file, 2.5), before = FrameAt(file, 1.5);
+		Assert.True(Whites(caption, new Rectangle(20, 2, 120, 20)) > 10, "caption");
+		var top = new Rectangle(20, 6, 120, 10);
+		Assert.True(Changed(caption, FrameAt(sm_clip, 1.5), top) > Changed(before, FrameAt(sm_clip, 0.5), top) + 50, "caption only at its time");
+		// fading down before the credits (Dissolve over 1 s): 0.2 s before the end it is dark
+		Assert.True(Bright(FrameAt(file, 3.8).GetPixel(20, 100)) < Bright(FrameAt(sm_clip, 2.8).GetPixel(20, 100)) / 2, "fade down");
+		// credits over black
+		Bitmap credits = FrameAt(file, 4.5);
+		Assert.True(Black(credits.GetPixel(20, 100)), "credits background");
+		Assert.True(Whites(credits, mid) > 10, "credits text");
+		// logo (top left), link (bottom centre) and, with no licence manager, the trial logo (top right)
+		foreach (Bitmap f in new[] { title, caption, credits })
+			Assert.True(f.GetPixel(15, 15).R > 180 && f.GetPixel(15, 15).B > 180 && f.GetPixel(15, 15).G < 90, "logo");
+		Bitmap src = FrameAt(sm_clip, 0.5);
+		Assert.True(Changed(before, src, new Rectangle(40, 100, 80, 18)) > 5, "link");
+		Assert.True(Changed(before, src, new Rectangle(84, 0, 68, 18)) > 100, "trial logo");
+	}
+
+	class Bought : Solvavio.Interfaces.ILicenseManager
+	{
+		public Solvavio.Interfaces.ProductStatus ProductStatus => Solvavio.Interfaces.ProductStatus.Full;
+		public string ReasonForRevertToTrial => null;
+		public event Solvavio.Interfaces.LicenseChangedDelegate LicenseChanged;
+		public void RefreshLicense() { }
+		public void ShowLicensingDialog(IWin32Window parent) { }
+	}
+
+	[Fact]
+	public void FaceBlurRegionIsPixelatedAndTheCutTitleIsOverBlack()
+	{
+		Ed ctrl = Open(sm_clip).editCtrl;
+		Assert.True(ctrl.AddOverlay(Text("CUT", 0, 0.6, Ed.OverlaySubType.Title, Ed.Vertical.Center, Color.Transparent), true));
+		ctrl.StartTransition = new Ed.TransitionProperties { type = Ed.TransitionType.Cut };
+		// a region keyed at 50,30 at the start of the video and at 90,30 at its end, moved between
+		var details = new List<Ed.ObfuscationDetails>();
+		int n = 75;
+		for (int k = 0; k <= n; k++)
+			details.Add(new Ed.ObfuscationDetails(Math.Round(0.6 + k * 0.04, 3), 1, new Rectangle(50 + 40 * k / n, 30, 40, 40), k == 0 || k == n, true, Ed.ObfuscationType.Rectangle, -1));
+		ctrl.Obfuscations = details;
+		ctrl.ObfuscationBounds = new SortedList<long, Ed.ObfuscationEffectiveBounds> { { 1, new Ed.ObfuscationEffectiveBounds(0.6, 3.6, 0.6, 3.6) } };
+		Solvavio.Interfaces.ObjectBroker.LicenseManager = new Bought();
+		string file;
+		try { file = Exported(ctrl, "blur.mkv"); }
+		finally { Solvavio.Interfaces.ObjectBroker.LicenseManager = null; }
+
+		Assert.True(Black(FrameAt(file, 0.25).GetPixel(20, 100)), "cut: title over black");
+		Assert.True(Red(FrameAt(file, 0.62).GetPixel(20, 100)), "cut: the video at once");
+		foreach (int k in new[] { 0, 73 })
+		{
+			int x = 50 + 40 * k / n;
+			Bitmap f = FrameAt(file, 0.61 + k * 0.04), s = FrameAt(sm_clip, 0.01 + k * 0.04);
+			// inside: other colours than the source's, the same across each 4x4 block
+			int changed = Changed(f, s, new Rectangle(x + 2, 32, 36, 36));
+			double spread = BlockSpread(f, x + 1, 31);
+			Assert.True(changed > 150 && spread < 25, "pixelated at frame " + k + ": " + changed + " changed, spread " + spread);
+			Assert.True(Changed(f, s, new Rectangle(0, 80, 40, 40)) < 40, "outside the region");
+		}
+		Assert.True(Changed(FrameAt(file, 1.5), FrameAt(sm_clip, 1.0), new Rectangle(84, 0, 68, 18)) < 40, "bought: no trial logo");
+	}
+
+	/// <summary>Average spread of the middle 2x2 pixels of the 4x4 blocks of a 36x36 area.</summary>
+	static double BlockSpread(Bitmap b, int left, int top)
+	{
+		double total = 0;
+		Count(new Rectangle(0, 0, 9, 9), (bx, by) =>
+		{
+			var v = new List<int>();
+			Count(new Rectangle(1, 1, 2, 2), (x, y) => { v.Add(Bright(b.GetPixel(left + bx * 4 + x, top + by * 4 + y))); return true; });
+			v.Sort();
+			total += v[3] - v[0];
+			return true;
+		});
+		return total / 81;
+	}
+
+	[Fact]
+	public void RotationAndStretchOnThePreviewAndTheExport()
+	{
+		Ed ctrl = Open(sm_clip).editCtrl;
+		// turned a quarter clockwise the patch is at the top left of a picture 90 wide, letterboxed
+		ctrl.OrientationFix = RotateFlipType.Rotate90FlipNone;
+		Bitmap shown = Shown(ctrl);
+		Assert.True(Red(shown.GetPixel(50, 15)), "rotated patch");
+		Assert.True(Black(shown.GetPixel(10, 60)) && Black(shown.GetPixel(150, 60)), "letterbox");
+		Bitmap f = FrameAt(Exported(ctrl, "rotated.mkv"), 0.5);
+		Assert.True(Red(f.GetPixel(50, 15)) && Black(f.GetPixel(10, 60)), "rotated export");
+
+		// stretched, the turned picture fills the frame: no bars
+		ctrl.StretchToFit = true;
+		Assert.False(Black(Shown(ctrl).GetPixel(10, 60)), "stretched preview");
+		f = FrameAt(Exported(ctrl, "stretched.mkv"), 0.5);
+		Assert.False(Black(f.GetPixel(10, 60)) || Black(f.GetPixel(150, 60)), "stretched export");
+		Assert.True(Red(f.GetPixel(20, 2)), "stretched patch");
+	}
+
+	/// <summary>Sign changes per second of the first audio channel of a file.</summary>
+	static int Crossings(string file)
+	{
+		string raw = Path.Combine(Dir, Guid.NewGuid() + ".raw");
+		FFmpeg("-i " + file + " -ss 0.5 -t 1 -ac 1 -ar 8000 -f s16le " + raw);
+		byte[] b = File.ReadAllBytes(raw);
+		int n = 0;
+		for (int k = 2; k + 1 < b.Length; k += 2)
+			if ((BitConverter.ToInt16(b, k) >= 0) != (BitConverter.ToInt16(b, k - 2) >= 0)) n++;
+		return n;
+	}
+
+	[Fact]
+	public void ReplacementAndExcludedAudioAndAudioOnlyExports()
+	{
+		string tone = Path.Combine(Dir, "tone.wav");
+		FFmpeg("-f lavfi -i sine=frequency=1000:duration=3 " + tone);
+		Ed ctrl = Open(sm_clip).editCtrl;
+		Assert.InRange(Crossings(Exported(ctrl, "original.mkv")), 800, 960);
+		ctrl.ReplacementAudioFile = tone;
+		string replaced = Exported(ctrl, "replaced.mkv");
+		Assert.Equal("video,audio", Streams(replaced));
+		Assert.InRange(Crossings(replaced), 1900, 2100);
+		ctrl.ReplacementAudioFile = null;
+		ctrl.ExcludeAudio = true;
+		Assert.Equal("video", Streams(Exported(ctrl, "silent.mkv")));
+		ctrl.ExcludeAudio = false;
+		foreach (string name in new[] { "sound.wav", "sound.mp3" })
+		{
+			string file = Exported(ctrl, name);
+			Assert.Equal("audio", Streams(file));
+			Assert.Equal(3.0, Duration(file), 0);
+			Assert.InRange(Crossings(file), 800, 960);
+		}
+		// a replacement file that is gone stops the export with its message
+		ctrl.ReplacementAudioFile = tone;
+		File.Delete(tone);
+		var report = (Ed.ExportErrorReport)Export(ctrl, Path.Combine(Dir, "gone.mkv"));
+		Assert.Contains(ApplicationConfiguration.ApplicationDefinition.StringTable["IDS_ERROR_EXPORT_AUDIO_GONE"], report.Exception.Message);
+	}
+
+	[Fact]
+	public void SerializedEditRestoresIntoANewControl()
+	{
+		Ed ctrl = Open(sm_clip).editCtrl;
+		ctrl.Timeline.CutRange(1.0, 2.0);
+		ctrl.AddOverlay(Text("TITLE", 0, 1, Ed.OverlaySubType.Title, Ed.Vertical.Center, Color.Transparent), true);
+		ctrl.AddOverlay(Text("CAPTION", 1.2, 1.8, Ed.OverlaySubType.Caption, Ed.Vertical.Top, Color.Black), true);
+		ctrl.StartTransition = new Ed.TransitionProperties { type = Ed.TransitionType.Freeze };
+		ctrl.OrientationFix = RotateFlipType.Rotate180FlipNone;
+		ctrl.Obfuscations = new List<Ed.ObfuscationDetails> { new Ed.ObfuscationDetails(1.0, 1, new Rectangle(10, 10, 30, 30), true, true, Ed.ObfuscationType.Ellipse, -1) };
+		ctrl.ObfuscationBounds = new SortedList<long, Ed.ObfuscationEffectiveBounds> { { 1, new Ed.ObfuscationEffectiveBounds(1.0, 2.0, 1.0, 2.0) } };
+		var state = new Hashtable();
+		ctrl.Serialize(state);
+		// saved and read back with a BinaryFormatter, as the wizard does
+		var bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+		var ms = new MemoryStream();
+		bf.Serialize(ms, state);
+		ms.Position = 0;
+
+		m_form.Dispose();
+		Ed copy = Open(null).editCtrl;
+		copy.DeSerialize((IDictionary)bf.Deserialize(ms));
+		Assert.Equal(sm_clip, copy.FilePath);
+		Assert.Equal(3.0, copy.Timeline.TotalDuration, 1);
+		Assert.False(copy.Timeline.IsTimeValid(1.5));
+		Assert.Equal(new[] { "TITLE", "CAPTION" }, copy.Overlays.Values.Select(o => o.text.text));
+		Assert.Equal(Ed.TransitionType.Freeze, copy.StartTransition.type);
+		Assert.Equal(RotateFlipType.Rotate180FlipNone, copy.OrientationFix);
+		Assert.Equal(new Rectangle(10, 10, 30, 30), copy.Obfuscations[0].rect);
+		Assert.Equal(2.0, copy.ObfuscationBounds[1].end);
+	}
+
+	[Fact]
+	public void ImportedPicturesMakeASlideshowThatExports()
+	{
+		string red = Path.Combine(Dir, "red.png"), blue = Path.Combine(Dir, "blue.png"), text = Path.Combine(Dir, "readme.txt");
+		Solid(Color.Red, 320, 240).Save(red, System.Drawing.Imaging.ImageFormat.Png);
+		Solid(Color.Blue, 200, 300).Save(blue, System.Drawing.Imaging.ImageFormat.Png);
+		File.WriteAllText(text, "not a picture");
+		Ed ctrl = Open(null).editCtrl;
+		Assert.Equal(Ed.FileLoadResult.Success, ctrl.ImportImages(new[] { red, text, blue }));
+		Assert.Null(ctrl.FilePath);
+		Assert.Equal(6.0, ctrl.Timeline.TotalDuration, 1);
+		Assert.Equal(2, ctrl.GetOverlaysOfType(Ed.OverlaySubType.Slideshow).Count);
+		string file = Exported(ctrl, "slides.mkv");
+		Assert.Equal(6.0, Duration(file), 0);
+		Bitmap first = FrameAt(file, 1.5), second = FrameAt(file, 4.5);
+		Assert.True(Red(first.GetPixel(320, 240)) && Blue(second.GetPixel(320, 240)), "pictures in turn");
+		Assert.True(Black(second.GetPixel(100, 240)), "a narrow picture is centred on black");
+	}
+}
