@@ -2,6 +2,9 @@ using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
 
+// WinForms pumps and modal dialogs of one test must not meet another's: tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>Loads resources.dll and features.dll from the test folder into the application definition, once.</summary>
 static class TestResources
 {

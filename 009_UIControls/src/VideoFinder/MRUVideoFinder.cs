@@ -62,11 +62,11 @@ namespace Solvavio.VideoFinder
         }
 
         /// <summary>
-        /// RecentVideos.xml in TubeWiz under the user's local application data.
+        /// RecentVideos.xml in Solvavio under the user's local application data.
         /// </summary>
         public static string DefaultFile
         {
-            get { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TubeWiz", "RecentVideos.xml"); }
+            get { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Solvavio", "RecentVideos.xml"); }
         }
 
         /// <summary>
