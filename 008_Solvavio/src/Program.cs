@@ -50,7 +50,7 @@ namespace Solvavio
 			Wizard.Wizard.LaunchWizard(out wizard, splash, ObjectBroker.LicenseManager.ProductStatus != ProductStatus.Full);
 		}
 
-		private static void RespondToWebService(SolvavioWebResponse response)
+		internal static void RespondToWebService(SolvavioWebResponse response)
 		{
 			(ObjectBroker.LicenseManager as LicenseManager).RespondToWebService(response);
 			(ObjectBroker.SplashManager as SplashManager).RespondToWebService(response);

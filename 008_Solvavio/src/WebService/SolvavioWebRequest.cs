@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using System.Xml;
 
 using Solvavio.Interfaces;
@@ -21,7 +20,7 @@ namespace Solvavio.WebService
 			XmlElement root = doc.CreateElement("StatusRequest");
 			doc.AppendChild(root);
 
-			root.SetAttribute("Version", Assembly.GetEntryAssembly().GetName().Version.ToString());
+			root.SetAttribute("Version", typeof(Program).Assembly.GetName().Version.ToString());
 			root.SetAttribute("Status", ObjectBroker.LicenseManager.ProductStatus.ToString());
 			root.SetAttribute("Username", RegistryHelper.GetCurrentUserValue("Username", "").ToString());
 			root.SetAttribute("License", RegistryHelper.GetCurrentUserValue("License", "").ToString());
@@ -54,7 +53,7 @@ namespace Solvavio.WebService
 			XmlElement root = doc.CreateElement("ErrorReport");
 			doc.AppendChild(root);
 
-			root.SetAttribute("Version", Assembly.GetEntryAssembly().GetName().Version.ToString());
+			root.SetAttribute("Version", typeof(Program).Assembly.GetName().Version.ToString());
 			root.SetAttribute("Type", m_exception.GetType().FullName);
 			root.SetAttribute("Message", m_exception.Message);
 			root.SetAttribute("VideoFile", m_video_file == null ? "" : m_video_file.VideoFileInfo);
