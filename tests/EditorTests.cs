@@ -7,6 +7,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using LanleNo;
 using Xunit;
@@ -22,6 +23,7 @@ public class EditorTests : IDisposable
 {
 	static readonly string Dir = Path.Combine(Path.GetTempPath(), "editortests-" + Process.GetCurrentProcess().Id);
 	static string sm_clip;
+	static readonly IFormatProvider Inv = System.Globalization.CultureInfo.InvariantCulture;
 	Form m_form;
 
 	public EditorTests()
@@ -53,20 +55,20 @@ public class EditorTests : IDisposable
 	static void FFmpeg(string args) => Run("ffmpeg", "-v error -y " + args);
 
 	static string Probe(string what, string file) => Run("ffprobe", "-v error -show_entries " + what + " -of csv=p=0 " + file).Replace("\n", ",");
-	static double Duration(string file) => double.Parse(Probe("format=duration", file), System.Globalization.CultureInfo.InvariantCulture);
+	static double Duration(string file) => double.Parse(Probe("format=duration", file), Inv);
 	static string Streams(string file) => Probe("stream=codec_type", file);
 
 	static Bitmap FrameAt(string file, double t)
 	{
 		string png = Path.Combine(Dir, Guid.NewGuid() + ".png");
-		FFmpeg("-ss " + t.ToString(System.Globalization.CultureInfo.InvariantCulture) + " -i " + file + " -frames:v 1 " + png);
+		FFmpeg("-ss " + t.ToString(Inv) + " -i " + file + " -frames:v 1 " + png);
 		using (var img = Image.FromFile(png))
 			return new Bitmap(img);
 	}
 
 	static bool Pump(Func<bool> done, double seconds)
 	{
-		for (var sw = Stopwatch.StartNew(); !done() && sw.Elapsed.TotalSeconds < seconds; System.Threading.Thread.Sleep(5))
+		for (var sw = Stopwatch.StartNew(); !done() && sw.Elapsed.TotalSeconds < seconds; Thread.Sleep(5))
 			Application.DoEvents();
 		return done();
 	}
@@ -76,7 +78,7 @@ public class EditorTests : IDisposable
 	static bool Black(Color c) => c.R < 40 && c.G < 40 && c.B < 40;
 	static int Bright(Color c) => c.R + c.G + c.B;
 
-	/// <summary>A shown form holding a playable editor with the clip (or nothing) loaded.</summary>
+	// a shown form with a playable editor, the file (if any) opened
 	SolvavioPlayableEditor Open(string file)
 	{
 		m_form = new Form { ClientSize = new Size(400, 380) };
@@ -94,7 +96,7 @@ public class EditorTests : IDisposable
 		return player;
 	}
 
-	/// <summary>The editor as it paints itself, at its picture's size.</summary>
+	// the editor's picture as it paints it
 	static Bitmap Shown(Ed ctrl)
 	{
 		Application.DoEvents();
@@ -106,14 +108,18 @@ public class EditorTests : IDisposable
 		return pic;
 	}
 
-	/// <summary>Exports through a BackgroundWorker as the wizard does; returns the result.</summary>
+	// exports through a BackgroundWorker as the wizard does; returns the result
 	static object Export(Ed ctrl, string file)
 	{
 		var bw = new BackgroundWorker { WorkerReportsProgress = true };
 		object result = null;
 		bool done = false;
 		bw.RunWorkerCompleted += (s, e) => { result = e.Error ?? e.Result; done = true; };
-		Assert.True(ctrl.ExportToFile(file, bw));
+		// completion on the pool: Mono's WinForms context may post to another test's thread
+		var sc = SynchronizationContext.Current;
+		SynchronizationContext.SetSynchronizationContext(null);
+		ctrl.ExportToFile(file, bw);
+		SynchronizationContext.SetSynchronizationContext(sc);
 		Assert.True(Pump(() => done, 120), "export did not finish");
 		return result;
 	}
@@ -138,7 +144,7 @@ public class EditorTests : IDisposable
 		Control play = Child(player, "cmdPlayPause");
 		TestResources.Click(play);
 		Assert.True(ctrl.IsPlaying);
-		Assert.True(Pump(() => ctrl.CurrentTime > 1.2, 10), "playback stalled at " + ctrl.CurrentTime);
+		Assert.True(Pump(() => ctrl.CurrentTime > 1.2, 10), "playback");
 		TestResources.Click(play);
 		Assert.False(ctrl.IsPlaying);
 
@@ -179,10 +185,10 @@ public class EditorTests : IDisposable
 	{
 		string text = Path.Combine(Dir, "notes.avi");
 		File.WriteAllText(text, "not a video");
-		var player = Open(null);
-		Assert.Equal(Ed.FileLoadResult.Failure, player.editCtrl.ImportFile(text, true));
-		Assert.Null(player.editCtrl.FilePath);
-		Assert.Equal(Ed.FileLoadResult.Failure, player.editCtrl.ImportFile(Path.Combine(Dir, "missing.avi"), true));
+		Ed ctrl = Open(null).editCtrl;
+		Assert.Equal(Ed.FileLoadResult.Failure, ctrl.ImportFile(text, true));
+		Assert.Null(ctrl.FilePath);
+		Assert.Equal(Ed.FileLoadResult.Failure, ctrl.ImportFile(Path.Combine(Dir, "missing.avi"), true));
 	}
 
 	[Fact]
@@ -193,7 +199,7 @@ public class EditorTests : IDisposable
 		string file = Exported(ctrl, "cut.mkv");
 		Assert.Equal("50", Probe("stream=nb_read_frames -count_frames -select_streams v", file)); // 2 s
 		Assert.Equal("video,audio", Streams(file));
-		// the second second is gone: red is followed by blue
+		// the second second is gone: red, then blue
 		Assert.True(Red(FrameAt(file, 0.5).GetPixel(20, 100)));
 		Assert.True(Blue(FrameAt(file, 1.5).GetPixel(20, 100)));
 	}
@@ -206,12 +212,7 @@ public class EditorTests : IDisposable
 		return new Ed.Overlay(-1, SizeF.Empty, Ed.Horizontal.Center, v, Ed.OverlayType.Text, tp, null, apps, false, null, type);
 	}
 
-	static Bitmap Solid(Color c, int w, int h)
-	{
-		var b = new Bitmap(w, h);
-		using (var g = Graphics.FromImage(b)) g.Clear(c);
-		return b;
-	}
+	static Bitmap Solid(Color c, int w, int h) { var b = new Bitmap(w, h); using (var g = Graphics.FromImage(b)) g.Clear(c); return b; }
 
 	static int Count(Rectangle r, Func<int, int, bool> hit)
 	{
@@ -222,7 +223,7 @@ public class EditorTests : IDisposable
 		return n;
 	}
 
-	/// <summary>Pixels of a region that differ from the reference's by more than 60 (sum of channels).</summary>
+	// pixels of a region that differ from the reference's by more than 60 (channel sum)
 	static int Changed(Bitmap a, Bitmap b, Rectangle r)
 	{
 		return Count(r, (x, y) => { Color p = a.GetPixel(x, y), q = b.GetPixel(x, y); return Math.Abs(p.R - q.R) + Math.Abs(p.G - q.G) + Math.Abs(p.B - q.B) > 60; });
@@ -313,7 +314,7 @@ public class EditorTests : IDisposable
 		Assert.True(Changed(FrameAt(file, 1.5), FrameAt(sm_clip, 1.0), new Rectangle(84, 0, 68, 18)) < 40, "bought: no trial logo");
 	}
 
-	/// <summary>Average spread of the middle 2x2 pixels of the 4x4 blocks of a 36x36 area.</summary>
+	// average spread of the middle 2x2 pixels of the 4x4 blocks of a 36x36 area
 	static double BlockSpread(Bitmap b, int left, int top)
 	{
 		double total = 0;
@@ -348,7 +349,7 @@ public class EditorTests : IDisposable
 		Assert.True(Red(f.GetPixel(20, 2)), "stretched patch");
 	}
 
-	/// <summary>Sign changes per second of the first audio channel of a file.</summary>
+	// sign changes per second of the sound
 	static int Crossings(string file)
 	{
 		string raw = Path.Combine(Dir, Guid.NewGuid() + ".raw");

@@ -394,7 +394,8 @@ namespace LanleNo
 		}
 
 		/// <summary>
-		/// Closes the section being stabilised: its first and last offset times become a limit.
+		/// Closes the section being stabilised: the first and last offset times become a limit
+		/// (StabilizeClip closes each section it follows itself).
 		/// </summary>
 		public void FinalizeAntiShakeSection()
 		{
@@ -404,8 +405,9 @@ namespace LanleNo
 
 		/// <summary>
 		/// Follows the reference area from start to end (virtual seconds) on the worker: each
-		/// frame's offset from where the area was drawn is stored. The result is false when the
-		/// area is lost, true otherwise.
+		/// frame's offset from where the area was drawn is stored, and the span followed becomes a
+		/// section in StabilizationLimits. The result is false when the area is lost, true
+		/// otherwise.
 		/// </summary>
 		public void StabilizeClip(BackgroundWorker stabilizeWorker, double start, double end)
 		{
@@ -433,6 +435,7 @@ namespace LanleNo
 				Rgb24 patch = null;
 				Rectangle location = reference;
 				bool lost = false;
+				double first = -1, last = -1;
 				System.Threading.AutoResetEvent arrived = new System.Threading.AutoResetEvent(false);
 				byte[] data = null;
 				double frameTime = 0;
@@ -474,13 +477,19 @@ namespace LanleNo
 						}
 						lock (this)
 						{
-							offsets[ToAveragedTime(virt)] = new Point(location.X - reference.X, location.Y - reference.Y);
+							last = ToAveragedTime(virt);
+							if (first < 0)
+								first = last;
+							offsets[last] = new Point(location.X - reference.X, location.Y - reference.Y);
 						}
 						if (to > from)
 							w.ReportProgress((int)Math.Max(0, Math.Min(100, (virt - from) / (to - from) * 100)));
 					}
 					sg.RequestNextVideoFrame();
 				}
+				// what was followed (up to a loss or a stop) is a finished section
+				if (first >= 0)
+					m_stabLimits.Add(new double[] { first, last });
 				if (w.CancellationPending)
 					e.Cancel = true;
 				e.Result = !lost;
