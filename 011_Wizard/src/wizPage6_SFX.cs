@@ -1132,7 +1132,7 @@ namespace Wizard
                 bool bPlaceHolder = false;
                 try
                 {
-                    if (File.Exists(txtAudioFile.Text))
+                    if (radioAudioReplace.Checked && File.Exists(txtAudioFile.Text))
                     {
                         ctrl.ReplacementAudioFile = txtAudioFile.Text;
                         bPlaceHolder = true;
@@ -1767,7 +1767,7 @@ namespace Wizard
                 NewSolvavioEditControl.Overlay ov = GetSubtitlesProperties();
                 if (ov != null)
                 {
-                    (this.Parent.Parent as SolvavioWizardBase).EditControl.AddOverlay(ov, true);
+                    if ((this.Parent.Parent as SolvavioWizardBase).EditControl.AddOverlay(ov, true)) currentSubtitlesID = ov.id;
                     ctrl.PreviewOverlay(ov);
                     ResetSubtitlesList();
                     // The rebuilt list loses its selection, so the edited subtitle is selected

@@ -86,7 +86,7 @@ namespace Wizard
                     WindowWrapper win32Window = new WindowWrapper(hwnd);
 
                     // The save offer appears only when CurrentPage is above 1.
-                    if ((m_wizard_form as SolvavioWizardBase).CurrentPage > 1)
+                    if ((m_wizard_form as SolvavioWizardBase).CurrentPage > 1 && m_wizard_form.DialogResult != DialogResult.OK)
                     {
                         DialogResult dRes = StyledMessageBox.Show(win32Window,Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition.StringTable["IDS_SAVESTATE_TEXT_1"] + Environment.NewLine  + Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition.StringTable["IDS_SAVESTATE_TEXT_2"],
                             Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition.StringTable["IDS_SAVESTATE_TITLE"], MessageBoxButtons.YesNo, MessageBoxIcon.Question);

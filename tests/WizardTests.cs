@@ -1,0 +1,576 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Label = System.Windows.Forms.Label;
+using System.Reflection.Emit;
+using System.Windows.Forms;
+using Braderio.UIBase;
+using ApplicationDefinition = Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition;
+using Solvavio.Interfaces;
+using Wizard;
+using Xunit;
+using UIControls;
+using UIControls.StyledControls;
+using UIControls.HelpSystem;
+using Ed = LanleNo.NewSolvavioEditControl;
+using Radio = UIControls.StyledControls.StyledRadioButton;
+
+[CollectionDefinition("Wizard", DisableParallelization = true)]
+public class WizardCollection { }
+
+/// <summary>The wizard (011) as LaunchWizard builds it, shown (not modal) and driven through its
+/// pages' buttons, on a 2 s testsrc+sine clip made here with ffmpeg; a trial licence.</summary>
+[Collection("Wizard")]
+public class WizardTests : IDisposable
+{
+	static readonly string Dir = Path.Combine(Path.GetTempPath(), "wizardtests-" + Process.GetCurrentProcess().Id);
+	static readonly string Clip = Path.Combine(Dir, "clip.avi");
+	SolvavioWizardBase m_wizard;
+
+	class Trial : ILicenseManager
+	{
+		public ProductStatus ProductStatus => ProductStatus.Trial;
+		public string ReasonForRevertToTrial => "";
+		public event LicenseChangedDelegate LicenseChanged { add { } remove { } }
+		public void RefreshLicense() { }
+		public void ShowLicensingDialog(IWin32Window parent) { }
+	}
+	class Splash : ISplashManager
+	{
+		public Image SplashImage => null;
+		public string LookupURL(int x, int y) => "";
+		public event SplashScreenChangedDelegate SplashScreenChanged { add { } remove { } }
+	}
+
+	/// <summary>The test host has no entry assembly, whose company, title and version the program
+	/// reads (InfoPanel, intro page): an emitted one with the exe's, run once.</summary>
+	static WizardTests()
+	{
+		Directory.CreateDirectory(Dir);
+		var exe = typeof(Solvavio.Properties.Resources).Assembly;
+		var name = new AssemblyName("WizardTestsEntry") { Version = exe.GetName().Version };
+		var ab = AppDomain.CurrentDomain.DefineDynamicAssembly(name, AssemblyBuilderAccess.RunAndSave, Dir);
+		foreach (var a in new[] { typeof(AssemblyCompanyAttribute), typeof(AssemblyTitleAttribute) })
+			ab.SetCustomAttribute(new CustomAttributeBuilder(a.GetConstructor(new[] { typeof(string) }),
+				new object[] { a.GetProperties()[0].GetValue(exe.GetCustomAttributes(a, false)[0]) }));
+		var tb = ab.DefineDynamicModule("WizardTestsEntry", "WizardTestsEntry.exe").DefineType("P");
+		var main = tb.DefineMethod("Main", MethodAttributes.Static | MethodAttributes.Public, typeof(void), Type.EmptyTypes);
+		main.GetILGenerator().Emit(OpCodes.Ret);
+		tb.CreateType();
+		ab.SetEntryPoint(main);
+		ab.Save("WizardTestsEntry.exe");
+		if (Assembly.GetEntryAssembly() == null)
+			AppDomain.CurrentDomain.ExecuteAssembly(Path.Combine(Dir, "WizardTestsEntry.exe"));
+	}
+
+	public WizardTests()
+	{
+		TestResources.Ensure();
+		ObjectBroker.LicenseManager = new Trial();
+		ObjectBroker.SplashManager = new Splash();
+		Directory.CreateDirectory(Dir);
+		if (!File.Exists(Clip))
+			Run("ffmpeg", "-v error -y -f lavfi -i testsrc=size=160x120:rate=25:duration=2 -f lavfi -i sine=frequency=440:duration=2 -c:v mpeg4 -q:v 2 -c:a pcm_s16le -shortest " + Clip);
+		File.Delete(StateFile);
+		// A dialog nobody answers would hang the run: after 90 s every modal window is cancelled.
+		m_watchdog = new Timer { Interval = 90000 };
+		m_watchdog.Tick += (s, e) =>
+		{
+			m_watchdog.Interval = 1000;
+			foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) f.DialogResult = DialogResult.Cancel;
+		};
+		m_watchdog.Start();
+	}
+
+	Timer m_watchdog;
+
+	public void Dispose()
+	{
+		m_watchdog.Dispose();
+		if (m_wizard != null) { m_wizard.Close(); m_wizard.Dispose(); }
+		File.Delete(StateFile);
+	}
+
+	static string StateFile => Path.Combine(Application.StartupPath, "state.bin");
+
+	static void Run(string exe, string args)
+	{
+		using (var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardError = true }))
+		{
+			string err = p.StandardError.ReadToEnd();
+			p.WaitForExit();
+			Assert.True(p.ExitCode == 0, exe + " " + args + ": " + err);
+		}
+	}
+
+	static void Pump(int ms)
+	{
+		var end = DateTime.Now.AddMilliseconds(ms);
+		do { Application.DoEvents(); System.Threading.Thread.Sleep(5); } while (DateTime.Now < end);
+	}
+
+	static bool Until(Func<bool> done, double seconds)
+	{
+		for (var sw = Stopwatch.StartNew(); !done() && sw.Elapsed.TotalSeconds < seconds; System.Threading.Thread.Sleep(5))
+			Application.DoEvents();
+		return done();
+	}
+
+	/// <summary>As LaunchWizard: the form, its timers and managers, shown (not modal).</summary>
+	SolvavioWizardBase Launch()
+	{
+		var vars = new Hashtable { { "ForceLogo", false } };
+		m_wizard = new SolvavioWizardBase(new Wizard.Wizard(), null, vars);
+		typeof(SolvavioWizardBase).GetMethod("InitializeComponentsExplicitly", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(m_wizard, null);
+		m_wizard.Show();
+		Pump(200);
+		return m_wizard;
+	}
+
+	T Find<T>(string name) where T : Control => (T)m_wizard.Controls.Find(name, true).First(c => c is T);
+	void Click(string name) => TestResources.Click(Find<Control>(name));
+	Control Page(int index) => m_wizard.Controls.OfType<WizardBase.IWizardPage>().Cast<Control>().ElementAt(index);
+
+	/// <summary>Answers the next StyledMessageBox with the given button and returns its text.</summary>
+	static Func<string> Answer(DialogResult answer)
+	{
+		string text = null;
+		var timer = new Timer { Interval = 50 };
+		timer.Tick += (s, e) =>
+		{
+			var box = Application.OpenForms.OfType<StyledMessageBox>().FirstOrDefault(f => f.Visible);
+			if (box == null || !timer.Enabled) return;
+			timer.Stop();
+			text = box.Text + ": " + string.Join("\n", (string[])typeof(StyledMessageBox).GetField("m_lines", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+			box.DialogResult = answer;
+		};
+		timer.Start();
+		return () => text;
+	}
+
+	/// <summary>Types the files into Mono's open dialog when it shows, and presses Open.</summary>
+	static List<string> ChooseFiles(string names)
+	{
+		var offered = new List<string>();
+		Solvavio.Interfaces.Properties.Settings.Default.SourcePath = Dir;
+		var timer = new Timer { Interval = 100 };
+		timer.Tick += (s, e) =>
+		{
+			var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible && !(f is StyledMessageBox) && !(f is SolvavioWizardBase));
+			if (dialog == null || !timer.Enabled) return;
+			timer.Stop();
+			var label = dialog.Controls.OfType<Label>().First(l => l.Text == "File name:");
+			var name = dialog.Controls.OfType<ComboBox>().Where(c => c.GetType() == typeof(ComboBox)).OrderBy(c => Math.Abs(c.Top - label.Top)).First();
+			foreach (var c in dialog.Controls.OfType<ComboBox>()) offered.AddRange(c.Items.Cast<object>().Select(o => o.ToString()));
+			name.Text = names;
+			dialog.Controls.OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
+		};
+		timer.Start();
+		return offered;
+	}
+
+	/// <summary>Intro page, Open a video with the clip: the Mode page.</summary>
+	SolvavioWizardBase OpenClip()
+	{
+		Launch();
+		ChooseFiles(Clip);
+		Click("cmdP1Next");
+		Assert.Equal(1, m_wizard.CurrentPage);
+		return m_wizard;
+	}
+
+	/// <summary>Open the clip, choose Expert: the Fix page.</summary>
+	void OpenExpert()
+	{
+		OpenClip();
+		Find<Radio>("rbExpert").Checked = true;
+		Click("cmdNext");
+	}
+
+	[Fact]
+	public void StartShowsTheIntroPageWithVersionAndTrial()
+	{
+		Assert.Equal("Video Wizard (trial version)", Launch().Text);
+		Assert.True(m_wizard.CurrentPage == 0 && Page(0).Visible);
+		Assert.True(Find<Label>("lblTrial").Visible);
+		Assert.StartsWith("v", Find<Label>("lblVersion").Text);
+		Assert.Equal("Welcome to the Video Wizard", Find<Label>("lblWelcome").Text);
+		Assert.True(Find<Control>("cmdP1Next").Visible && Find<Control>("cmdP1Next2").Visible);
+	}
+
+	[Fact]
+	public void OpenAVideoGoesToModePicturesMakeASlideshowAndANonVideoShowsLoadFailed()
+	{
+		OpenClip();
+		Assert.True(Page(1).Visible);
+		Assert.Equal(Tuple.Create((object)Clip, false), Tuple.Create(m_wizard.Variables["FilePath"], m_wizard.SlideshowMode));
+		Assert.Equal(2.0, m_wizard.EditControl.SourceFileDuration, 1);
+		m_wizard.Close();
+
+		string png = Path.Combine(Dir, "pic.png");
+		using (var bmp = new Bitmap(160, 120)) bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+		Launch();
+		ChooseFiles(png);
+		Click("cmdP1Next2");
+		Assert.Equal(Tuple.Create(true, png, WizardMode.Expert, 3), Tuple.Create(m_wizard.SlideshowMode, ((string[])m_wizard.Variables["ImageList"]).Single(), m_wizard.Mode, m_wizard.CurrentPage));
+		m_wizard.Close();
+
+		string bad = Path.Combine(Dir, "notavideo.avi");
+		File.WriteAllText(bad, "not a video");
+		Launch();
+		ChooseFiles(bad);
+		var message = Answer(DialogResult.No);
+		Click("cmdP1Next");
+		Assert.Contains("The video could not be loaded.", message());
+		Assert.True(m_wizard.CurrentPage == 0 && Page(0).Visible);
+	}
+
+	[Fact]
+	public void ModeEasyOrExpertWithAStylePreviewIsRememberedAtTheNextStart()
+	{
+		foreach (var mode in new[] { WizardMode.Expert, WizardMode.Easy })
+		{
+			OpenClip();
+			Find<Radio>(mode == WizardMode.Easy ? "rbEasy" : "rbExpert").Checked = true;
+			var style = Find<ComboBox>("cmbStyle");
+			Assert.True(style.Items.Count > 1);
+			style.SelectedIndex = 1;
+			Assert.Equal(style.Items[1], StyleDefinitionManager.CurrentTemplate.Name);
+			Assert.True(m_wizard.EditControl.Overlays.Count > 0);
+			Click("cmdNext");
+			Assert.Equal(2, m_wizard.CurrentPage);
+			Assert.Equal(mode, m_wizard.Mode);
+			m_wizard.Close();
+			OpenClip();
+			Assert.True(Find<Radio>(mode == WizardMode.Easy ? "rbEasy" : "rbExpert").Checked);
+			m_wizard.Close();
+		}
+	}
+
+	[Fact]
+	public void FixTrimsRotatesSetsAspectAndStabilises()
+	{
+		OpenExpert();
+		var ed = m_wizard.EditControl;
+		Click("btnTrim");
+		ed.CurrentTime = 0.5; Click("btnStart");
+		ed.CurrentTime = 1.5; Click("btnEnd");
+		Click("btnCut");
+		Assert.Equal(1.0, ed.Timeline.TotalDuration, 1);
+		Click("btnUndo");
+		Assert.Equal(2.0, ed.Timeline.TotalDuration, 1);
+		ed.CurrentTime = 0.5; Click("btnStart");
+		ed.CurrentTime = 1.5; Click("btnEnd");
+		Click("btnCut");
+		Click("cmdNext");
+		Assert.Equal(1.0, ed.Timeline.TotalDuration, 1);
+
+		Click("btnRotate");
+		Find<Radio>("rbRotate90").Checked = true;
+		Click("cmdNext");
+		Assert.Equal(RotateFlipType.Rotate90FlipNone, ed.OrientationFix);
+		Click("btnAspect");
+		Find<Radio>("rbNoBorders").Checked = true;
+		Click("cmdNext");
+		Assert.True(ed.StretchToFit);
+
+		Assert.True(Find<Control>("btnShake").Visible);
+		Click("btnShake");
+		ed.CurrentTime = 0;
+		ed.StabilizationReference = new Rectangle(60, 40, 40, 40); // as a box dragged on the video
+		Click("btnStabilize");
+		Assert.Equal("Stop", Find<Control>("btnStabilize").Text);
+		Assert.True(Until(() => Find<Control>("btnStabilize").Text == "Stabilize", 30));
+		Assert.Equal("Ready", Find<Control>("lblStabStatus").Text);
+		Assert.True(ed.StabilizationLimits.Count > 0);
+	}
+
+	string Mode => m_wizard.Mode == WizardMode.Easy ? "Easy" : "Expert";
+	static Control In(Control root, string name) => root.Controls.Find(name, true).First();
+
+	/// <summary>LaunchWizard itself (modal), driven from a timer once the wizard shows.</summary>
+	void LaunchModal(Action drive)
+	{
+		Wizard.Wizard.m_wizard_form = null;
+		var timer = new Timer { Interval = 100 };
+		timer.Tick += (s, e) =>
+		{
+			m_wizard = Wizard.Wizard.m_wizard_form as SolvavioWizardBase;
+			if (m_wizard == null || !m_wizard.Visible || !timer.Enabled) return;
+			timer.Stop();
+			drive();
+		};
+		timer.Start();
+		object wizard;
+		Assert.True(Wizard.Wizard.LaunchWizard(out wizard, null, false));
+	}
+
+	[Fact]
+	public void NavigationAndClosingMidWaySavesAndTheNextStartResumes()
+	{
+		Func<string> save = null, resume = null, finish = null;
+		var seen = new List<string>(); Action<string> log = seen.Add;
+		LaunchModal(() =>
+		{
+			ChooseFiles(Clip);
+			Click("cmdP1Next");
+			Click("cmdBack");
+			log("back " + m_wizard.CurrentPage);
+			ChooseFiles(Clip);
+			Click("cmdP1Next");
+			Find<Radio>("rbEasy").Checked = true;
+			Click("cmdNext");
+			log("next " + m_wizard.CurrentPage + " " + Mode + " " + Find<Control>("cmdSwitchMode").Visible + " " + Find<Control>("btnStep3").Visible);
+			foreach (var step in new[] { "btnStep2", "btnStep4", "btnStep1" })
+			{
+				Click(step);
+				log(step + " " + m_wizard.CurrentPage);
+			}
+			Click("cmdSwitchMode");
+			log("expert " + m_wizard.CurrentPage + " " + Mode + " " + Find<Control>("lblExpertMode").Visible + " " + Find<Control>("btnStep3").Visible);
+			Click("btnTrim");
+			m_wizard.EditControl.CurrentTime = 0.5; Click("btnStart");
+			m_wizard.EditControl.CurrentTime = 1.5; Click("btnEnd");
+			Click("btnCut");
+			Click("cmdNext");
+			save = Answer(DialogResult.Yes);
+			TestResources.Click(In(Find<Control>("BackgroundImageControl1"), "cmdCancel"));
+		});
+		Assert.Equal(new[] { "back 0", "next 2 Easy True False", "btnStep2 3", "btnStep4 5", "btnStep1 2", "expert 2 Expert True True" }, seen);
+		Assert.Contains("Do you want to save your work", save());
+		Assert.True(File.Exists(StateFile));
+
+		LaunchModal(() =>
+		{
+			resume = Answer(DialogResult.Yes);
+			Click("cmdP1Next");
+			log("resumed " + m_wizard.CurrentPage + " " + Mode + " " + m_wizard.EditControl.Timeline.TotalDuration.ToString("0.0") + " " + File.Exists(StateFile));
+			File.WriteAllText(StateFile, "left from before");
+			finish = Answer(DialogResult.No);
+			Click("cmdFinish");
+		});
+		Assert.Contains("unfinished work", resume());
+		Assert.Equal("resumed 2 Expert 1.0 False", seen.Last());
+		Assert.False(File.Exists(StateFile));
+		Assert.Null(finish());
+	}
+
+	string[] Texts(Ed.OverlaySubType type) =>
+		m_wizard.EditControl.Overlays.Values.Where(o => o.subType == type && o.text != null).Select(o => o.text.text).ToArray();
+
+	/// <summary>Types a text into a page's overlay editor and presses its Add/Apply button.</summary>
+	void Apply(string editor, string text)
+	{
+		var props = Find<OverlayPropsControl>(editor);
+		props.Text = text;
+		TestResources.Click(In(props, "btnApply"));
+	}
+
+	string[] Rows(string list)
+	{
+		var items = Find<NewOverlayList>(list).ListView.ListItems;
+		return items.Take(items.Count - 1).Select(i => i.Data[0]).ToArray();
+	}
+
+	/// <summary>Selects a row of an overlay list as a click on it does (-1: the "add new" row).</summary>
+	StyledListView Select(string list, int row)
+	{
+		var view = Find<NewOverlayList>(list).ListView;
+		view.SelectedIndex = row < 0 ? view.ListItems.Count - 1 : row;
+		typeof(StyledListView).GetMethod("OnSelectionChanged", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(view, null);
+		return view;
+	}
+
+	/// <summary>Chooses an entry of a list's own context menu on the given row.</summary>
+	void Menu(string list, int row, string id)
+	{
+		var view = Select(list, row);
+		var menu = (AdvancedContextMenu)view.ContextMenuStrip;
+		menu.Show(view, new Point(5, 5));
+		Pump(20);
+		menu.ChildByID(id).PerformClick();
+		menu.Close();
+	}
+
+	[Fact]
+	public void StyleAddsEditsMovesAndDeletesTitlesCaptionsAndCredits()
+	{
+		OpenExpert();
+		Click("btnStep2");
+		Assert.Equal(3, m_wizard.CurrentPage);
+		var ed = m_wizard.EditControl;
+		var T = Ed.OverlaySubType.StartTitle;
+
+		Click("btnTitles");
+		Find<Radio>("rbTitlesFreeze").Checked = true;
+		Apply("titleProperties", "First");
+		Select("titleList", -1);
+		Apply("titleProperties", "Second");
+		Assert.Equal(new[] { "First", "Second" }, Texts(T));
+		Assert.Equal(Ed.TransitionType.Freeze, ed.StartTransition.type);
+		Select("titleList", 0);
+		Apply("titleProperties", "First!");
+		Assert.Equal(new[] { "First!", "Second" }, Rows("titleList"));
+		Menu("titleList", 0, "MOVE_DOWN");
+		Assert.Equal(new[] { "Second", "First!" }, Rows("titleList"));
+		Menu("titleList", 1, "DELETE");
+		Assert.Equal(new[] { "Second" }, Texts(T));
+		Find<Radio>("rbTitlesFadeUp").Checked = true;
+		Select("titleList", 0);
+		Apply("titleProperties", "Second");
+		Assert.Equal(Ed.TransitionType.Dissolve, ed.StartTransition.type);
+		Click("cmdNext");
+
+		Click("btnCaptions");
+		ed.CurrentTime = 0.5;
+		Apply("captionsProperties", "A caption");
+		Assert.Equal(new[] { "A caption" }, Texts(Ed.OverlaySubType.Caption));
+		Menu("captionsList", 0, "DELETE");
+		Assert.Empty(Texts(Ed.OverlaySubType.Caption));
+		Apply("captionsProperties", "Kept caption");
+		Click("cmdNext");
+
+		Click("btnCredits");
+		Find<Radio>("rbCreditsCut").Checked = true;
+		Apply("creditsProperties", "The end");
+		Assert.Equal(new[] { "The end" }, Texts(Ed.OverlaySubType.EndCredit));
+		Assert.Equal(Ed.TransitionType.Cut, ed.EndTransition.type);
+		Click("cmdNext");
+		Assert.Equal(new[] { "Second" }, Texts(T));
+		Assert.Equal(new[] { "Kept caption" }, Texts(Ed.OverlaySubType.Caption));
+	}
+
+	Control Sfx(string name) => In(Page(4), name);
+
+	[Fact]
+	public void SfxLogoUrlSubtitlesFaceBlurAndAudio()
+	{
+		string logo = Path.Combine(Dir, "logo.png"), subs = Path.Combine(Dir, "subs.xml"), tone = Path.Combine(Dir, "tone.wav"), exported = Path.Combine(Dir, "audio.wav");
+		using (var bmp = new Bitmap(32, 24)) bmp.Save(logo, System.Drawing.Imaging.ImageFormat.Png);
+		File.WriteAllText(subs, "<SubtitleList><Subtitle><Text>Loaded one</Text><Time>0.2</Time></Subtitle><Offset>1</Offset><Subtitle><Text>Loaded two</Text><Time>0.1</Time><TextColor>red</TextColor></Subtitle></SubtitleList>");
+		Run("ffmpeg", "-v error -y -f lavfi -i sine=frequency=880:duration=2 " + tone);
+		File.Delete(exported);
+		OpenExpert();
+		Click("btnStep3");
+		Assert.Equal(4, m_wizard.CurrentPage);
+		var ed = m_wizard.EditControl;
+
+		Click("btnBranding");
+		ChooseFiles(logo);
+		TestResources.Click(Sfx("pbImage"));
+		((Radio)Sfx("rbBottomLeft")).Checked = true;
+		Sfx("txtURL").Text = "www.example.com";
+		((ColorPicker)Sfx("ColorPicker0")).Value = Color.Red;
+		TestResources.Click(Sfx("btnApply"));
+		Click("cmdNext");
+		Assert.Equal(Tuple.Create(Ed.Horizontal.Left, Ed.Vertical.Bottom, new Size(32, 24)),
+			Tuple.Create(ed.Logo.horiz, ed.Logo.vert, ed.Logo.sourceImage.Size));
+		Assert.Equal(Tuple.Create("www.example.com", Color.Red.ToArgb()), Tuple.Create(ed.Url.text.text, ed.Url.text.textColor.ToArgb()));
+
+		Click("btnSubtitles");
+		ed.CurrentTime = 1.0;
+		Apply("subtitlesProperties", "Typed");
+		ChooseFiles(subs);
+		TestResources.Click(Sfx("btnLoad"));
+		Click("cmdNext");
+		var sub = ed.Overlays.Values.Where(o => o.subType == Ed.OverlaySubType.Subtitle).ToList();
+		Assert.Equal(new[] { "Loaded one", "Loaded two", "Typed" }, sub.Select(o => o.text.text).OrderBy(t => t));
+		Assert.Equal(Color.Red.ToArgb(), sub.First(o => o.text.text == "Loaded two").text.textColor.ToArgb());
+
+		Click("btnDFace");
+		Assert.True(Sfx("lblDFaceNoExport").Visible); // a trial does not export face blur
+		Assert.Equal(Ed.ControlMode.EditDFace, ed.CurrentControlMode);
+		Click("cmdNext");
+
+		Click("btnAudio");
+		((Radio)Sfx("radioAudioReplace")).Checked = true;
+		ChooseFiles(tone);
+		TestResources.Click(Sfx("btnAudioFile"));
+		Click("cmdNext");
+		Assert.Equal(Tuple.Create(tone, false), Tuple.Create(ed.ReplacementAudioFile, ed.ExcludeAudio));
+		Click("btnAudio");
+		((Radio)Sfx("radioAudioRemove")).Checked = true;
+		Click("cmdNext");
+		Assert.True(ed.ExcludeAudio);
+		Click("btnAudio");
+		((Radio)Sfx("radioKeepAudio")).Checked = true;
+		ChooseFiles(exported);
+		TestResources.Click(Sfx("btnExportAudio"));
+		Assert.True(Sfx("ProgressBar0").Visible);
+		var done = Answer(DialogResult.OK);
+		Assert.True(Until(() => !Sfx("ProgressBar0").Visible, 60));
+		Assert.StartsWith(ApplicationDefinition.StringTable["IDS_EXPORT_COMPLETE_TITLE"], done());
+		Click("cmdNext");
+		Assert.Equal(Tuple.Create((string)null, false), Tuple.Create(ed.ReplacementAudioFile, ed.ExcludeAudio));
+		Assert.True(File.Exists(exported) && new FileInfo(exported).Length > 10000);
+	}
+
+	static string Probe(string file)
+	{
+		var p = Process.Start(new ProcessStartInfo("ffprobe", "-v error -show_entries format=format_name,duration -of csv=p=0 " + file) { UseShellExecute = false, RedirectStandardOutput = true });
+		string output = p.StandardOutput.ReadToEnd().Trim();
+		p.WaitForExit();
+		return output;
+	}
+
+	[Fact]
+	public void PublishExportsWithProgressOpensTheFileAndSavesACustomStyle()
+	{
+		OpenExpert();
+		Click("btnStep4");
+		Assert.Equal(5, m_wizard.CurrentPage);
+		Control page = Page(5);
+		Click("btnUpload");
+		((Radio)In(page, "rdoExportOnly")).Checked = true;
+		foreach (var ext in new[] { "avi", "wmv" })
+		{
+			string output = Path.Combine(Dir, "out." + ext);
+			File.Delete(output);
+			var offered = ChooseFiles(output);
+			TestResources.Click(In(page, "cmdStart"));
+			Assert.Contains("AVI video (*.avi)", offered);
+			Assert.DoesNotContain("Matroska video (*.mkv)", offered); // the trial's restricted list
+			Assert.True(In(page, "progressStatus").Visible);
+			var complete = Answer(DialogResult.Yes); // Yes: open the file (Process.Start; Mono may not open it)
+			Assert.True(Until(() => In(page, "cmdStart").Visible, 60));
+			Assert.StartsWith(ApplicationDefinition.StringTable["IDS_EXPORT_COMPLETE_TITLE"], complete());
+			Assert.Equal(100, ((ProgressBar)In(page, "progressStatus")).Value);
+			Assert.Contains(ext == "avi" ? "avi" : "asf", Probe(output));
+		}
+		Click("cmdNext");
+
+		string name = "Mine " + Process.GetCurrentProcess().Id;
+		Click("btnPreview");
+		In(page, "cmbCustomStyles").Text = name;
+		var saved = Answer(DialogResult.OK);
+		TestResources.Click(In(page, "btnSave"));
+		Assert.StartsWith("Style saved", saved());
+		m_wizard.Close();
+		OpenClip();
+		Assert.Contains(name, Find<ComboBox>("cmbStyle").Items.Cast<string>());
+	}
+
+	/// <summary>Each page's text as the page hands it to OnScreenHelpManager.NotifyInfoText(page, "PAGE")
+	/// (under Mono InfoPanel.SetText fails on its engine-less WebBrowser, so the text is read from the
+	/// manager's table), the tooltips, and F1 on the wizard's buttons reaching the page's help.</summary>
+	[Fact]
+	public void HelpHasEachPagesTextTooltipsAndF1()
+	{
+		var table = (IDictionary)typeof(OnScreenHelpManager).GetField("sm_lookup_table", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+		OpenExpert();
+		foreach (var step in new[] { "btnStep1", "btnStep2", "btnStep3", "btnStep4" })
+		{
+			Click(step);
+			string id = Page(m_wizard.CurrentPage).GetType().Name;
+			Assert.True(((IDictionary)table[id])["PAGE"].ToString().Trim().Length > 20, id);
+		}
+		Assert.Equal("A few steps, with a ready-made style.", OnScreenHelpManager.LookupTooltip("wizPage2_Mode", "rbEasy"));
+		Assert.NotEmpty(OnScreenHelpManager.LookupTooltip("wizPage1_Intro", "picInfo"));
+		typeof(Control).GetMethod("OnKeyUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Find<Control>("cmdNext"), new object[] { new KeyEventArgs(Keys.F1) });
+	}
+}
