@@ -152,9 +152,9 @@ public class EditorTests : IDisposable
 		Pump(() => false, 0.5);
 		double t = ctrl.CurrentTime;
 		TestResources.Click(Child(player, "cmdFrameForward"));
-		Assert.Equal(t + ctrl.SecondsPerFrame, ctrl.CurrentTime, 2);
+		Assert.True(Pump(() => Math.Abs(ctrl.CurrentTime - (t + ctrl.SecondsPerFrame)) < 0.005, 2), "frame forward: " + ctrl.CurrentTime);
 		TestResources.Click(Child(player, "cmdFrameBack"));
-		Assert.Equal(t, ctrl.CurrentTime, 2);
+		Assert.True(Pump(() => Math.Abs(ctrl.CurrentTime - t) < 0.005, 2), "frame back: " + ctrl.CurrentTime);
 
 		TestResources.Click(Child(player, "cmdFastForward"));
 		Assert.True(Pump(() => ctrl.CurrentTime > 1.5, 10), "fast forward");
@@ -163,13 +163,14 @@ public class EditorTests : IDisposable
 		double from = ctrl.CurrentTime;
 		Assert.True(Pump(() => ctrl.CurrentTime < from - 0.5, 10), "fast back");
 		ctrl.Pause();
+		Pump(() => false, 0.5);
 
 		const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;
 		MethodInfo op = typeof(SolvavioPlayableEditor).GetMethod("playbackCtrl_PlaybackOperationEvent", Own);
 		op.Invoke(player, new object[] { PlaybackOperationType.End });
-		Assert.Equal(ctrl.Timeline.TotalDuration, ctrl.CurrentTime, 1);
+		Assert.True(Pump(() => Math.Abs(ctrl.Timeline.TotalDuration - ctrl.CurrentTime) < 0.05, 2), "end: " + ctrl.CurrentTime);
 		op.Invoke(player, new object[] { PlaybackOperationType.Start });
-		Assert.Equal(0.0, ctrl.CurrentTime, 2);
+		Assert.True(Pump(() => Math.Abs(ctrl.CurrentTime) < 0.005, 2), "start: " + ctrl.CurrentTime);
 
 		// a click at 80% of the timeline view seeks to 80% of the clip
 		var view = new SolvavioTimelineView { Size = new Size(200, 20) };
@@ -199,6 +200,7 @@ public class EditorTests : IDisposable
 		string file = Exported(ctrl, "cut.mkv");
 		Assert.Equal("50", Probe("stream=nb_read_frames -count_frames -select_streams v", file)); // 2 s
 		Assert.Equal("video,audio", Streams(file));
+		Assert.Equal(2.0, Duration(file), 0.08); // the kept part, within two frames
 		// the second second is gone: red, then blue
 		Assert.True(Red(FrameAt(file, 0.5).GetPixel(20, 100)));
 		Assert.True(Blue(FrameAt(file, 1.5).GetPixel(20, 100)));

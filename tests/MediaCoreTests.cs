@@ -166,11 +166,13 @@ public class MediaCoreTests : IClassFixture<MediaCoreTests.Clips>
         }
     }
 
+    // Audio and video come interleaved in time order; a seek while running (at the 10th frame, to
+    // 1.5 s) restarts both streams there.
     [Fact]
     public void SequentialFrameGrabberDeliversEverythingInOrderThenStops()
     {
         var frames = new List<double>();
-        double lastAudio = -1;
+        double last = -1;
         long audioBytes = 0;
         bool inOrder = true, runningMidway = false;
         using (var form = new NotifyForm())
@@ -178,16 +180,14 @@ public class MediaCoreTests : IClassFixture<MediaCoreTests.Clips>
             var g = new SequentialFrameGrabber(c.Clip, SequentialFrameGrabber.GrabberType.AudioVideo, true, form.Handle);
             g.OnNewFrame += (type, t, data) =>
             {
+                lock (frames) { inOrder &= t >= last; last = t; }
                 if (type == SequentialFrameGrabber.BufferType.VideoSample)
                 {
-                    inOrder &= frames.Count == 0 || t > frames[frames.Count - 1];
                     frames.Add(t);
                     if (frames.Count != 10) g.RequestNextVideoFrame(); // the 10th waits for the test
                 }
                 else
                 {
-                    inOrder &= t > lastAudio;
-                    lastAudio = t;
                     audioBytes += data.Length;
                     g.RequestNextAudioFrame();
                 }
@@ -196,8 +196,9 @@ public class MediaCoreTests : IClassFixture<MediaCoreTests.Clips>
             g.StartGrab(0);
             Assert.True(WaitFor(() => frames.Count == 10));
             runningMidway = g.IsRunning;
+            g.StartGrab(1.5);
             g.RequestNextVideoFrame();
-            Assert.True(WaitFor(() => frames.Count == 20 && !g.IsRunning && form.Notified > 0));
+            Assert.True(WaitFor(() => frames.Count == 15 && !g.IsRunning && form.Notified > 0));
             EventCode code;
             IntPtr p1, p2;
             Assert.Equal(0, g.MediaEvent.GetEvent(out code, out p1, out p2, 0));
@@ -206,8 +207,8 @@ public class MediaCoreTests : IClassFixture<MediaCoreTests.Clips>
         }
         Assert.True(inOrder);
         Assert.True(runningMidway);
-        for (int i = 0; i < 20; i++) Assert.Equal(i / 10.0, frames[i], 3);
-        Assert.Equal(2 * 22050 * 2, audioBytes);
+        for (int i = 0; i < 15; i++) Assert.Equal(i < 10 ? i / 10.0 : i / 10.0 + 0.5, frames[i], 3);
+        Assert.Equal(1.5 * 22050 * 2, audioBytes); // 0-1 s and 1.5-2 s
     }
 
     [Theory]

@@ -31,6 +31,8 @@ namespace DirectShowLib
             public SampleGrabber Grab;
             public Probe Probe;
             public double Start;
+            /// <summary>Time of the sample the stream is about to deliver; MaxValue once it has ended.</summary>
+            public double Next;
             public Process Proc;
             public Thread Thread;
             public readonly ManualResetEvent Primed = new ManualResetEvent(false);
@@ -326,15 +328,19 @@ namespace DirectShowLib
                     if (buf != null && (n == 0 || r.Video && n < size)) break;
                     r.Primed.Set();
                     // Paused, the first sample goes out at once (preroll) and the held video frame is
-                    // shown again each frame time; running on the clock, a sample waits for its time.
-                    while (r.Gen == m_gen && (m_state == State.Paused && !first || m_state == State.Running && m_useClock && Now < Due(t)))
+                    // shown again each frame time; running on the clock, a sample waits for its time;
+                    // running without one, it waits until the other streams have passed its time
+                    // (audio goes first at the same time).
+                    r.Next = t;
+                    while (r.Gen == m_gen && (m_state == State.Paused && !first || m_state == State.Running && (m_useClock
+                        ? Now < Due(t) : m_runners.Exists(x => x.Next < t - 1e-9 || r.Video && !x.Video && x.Next < t + 1e-9))))
                     {
                         if (m_state == State.Paused && heldLen > 0 && r.Video) Deliver(r, held, heldLen, heldTime);
-                        Thread.Sleep(m_state == State.Paused ? (int)(step * 1000) : 5);
+                        Thread.Sleep(m_state == State.Paused ? (int)(step * 1000) : m_useClock ? 5 : 1);
                     }
                     if (r.Gen != m_gen) break;
                     Deliver(r, buf, n, t);
-                    if (r.Reference && m_state == State.Running) m_position = t;
+                    if (r.Reference && m_state == State.Running) lock (m_lock) if (r.Gen == m_gen) m_position = t;
                     byte[] swap = held; held = buf; buf = swap;
                     heldLen = n;
                     heldTime = t;
@@ -345,6 +351,7 @@ namespace DirectShowLib
             catch { }
             finally
             {
+                r.Next = double.MaxValue;
                 r.Primed.Set();
                 Kill(r);
                 if (r.Proc != null) r.Proc.Dispose();
@@ -387,12 +394,13 @@ namespace DirectShowLib
 
         public int get_CurrentPosition(out double pllTime) { pllTime = m_position; return 0; }
 
-        /// <summary>A seek in a paused or running graph restarts its streams at the new position.</summary>
+        /// <summary>A seek in a paused or running graph restarts its streams at the new position
+        /// (a stream thread still inside a callback no longer moves the position).</summary>
         public int put_CurrentPosition(double llTime)
         {
             lock (m_ctl)
             {
-                m_position = Math.Max(0, llTime);
+                lock (m_lock) { m_gen++; m_position = Math.Max(0, llTime); }
                 if (m_state != State.Stopped) Start();
                 return 0;
             }
