@@ -555,6 +555,85 @@ public class WizardTests : IDisposable
 		Assert.Contains(name, Find<ComboBox>("cmbStyle").Items.Cast<string>());
 	}
 
+	/// <summary>Issue 7: export and upload to the site stand-in (VIDEO_SITE_DIR), recorded in the recent videos
+	/// (a list of its own here) with its address; an existing file uploaded; one cancelled from inside Notify.</summary>
+	[Fact]
+	public void PublishUploadsToTheSiteRecordsItsAddressAndCancelsMidUpload()
+	{
+		string site = Path.Combine(Dir, "site"), big = Path.Combine(Dir, "big.avi"), output = Path.Combine(Dir, "up.avi"), oldSite = Environment.GetEnvironmentVariable("VIDEO_SITE_DIR");
+		var oldMru = Solvavio.VideoFinder.VideoFinderManager.MRUVideoFinder;
+		var mru = Solvavio.VideoFinder.VideoFinderManager.MRUVideoFinder = new Solvavio.VideoFinder.MRUVideoFinder(site + "-mru.xml");
+		if (Directory.Exists(site)) Directory.Delete(site, true);
+		File.Delete(site + "-mru.xml"); File.Delete(output);
+		File.WriteAllBytes(big, new byte[8 << 20]);
+		Environment.SetEnvironmentVariable("VIDEO_SITE_DIR", site);
+		var boxes = new List<string>(); var answered = new HashSet<Form>();
+		bool cancel = false;
+		Timer answer = new Timer { Interval = 50 }, stop = new Timer { Interval = 1 };
+		try
+		{
+			OpenExpert();
+			Click("btnStep4");
+			Control page = Page(5);
+			var bar = (ProgressBar)In(page, "progressStatus");
+			Click("btnUpload");
+			stop.Tick += (s, e) =>
+			{
+				if (bar.Value >= bar.Maximum) return; // not yet uploading
+				stop.Stop();
+				TestResources.Click(In(page, "cmdCancel")); // re-entrant, from Notify's DoEvents
+			};
+			answer.Tick += (s, e) =>
+			{
+				var f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal && x.Visible && !answered.Contains(x));
+				if (f is StyledMessageBox)
+				{
+					answered.Add(f);
+					boxes.Add(string.Join("\n", (string[])typeof(StyledMessageBox).GetField("m_lines", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f)));
+					f.DialogResult = boxes.Last().Contains("stop the upload") ? DialogResult.OK : DialogResult.No;
+				}
+				else if (f != null && f.Text == "Video site - upload")
+				{
+					answered.Add(f);
+					var t = f.Controls.OfType<TextBox>().ToArray(); // title, description, user, password
+					t[0].Text = "My trip"; t[2].Text = "me"; t[3].Text = "secret";
+					if (cancel) stop.Start();
+					f.DialogResult = DialogResult.OK;
+				}
+			};
+			answer.Start();
+			Assert.True(((Radio)In(page, "rdoExportAndUpload")).Checked);
+			ChooseFiles(output);
+			TestResources.Click(In(page, "cmdStart"));
+			Assert.True(Until(() => In(page, "cmdStart").Visible && boxes.Count == 2, 60));
+			Assert.Contains("has been uploaded", boxes[1]);
+			var stored = new VideoSite.Site(site).GetFeaturedVideos(-1).Single();
+			Assert.Equal(File.ReadAllBytes(output), File.ReadAllBytes(new Uri(stored.Address).LocalPath));
+			var recent = (Solvavio.VideoFinder.MRUVideo)mru.GetVideosForUser("", -1).Single();
+			Assert.Equal(new[] { output, "My trip", stored.Address }, new[] { recent.Path, recent.Title, recent.URL });
+
+			((Radio)In(page, "rbUploadFile")).Checked = true;
+			ChooseFiles(Clip);
+			TestResources.Click(In(page, "cmdStart"));
+			Assert.True(Until(() => boxes.Count == 3, 30));
+			Assert.Equal(2, Directory.GetFiles(site, "*.avi").Length);
+
+			cancel = true;
+			ChooseFiles(big);
+			TestResources.Click(In(page, "cmdStart"));
+			Assert.True(Until(() => boxes.Count == 5 && In(page, "cmdStart").Visible, 30));
+			Assert.Equal(new[] { "Do you want to stop the upload?", "The upload was cancelled." }, boxes.Skip(3));
+			Assert.Equal(2, Directory.GetFiles(site).Count(f => f.EndsWith(".avi")));
+			Assert.Single(mru.GetVideosForUser("", -1));
+		}
+		finally
+		{
+			answer.Dispose(); stop.Dispose(); File.Delete(big);
+			Environment.SetEnvironmentVariable("VIDEO_SITE_DIR", oldSite);
+			Solvavio.VideoFinder.VideoFinderManager.MRUVideoFinder = oldMru;
+		}
+	}
+
 	/// <summary>Each page's text as the page hands it to OnScreenHelpManager.NotifyInfoText(page, "PAGE")
 	/// (under Mono InfoPanel.SetText fails on its engine-less WebBrowser, so the text is read from the
 	/// manager's table), the tooltips, and F1 on the wizard's buttons reaching the page's help.</summary>
