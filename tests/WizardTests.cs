@@ -89,10 +89,25 @@ public class WizardTests : IDisposable
 
 	Timer m_watchdog;
 
+	// Answering timers that found nothing to answer must not answer the next test's dialogs.
+	static readonly List<Timer> sm_timers = new List<Timer>();
+
+	static Timer NewTimer(int interval)
+	{
+		var timer = new Timer { Interval = interval };
+		sm_timers.Add(timer);
+		return timer;
+	}
+
 	public void Dispose()
 	{
 		m_watchdog.Dispose();
+		sm_timers.ForEach(t => t.Dispose());
+		sm_timers.Clear();
 		if (m_wizard != null) { m_wizard.Close(); m_wizard.Dispose(); }
+		// LaunchWizard keeps the closed wizard, whose tooltip timer would go on running.
+		Wizard.Wizard.m_wizard_form?.Dispose();
+		foreach (var tip in Application.OpenForms.OfType<UIControls.HelpSystem.frmCustomTooltip>().ToList()) tip.Close();
 		File.Delete(StateFile);
 	}
 
@@ -140,7 +155,7 @@ public class WizardTests : IDisposable
 	static Func<string> Answer(DialogResult answer)
 	{
 		string text = null;
-		var timer = new Timer { Interval = 50 };
+		var timer = NewTimer(50);
 		timer.Tick += (s, e) =>
 		{
 			var box = Application.OpenForms.OfType<StyledMessageBox>().FirstOrDefault(f => f.Visible);
@@ -158,7 +173,7 @@ public class WizardTests : IDisposable
 	{
 		var offered = new List<string>();
 		Solvavio.Interfaces.Properties.Settings.Default.SourcePath = Dir;
-		var timer = new Timer { Interval = 100 };
+		var timer = NewTimer(100);
 		timer.Tick += (s, e) =>
 		{
 			var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible && !(f is StyledMessageBox) && !(f is SolvavioWizardBase));
@@ -297,7 +312,7 @@ public class WizardTests : IDisposable
 	void LaunchModal(Action drive)
 	{
 		Wizard.Wizard.m_wizard_form = null;
-		var timer = new Timer { Interval = 100 };
+		var timer = NewTimer(100);
 		timer.Tick += (s, e) =>
 		{
 			m_wizard = Wizard.Wizard.m_wizard_form as SolvavioWizardBase;
