@@ -244,7 +244,7 @@ public class UIControlsTests : IDisposable
 
 	static frmCustomTooltip OpenTooltip()
 	{
-		return Application.OpenForms.OfType<frmCustomTooltip>().LastOrDefault(f => f.Visible);
+		return Application.OpenForms.OfType<frmCustomTooltip>().FirstOrDefault(f => f.Visible);
 	}
 
 	static string TooltipText(frmCustomTooltip tip)
