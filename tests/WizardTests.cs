@@ -147,6 +147,18 @@ public class WizardTests : IDisposable
 		return m_wizard;
 	}
 
+	/// <summary>Moves the editor to a time and waits, as a user does, until the frame there is shown
+	/// (the frame of the place left may still come in first, and with it its time).</summary>
+	void Seek(double time)
+	{
+		bool shown = false;
+		Ed.DoubleValueCallback frame = t => shown |= Math.Abs(t - time) < 0.05;
+		m_wizard.EditControl.OnFrameChanged += frame;
+		m_wizard.EditControl.CurrentTime = time;
+		Assert.True(Until(() => shown, 5));
+		m_wizard.EditControl.OnFrameChanged -= frame;
+	}
+
 	T Find<T>(string name) where T : Control => (T)m_wizard.Controls.Find(name, true).First(c => c is T);
 	void Click(string name) => TestResources.Click(Find<Control>(name));
 	Control Page(int index) => m_wizard.Controls.OfType<WizardBase.IWizardPage>().Cast<Control>().ElementAt(index);
@@ -273,14 +285,14 @@ public class WizardTests : IDisposable
 		OpenExpert();
 		var ed = m_wizard.EditControl;
 		Click("btnTrim");
-		ed.CurrentTime = 0.5; Click("btnStart");
-		ed.CurrentTime = 1.5; Click("btnEnd");
+		Seek(0.5); Click("btnStart");
+		Seek(1.5); Click("btnEnd");
 		Click("btnCut");
 		Assert.Equal(1.0, ed.Timeline.TotalDuration, 1);
 		Click("btnUndo");
 		Assert.Equal(2.0, ed.Timeline.TotalDuration, 1);
-		ed.CurrentTime = 0.5; Click("btnStart");
-		ed.CurrentTime = 1.5; Click("btnEnd");
+		Seek(0.5); Click("btnStart");
+		Seek(1.5); Click("btnEnd");
 		Click("btnCut");
 		Click("cmdNext");
 		Assert.Equal(1.0, ed.Timeline.TotalDuration, 1);
@@ -325,7 +337,7 @@ public class WizardTests : IDisposable
 		Assert.True(Wizard.Wizard.LaunchWizard(out wizard, null, false));
 	}
 
-	[Fact(Skip = "The resumed edit's cut came back whole in one CI run: to be traced (see the closing note)")]
+	[Fact]
 	public void NavigationAndClosingMidWaySavesAndTheNextStartResumes()
 	{
 		Func<string> save = null, resume = null, finish = null;
@@ -349,8 +361,8 @@ public class WizardTests : IDisposable
 			Click("cmdSwitchMode");
 			log("expert " + m_wizard.CurrentPage + " " + Mode + " " + Find<Control>("lblExpertMode").Visible + " " + Find<Control>("btnStep3").Visible);
 			Click("btnTrim");
-			m_wizard.EditControl.CurrentTime = 0.5; Click("btnStart");
-			m_wizard.EditControl.CurrentTime = 1.5; Click("btnEnd");
+			Seek(0.5); Click("btnStart");
+			Seek(1.5); Click("btnEnd");
 			Click("btnCut");
 			Click("cmdNext");
 			save = Answer(DialogResult.Yes);
@@ -536,6 +548,8 @@ public class WizardTests : IDisposable
 	[Fact]
 	public void PublishExportsWithProgressOpensTheFileAndSavesACustomStyle()
 	{
+		var oldMru = Solvavio.VideoFinder.VideoFinderManager.MRUVideoFinder; // the exports are recorded in a list of their own
+		Solvavio.VideoFinder.VideoFinderManager.MRUVideoFinder = new Solvavio.VideoFinder.MRUVideoFinder(Path.Combine(Dir, "export-mru.xml"));
 		OpenExpert();
 		Click("btnStep4");
 		Assert.Equal(5, m_wizard.CurrentPage);
@@ -568,6 +582,7 @@ public class WizardTests : IDisposable
 		m_wizard.Close();
 		OpenClip();
 		Assert.Contains(name, Find<ComboBox>("cmbStyle").Items.Cast<string>());
+		Solvavio.VideoFinder.VideoFinderManager.MRUVideoFinder = oldMru;
 	}
 
 	/// <summary>Issue 7: export and upload to the site stand-in (VIDEO_SITE_DIR), recorded in the recent videos

@@ -132,9 +132,6 @@ namespace LanleNo
             bool ret = false;
             try
             {
-                // Forced cached duration refresh
-                this.m_dCachedDuration = -1;
-                
                 List<double> itemsToBeRemoved = new List<double>();
                 // A key of -1 means no leftover piece; the checks below test Key >= 0.
                 KeyValuePair<double, double> newRangeStart = new KeyValuePair<double, double>(-1, -1);
@@ -196,6 +193,9 @@ namespace LanleNo
             }
             finally
             {
+                // Forced cached duration refresh, once the ranges have changed: a duration read
+                // meanwhile (the refresh loop's thread) would otherwise be kept.
+                this.m_dCachedDuration = -1;
                 // Recalculate the duration
                 Update();
             }
