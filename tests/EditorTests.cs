@@ -41,20 +41,9 @@ public class EditorTests : IDisposable
 
 	public void Dispose() { if (m_form != null) m_form.Dispose(); }
 
-	static string Run(string exe, string args)
-	{
-		using (var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
-		{
-			string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-			p.WaitForExit();
-			Assert.True(p.ExitCode == 0, exe + " " + args + ": " + output);
-			return output.Trim();
-		}
-	}
+	static void FFmpeg(string args) => TestResources.Succeed("ffmpeg", "-v error -y " + args);
 
-	static void FFmpeg(string args) => Run("ffmpeg", "-v error -y " + args);
-
-	static string Probe(string what, string file) => Run("ffprobe", "-v error -show_entries " + what + " -of csv=p=0 " + file).Replace("\n", ",");
+	static string Probe(string what, string file) => TestResources.Succeed("ffprobe", "-v error -show_entries " + what + " -of csv=p=0 " + file).Replace("\n", ",");
 	static double Duration(string file) => double.Parse(Probe("format=duration", file), Inv);
 	static string Streams(string file) => Probe("stream=codec_type", file);
 
@@ -64,13 +53,6 @@ public class EditorTests : IDisposable
 		FFmpeg("-ss " + t.ToString(Inv) + " -i " + file + " -frames:v 1 " + png);
 		using (var img = Image.FromFile(png))
 			return new Bitmap(img);
-	}
-
-	static bool Pump(Func<bool> done, double seconds)
-	{
-		for (var sw = Stopwatch.StartNew(); !done() && sw.Elapsed.TotalSeconds < seconds; Thread.Sleep(5))
-			Application.DoEvents();
-		return done();
 	}
 
 	static bool Red(Color c) => c.R > 150 && c.G < 100 && c.B < 100;
@@ -91,7 +73,7 @@ public class EditorTests : IDisposable
 			int frames = 0;
 			player.editCtrl.OnFrameChanged += t => frames++;
 			Assert.Equal(Ed.FileLoadResult.Success, player.editCtrl.ImportFile(file, true));
-			Assert.True(Pump(() => frames > 0, 10), "no first frame");
+			Assert.True(TestResources.Until(() => frames > 0, 10), "no first frame");
 		}
 		return player;
 	}
@@ -120,7 +102,7 @@ public class EditorTests : IDisposable
 		SynchronizationContext.SetSynchronizationContext(null);
 		ctrl.ExportToFile(file, bw);
 		SynchronizationContext.SetSynchronizationContext(sc);
-		Assert.True(Pump(() => done, 120), "export did not finish");
+		Assert.True(TestResources.Until(() => done, 120), "export did not finish");
 		return result;
 	}
 
@@ -144,33 +126,33 @@ public class EditorTests : IDisposable
 		Control play = Child(player, "cmdPlayPause");
 		TestResources.Click(play);
 		Assert.True(ctrl.IsPlaying);
-		Assert.True(Pump(() => ctrl.CurrentTime > 1.2, 10), "playback");
+		Assert.True(TestResources.Until(() => ctrl.CurrentTime > 1.2, 10), "playback");
 		TestResources.Click(play);
 		Assert.False(ctrl.IsPlaying);
 
 		ctrl.CurrentTime = 0.4;
-		Pump(() => false, 0.5);
+		TestResources.Pump(500);
 		double t = ctrl.CurrentTime;
 		TestResources.Click(Child(player, "cmdFrameForward"));
-		Assert.True(Pump(() => Math.Abs(ctrl.CurrentTime - (t + ctrl.SecondsPerFrame)) < 0.005, 2), "frame forward: " + ctrl.CurrentTime);
+		Assert.True(TestResources.Until(() => Math.Abs(ctrl.CurrentTime - (t + ctrl.SecondsPerFrame)) < 0.005, 2), "frame forward: " + ctrl.CurrentTime);
 		TestResources.Click(Child(player, "cmdFrameBack"));
-		Assert.True(Pump(() => Math.Abs(ctrl.CurrentTime - t) < 0.005, 2), "frame back: " + ctrl.CurrentTime);
+		Assert.True(TestResources.Until(() => Math.Abs(ctrl.CurrentTime - t) < 0.005, 2), "frame back: " + ctrl.CurrentTime);
 
 		TestResources.Click(Child(player, "cmdFastForward"));
-		Assert.True(Pump(() => ctrl.CurrentTime > 1.5, 10), "fast forward");
+		Assert.True(TestResources.Until(() => ctrl.CurrentTime > 1.5, 10), "fast forward");
 		Assert.Equal(3.0, ctrl.PlaySpeed);
 		TestResources.Click(Child(player, "cmdFastBack"));
 		double from = ctrl.CurrentTime;
-		Assert.True(Pump(() => ctrl.CurrentTime < from - 0.5, 10), "fast back");
+		Assert.True(TestResources.Until(() => ctrl.CurrentTime < from - 0.5, 10), "fast back");
 		ctrl.Pause();
-		Pump(() => false, 0.5);
+		TestResources.Pump(500);
 
 		const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;
 		MethodInfo op = typeof(SolvavioPlayableEditor).GetMethod("playbackCtrl_PlaybackOperationEvent", Own);
 		op.Invoke(player, new object[] { PlaybackOperationType.End });
-		Assert.True(Pump(() => Math.Abs(ctrl.Timeline.TotalDuration - ctrl.CurrentTime) < 0.05, 2), "end: " + ctrl.CurrentTime);
+		Assert.True(TestResources.Until(() => Math.Abs(ctrl.Timeline.TotalDuration - ctrl.CurrentTime) < 0.05, 2), "end: " + ctrl.CurrentTime);
 		op.Invoke(player, new object[] { PlaybackOperationType.Start });
-		Assert.True(Pump(() => Math.Abs(ctrl.CurrentTime) < 0.005, 2), "start: " + ctrl.CurrentTime);
+		Assert.True(TestResources.Until(() => Math.Abs(ctrl.CurrentTime) < 0.005, 2), "start: " + ctrl.CurrentTime);
 
 		// a click at 80% of the timeline view seeks to 80% of the clip
 		var view = new SolvavioTimelineView { Size = new Size(200, 20) };
@@ -178,7 +160,7 @@ public class EditorTests : IDisposable
 		view.EditControl = ctrl;
 		typeof(SolvavioTimelineView).GetMethod("OnMouseDown", Own).Invoke(view, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 160, 10, 0) });
 		Assert.Equal(2.4, ctrl.CurrentTime, 1);
-		Assert.True(Pump(() => Blue(Shown(ctrl).GetPixel(20, 100)), 5), "frame after the timeline click");
+		Assert.True(TestResources.Until(() => Blue(Shown(ctrl).GetPixel(20, 100)), 5), "frame after the timeline click");
 	}
 
 	[Fact]

@@ -28,7 +28,7 @@ public class MediaCoreTests : IClassFixture<MediaCoreTests.Clips>
         string Make(int width)
         {
             string path = Path.Combine(Dir, width + ".avi");
-            Run("ffmpeg", "-v error -f lavfi -i testsrc=size=" + width + "x120:rate=10:duration=2 -f lavfi -i sine=frequency=440:sample_rate=22050:duration=2 -c:v mjpeg -q:v 2 -c:a pcm_s16le " + path);
+            TestResources.Run("ffmpeg", "-v error -f lavfi -i testsrc=size=" + width + "x120:rate=10:duration=2 -f lavfi -i sine=frequency=440:sample_rate=22050:duration=2 -c:v mjpeg -q:v 2 -c:a pcm_s16le " + path);
             return path;
         }
         public void Dispose() { Directory.Delete(Dir, true); }
@@ -37,21 +37,10 @@ public class MediaCoreTests : IClassFixture<MediaCoreTests.Clips>
     readonly Clips c;
     public MediaCoreTests(Clips clips) { c = clips; }
 
-    static byte[] Run(string exe, string args)
-    {
-        using (var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true }))
-        using (var o = new MemoryStream())
-        {
-            p.StandardOutput.BaseStream.CopyTo(o);
-            p.WaitForExit();
-            return o.ToArray();
-        }
-    }
-
     // ffmpeg's own decode of the frame at t: BGR rows, bottom-up as DirectShow gives them unless top-down.
     static byte[] Decode(string file, double t, bool topDown = false)
     {
-        return Run("ffmpeg", "-v error -ss " + t.ToString(System.Globalization.CultureInfo.InvariantCulture) + " -i " + file
+        return TestResources.Run("ffmpeg", "-v error -ss " + t.ToString(System.Globalization.CultureInfo.InvariantCulture) + " -i " + file
             + " -frames:v 1" + (topDown ? "" : " -vf vflip") + " -pix_fmt bgr24 -f rawvideo -");
     }
 
@@ -248,7 +237,7 @@ public class MediaCoreTests : IClassFixture<MediaCoreTests.Clips>
         writer.Dispose();
 
         // ffprobe lists each stream (codec[,width,height]), in the file's order, and then the duration.
-        var info = new List<string>(System.Text.Encoding.ASCII.GetString(Run("ffprobe", "-v error -show_entries format=duration:stream=codec_name,width,height -of csv=p=0 " + path))
+        var info = new List<string>(System.Text.Encoding.ASCII.GetString(TestResources.Run("ffprobe", "-v error -show_entries format=duration:stream=codec_name,width,height -of csv=p=0 " + path))
             .Trim().Split('\n'));
         Assert.InRange(double.Parse(info[info.Count - 1], System.Globalization.CultureInfo.InvariantCulture), 1.9, 2.15);
         info.RemoveAt(info.Count - 1);

@@ -25,7 +25,7 @@ public class RtspTests : IClassFixture<RtspTests.Clip>
         {
             Directory.CreateDirectory(Dir);
             Path_ = Path.Combine(Dir, "clip.avi");
-            Run("ffmpeg", "-v error -f lavfi -i testsrc=size=160x120:rate=10:duration=2 -f lavfi -i sine=frequency=440:sample_rate=8000:duration=2 -c:v mjpeg -q:v 2 -c:a pcm_s16le " + Path_);
+            TestResources.Run("ffmpeg", "-v error -f lavfi -i testsrc=size=160x120:rate=10:duration=2 -f lavfi -i sine=frequency=440:sample_rate=8000:duration=2 -c:v mjpeg -q:v 2 -c:a pcm_s16le " + Path_);
         }
         public void Dispose() { Directory.Delete(Dir, true); }
     }
@@ -33,17 +33,6 @@ public class RtspTests : IClassFixture<RtspTests.Clip>
     const string Url = "rtsp://127.0.0.1/live";
     readonly string clip;
     public RtspTests(Clip c) { clip = c.Path_; }
-
-    static byte[] Run(string exe, string args)
-    {
-        using (var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true }))
-        using (var o = new MemoryStream())
-        {
-            p.StandardOutput.BaseStream.CopyTo(o);
-            p.WaitForExit();
-            return o.ToArray();
-        }
-    }
 
     static bool WaitFor(Func<bool> done, int ms)
     {
@@ -211,7 +200,7 @@ public class RtspTests : IClassFixture<RtspTests.Clip>
     {
         int stride = (160 * 3 + 3) & ~3, size = stride * 120;
         // ffmpeg's own decode of the clip, bottom-up BGR rows as the renderer gives them
-        byte[] all = Run("ffmpeg", "-v error -i " + clip + " -vf vflip -pix_fmt bgr24 -f rawvideo -");
+        byte[] all = TestResources.Run("ffmpeg", "-v error -i " + clip + " -vf vflip -pix_fmt bgr24 -f rawvideo -");
         var rgb = new List<byte[]>();
         using (var server = Serve())
         using (var player = new RTSPPlayer("rtsp://127.0.0.1:" + server.Port + "/live", Mp4v(160, 120)))

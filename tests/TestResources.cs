@@ -26,6 +26,41 @@ static class TestResources
 		}
 	}
 
+	/// <summary>Runs a program (ffmpeg, ffprobe) to its end and returns what it wrote to its output.</summary>
+	public static byte[] Run(string exe, string args)
+	{
+		using (var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true }))
+		using (var o = new MemoryStream())
+		{
+			p.StandardOutput.BaseStream.CopyTo(o);
+			p.WaitForExit();
+			return o.ToArray();
+		}
+	}
+
+	/// <summary>Runs a program that must end well, and returns what it wrote (output, then errors).</summary>
+	public static string Succeed(string exe, string args)
+	{
+		using (var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+		{
+			string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+			p.WaitForExit();
+			Xunit.Assert.True(p.ExitCode == 0, exe + " " + args + ": " + output);
+			return output.Trim();
+		}
+	}
+
+	/// <summary>Handles the window messages until done holds or the seconds have passed; says whether it holds.</summary>
+	public static bool Until(System.Func<bool> done, double seconds)
+	{
+		for (var sw = System.Diagnostics.Stopwatch.StartNew(); !done() && sw.Elapsed.TotalSeconds < seconds; System.Threading.Thread.Sleep(5))
+			Application.DoEvents();
+		return done();
+	}
+
+	/// <summary>Handles the window messages for the milliseconds given.</summary>
+	public static void Pump(int ms) { Until(() => false, ms / 1000.0); }
+
 	/// <summary>Raises a control's Click as a mouse click would.</summary>
 	public static void Click(Control control)
 	{

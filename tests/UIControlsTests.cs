@@ -23,14 +23,8 @@ public class UIControlsTests : IDisposable
 		var form = new Form { BackColor = Back, ClientSize = size, StartPosition = FormStartPosition.Manual, Location = new Point(50, 50) };
 		form.Controls.AddRange(controls);
 		form.Show();
-		Pump(100);
+		TestResources.Pump(100);
 		return form;
-	}
-
-	static void Pump(int ms)
-	{
-		var end = DateTime.Now.AddMilliseconds(ms);
-		do { Application.DoEvents(); System.Threading.Thread.Sleep(10); } while (DateTime.Now < end);
 	}
 
 	/// <summary>Sends a window message to the control as the windowing system would.</summary>
@@ -224,7 +218,7 @@ public class UIControlsTests : IDisposable
 					view.SelectedIndex = index;
 					var menu = (AdvancedContextMenu)view.ContextMenuStrip;
 					menu.Show(view, new Point(5, 5));
-					Pump(20);
+					TestResources.Pump(20);
 					var entry = menu.ChildByID(item);
 					if (entry != null) entry.PerformClick();
 					menu.Close();
@@ -256,12 +250,12 @@ public class UIControlsTests : IDisposable
 	{
 		Cursor.Position = c.PointToScreen(new Point(c.Width / 2, c.Height / 2));
 		Send(c, 0x200, c.Width / 2, c.Height / 2);
-		Pump(300);
+		TestResources.Pump(300);
 		Send(c, 0x2A1, c.Width / 2, c.Height / 2);
 		// The manager shows a tooltip once the pointer has rested for two seconds.
 		for (int i = 0; i < 25 && OpenTooltip() == null; i++)
 		{
-			Pump(100);
+			TestResources.Pump(100);
 			CustomTooltipManager.ShowTooltips(form);
 		}
 	}
@@ -301,7 +295,7 @@ public class UIControlsTests : IDisposable
 		var at = new Point(list.Width / 2, 80);
 		Cursor.Position = list.PointToScreen(at);
 		Send(list, 0x200, at.X, at.Y);
-		Pump(50);
+		TestResources.Pump(50);
 		var tip = OpenTooltip();
 		return tip == null ? null : TooltipText(tip);
 	}
@@ -346,10 +340,10 @@ public class UIControlsTests : IDisposable
 			var list = new UploadedVideoList { Size = new Size(200, 330) };
 			using (Show(new Size(200, 330), list))
 			{
-				Pump(700);
+				TestResources.Pump(700);
 				Assert.Equal("Our holiday", HoverFirstVideo(list));
 				MouseClick(list, new Point(100, 80));
-				for (int i = 0; i < 50 && !File.Exists(opened); i++) Pump(100);
+				for (int i = 0; i < 50 && !File.Exists(opened); i++) TestResources.Pump(100);
 				Assert.Equal("started", File.ReadAllText(opened).Trim());
 			}
 		}
@@ -385,7 +379,7 @@ public class UIControlsTests : IDisposable
 			var list = new UploadedVideoList { Size = new Size(200, 330) };
 			using (Show(new Size(200, 330), list))
 			{
-				Pump(700);
+				TestResources.Pump(700);
 				Assert.Equal("The second upload", HoverFirstVideo(list));
 			}
 

@@ -68,13 +68,6 @@ public class WebServiceTests : IDisposable
 		WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + m_port);
 	}
 
-	static bool Until(Func<bool> done, double seconds)
-	{
-		for (var sw = Stopwatch.StartNew(); !done() && sw.Elapsed.TotalSeconds < seconds; System.Threading.Thread.Sleep(10))
-			Application.DoEvents();
-		return done();
-	}
-
 	/// <summary>The program's status check (its request, the SOAP call through the proxy, the
 	/// answer decoded), with the real managers.</summary>
 	static SolvavioWebResponse StatusCheck()
@@ -203,7 +196,7 @@ public class WebServiceTests : IDisposable
 		info.EnvironmentVariables["MONO_IOMAP"] = "all";
 		m_children.Add(Process.Start(info));
 		string expected = File.ReadAllText(Path.Combine(Dir, "trial.spm"));
-		Assert.True(Until(() => { try { return File.ReadAllText(map).Replace(Environment.NewLine, "\n") == expected; } catch { return false; } }, 60), "splash map written");
+		Assert.True(TestResources.Until(() => { try { return File.ReadAllText(map).Replace(Environment.NewLine, "\n") == expected; } catch { return false; } }, 60), "splash map written");
 		Assert.True(File.ReadAllText(Path.Combine(folder, "s1.sph")).Length > 100);
 		Assert.False(m_children[1].HasExited);
 	}

@@ -75,7 +75,7 @@ public class WizardTests : IDisposable
 		ObjectBroker.SplashManager = new Splash();
 		Directory.CreateDirectory(Dir);
 		if (!File.Exists(Clip))
-			Run("ffmpeg", "-v error -y -f lavfi -i testsrc=size=160x120:rate=25:duration=2 -f lavfi -i sine=frequency=440:duration=2 -c:v mpeg4 -q:v 2 -c:a pcm_s16le -shortest " + Clip);
+			TestResources.Succeed("ffmpeg", "-v error -y -f lavfi -i testsrc=size=160x120:rate=25:duration=2 -f lavfi -i sine=frequency=440:duration=2 -c:v mpeg4 -q:v 2 -c:a pcm_s16le -shortest " + Clip);
 		File.Delete(StateFile);
 		// A dialog nobody answers would hang the run: after 90 s every modal window is cancelled.
 		m_watchdog = new Timer { Interval = 90000 };
@@ -113,29 +113,6 @@ public class WizardTests : IDisposable
 
 	static string StateFile => Path.Combine(Application.StartupPath, "state.bin");
 
-	static void Run(string exe, string args)
-	{
-		using (var p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardError = true }))
-		{
-			string err = p.StandardError.ReadToEnd();
-			p.WaitForExit();
-			Assert.True(p.ExitCode == 0, exe + " " + args + ": " + err);
-		}
-	}
-
-	static void Pump(int ms)
-	{
-		var end = DateTime.Now.AddMilliseconds(ms);
-		do { Application.DoEvents(); System.Threading.Thread.Sleep(5); } while (DateTime.Now < end);
-	}
-
-	static bool Until(Func<bool> done, double seconds)
-	{
-		for (var sw = Stopwatch.StartNew(); !done() && sw.Elapsed.TotalSeconds < seconds; System.Threading.Thread.Sleep(5))
-			Application.DoEvents();
-		return done();
-	}
-
 	/// <summary>As LaunchWizard: the form, its timers and managers, shown (not modal).</summary>
 	SolvavioWizardBase Launch()
 	{
@@ -143,7 +120,7 @@ public class WizardTests : IDisposable
 		m_wizard = new SolvavioWizardBase(new Wizard.Wizard(), null, vars);
 		typeof(SolvavioWizardBase).GetMethod("InitializeComponentsExplicitly", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(m_wizard, null);
 		m_wizard.Show();
-		Pump(200);
+		TestResources.Pump(200);
 		return m_wizard;
 	}
 
@@ -155,7 +132,7 @@ public class WizardTests : IDisposable
 		Ed.DoubleValueCallback frame = t => shown |= Math.Abs(t - time) < 0.05;
 		m_wizard.EditControl.OnFrameChanged += frame;
 		m_wizard.EditControl.CurrentTime = time;
-		Assert.True(Until(() => shown, 5));
+		Assert.True(TestResources.Until(() => shown, 5));
 		m_wizard.EditControl.OnFrameChanged -= frame;
 	}
 
@@ -312,7 +289,7 @@ public class WizardTests : IDisposable
 		ed.StabilizationReference = new Rectangle(60, 40, 40, 40); // as a box dragged on the video
 		Click("btnStabilize");
 		Assert.Equal("Stop", Find<Control>("btnStabilize").Text);
-		Assert.True(Until(() => Find<Control>("btnStabilize").Text == "Stabilize", 30));
+		Assert.True(TestResources.Until(() => Find<Control>("btnStabilize").Text == "Stabilize", 30));
 		Assert.Equal("Ready", Find<Control>("lblStabStatus").Text);
 		Assert.True(ed.StabilizationLimits.Count > 0);
 	}
@@ -419,7 +396,7 @@ public class WizardTests : IDisposable
 		var view = Select(list, row);
 		var menu = (AdvancedContextMenu)view.ContextMenuStrip;
 		menu.Show(view, new Point(5, 5));
-		Pump(20);
+		TestResources.Pump(20);
 		menu.ChildByID(id).PerformClick();
 		menu.Close();
 	}
@@ -480,7 +457,7 @@ public class WizardTests : IDisposable
 		string logo = Path.Combine(Dir, "logo.png"), subs = Path.Combine(Dir, "subs.xml"), tone = Path.Combine(Dir, "tone.wav"), exported = Path.Combine(Dir, "audio.wav");
 		using (var bmp = new Bitmap(32, 24)) bmp.Save(logo, System.Drawing.Imaging.ImageFormat.Png);
 		File.WriteAllText(subs, "<SubtitleList><Subtitle><Text>Loaded one</Text><Time>0.2</Time></Subtitle><Offset>1</Offset><Subtitle><Text>Loaded two</Text><Time>0.1</Time><TextColor>red</TextColor></Subtitle></SubtitleList>");
-		Run("ffmpeg", "-v error -y -f lavfi -i sine=frequency=880:duration=2 " + tone);
+		TestResources.Succeed("ffmpeg", "-v error -y -f lavfi -i sine=frequency=880:duration=2 " + tone);
 		File.Delete(exported);
 		OpenExpert();
 		Click("btnStep3");
@@ -530,20 +507,15 @@ public class WizardTests : IDisposable
 		TestResources.Click(Sfx("btnExportAudio"));
 		Assert.True(Sfx("ProgressBar0").Visible);
 		var done = Answer(DialogResult.OK);
-		Assert.True(Until(() => !Sfx("ProgressBar0").Visible, 60));
+		Assert.True(TestResources.Until(() => !Sfx("ProgressBar0").Visible, 60));
 		Assert.StartsWith(ApplicationDefinition.StringTable["IDS_EXPORT_COMPLETE_TITLE"], done());
 		Click("cmdNext");
 		Assert.Equal(Tuple.Create((string)null, false), Tuple.Create(ed.ReplacementAudioFile, ed.ExcludeAudio));
 		Assert.True(File.Exists(exported) && new FileInfo(exported).Length > 10000);
 	}
 
-	static string Probe(string file)
-	{
-		var p = Process.Start(new ProcessStartInfo("ffprobe", "-v error -show_entries format=format_name,duration -of csv=p=0 " + file) { UseShellExecute = false, RedirectStandardOutput = true });
-		string output = p.StandardOutput.ReadToEnd().Trim();
-		p.WaitForExit();
-		return output;
-	}
+	static string Probe(string file) =>
+		System.Text.Encoding.ASCII.GetString(TestResources.Run("ffprobe", "-v error -show_entries format=format_name,duration -of csv=p=0 " + file)).Trim();
 
 	[Fact]
 	public void PublishExportsWithProgressOpensTheFileAndSavesACustomStyle()
@@ -566,7 +538,7 @@ public class WizardTests : IDisposable
 			Assert.DoesNotContain("Matroska video (*.mkv)", offered); // the trial's restricted list
 			Assert.True(In(page, "progressStatus").Visible);
 			var complete = Answer(DialogResult.Yes); // Yes: open the file (Process.Start; Mono may not open it)
-			Assert.True(Until(() => In(page, "cmdStart").Visible, 60));
+			Assert.True(TestResources.Until(() => In(page, "cmdStart").Visible, 60));
 			Assert.StartsWith(ApplicationDefinition.StringTable["IDS_EXPORT_COMPLETE_TITLE"], complete());
 			Assert.Equal(100, ((ProgressBar)In(page, "progressStatus")).Value);
 			Assert.Contains(ext == "avi" ? "avi" : "asf", Probe(output));
@@ -635,7 +607,7 @@ public class WizardTests : IDisposable
 			Assert.True(((Radio)In(page, "rdoExportAndUpload")).Checked);
 			ChooseFiles(output);
 			TestResources.Click(In(page, "cmdStart"));
-			Assert.True(Until(() => In(page, "cmdStart").Visible && boxes.Count == 2, 60));
+			Assert.True(TestResources.Until(() => In(page, "cmdStart").Visible && boxes.Count == 2, 60));
 			Assert.Contains("has been uploaded", boxes[1]);
 			var stored = new VideoSite.Site(site).GetFeaturedVideos(-1).Single();
 			Assert.Equal(File.ReadAllBytes(output), File.ReadAllBytes(new Uri(stored.Address).LocalPath));
@@ -645,13 +617,13 @@ public class WizardTests : IDisposable
 			((Radio)In(page, "rbUploadFile")).Checked = true;
 			ChooseFiles(Clip);
 			TestResources.Click(In(page, "cmdStart"));
-			Assert.True(Until(() => boxes.Count == 3, 30));
+			Assert.True(TestResources.Until(() => boxes.Count == 3, 30));
 			Assert.Equal(2, Directory.GetFiles(site, "*.avi").Length);
 
 			cancel = true;
 			ChooseFiles(big);
 			TestResources.Click(In(page, "cmdStart"));
-			Assert.True(Until(() => boxes.Count == 5 && In(page, "cmdStart").Visible, 30));
+			Assert.True(TestResources.Until(() => boxes.Count == 5 && In(page, "cmdStart").Visible, 30));
 			Assert.Equal(new[] { "Do you want to stop the upload?", "The upload was cancelled." }, boxes.Skip(3));
 			Assert.Equal(2, Directory.GetFiles(site).Count(f => f.EndsWith(".avi")));
 			Assert.Single(mru.GetVideosForUser("", -1));
