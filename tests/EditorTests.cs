@@ -220,7 +220,11 @@ public class EditorTests : IDisposable
 	{
 		Ed ctrl = Open(sm_clip).editCtrl;
 		Assert.True(ctrl.AddOverlay(Text("TITLE", 0, 1, Ed.OverlaySubType.Title, Ed.Vertical.Center, Color.Transparent), true));
-		Assert.True(ctrl.AddOverlay(Text("CAPTION", 2, 3, Ed.OverlaySubType.Caption, Ed.Vertical.Top, Color.Black), true));
+		Ed.Overlay first = Text("CAPTION", 2, 3, Ed.OverlaySubType.Caption, Ed.Vertical.Top, Color.Black);
+		Assert.True(ctrl.AddOverlay(first, true));
+		// a caption over another caption's time is refused (the wizard's clash message); the caption itself may change
+		Assert.False(ctrl.AddOverlay(Text("CLASH", 2.9, 3.5, Ed.OverlaySubType.Caption, Ed.Vertical.Bottom, Color.Black), true));
+		Assert.True(ctrl.AddOverlay(first, true));
 		double end = ctrl.Timeline.TotalDuration;
 		Assert.True(ctrl.AddOverlay(Text("END", end, end + 1, Ed.OverlaySubType.Credits, Ed.Vertical.Center, Color.Transparent), true));
 		Assert.Equal(5.0, ctrl.Timeline.TotalDuration, 1);
@@ -266,7 +270,7 @@ public class EditorTests : IDisposable
 	}
 
 	[Fact]
-	public void FaceBlurRegionIsPixelatedAndTheCutTitleIsOverBlack()
+	public void FaceBlurRegionIsPixelatedInThePreviewNotInATrialExportAndTheCutTitleIsOverBlack()
 	{
 		Ed ctrl = Open(sm_clip).editCtrl;
 		Assert.True(ctrl.AddOverlay(Text("CUT", 0, 0.6, Ed.OverlaySubType.Title, Ed.Vertical.Center, Color.Transparent), true));
@@ -278,24 +282,32 @@ public class EditorTests : IDisposable
 			details.Add(new Ed.ObfuscationDetails(Math.Round(0.6 + k * 0.04, 3), 1, new Rectangle(50 + 40 * k / n, 30, 40, 40), k == 0 || k == n, true, Ed.ObfuscationType.Rectangle, -1));
 		ctrl.Obfuscations = details;
 		ctrl.ObfuscationBounds = new SortedList<long, Ed.ObfuscationEffectiveBounds> { { 1, new Ed.ObfuscationEffectiveBounds(0.6, 3.6, 0.6, 3.6) } };
-		Solvavio.Interfaces.ObjectBroker.LicenseManager = new Bought();
-		string file;
-		try { file = Exported(ctrl, "blur.mkv"); }
-		finally { Solvavio.Interfaces.ObjectBroker.LicenseManager = null; }
+		ctrl.IsBlurVisible = true; // as once a region is drawn
+		var shown = new Dictionary<int, Bitmap>();
+		foreach (int k in new[] { 0, 73 })
+		{
+			ctrl.CurrentTime = 0.61 + k * 0.04;
+			Assert.True(TestResources.Until(() => Math.Abs(ctrl.CurrentTime - 0.6 - k * 0.04) < 0.005, 5), "seek to frame " + k);
+			TestResources.Pump(300);
+			shown[k] = Shown(ctrl);
+		}
+		string file = Exported(ctrl, "blur.mkv");
 
 		Assert.True(Black(FrameAt(file, 0.25).GetPixel(20, 100)), "cut: title over black");
 		Assert.True(Red(FrameAt(file, 0.62).GetPixel(20, 100)), "cut: the video at once");
 		foreach (int k in new[] { 0, 73 })
 		{
 			int x = 50 + 40 * k / n;
-			Bitmap f = FrameAt(file, 0.61 + k * 0.04), s = FrameAt(sm_clip, 0.01 + k * 0.04);
-			// inside: other colours than the source's, the same across each 4x4 block
-			int changed = Changed(f, s, new Rectangle(x + 2, 32, 36, 36));
-			double spread = BlockSpread(f, x + 1, 31);
-			Assert.True(changed > 150 && spread < 25, "pixelated at frame " + k + ": " + changed + " changed, spread " + spread);
-			Assert.True(Changed(f, s, new Rectangle(0, 80, 40, 40)) < 40, "outside the region");
+			var region = new Rectangle(x + 2, 32, 36, 36);
+			Bitmap s = FrameAt(sm_clip, 0.01 + k * 0.04);
+			// the preview: other colours than the source's inside, the same across each 4x4 block
+			int changed = Changed(shown[k], s, region);
+			double spread = BlockSpread(shown[k], x + 1, 31);
+			Assert.True(changed > 150 && spread < 25, "pixelated in the preview at frame " + k + ": " + changed + " changed, spread " + spread);
+			Assert.True(Changed(shown[k], s, new Rectangle(0, 80, 40, 40)) < 40, "outside the region");
+			// a trial export keeps the source's picture there
+			Assert.True(Changed(FrameAt(file, 0.61 + k * 0.04), s, region) < 40, "not blurred in the trial export at frame " + k);
 		}
-		Assert.True(Changed(FrameAt(file, 1.5), FrameAt(sm_clip, 1.0), new Rectangle(84, 0, 68, 18)) < 40, "bought: no trial logo");
 	}
 
 	// average spread of the middle 2x2 pixels of the 4x4 blocks of a 36x36 area

@@ -18,17 +18,18 @@ public class MediaCoreTests : IClassFixture<MediaCoreTests.Clips>
     public class Clips : IDisposable
     {
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "MediaCoreTests-" + Guid.NewGuid().ToString("N"));
-        public readonly string Clip, Odd;
+        public readonly string Clip, Odd, Large;
         public Clips()
         {
             Directory.CreateDirectory(Dir);
             Clip = Make(160);
             Odd = Make(150);
+            Large = Make(640, 480);
         }
-        string Make(int width)
+        string Make(int width, int height = 120)
         {
             string path = Path.Combine(Dir, width + ".avi");
-            TestResources.Run("ffmpeg", "-v error -f lavfi -i testsrc=size=" + width + "x120:rate=10:duration=2 -f lavfi -i sine=frequency=440:sample_rate=22050:duration=2 -c:v mjpeg -q:v 2 -c:a pcm_s16le " + path);
+            TestResources.Run("ffmpeg", "-v error -f lavfi -i testsrc=size=" + width + "x" + height + ":rate=10:duration=2 -f lavfi -i sine=frequency=440:sample_rate=22050:duration=2 -c:v mjpeg -q:v 2 -c:a pcm_s16le " + path);
             return path;
         }
         public void Dispose() { Directory.Delete(Dir, true); }
@@ -110,6 +111,7 @@ public class MediaCoreTests : IClassFixture<MediaCoreTests.Clips>
             try
             {
                 byte[] frame;
+                player.RequestNewFrame();
                 player.Position = 1.0;
                 Assert.Equal(1.0, Grab(player, out frame), 3);
                 AssertClose(Decode(c.Clip, 1.0), frame);
@@ -118,11 +120,20 @@ public class MediaCoreTests : IClassFixture<MediaCoreTests.Clips>
                 Thread.Sleep(500);
                 Assert.InRange(player.Position, 1.2, 1.9);
 
+                // Paused (once a frame on its way has arrived), the graph hands over no frame until
+                // a seek, and then one.
                 player.Pause();
+                Thread.Sleep(200);
                 double held = player.Position;
+                player.RequestNewFrame();
                 Thread.Sleep(300);
                 Assert.Equal(held, player.Position);
-                Assert.Equal(held, Grab(player, out frame), 3);
+                Assert.False(player.CurrentVideoFrameDataUpdated);
+                player.Position = 0.5;
+                Assert.Equal(0.5, Grab(player, out frame), 3);
+                player.RequestNewFrame();
+                Thread.Sleep(300);
+                Assert.False(player.CurrentVideoFrameDataUpdated);
             }
             finally { player.Release(); }
         }
@@ -143,6 +154,21 @@ public class MediaCoreTests : IClassFixture<MediaCoreTests.Clips>
             }
         }
         finally { grabber.Release(); }
+    }
+
+    // As the editor asks for frames, a new grabber per call: the first frame is the one asked for
+    // (the frame the graph starts with must not arrive in its place; five tries at 640x480, where
+    // it did most times), and a time at or past the end gives the last frame (1.9 s).
+    [Fact]
+    public void BasicFrameGrabberGivesTheAskedFrameUpToTheEnd()
+    {
+        foreach (double t in new[] { 1.5, 1.5, 1.5, 1.5, 1.5, 2.0 })
+        {
+            var grabber = new BasicFrameGrabber(c.Large);
+            byte[] frame = grabber.GetFrameAtTime(t);
+            grabber.Release();
+            AssertClose(Decode(c.Large, Math.Min(t, 1.9)), frame);
+        }
     }
 
     class NotifyForm : Form

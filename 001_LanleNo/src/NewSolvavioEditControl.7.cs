@@ -36,7 +36,8 @@ namespace LanleNo
 		/// <summary>
 		/// Adds a copy of an overlay, or replaces the one with its id; an overlay without an id
 		/// (negative) is given the next free one, which is written back to it. An overlay with no
-		/// appearance is refused. Titles and credits change the timeline's length.
+		/// appearance, and a caption whose time overlaps another caption's, are refused. Titles and
+		/// credits change the timeline's length.
 		/// </summary>
 		public bool AddOverlay(Overlay o, bool recompose)
 		{
@@ -47,6 +48,13 @@ namespace LanleNo
 				return false;
 			lock (this)
 			{
+				foreach (Overlay other in m_overlays.Values)
+				{
+					double otherFirst, otherLast;
+					if (o.subType == OverlaySubType.Caption && other.subType == OverlaySubType.Caption && other.id != o.id
+						&& other.GetExtentOfAppearance(out otherFirst, out otherLast) >= 0 && first < otherLast && otherFirst < last)
+						return false;
+				}
 				if (o.id < 0)
 					o.id = m_overlays.Count == 0 ? 0 : m_overlays.Keys[m_overlays.Count - 1] + 1;
 				m_overlays[o.id] = (Overlay)o.Clone();

@@ -65,7 +65,7 @@ namespace LanleNo
                 {
                     // The cache is sized to the control when it is created. It is rebuilt only
                     // after ctrl_OnTimelineReset or SolvavioTimeline_OnLengthChanged set it to null.
-                    cachedBackground = new Bitmap(this.Width, this.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                    cachedBackground = new Bitmap(this.Width, this.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
                     // Draw into the cached bitmap
                     ctrl.Timeline.DrawTimeline(Graphics.FromImage(cachedBackground), new Rectangle(0, 0, this.Width, this.Height));

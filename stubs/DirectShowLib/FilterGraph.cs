@@ -304,11 +304,12 @@ namespace DirectShowLib
         private void Stream(Runner r)
         {
             Probe probe = r.Probe;
-            int channels = Channels(probe), bytesPerSec = probe.Rate * 2 * channels, size = 0, heldLen = 0;
-            double step = r.Video ? 1 / probe.Fps : 0.1, heldTime = 0;
-            double t = r.Video ? probe.FrameStart(r.Start) : r.Start;
+            int channels = Channels(probe), bytesPerSec = probe.Rate * 2 * channels, size = 0;
+            double step = r.Video ? 1 / probe.Fps : 0.1;
+            // A position at or past the end shows the last frame.
+            double t = r.Video ? probe.FrameStart(Math.Min(r.Start, probe.Duration - step / 2)) : r.Start;
             double end = Math.Min(m_stop, r.Grab == null ? probe.Duration : double.MaxValue);
-            byte[] buf = null, held = null;
+            byte[] buf = null;
             try
             {
                 if (r.Grab != null)
@@ -320,30 +321,24 @@ namespace DirectShowLib
                         : " -map 0:a:0 -ac " + channels + " -ar " + probe.Rate + " -f s16le -"), true, false);
                     size = r.Video ? probe.Width * 3 * probe.Height : bytesPerSec / 10 / (2 * channels) * 2 * channels;
                     buf = new byte[size];
-                    held = new byte[size];
                 }
                 for (bool first = true; r.Gen == m_gen && t < end - 1e-9; first = false)
                 {
                     int n = buf == null ? 0 : FFmpeg.ReadFull(r.Proc.StandardOutput.BaseStream, buf);
                     if (buf != null && (n == 0 || r.Video && n < size)) break;
-                    r.Primed.Set();
-                    // Paused, the first sample goes out at once (preroll) and the held video frame is
-                    // shown again each frame time; running on the clock, a sample waits for its time;
+                    // A one-shot grabber's sample is handed over before Run returns (finally below).
+                    if (r.Grab == null || !r.Grab.OneShot) r.Primed.Set();
+                    // Paused, the first sample goes out at once (preroll) and no other until the graph
+                    // runs or seeks; running on the clock, a sample waits for its time;
                     // running without one, it waits until the other streams have passed its time
                     // (audio goes first at the same time).
                     r.Next = t;
                     while (r.Gen == m_gen && (m_state == State.Paused && !first || m_state == State.Running && (m_useClock
                         ? Now < Due(t) : m_runners.Exists(x => x.Next < t - 1e-9 || r.Video && !x.Video && x.Next < t + 1e-9))))
-                    {
-                        if (m_state == State.Paused && heldLen > 0 && r.Video) Deliver(r, held, heldLen, heldTime);
                         Thread.Sleep(m_state == State.Paused ? (int)(step * 1000) : m_useClock ? 5 : 1);
-                    }
                     if (r.Gen != m_gen) break;
                     Deliver(r, buf, n, t);
                     if (r.Reference && m_state == State.Running) lock (m_lock) if (r.Gen == m_gen) m_position = t;
-                    byte[] swap = held; held = buf; buf = swap;
-                    heldLen = n;
-                    heldTime = t;
                     if (r.Grab != null && r.Grab.OneShot) break;
                     t += buf == null || r.Video ? step : (double)n / bytesPerSec;
                 }
