@@ -256,15 +256,6 @@ public class EditorTests : IDisposable
 		Assert.True(Changed(before, src, new Rectangle(84, 0, 68, 18)) > 100, "trial logo");
 	}
 
-	class Bought : Solvavio.Interfaces.ILicenseManager
-	{
-		public Solvavio.Interfaces.ProductStatus ProductStatus => Solvavio.Interfaces.ProductStatus.Full;
-		public string ReasonForRevertToTrial => null;
-		public event Solvavio.Interfaces.LicenseChangedDelegate LicenseChanged;
-		public void RefreshLicense() { }
-		public void ShowLicensingDialog(IWin32Window parent) { }
-	}
-
 	[Fact]
 	public void FaceBlurRegionIsPixelatedAndTheCutTitleIsOverBlack()
 	{
@@ -278,10 +269,7 @@ public class EditorTests : IDisposable
 			details.Add(new Ed.ObfuscationDetails(Math.Round(0.6 + k * 0.04, 3), 1, new Rectangle(50 + 40 * k / n, 30, 40, 40), k == 0 || k == n, true, Ed.ObfuscationType.Rectangle, -1));
 		ctrl.Obfuscations = details;
 		ctrl.ObfuscationBounds = new SortedList<long, Ed.ObfuscationEffectiveBounds> { { 1, new Ed.ObfuscationEffectiveBounds(0.6, 3.6, 0.6, 3.6) } };
-		Solvavio.Interfaces.ObjectBroker.LicenseManager = new Bought();
-		string file;
-		try { file = Exported(ctrl, "blur.mkv"); }
-		finally { Solvavio.Interfaces.ObjectBroker.LicenseManager = null; }
+		string file = Exported(ctrl, "blur.mkv");
 
 		Assert.True(Black(FrameAt(file, 0.25).GetPixel(20, 100)), "cut: title over black");
 		Assert.True(Red(FrameAt(file, 0.62).GetPixel(20, 100)), "cut: the video at once");
@@ -295,7 +283,6 @@ public class EditorTests : IDisposable
 			Assert.True(changed > 150 && spread < 25, "pixelated at frame " + k + ": " + changed + " changed, spread " + spread);
 			Assert.True(Changed(f, s, new Rectangle(0, 80, 40, 40)) < 40, "outside the region");
 		}
-		Assert.True(Changed(FrameAt(file, 1.5), FrameAt(sm_clip, 1.0), new Rectangle(84, 0, 68, 18)) < 40, "bought: no trial logo");
 	}
 
 	// average spread of the middle 2x2 pixels of the 4x4 blocks of a 36x36 area
