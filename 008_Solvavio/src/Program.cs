@@ -48,6 +48,7 @@ namespace Solvavio
 
 			object wizard;
 			Wizard.Wizard.LaunchWizard(out wizard, splash, ObjectBroker.LicenseManager.ProductStatus != ProductStatus.Full);
+			UIControls.HelpSystem.CustomTooltipManager.Terminate();
 		}
 
 		internal static void RespondToWebService(SolvavioWebResponse response)

@@ -14,8 +14,8 @@ namespace UIControls.HelpSystem
         private static CustomTooltipManager sm_instance;
 
         /// <summary>
-        /// The instance, and so its thread, is created on first use of the class. The thread is a
-        /// background thread, so it ends with the program even when Terminate is never called.
+        /// The instance, and so its thread, is created on first use of the class; Terminate must be
+        /// called or that thread keeps running.
         /// </summary>
         static CustomTooltipManager()
         {
@@ -101,7 +101,6 @@ namespace UIControls.HelpSystem
         {
             System.Threading.Thread t = new System.Threading.Thread(LauncherThread);
             t.Name = "Custom tooltip manager";
-            t.IsBackground = true;
             t.Start();
         }
 
