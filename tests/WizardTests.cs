@@ -119,9 +119,21 @@ public class WizardTests : IDisposable
 		var vars = new Hashtable { { "ForceLogo", false } };
 		m_wizard = new SolvavioWizardBase(new Wizard.Wizard(), null, vars);
 		typeof(SolvavioWizardBase).GetMethod("InitializeComponentsExplicitly", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(m_wizard, null);
+		DisposeIntroTimerOnClose(m_wizard);
 		m_wizard.Show();
 		TestResources.Pump(200);
 		return m_wizard;
+	}
+
+	/// <summary>The intro page's update timer belongs to no container and would tick on after its
+	/// wizard is gone: it goes when the wizard closes.</summary>
+	static void DisposeIntroTimerOnClose(SolvavioWizardBase wizard)
+	{
+		wizard.FormClosed += (s, e) =>
+		{
+			var intro = wizard.Controls.OfType<wizPage1_Intro>().Single().Functionality;
+			((Timer)intro.GetType().GetField("tmrUpdate", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(intro))?.Dispose();
+		};
 	}
 
 	/// <summary>Moves the editor to a time and waits, as a user does, until the frame there is shown
@@ -307,6 +319,7 @@ public class WizardTests : IDisposable
 			m_wizard = Wizard.Wizard.m_wizard_form as SolvavioWizardBase;
 			if (m_wizard == null || !m_wizard.Visible || !timer.Enabled) return;
 			timer.Stop();
+			DisposeIntroTimerOnClose(m_wizard);
 			drive();
 		};
 		timer.Start();

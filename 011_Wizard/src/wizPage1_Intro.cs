@@ -120,7 +120,7 @@ namespace Wizard
                 // click and reload.
                 if (!m_done_pc)
                 {
-                    tmrUpdate = new Timer(((wizPage1_Intro)Parent).components);
+                    tmrUpdate = new Timer();
                     tmrUpdate.Interval = 1000;
                     tmrUpdate.Enabled = true;
                     tmrUpdate.Tick += new EventHandler(tmrUpdate_Tick);
