@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
 
-namespace Braderio.SharedCore
+namespace Braderio.UIBase
 {
 	/// <summary>
 	/// The Windows API calls the user interface makes. Regions are made and freed through

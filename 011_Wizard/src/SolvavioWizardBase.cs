@@ -8,7 +8,6 @@ using System.Security.Principal;
 using Microsoft.Win32;
 using System.Runtime.InteropServices;
 using Braderio.UIBase;
-using Braderio.SharedCore;
 using Solvavio.Interfaces;
 using LanleNo;
 using UIControls.StyledControls;

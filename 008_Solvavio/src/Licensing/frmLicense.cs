@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using Braderio.UIBase;
-using Braderio.SharedCore;
 
 using Solvavio.Interfaces;
 using Solvavio.Licensing;

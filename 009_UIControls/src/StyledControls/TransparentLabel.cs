@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using Braderio.UIBase;
-using Braderio.SharedCore;
 using System.Drawing;
 
 namespace UIControls.StyledControls
