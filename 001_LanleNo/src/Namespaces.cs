@@ -2,7 +2,7 @@
 // which imports no namespaces; this alias makes UIBase name the Braderio.UIBase namespace.
 global using UIBase = Braderio.UIBase;
 
-// Namespaces that files here and the wizard pages import but that hold nothing the program uses.
+// Namespaces that NewSolvavioEditControl.4.cs imports but that hold nothing the program uses.
 namespace Braderio.Core.Application.Licensing { }
 namespace Braderio.Core.Application.Outcomes.API { }
 namespace Braderio.Core.Application.Configuration { }

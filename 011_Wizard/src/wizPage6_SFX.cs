@@ -1124,8 +1124,8 @@ namespace Wizard
             }
 
             /// <summary>
-            /// Keeps the typed path only if the file exists; an empty, missing or invalid path
-            /// clears the replacement audio.
+            /// Keeps the typed path only if Replace is chosen and the file exists; otherwise the
+            /// replacement audio is cleared.
             /// </summary>
             public void SerializeAudio()
             {
