@@ -46,11 +46,6 @@ namespace Braderio.UIBase.ApplicationConfiguration
 			get { return global::ApplicationConfiguration.ApplicationDefinition.Features; }
 		}
 
-		public static UserInterfaceManager UserInterface
-		{
-			get { return global::ApplicationConfiguration.ApplicationDefinition.UserInterface; }
-		}
-
 		public static MenuManager Menus
 		{
 			get { return global::ApplicationConfiguration.ApplicationDefinition.Menus; }

@@ -32,13 +32,6 @@ namespace Braderio.UIBase
 
 		//---------------------------------------------------------------------
 
-		public void ExplicitlyRequestHelpPage()
-		{
-			m_builder.ExplicitlyRequestHelpPage();
-		}
-
-		//---------------------------------------------------------------------
-
 		/// <summary>
 		/// The implementation finishes its wiring once the control is placed and first shown,
 		/// after the wizard has initialised it.

@@ -25,7 +25,6 @@ namespace Solvavio.VideoFinder
         public static IVideoFinder SelectedVideoFinder
         {
             get { return sm_selected; }
-            set { sm_selected = value; }
         }
     }
 }
