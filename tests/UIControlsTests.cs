@@ -364,7 +364,7 @@ public class UIControlsTests : IDisposable
 		var site = new VideoSite.Site(Path.Combine(dir, "site"));
 		site.Put(video, "Older", "The first upload", null);
 		System.Threading.Thread.Sleep(20);
-		site.Put(video, "Newest", "The second upload", new Bitmap(40, 30));
+		site.Put(video, "Newest", "The second upload", null);
 
 		Environment.SetEnvironmentVariable("VIDEO_SITE_DIR", site.Folder);
 		VideoFinderManager.MRUVideoFinder = new MRUVideoFinder(Path.Combine(dir, "none.xml"));
@@ -372,8 +372,7 @@ public class UIControlsTests : IDisposable
 		{
 			var featured = VideoFinderManager.SelectedVideoFinder.GetTubeWizFeaturedVideos(10);
 			Assert.Equal(new[] { "Newest", "Older" }, featured.Select(v => v.Title));
-			Assert.Equal(Tuple.Create("", true, new Size(40, 30)), Tuple.Create(featured[0].Path, File.Exists(new Uri(featured[0].URL).LocalPath), featured[0].Thumbnail.Size));
-			Assert.Null(featured[1].Thumbnail);
+			Assert.Equal(Tuple.Create("", true), Tuple.Create(featured[0].Path, File.Exists(new Uri(featured[0].URL).LocalPath)));
 			Assert.Single(VideoFinderManager.SelectedVideoFinder.GetTubeWizFeaturedVideos(1));
 
 			var list = new UploadedVideoList { Size = new Size(200, 330) };

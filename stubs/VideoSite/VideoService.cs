@@ -1,4 +1,4 @@
-// The site's upload service as the program's publish page drives it (IVideoService):
+// Stand-in for the video site's upload service (IVideoService), as the publish page drives it:
 // a sign-in dialog, a sign-in that refuses only an empty user or password, and an upload that
 // copies the file into the site's folder through Site.Put, reporting progress after each chunk.
 using System;
@@ -128,7 +128,7 @@ namespace VideoSite
         public string Upload(string filename, IUploadParameters upload_params, IFeedbackProvider feedback)
         {
             m_cancelled = false;
-            SiteVideo video = m_site.Put(filename, upload_params.Title, upload_params.Description, null,
+            SiteVideo video = m_site.Put(filename, upload_params.Title, upload_params.Description,
                 delegate(int percent)
                 {
                     if (feedback != null)

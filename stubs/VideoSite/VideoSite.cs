@@ -1,15 +1,12 @@
 // Stand-in for the video-sharing site (the real one is a web service outside this program).
 // The "site" is a local folder: VIDEO_SITE_DIR if set, else <LocalApplicationData>/VideoSite.
-// Each video on it is two or three files with one id as their name:
+// Each video on it is two files with one id as their name:
 //   <id>.xml   metadata: <Video file="<id>.<ext>" title="..." description="..." added="..."/>
 //   <id>.<ext> the video itself
-//   <id>.png   its thumbnail, when one was given
 // Its address is the file's file:// URI. The featured videos are the ones stored, newest first.
 // VideoService.cs is the site's upload service (IVideoService) over the same folder.
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using System.Xml;
@@ -26,8 +23,6 @@ namespace VideoSite
         public string Description;
         /// <summary>Where the video can be watched: the file:// URI of the stored file.</summary>
         public string Address;
-        /// <summary>Null when the video was stored without one.</summary>
-        public Image Thumbnail;
         public DateTime Added;
     }
 
@@ -68,20 +63,13 @@ namespace VideoSite
         }
 
         /// <summary>
-        /// Stores a copy of the file with its title, description and (optional) thumbnail, as an
-        /// upload would, and returns it as the site now lists it.
+        /// Stores a copy of the file with its title and description, as an upload would, and
+        /// returns it as the site now lists it. The file is copied in chunks of ChunkSize bytes,
+        /// calling progress (if not null) with the percentage copied after each chunk, ending with
+        /// 100. When progress or the copy throws, the partial copy is removed and the exception
+        /// passes on.
         /// </summary>
-        public SiteVideo Put(string videoFile, string title, string description, Image thumbnail)
-        {
-            return Put(videoFile, title, description, thumbnail, null);
-        }
-
-        /// <summary>
-        /// As Put, copying the file in chunks of ChunkSize bytes and calling progress (if not null)
-        /// with the percentage copied after each chunk, ending with 100. When progress or the copy
-        /// throws, the partial copy is removed and the exception passes on.
-        /// </summary>
-        public SiteVideo Put(string videoFile, string title, string description, Image thumbnail, Action<int> progress)
+        public SiteVideo Put(string videoFile, string title, string description, Action<int> progress)
         {
             Directory.CreateDirectory(m_folder);
             string id = DateTime.UtcNow.ToString("yyyyMMddHHmmssfff", CultureInfo.InvariantCulture) + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -114,8 +102,6 @@ namespace VideoSite
                     try { File.Delete(target); } catch (Exception) { }
                 throw;
             }
-            if (thumbnail != null)
-                thumbnail.Save(Path.Combine(m_folder, id + ".png"), ImageFormat.Png);
 
             XmlDocument doc = new XmlDocument();
             XmlElement v = doc.CreateElement("Video");
@@ -161,14 +147,6 @@ namespace VideoSite
             video.Description = v.GetAttribute("description");
             video.Address = new Uri(Path.Combine(m_folder, v.GetAttribute("file"))).AbsoluteUri;
             video.Added = DateTime.Parse(v.GetAttribute("added"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-            string thumb = Path.Combine(m_folder, id + ".png");
-            if (File.Exists(thumb))
-            {
-                // Copied into memory so the file is not kept locked.
-                using (MemoryStream ms = new MemoryStream(File.ReadAllBytes(thumb)))
-                using (Image img = Image.FromStream(ms))
-                    video.Thumbnail = new Bitmap(img);
-            }
             return video;
         }
     }

@@ -6,13 +6,14 @@ namespace Solvavio.VideoFinder.Providers
 {
     /// <summary>
     /// Featured videos from the video site (reached through the VideoSite assembly). Site videos
-    /// are not on this computer, so their Path is "" and their URL the site's address.
+    /// are not on this computer, so their Path is "" and their URL the site's address; the site
+    /// keeps no thumbnails.
     /// </summary>
     public class VideoSiteFinder : IVideoFinder
     {
         private class SiteFoundVideo : IFoundVideo
         {
-            public Image Thumbnail { get; set; }
+            public Image Thumbnail { get { return null; } }
             public string Title { get; set; }
             public string Description { get; set; }
             public string Path { get { return ""; } }
@@ -26,7 +27,7 @@ namespace Solvavio.VideoFinder.Providers
             {
                 foreach (VideoSite.SiteVideo v in new VideoSite.Site().GetFeaturedVideos(count))
                 {
-                    found.Add(new SiteFoundVideo { Thumbnail = v.Thumbnail, Title = v.Title, Description = v.Description, URL = v.Address });
+                    found.Add(new SiteFoundVideo { Title = v.Title, Description = v.Description, URL = v.Address });
                 }
             }
             catch (Exception)
