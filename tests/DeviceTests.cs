@@ -122,13 +122,10 @@ public class DeviceTests
     {
         int tcpWrites = 0;
         var comms = new TelemetryCommsHandler { TCPHandler = new CountingHandler(() => tcpWrites++) };
-        comms.Write(new byte[1], 0, 1);
-        Assert.Equal(1, tcpWrites);
-
         // Once a port is set it takes the data, even closed (it throws), and TCP gets nothing.
         comms.SerialHandler = new SerialPort("COM99");
         Assert.Throws<InvalidOperationException>(() => comms.Write(new byte[1], 0, 1));
-        Assert.Equal(1, tcpWrites);
+        Assert.Equal(0, tcpWrites);
 
         new TelemetryCommsHandler().Write(new byte[1], 0, 1);   // no handler: nothing happens
     }

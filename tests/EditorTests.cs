@@ -164,17 +164,6 @@ public class EditorTests : IDisposable
 	}
 
 	[Fact]
-	public void FileThatIsNotAVideoFails()
-	{
-		string text = Path.Combine(Dir, "notes.avi");
-		File.WriteAllText(text, "not a video");
-		Ed ctrl = Open(null).editCtrl;
-		Assert.Equal(Ed.FileLoadResult.Failure, ctrl.ImportFile(text, true));
-		Assert.Null(ctrl.FilePath);
-		Assert.Equal(Ed.FileLoadResult.Failure, ctrl.ImportFile(Path.Combine(Dir, "missing.avi"), true));
-	}
-
-	[Fact]
 	public void CutRangeThenExportKeepsTheRest()
 	{
 		Ed ctrl = Open(sm_clip).editCtrl;

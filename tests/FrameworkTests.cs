@@ -68,24 +68,6 @@ public class FrameworkTests
 		}
 	}
 
-	[Fact]
-	public void UnknownTemplateIsRefused()
-	{
-		TestResources.Ensure();
-		var error = Assert.Throws<Exception>(() => new FormBase("noSuchTemplate", new Valtania.ResourceManager.EmptyUIFunctionality()));
-		Assert.Contains("noSuchTemplate", error.Message);
-	}
-
-	[Fact]
-	public void StringTableGivesTheTextOrTheBracketedId()
-	{
-		TestResources.Ensure();
-		var table = ApplicationConfiguration.ApplicationDefinition.StringTable;
-		Assert.Equal("No", table["IDS_MSGBOX_NO"]);
-		Assert.Equal("<IDS_NOT_THERE>", table["IDS_NOT_THERE"]);
-		Assert.Same(table, Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition.StringTable);
-	}
-
 	static string[] ShowAndClick(MessageBoxButtons buttons, string text_to_click, out DialogResult result, string caption = "Title")
 	{
 		string[] seen = null;

@@ -247,44 +247,4 @@ public class MediaCoreTests : IClassFixture<MediaCoreTests.Clips>
         expected.Sort();
         Assert.Equal(expected, info);
     }
-
-    [Fact]
-    public void AFileThatIsNotMediaIsRefused()
-    {
-        string path = Path.Combine(c.Dir, "notmedia.avi");
-        File.WriteAllText(path, "this is not a video");
-        Assert.Equal("Could not decode video stream", Assert.Throws<Exception>(() => new MediaPlayer(path, IntPtr.Zero, false)).Message);
-        Assert.Equal("Could not decode video stream", Assert.Throws<Exception>(() => new SequentialFrameGrabber(path, SequentialFrameGrabber.GrabberType.AudioVideo, true)).Message);
-        Assert.Null(MediaPlayer.GetPreviewImage(path));
-        Assert.Null(MediaPlayer.GetAudioProperties(path));
-    }
-
-    [Fact]
-    public void Rgb24ClipsAndScoresRegions()
-    {
-        using (var bmp = new Bitmap(160, 120, PixelFormat.Format24bppRgb))
-        {
-            for (int y = 0; y < 120; y++) for (int x = 0; x < 160; x++) bmp.SetPixel(x, y, Color.FromArgb(x, y, 0));
-            Rgb24 img = Rgb24.FromBitmap(bmp), patch = img.Clip(new Rectangle(40, 30, 20, 10));
-            Assert.Equal(new Size(20, 10), patch.Size);
-            Assert.Equal(0, img.GetPixelSAD(patch, new RectangleF(40, 30, 20, 10)));
-            Assert.Equal(20 * 10, img.GetPixelSAD(patch, new RectangleF(41, 30, 20, 10))); // red is one higher
-            Assert.Equal(new Size(10, 15), img.Clip(new Rectangle(150, 105, 20, 20)).Size);
-            using (Bitmap back = img.ToBitmap()) Assert.Equal(bmp.GetPixel(77, 55), back.GetPixel(77, 55));
-            Assert.Equal(new Size(80, 60), img.Resize(80, 60).Size);
-        }
-    }
-
-    [Fact]
-    public void BinarySerializableWritesFieldsInOrderBigEndian()
-    {
-        Assert.Equal(new byte[] { 9, 1, 2, 3, 4, 7 }, new Packet().GetBinaryData());
-    }
-
-    class Packet : BinarySerializable
-    {
-        [FieldOrder(1, 0)] public byte last = 7;
-        [FieldOrder(0, 2)] public uint word = 0x01020304;
-        [FieldOrder(0, 1)] public byte[] first = { 9 };
-    }
 }

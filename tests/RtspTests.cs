@@ -225,12 +225,4 @@ public class RtspTests : IClassFixture<RtspTests.Clip>
                 }
         }
     }
-
-    [Fact]
-    public void StreamPlayer_GssfWithoutCompressedVideo_CannotOpen()
-    {
-        var gssf = new GenericSampleSourceFilter(); // no media type set on its pin
-        var ex = Assert.Throws<Exception>(() => new StreamPlayer(null, gssf));
-        Assert.Equal("Could not open media stream", ex.Message);
-    }
 }

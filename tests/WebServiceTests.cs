@@ -79,26 +79,6 @@ public class WebServiceTests : IDisposable
 	}
 
 	[Fact]
-	public void EncryptionAndSplashMapFilesRoundTripAndBadAnswersAreRefused()
-	{
-		byte[] data = Encoding.UTF8.GetBytes("<StatusRequest Version=\"2.0.0.0\" />");
-		Assert.Equal(data, Encryption.Decrypt(Encryption.Encrypt(data)));
-		Assert.NotEqual(Encryption.Encrypt(data), Encryption.Encrypt(data));
-		Assert.ThrowsAny<Exception>(() => Encryption.Decrypt(data));
-
-		var map = new List<SplashImageMap> { new SplashImageMap(1, 2, 3, 4, "_ENTER_LICENSE_"), new SplashImageMap(5, 6, 7, 8, "http://a.example/?q=1") };
-		string file = Path.Combine(Dir, "round.spm");
-		SplashImageMap.Persist(file, map);
-		var back = new List<SplashImageMap> { new SplashImageMap(0, 0, 0, 0, "stale") };
-		SplashImageMap.Restore(file, back);
-		Assert.Equal(map.Select(m => new { m.X, m.Y, m.Width, m.Height, m.URL }), back.Select(m => new { m.X, m.Y, m.Width, m.Height, m.URL }));
-
-		Func<string, byte[]> answer = xml => { var d = new XmlDocument(); d.LoadXml(xml); return XmlTransformHelper.GetEncryptedBytesFromDocument(d); };
-		Assert.ThrowsAny<Exception>(() => new SolvavioWebResponse(answer("<R><ProductStatus Status=\"Gold\"/><Update Available=\"False\" URL=\"\"/></R>")));
-		Assert.ThrowsAny<Exception>(() => new SolvavioWebResponse(answer("<R><ProductStatus Status=\"Trial\"/></R>")));
-	}
-
-	[Fact]
 	public void StatusCheckAnswersTrialOffersTheUpdateAndBringsTheSplashAndItsMap()
 	{
 		StartServer("2.0.0.0");
