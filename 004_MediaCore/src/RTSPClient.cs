@@ -84,7 +84,11 @@ namespace MediaCore
                 this.m_ip = streamURL.Substring(startIndex, endIndex - startIndex);
                 // A port in the URL (rtsp://host:port/path) is the server's; it is not part of the host.
                 int colon = m_ip.IndexOf(':');
-                if (colon >= 0) { m_port = Int32.Parse(m_ip.Substring(colon + 1)); m_ip = m_ip.Substring(0, colon); }
+                if (colon >= 0)
+                {
+                    m_port = Int32.Parse(m_ip.Substring(colon + 1));
+                    m_ip = m_ip.Substring(0, colon);
+                }
                 m_includeAudio = includeAudio;
                 Connect();
                 return true;

@@ -1767,7 +1767,10 @@ namespace Wizard
                 NewSolvavioEditControl.Overlay ov = GetSubtitlesProperties();
                 if (ov != null)
                 {
-                    if ((this.Parent.Parent as SolvavioWizardBase).EditControl.AddOverlay(ov, true)) currentSubtitlesID = ov.id;
+                    if ((this.Parent.Parent as SolvavioWizardBase).EditControl.AddOverlay(ov, true))
+                    {
+                        currentSubtitlesID = ov.id;
+                    }
                     ctrl.PreviewOverlay(ov);
                     ResetSubtitlesList();
                     // The rebuilt list loses its selection, so the edited subtitle is selected
