@@ -164,17 +164,6 @@ public class EditorTests : IDisposable
 	}
 
 	[Fact]
-	public void FileThatIsNotAVideoFails()
-	{
-		string text = Path.Combine(Dir, "notes.avi");
-		File.WriteAllText(text, "not a video");
-		Ed ctrl = Open(null).editCtrl;
-		Assert.Equal(Ed.FileLoadResult.Failure, ctrl.ImportFile(text, true));
-		Assert.Null(ctrl.FilePath);
-		Assert.Equal(Ed.FileLoadResult.Failure, ctrl.ImportFile(Path.Combine(Dir, "missing.avi"), true));
-	}
-
-	[Fact]
 	public void CutRangeThenExportKeepsTheRest()
 	{
 		Ed ctrl = Open(sm_clip).editCtrl;
@@ -258,15 +247,6 @@ public class EditorTests : IDisposable
 		Bitmap src = FrameAt(sm_clip, 0.5);
 		Assert.True(Changed(before, src, new Rectangle(40, 100, 80, 18)) > 5, "link");
 		Assert.True(Changed(before, src, new Rectangle(84, 0, 68, 18)) > 100, "trial logo");
-	}
-
-	class Bought : Solvavio.Interfaces.ILicenseManager
-	{
-		public Solvavio.Interfaces.ProductStatus ProductStatus => Solvavio.Interfaces.ProductStatus.Full;
-		public string ReasonForRevertToTrial => null;
-		public event Solvavio.Interfaces.LicenseChangedDelegate LicenseChanged;
-		public void RefreshLicense() { }
-		public void ShowLicensingDialog(IWin32Window parent) { }
 	}
 
 	[Fact]

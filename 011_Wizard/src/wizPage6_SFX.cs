@@ -1124,8 +1124,8 @@ namespace Wizard
             }
 
             /// <summary>
-            /// Keeps the typed path only if the file exists; an empty, missing or invalid path
-            /// clears the replacement audio.
+            /// Keeps the typed path only if Replace is chosen and the file exists; otherwise the
+            /// replacement audio is cleared.
             /// </summary>
             public void SerializeAudio()
             {
@@ -1767,7 +1767,10 @@ namespace Wizard
                 NewSolvavioEditControl.Overlay ov = GetSubtitlesProperties();
                 if (ov != null)
                 {
-                    if ((this.Parent.Parent as SolvavioWizardBase).EditControl.AddOverlay(ov, true)) currentSubtitlesID = ov.id;
+                    if ((this.Parent.Parent as SolvavioWizardBase).EditControl.AddOverlay(ov, true))
+                    {
+                        currentSubtitlesID = ov.id;
+                    }
                     ctrl.PreviewOverlay(ov);
                     ResetSubtitlesList();
                     // The rebuilt list loses its selection, so the edited subtitle is selected
