@@ -216,12 +216,14 @@ public class WizardTests : IDisposable
 		Assert.Equal(2.0, m_wizard.EditControl.SourceFileDuration, 1);
 		m_wizard.Close();
 
-		string png = Path.Combine(Dir, "pic.png");
-		using (var bmp = new Bitmap(160, 120)) bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+		var pics = new[] { "pic1.png", "pic2.png", "pic3.png" }.Select(n => Path.Combine(Dir, n)).ToArray();
+		foreach (string png in pics)
+			using (var bmp = new Bitmap(160, 120)) bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
 		Launch();
-		ChooseFiles(png);
+		ChooseFiles(string.Join(" ", pics.Select(p => "\"" + Path.GetFileName(p) + "\""))); // several picked at once
 		Click("cmdP1Next2");
-		Assert.Equal(Tuple.Create(true, png, WizardMode.Expert, 3), Tuple.Create(m_wizard.SlideshowMode, ((string[])m_wizard.Variables["ImageList"]).Single(), m_wizard.Mode, m_wizard.CurrentPage));
+		Assert.Equal(Tuple.Create(true, WizardMode.Expert, 3), Tuple.Create(m_wizard.SlideshowMode, m_wizard.Mode, m_wizard.CurrentPage));
+		Assert.Equal(pics, ((string[])m_wizard.Variables["ImageList"]).OrderBy(p => p));
 		m_wizard.Close();
 
 		string bad = Path.Combine(Dir, "notavideo.avi");

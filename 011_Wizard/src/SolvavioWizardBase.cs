@@ -482,6 +482,7 @@ namespace Wizard
                                 dlg.Filter = Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition.StringTable["IDS_MEDIA_FILE_FILTER"];
                             }
 							dlg.FilterIndex = 1;
+							dlg.Multiselect = slideshow;
                             try
                             {
                                 dlg.InitialDirectory = Solvavio.Interfaces.Properties.Settings.Default.SourcePath;
