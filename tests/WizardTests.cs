@@ -207,6 +207,52 @@ public class WizardTests : IDisposable
 		Assert.True(Find<Control>("cmdP1Next").Visible && Find<Control>("cmdP1Next2").Visible);
 	}
 
+	/// <summary>Whether the control, drawn as it is shown, has a patch of the colour (a thumbnail's).</summary>
+	static bool Shows(Control c, Color color)
+	{
+		using (var bmp = new Bitmap(c.Width, c.Height))
+		{
+			c.DrawToBitmap(bmp, new Rectangle(Point.Empty, c.Size));
+			int n = 0;
+			for (int x = 0; x < bmp.Width; x++)
+				for (int y = 0; y < bmp.Height; y++)
+					if (bmp.GetPixel(x, y).ToArgb() == color.ToArgb()) n++;
+			return n > 1000;
+		}
+	}
+
+	/// <summary>The intro page lists the recent videos (a list of its own here) and, after a click on
+	/// its switch, the site's featured videos (VIDEO_SITE_DIR), each with its thumbnail.</summary>
+	[Fact]
+	public void IntroPageListsTheRecentAndTheFeaturedVideosWithTheirThumbnails()
+	{
+		string site = Path.Combine(Dir, "featured"), list = Path.Combine(Dir, "intro-mru.xml"), oldSite = Environment.GetEnvironmentVariable("VIDEO_SITE_DIR");
+		var oldMru = Solvavio.VideoFinder.VideoFinderManager.MRUVideoFinder;
+		if (Directory.Exists(site)) Directory.Delete(site, true);
+		File.Delete(list);
+		Func<Color, Bitmap> thumbnail = color => { var b = new Bitmap(40, 30); using (var g = Graphics.FromImage(b)) g.Clear(color); return b; };
+		Environment.SetEnvironmentVariable("VIDEO_SITE_DIR", site);
+		try
+		{
+			(Solvavio.VideoFinder.VideoFinderManager.MRUVideoFinder = new Solvavio.VideoFinder.MRUVideoFinder(list)).AddVideo(Clip, thumbnail(Color.Red));
+			new VideoSite.Site(site).Put(Clip, "Featured", "", thumbnail(Color.Blue));
+			Launch();
+			var videos = Find<UploadedVideoList>("lstVideos");
+			TestResources.Pump(700); // the featured videos are fetched on a thread of their own
+			Assert.True(videos.Visible && Shows(videos, Color.Red));
+			var change = (Rectangle)typeof(UploadedVideoList).GetField("m_mode_switch_rect", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(videos);
+			Cursor.Position = Point.Empty;
+			typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(videos, new object[] { new MouseEventArgs(MouseButtons.Left, 1, change.X + 2, change.Y + 2, 0) });
+			TestResources.Pump(100);
+			Assert.True(Shows(videos, Color.Blue));
+		}
+		finally
+		{
+			Environment.SetEnvironmentVariable("VIDEO_SITE_DIR", oldSite);
+			Solvavio.VideoFinder.VideoFinderManager.MRUVideoFinder = oldMru;
+		}
+	}
+
 	[Fact]
 	public void OpenAVideoGoesToModePicturesMakeASlideshowAndANonVideoShowsLoadFailed()
 	{
