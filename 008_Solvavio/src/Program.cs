@@ -31,9 +31,11 @@ namespace Solvavio
 			SplashScreen splash = new SplashScreen(Properties.Resources.splash);
 			Size size = Properties.Resources.splash.Size;
 			Rectangle screen = Screen.PrimaryScreen.WorkingArea;
-			splash.ShowNoActivate(new Rectangle(screen.X + (screen.Width - size.Width) / 2, screen.Y + (screen.Height - size.Height) / 2, size.Width, size.Height));
+			Rectangle bounds = new Rectangle(screen.X + (screen.Width - size.Width) / 2, screen.Y + (screen.Height - size.Height) / 2, size.Width, size.Height);
+			splash.ShowNoActivate(bounds);
 			if (!splash.Visible)
 			{
+				splash.Bounds = bounds;
 				splash.Show();
 			}
 
