@@ -640,7 +640,7 @@ public class WizardTests : IDisposable
 				{
 					answered.Add(f);
 					boxes.Add(string.Join("\n", (string[])typeof(StyledMessageBox).GetField("m_lines", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f)));
-					f.DialogResult = boxes.Last().Contains("stop the upload") ? DialogResult.OK : DialogResult.No;
+					f.DialogResult = boxes.Last().Contains("Do you want to stop") ? DialogResult.OK : DialogResult.No;
 				}
 				else if (f != null && f.Text == "Video site - upload")
 				{
@@ -675,6 +675,15 @@ public class WizardTests : IDisposable
 			Assert.Equal(new[] { "Do you want to stop the upload?", "The upload was cancelled." }, boxes.Skip(3));
 			Assert.Equal(2, Directory.GetFiles(site).Count(f => f.EndsWith(".avi")));
 			Assert.Single(mru.GetVideosForUser("", -1));
+
+			// After the uploads, Stop during an export stops the export.
+			((Radio)In(page, "rdoExportOnly")).Checked = true;
+			ChooseFiles(Path.Combine(Dir, "later.avi"));
+			TestResources.Click(In(page, "cmdStart"));
+			TestResources.Click(In(page, "cmdCancel"));
+			Assert.True(TestResources.Until(() => In(page, "cmdStart").Visible, 30));
+			Assert.Equal(new[] { "Do you want to stop the export?" }, boxes.Skip(5));
+			Assert.Equal("Cancelled", In(page, "lblStatus").Text);
 		}
 		finally
 		{

@@ -645,8 +645,8 @@ namespace Wizard
 
 			private void cmdCancel_Click(object sender, System.EventArgs e)
 			{
-				// A non-null service means an upload was started on this visit, so Cancel targets
-				// it. The field is never cleared, so later clicks keep reaching CancelUpload.
+				// A non-null service means an upload is under way, so Cancel targets it;
+				// ExportUploadFinished clears it, so a later export's Cancel stops the export.
 				if(service != null)
 				{
 					CancelUpload();
@@ -1051,6 +1051,7 @@ namespace Wizard
 
 				this.cmdCancel.Visible = false;
 				this.cmdStart.Visible = true;
+				service = null;
 				(this.Parent.Parent as SolvavioWizardBase).SetUIState(true);
 				this.lblStatus.Visible = false;
 				this.progressStatus.Visible = false;
