@@ -140,21 +140,24 @@ public class WizardTests : IDisposable
 	void Click(string name) => TestResources.Click(Find<Control>(name));
 	Control Page(int index) => m_wizard.Controls.OfType<WizardBase.IWizardPage>().Cast<Control>().ElementAt(index);
 
-	/// <summary>Answers the next StyledMessageBox with the given button and returns its text.</summary>
-	static Func<string> Answer(DialogResult answer)
+	/// <summary>Answers the next StyledMessageBox (or the next few, one after another) with the given
+	/// button and returns their texts.</summary>
+	static Func<string> Answer(DialogResult answer, int count = 1)
 	{
-		string text = null;
+		var texts = new List<string>();
+		Form last = null;
 		var timer = NewTimer(50);
 		timer.Tick += (s, e) =>
 		{
-			var box = Application.OpenForms.OfType<StyledMessageBox>().FirstOrDefault(f => f.Visible);
+			var box = Application.OpenForms.OfType<StyledMessageBox>().FirstOrDefault(f => f.Visible && f != last);
 			if (box == null || !timer.Enabled) return;
-			timer.Stop();
-			text = box.Text + ": " + string.Join("\n", (string[])typeof(StyledMessageBox).GetField("m_lines", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+			if (texts.Count + 1 == count) timer.Stop();
+			last = box;
+			texts.Add(box.Text + ": " + string.Join("\n", (string[])typeof(StyledMessageBox).GetField("m_lines", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box)));
 			box.DialogResult = answer;
 		};
 		timer.Start();
-		return () => text;
+		return () => texts.Count == 0 ? null : string.Join("\n", texts);
 	}
 
 	/// <summary>Types the files into Mono's open dialog when it shows, and presses Open.</summary>
@@ -599,6 +602,20 @@ public class WizardTests : IDisposable
 		var saved = Answer(DialogResult.OK);
 		TestResources.Click(In(page, "btnSave"));
 		Assert.StartsWith("Style saved", saved());
+
+		// Saved again under that name with a web address: "Replace?" OK replaces the saved style.
+		Click("btnStep3");
+		Click("btnBranding");
+		Sfx("txtURL").Text = "www.example.com";
+		TestResources.Click(Sfx("btnApply"));
+		Click("cmdNext");
+		Click("btnStep4");
+		Click("btnPreview");
+		In(page, "cmbCustomStyles").Text = name;
+		saved = Answer(DialogResult.OK, 2);
+		TestResources.Click(In(page, "btnSave"));
+		Assert.StartsWith("Replace style", saved());
+		Assert.Equal("www.example.com", m_wizard.StyleManager.GetTextPropertiesFromFriendlyName(name).URL);
 		m_wizard.Close();
 		OpenClip();
 		Assert.Contains(name, Find<ComboBox>("cmbStyle").Items.Cast<string>());

@@ -227,8 +227,8 @@ using Braderio.UIBase.ApplicationConfiguration;
 
                 if (l != null)
                 {
-                    // we've got a list, so add the style to it
-                    l.Styles.Add(friendlyName, friendlyName + ".xml");
+                    // we've got a list, so add the style to it (or replace it)
+                    l.Styles[friendlyName] = friendlyName + ".xml";
 
                     // and save it back
                     xs = new XmlSerializer(l.GetType());
