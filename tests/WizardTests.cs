@@ -712,7 +712,7 @@ public class WizardTests : IDisposable
 
 	/// <summary>Each page's text as the page hands it to OnScreenHelpManager.NotifyInfoText(page, "PAGE")
 	/// (under Mono InfoPanel.SetText fails on its engine-less WebBrowser, so the text is read from the
-	/// manager's table), the tooltips, and F1 on the wizard's buttons reaching the page's help.</summary>
+	/// manager's table), the tooltips, and the help file and page topic F1 hands to Help.ShowHelp.</summary>
 	[Fact]
 	public void HelpHasEachPagesTextTooltipsAndF1()
 	{
@@ -726,6 +726,11 @@ public class WizardTests : IDisposable
 		}
 		Assert.Equal("A few steps, with a ready-made style.", OnScreenHelpManager.LookupTooltip("wizPage2_Mode", "rbEasy"));
 		Assert.NotEmpty(OnScreenHelpManager.LookupTooltip("wizPage1_Intro", "picInfo"));
-		typeof(Control).GetMethod("OnKeyUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Find<Control>("cmdNext"), new object[] { new KeyEventArgs(Keys.F1) });
+		// F1 has the page's builder hand the help file and the page's topic to Help.ShowHelp, which
+		// under Mono shows nothing: the two are read where the builder takes them from.
+		var help = global::ApplicationConfiguration.ApplicationDefinition.UserInterface.HelpManager;
+		var builder = typeof(ControlBase).GetField("m_builder", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Page(m_wizard.CurrentPage));
+		Assert.Equal(Tuple.Create(true, "tubewiz.chm", "publish.htm"), Tuple.Create(help.HelpActive, help.HelpFile,
+			(string)typeof(Valtania.ResourceManager.ControlBuilder).GetField("m_help_page", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(builder)));
 	}
 }
