@@ -152,21 +152,24 @@ public class WizardTests : IDisposable
 	void Click(string name) => TestResources.Click(Find<Control>(name));
 	Control Page(int index) => m_wizard.Controls.OfType<WizardBase.IWizardPage>().Cast<Control>().ElementAt(index);
 
-	/// <summary>Answers the next StyledMessageBox with the given button and returns its text.</summary>
-	static Func<string> Answer(DialogResult answer)
+	/// <summary>Answers the next StyledMessageBox (or the next few, one after another) with the given
+	/// button and returns their texts.</summary>
+	static Func<string> Answer(DialogResult answer, int count = 1)
 	{
-		string text = null;
+		var texts = new List<string>();
+		Form last = null;
 		var timer = NewTimer(50);
 		timer.Tick += (s, e) =>
 		{
-			var box = Application.OpenForms.OfType<StyledMessageBox>().FirstOrDefault(f => f.Visible);
+			var box = Application.OpenForms.OfType<StyledMessageBox>().FirstOrDefault(f => f.Visible && f != last);
 			if (box == null || !timer.Enabled) return;
-			timer.Stop();
-			text = box.Text + ": " + string.Join("\n", (string[])typeof(StyledMessageBox).GetField("m_lines", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+			if (texts.Count + 1 == count) timer.Stop();
+			last = box;
+			texts.Add(box.Text + ": " + string.Join("\n", (string[])typeof(StyledMessageBox).GetField("m_lines", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box)));
 			box.DialogResult = answer;
 		};
 		timer.Start();
-		return () => text;
+		return () => texts.Count == 0 ? null : string.Join("\n", texts);
 	}
 
 	/// <summary>Types the files into Mono's open dialog when it shows, and presses Open.</summary>
@@ -219,6 +222,52 @@ public class WizardTests : IDisposable
 		Assert.True(Find<Control>("cmdP1Next").Visible && Find<Control>("cmdP1Next2").Visible);
 	}
 
+	/// <summary>Whether the control, drawn as it is shown, has a patch of the colour (a thumbnail's).</summary>
+	static bool Shows(Control c, Color color)
+	{
+		using (var bmp = new Bitmap(c.Width, c.Height))
+		{
+			c.DrawToBitmap(bmp, new Rectangle(Point.Empty, c.Size));
+			int n = 0;
+			for (int x = 0; x < bmp.Width; x++)
+				for (int y = 0; y < bmp.Height; y++)
+					if (bmp.GetPixel(x, y).ToArgb() == color.ToArgb()) n++;
+			return n > 1000;
+		}
+	}
+
+	/// <summary>The intro page lists the recent videos (a list of its own here) and, after a click on
+	/// its switch, the site's featured videos (VIDEO_SITE_DIR), each with its thumbnail.</summary>
+	[Fact]
+	public void IntroPageListsTheRecentAndTheFeaturedVideosWithTheirThumbnails()
+	{
+		string site = Path.Combine(Dir, "featured"), list = Path.Combine(Dir, "intro-mru.xml"), oldSite = Environment.GetEnvironmentVariable("VIDEO_SITE_DIR");
+		var oldMru = Solvavio.VideoFinder.VideoFinderManager.MRUVideoFinder;
+		if (Directory.Exists(site)) Directory.Delete(site, true);
+		File.Delete(list);
+		Func<Color, Bitmap> thumbnail = color => { var b = new Bitmap(40, 30); using (var g = Graphics.FromImage(b)) g.Clear(color); return b; };
+		Environment.SetEnvironmentVariable("VIDEO_SITE_DIR", site);
+		try
+		{
+			(Solvavio.VideoFinder.VideoFinderManager.MRUVideoFinder = new Solvavio.VideoFinder.MRUVideoFinder(list)).AddVideo(Clip, thumbnail(Color.Red));
+			new VideoSite.Site(site).Put(Clip, "Featured", "", thumbnail(Color.Blue));
+			Launch();
+			var videos = Find<UploadedVideoList>("lstVideos");
+			TestResources.Pump(700); // the featured videos are fetched on a thread of their own
+			Assert.True(videos.Visible && Shows(videos, Color.Red));
+			var change = (Rectangle)typeof(UploadedVideoList).GetField("m_mode_switch_rect", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(videos);
+			Cursor.Position = Point.Empty;
+			typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(videos, new object[] { new MouseEventArgs(MouseButtons.Left, 1, change.X + 2, change.Y + 2, 0) });
+			TestResources.Pump(100);
+			Assert.True(Shows(videos, Color.Blue));
+		}
+		finally
+		{
+			Environment.SetEnvironmentVariable("VIDEO_SITE_DIR", oldSite);
+			Solvavio.VideoFinder.VideoFinderManager.MRUVideoFinder = oldMru;
+		}
+	}
+
 	[Fact]
 	public void OpenAVideoGoesToModePicturesMakeASlideshowAndANonVideoShowsLoadFailed()
 	{
@@ -228,12 +277,14 @@ public class WizardTests : IDisposable
 		Assert.Equal(2.0, m_wizard.EditControl.SourceFileDuration, 1);
 		m_wizard.Close();
 
-		string png = Path.Combine(Dir, "pic.png");
-		using (var bmp = new Bitmap(160, 120)) bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+		var pics = new[] { "pic1.png", "pic2.png", "pic3.png" }.Select(n => Path.Combine(Dir, n)).ToArray();
+		foreach (string png in pics)
+			using (var bmp = new Bitmap(160, 120)) bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
 		Launch();
-		ChooseFiles(png);
+		ChooseFiles(string.Join(" ", pics.Select(p => "\"" + Path.GetFileName(p) + "\""))); // several picked at once
 		Click("cmdP1Next2");
-		Assert.Equal(Tuple.Create(true, png, WizardMode.Expert, 3), Tuple.Create(m_wizard.SlideshowMode, ((string[])m_wizard.Variables["ImageList"]).Single(), m_wizard.Mode, m_wizard.CurrentPage));
+		Assert.Equal(Tuple.Create(true, WizardMode.Expert, 3), Tuple.Create(m_wizard.SlideshowMode, m_wizard.Mode, m_wizard.CurrentPage));
+		Assert.Equal(pics, ((string[])m_wizard.Variables["ImageList"]).OrderBy(p => p));
 		m_wizard.Close();
 
 		string bad = Path.Combine(Dir, "notavideo.avi");
@@ -564,6 +615,20 @@ public class WizardTests : IDisposable
 		var saved = Answer(DialogResult.OK);
 		TestResources.Click(In(page, "btnSave"));
 		Assert.StartsWith("Style saved", saved());
+
+		// Saved again under that name with a web address: "Replace?" OK replaces the saved style.
+		Click("btnStep3");
+		Click("btnBranding");
+		Sfx("txtURL").Text = "www.example.com";
+		TestResources.Click(Sfx("btnApply"));
+		Click("cmdNext");
+		Click("btnStep4");
+		Click("btnPreview");
+		In(page, "cmbCustomStyles").Text = name;
+		saved = Answer(DialogResult.OK, 2);
+		TestResources.Click(In(page, "btnSave"));
+		Assert.StartsWith("Replace style", saved());
+		Assert.Equal("www.example.com", m_wizard.StyleManager.GetTextPropertiesFromFriendlyName(name).URL);
 		m_wizard.Close();
 		OpenClip();
 		Assert.Contains(name, Find<ComboBox>("cmbStyle").Items.Cast<string>());
@@ -605,7 +670,7 @@ public class WizardTests : IDisposable
 				{
 					answered.Add(f);
 					boxes.Add(string.Join("\n", (string[])typeof(StyledMessageBox).GetField("m_lines", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f)));
-					f.DialogResult = boxes.Last().Contains("stop the upload") ? DialogResult.OK : DialogResult.No;
+					f.DialogResult = boxes.Last().Contains("Do you want to stop") ? DialogResult.OK : DialogResult.No;
 				}
 				else if (f != null && f.Text == "Video site - upload")
 				{
@@ -640,6 +705,15 @@ public class WizardTests : IDisposable
 			Assert.Equal(new[] { "Do you want to stop the upload?", "The upload was cancelled." }, boxes.Skip(3));
 			Assert.Equal(2, Directory.GetFiles(site).Count(f => f.EndsWith(".avi")));
 			Assert.Single(mru.GetVideosForUser("", -1));
+
+			// After the uploads, Stop during an export stops the export.
+			((Radio)In(page, "rdoExportOnly")).Checked = true;
+			ChooseFiles(Path.Combine(Dir, "later.avi"));
+			TestResources.Click(In(page, "cmdStart"));
+			TestResources.Click(In(page, "cmdCancel"));
+			Assert.True(TestResources.Until(() => In(page, "cmdStart").Visible, 30));
+			Assert.Equal(new[] { "Do you want to stop the export?" }, boxes.Skip(5));
+			Assert.Equal("Cancelled", In(page, "lblStatus").Text);
 		}
 		finally
 		{
@@ -651,7 +725,7 @@ public class WizardTests : IDisposable
 
 	/// <summary>Each page's text as the page hands it to OnScreenHelpManager.NotifyInfoText(page, "PAGE")
 	/// (under Mono InfoPanel.SetText fails on its engine-less WebBrowser, so the text is read from the
-	/// manager's table), the tooltips, and F1 on the wizard's buttons reaching the page's help.</summary>
+	/// manager's table), the tooltips, and the help file and page topic F1 hands to Help.ShowHelp.</summary>
 	[Fact]
 	public void HelpHasEachPagesTextTooltipsAndF1()
 	{
@@ -665,6 +739,11 @@ public class WizardTests : IDisposable
 		}
 		Assert.Equal("A few steps, with a ready-made style.", OnScreenHelpManager.LookupTooltip("wizPage2_Mode", "rbEasy"));
 		Assert.NotEmpty(OnScreenHelpManager.LookupTooltip("wizPage1_Intro", "picInfo"));
-		typeof(Control).GetMethod("OnKeyUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Find<Control>("cmdNext"), new object[] { new KeyEventArgs(Keys.F1) });
+		// F1 has the page's builder hand the help file and the page's topic to Help.ShowHelp, which
+		// under Mono shows nothing: the two are read where the builder takes them from.
+		var help = global::ApplicationConfiguration.ApplicationDefinition.UserInterface.HelpManager;
+		var builder = typeof(ControlBase).GetField("m_builder", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Page(m_wizard.CurrentPage));
+		Assert.Equal(Tuple.Create(true, "tubewiz.chm", "publish.htm"), Tuple.Create(help.HelpActive, help.HelpFile,
+			(string)typeof(Valtania.ResourceManager.ControlBuilder).GetField("m_help_page", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(builder)));
 	}
 }
