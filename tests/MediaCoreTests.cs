@@ -125,6 +125,7 @@ public class MediaCoreTests : IClassFixture<MediaCoreTests.Clips>
                 player.Pause();
                 Thread.Sleep(200);
                 double held = player.Position;
+                player.CurrentVideoFrameDataUpdated = false;
                 player.RequestNewFrame();
                 Thread.Sleep(300);
                 Assert.Equal(held, player.Position);

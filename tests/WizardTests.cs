@@ -236,8 +236,8 @@ public class WizardTests : IDisposable
 		}
 	}
 
-	/// <summary>The intro page lists the recent videos (a list of its own here) and, after a click on
-	/// its switch, the site's featured videos (VIDEO_SITE_DIR), each with its thumbnail.</summary>
+	/// <summary>The intro page lists the recent videos (a list of its own here) with their thumbnails
+	/// and, after a click on its switch, the site's featured videos (VIDEO_SITE_DIR).</summary>
 	[Fact]
 	public void IntroPageListsTheRecentAndTheFeaturedVideosWithTheirThumbnails()
 	{
@@ -250,16 +250,16 @@ public class WizardTests : IDisposable
 		try
 		{
 			(Solvavio.VideoFinder.VideoFinderManager.MRUVideoFinder = new Solvavio.VideoFinder.MRUVideoFinder(list)).AddVideo(Clip, thumbnail(Color.Red));
-			new VideoSite.Site(site).Put(Clip, "Featured", "", thumbnail(Color.Blue));
+			new VideoSite.Site(site).Put(Clip, "Featured", "", null);
 			Launch();
 			var videos = Find<UploadedVideoList>("lstVideos");
 			TestResources.Pump(700); // the featured videos are fetched on a thread of their own
-			Assert.True(videos.Visible && Shows(videos, Color.Red));
+			Assert.True(videos.Visible && Shows(videos, Color.Red) && !Shows(videos, Color.Silver));
 			var change = (Rectangle)typeof(UploadedVideoList).GetField("m_mode_switch_rect", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(videos);
 			Cursor.Position = Point.Empty;
 			typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(videos, new object[] { new MouseEventArgs(MouseButtons.Left, 1, change.X + 2, change.Y + 2, 0) });
 			TestResources.Pump(100);
-			Assert.True(Shows(videos, Color.Blue));
+			Assert.True(Shows(videos, Color.Silver) && !Shows(videos, Color.Red)); // the site keeps no thumbnail: its empty box
 		}
 		finally
 		{
