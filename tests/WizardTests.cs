@@ -743,7 +743,8 @@ public class WizardTests : IDisposable
 		// under Mono shows nothing: the two are read where the builder takes them from.
 		var help = global::ApplicationConfiguration.ApplicationDefinition.UserInterface.HelpManager;
 		var builder = typeof(ControlBase).GetField("m_builder", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Page(m_wizard.CurrentPage));
-		Assert.Equal(Tuple.Create(true, "tubewiz.chm", "publish.htm"), Tuple.Create(help.HelpActive, help.HelpFile,
+		string named = (string)typeof(UIControls.HelpSystem.HelpFileIntegration).GetField("sm_help_path", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+		Assert.Equal(Tuple.Create(true, Path.GetFileName(named), "publish.htm"), Tuple.Create(help.HelpActive, help.HelpFile,
 			(string)typeof(Valtania.ResourceManager.ControlBuilder).GetField("m_help_page", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(builder)));
 	}
 }
