@@ -60,21 +60,20 @@ public class EditorTests : IDisposable
 	static bool Black(Color c) => c.R < 40 && c.G < 40 && c.B < 40;
 	static int Bright(Color c) => c.R + c.G + c.B;
 
-	// a shown form with a playable editor, the file (if any) opened
+	// a shown form with a playable editor, the file (if any) opened while the editor is hidden, as the wizard does
 	SolvavioPlayableEditor Open(string file)
 	{
 		m_form = new Form { ClientSize = new Size(400, 380) };
-		var player = new SolvavioPlayableEditor { Dock = DockStyle.Fill };
+		var player = new SolvavioPlayableEditor { Dock = DockStyle.Fill, Visible = false };
 		m_form.Controls.Add(player);
 		m_form.Show();
 		Application.DoEvents();
+		int frames = 0;
+		player.editCtrl.OnFrameChanged += t => frames++;
 		if (file != null)
-		{
-			int frames = 0;
-			player.editCtrl.OnFrameChanged += t => frames++;
 			Assert.Equal(Ed.FileLoadResult.Success, player.editCtrl.ImportFile(file, true));
-			Assert.True(TestResources.Until(() => frames > 0, 10), "no first frame");
-		}
+		player.Visible = true;
+		Assert.True(file == null || TestResources.Until(() => frames > 0, 10), "no first frame");
 		return player;
 	}
 
@@ -161,6 +160,46 @@ public class EditorTests : IDisposable
 		typeof(SolvavioTimelineView).GetMethod("OnMouseDown", Own).Invoke(view, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 160, 10, 0) });
 		Assert.Equal(2.4, ctrl.CurrentTime, 1);
 		Assert.True(TestResources.Until(() => Blue(Shown(ctrl).GetPixel(20, 100)), 5), "frame after the timeline click");
+	}
+
+	[Fact]
+	public void PlayGoesOnAfterACut()
+	{
+		var player = Open(sm_clip);
+		Ed ctrl = player.editCtrl;
+		Assert.True(ctrl.Timeline.CutRange(1.0, 2.0));
+		ctrl.CurrentTime = 0.5;
+		TestResources.Pump(500);
+		TestResources.Click(Child(player, "cmdPlayPause"));
+		Assert.True(TestResources.Until(() => Blue(Shown(ctrl).GetPixel(20, 100)), 5), "no frame after the cut: " + ctrl.CurrentTime);
+		Assert.True(TestResources.Until(() => ctrl.CurrentTime > 1.5, 5), "stopped after the cut: " + ctrl.CurrentTime);
+	}
+
+	[Fact]
+	public void PlayStopsOnTheLastFrameOrGoesOnIntoTheCreditsUntilTheirEnd()
+	{
+		var player = Open(sm_clip);
+		Ed ctrl = player.editCtrl;
+		var play = (UIControls.StyledControls.PlaybackButton)Child(player, "cmdPlayPause");
+		ctrl.CurrentTime = 2.0;
+		TestResources.Pump(500);
+		TestResources.Click(play);
+		Assert.True(TestResources.Until(() => !ctrl.IsPlaying, 5), "still playing at the end: " + ctrl.CurrentTime);
+		Assert.True(Blue(Shown(ctrl).GetPixel(20, 100)), "last frame");
+		Assert.True(TestResources.Until(() => play.Mode == UIControls.StyledControls.PlaybackButton.ButtonType.BUTTON_TYPE_PAUSED, 2), "the button is not Play");
+		TestResources.Click(play);
+		Assert.True(ctrl.IsPlaying, "one press does not play");
+		Assert.True(TestResources.Until(() => Red(Shown(ctrl).GetPixel(20, 100)), 5), "not played again from the start");
+		ctrl.Pause();
+
+		double end = ctrl.Timeline.TotalDuration;
+		Assert.True(ctrl.AddOverlay(Text("END", end, end + 1, Ed.OverlaySubType.Credits, Ed.Vertical.Center, Color.Transparent), true));
+		ctrl.CurrentTime = 2.5;
+		TestResources.Pump(500);
+		TestResources.Click(play);
+		Assert.True(TestResources.Until(() => ctrl.CurrentTime > end + 0.3, 5), "not into the credits: " + ctrl.CurrentTime);
+		Assert.True(TestResources.Until(() => !ctrl.IsPlaying, 5), "still playing after the credits");
+		Assert.Equal(end + 1, ctrl.CurrentTime, 1);
 	}
 
 	[Fact]
@@ -364,6 +403,19 @@ public class EditorTests : IDisposable
 		File.Delete(tone);
 		var report = (Ed.ExportErrorReport)Export(ctrl, Path.Combine(Dir, "gone.mkv"));
 		Assert.Contains(ApplicationConfiguration.ApplicationDefinition.StringTable["IDS_ERROR_EXPORT_AUDIO_GONE"], report.Exception.Message);
+	}
+
+	[Fact]
+	public void AReplacementSoundShorterThanTheVideoLeavesTheRestOfTheVideoWhole()
+	{
+		string clip = Path.Combine(Dir, "long.avi"), tone = Path.Combine(Dir, "short.wav");
+		FFmpeg("-f lavfi -i testsrc=size=160x120:rate=25:duration=7 -f lavfi -i sine=frequency=440:duration=7 -c:v mpeg4 -c:a pcm_s16le " + clip);
+		FFmpeg("-f lavfi -i sine=frequency=1000:duration=1 " + tone);
+		Ed ctrl = Open(clip).editCtrl;
+		ctrl.ReplacementAudioFile = tone;
+		string file = Exported(ctrl, "short-sound.mkv");
+		Assert.Equal("175", Probe("stream=nb_read_frames -count_frames -select_streams v", file));
+		Assert.Equal(7.0, Duration(file), 1);
 	}
 
 	[Fact]

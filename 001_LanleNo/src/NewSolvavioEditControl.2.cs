@@ -364,7 +364,7 @@ namespace LanleNo
                                     agrabber.RequestNextAudioFrame();
 								else grabber.RequestNextAudioFrame();
                             }
-                            else if (videoGrabberPaused && mwfm.BufferedVideoFrameCount < 50)
+                            else if (videoGrabberPaused && (mwfm.BufferedVideoFrameCount < 50 || mwfm.AudioCompleted))
                             {
                                 videoGrabberPaused = false;
                                 grabber.RequestNextVideoFrame();

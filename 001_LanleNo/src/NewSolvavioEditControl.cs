@@ -625,7 +625,6 @@ namespace LanleNo
                             try
                             {
                                 m_preview = MediaPlayer.GetPreviewImage(FilePath);
-                                m_preview.RotateFlip(RotateFlipType.Rotate180FlipX);
                             }
                             catch(Exception)
                             {

@@ -548,7 +548,7 @@ namespace MediaCore
 
                     if (val.Length > 3)
                     {
-                        val = val.Remove(val.Length - 3);
+                        val = val.Remove(val.Length - 2);
                         val += " }";
                     }
 

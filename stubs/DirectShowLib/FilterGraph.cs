@@ -327,11 +327,16 @@ namespace DirectShowLib
                     int n = buf == null ? 0 : FFmpeg.ReadFull(r.Proc.StandardOutput.BaseStream, buf);
                     if (buf != null && (n == 0 || r.Video && n < size)) break;
                     // A one-shot grabber's sample is handed over before Run returns (finally below).
-                    if (r.Grab == null || !r.Grab.OneShot) r.Primed.Set();
-                    // Paused, the first sample goes out at once (preroll) and no other until the graph
-                    // runs or seeks; running on the clock, a sample waits for its time;
-                    // running without one, it waits until the other streams have passed its time
-                    // (audio goes first at the same time).
+                    if (r.Grab == null || !r.Grab.OneShot)
+                    {
+                        r.Primed.Set();
+                        // Paused, the first sample (preroll) goes out a frame's time later, after the call
+                        // that started or sought the stream has returned, as a decoder's would.
+                        if (first && m_state == State.Paused) Thread.Sleep((int)(step * 1000));
+                    }
+                    // Paused, no other sample goes out until the graph runs or seeks; running on the
+                    // clock, a sample waits for its time; running without one, it waits until the other
+                    // streams have passed its time (audio goes first at the same time).
                     r.Next = t;
                     while (r.Gen == m_gen && (m_state == State.Paused && !first || m_state == State.Running && (m_useClock
                         ? Now < Due(t) : m_runners.Exists(x => x.Next < t - 1e-9 || r.Video && !x.Video && x.Next < t + 1e-9))))
