@@ -194,7 +194,7 @@ public class EditorTests : IDisposable
 
 		double end = ctrl.Timeline.TotalDuration;
 		Assert.True(ctrl.AddOverlay(Text("END", end, end + 1, Ed.OverlaySubType.Credits, Ed.Vertical.Center, Color.Transparent), true));
-		ctrl.CurrentTime = 2.5;
+		ctrl.CurrentTime = end - ctrl.SecondsPerFrame; // from the last video frame
 		TestResources.Pump(500);
 		TestResources.Click(play);
 		Assert.True(TestResources.Until(() => ctrl.CurrentTime > end + 0.3, 5), "not into the credits: " + ctrl.CurrentTime);
@@ -253,6 +253,7 @@ public class EditorTests : IDisposable
 		// a caption over another caption's time is refused (the wizard's clash message); the caption itself may change
 		Assert.False(ctrl.AddOverlay(Text("CLASH", 2.9, 3.5, Ed.OverlaySubType.Caption, Ed.Vertical.Bottom, Color.Black), true));
 		Assert.True(ctrl.AddOverlay(first, true));
+		Assert.True(ctrl.Timeline.CutRange(0.5, 1.0));
 		double end = ctrl.Timeline.TotalDuration;
 		Assert.True(ctrl.AddOverlay(Text("END", end, end + 1, Ed.OverlaySubType.Credits, Ed.Vertical.Center, Color.Transparent), true));
 		Assert.Equal(5.0, ctrl.Timeline.TotalDuration, 1);
