@@ -172,7 +172,7 @@ public class WizardTests : IDisposable
 		return () => texts.Count == 0 ? null : string.Join("\n", texts);
 	}
 
-	/// <summary>Types the files into Mono's open dialog when it shows, and presses Open.</summary>
+	/// <summary>Types the files into Mono's open dialog when it shows, and presses Open (null: Cancel).</summary>
 	static List<string> ChooseFiles(string names)
 	{
 		var offered = new List<string>();
@@ -187,7 +187,7 @@ public class WizardTests : IDisposable
 			var name = dialog.Controls.OfType<ComboBox>().Where(c => c.GetType() == typeof(ComboBox)).OrderBy(c => Math.Abs(c.Top - label.Top)).First();
 			foreach (var c in dialog.Controls.OfType<ComboBox>()) offered.AddRange(c.Items.Cast<object>().Select(o => o.ToString()));
 			name.Text = names;
-			dialog.Controls.OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
+			dialog.Controls.OfType<Button>().First(b => names == null ? b.Text == "Cancel" : b.Text == "Open" || b.Text == "Save").PerformClick();
 		};
 		timer.Start();
 		return offered;
@@ -295,6 +295,20 @@ public class WizardTests : IDisposable
 		Click("cmdP1Next");
 		Assert.Contains("The video could not be loaded.", message());
 		Assert.True(m_wizard.CurrentPage == 0 && Page(0).Visible);
+	}
+
+	/// <summary>Open a video, Cancel, then Next: the next page, no error box.</summary>
+	[Fact]
+	public void OpenAVideoCancelledThenNextGoesToTheNextPage()
+	{
+		Launch();
+		ChooseFiles(null);
+		Click("cmdP1Next");
+		Assert.True(m_wizard.CurrentPage == 0 && Page(0).Visible);
+		var error = Answer(DialogResult.OK);
+		Click("cmdNext");
+		Assert.Null(error());
+		Assert.True(m_wizard.CurrentPage == 1 && Page(1).Visible);
 	}
 
 	[Fact]

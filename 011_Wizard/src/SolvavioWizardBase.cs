@@ -412,6 +412,8 @@ namespace Wizard
 						}
 						SetBusyControlVisibility(false);
 					}
+					//The load's CancelFlag is for the Next path, which is not taken here:
+					Variables.Remove("CancelFlag");
 				}
 			}
 
