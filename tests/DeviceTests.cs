@@ -37,6 +37,22 @@ public class DeviceTests
     }
 
     [Fact]
+    public void PropertySetStoredInAnotherKeepsItsWrappedValues()
+    {
+        var inner = new SSPropertySet();
+        inner.SetStringProperty("Cam", "gate;north");
+        inner.SetIntegerProperty("Zoom", 3);
+        var set = new SSPropertySet();
+        set.SetStringProperty("View", inner.AsString);
+
+        var back = (SSPropertySet)SerializeHelper.DeSerializeObject(SerializeHelper.SerializeObject(set), typeof(SSPropertySet));
+        var view = new SSPropertySet(back.GetStringProperty("View"));
+
+        Assert.Equal("gate;north", view.GetStringProperty("Cam"));
+        Assert.Equal(3, view.GetIntegerProperty("Zoom"));
+    }
+
+    [Fact]
     public void FrameSizeMapsBackToResolutionForBothStandards()
     {
         foreach (VideoStandard s in Enum.GetValues(typeof(VideoStandard)))

@@ -226,7 +226,7 @@ namespace MIVEVIA.Core
 				else if ( c == '<' && i + 2 < ca.Length && ca[i+1] == ':' && ca[i+2] == '<' )
 				{
 					// PUSH
-					nDepth++;
+					if ( nDepth++ != 0 ) propValue.Append( "<:<" );
 					i += 2;
 				}
 				else if ( bName )
@@ -245,6 +245,7 @@ namespace MIVEVIA.Core
 						propValue	= new System.Text.StringBuilder();
 						if ( i + 3 < ca.Length && ca[i+3] == ';' ) i++;
 					}
+					else propValue.Append( ">:>" );
 					i += 2;
 				}
 				else if ( ( nDepth == 0 && c == ';' ) || i == ca.Length -1 )
