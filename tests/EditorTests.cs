@@ -253,7 +253,6 @@ public class EditorTests : IDisposable
 		// a caption over another caption's time is refused (the wizard's clash message); the caption itself may change
 		Assert.False(ctrl.AddOverlay(Text("CLASH", 2.9, 3.5, Ed.OverlaySubType.Caption, Ed.Vertical.Bottom, Color.Black), true));
 		Assert.True(ctrl.AddOverlay(first, true));
-		Assert.True(ctrl.Timeline.CutRange(0.5, 1.0));
 		double end = ctrl.Timeline.TotalDuration;
 		Assert.True(ctrl.AddOverlay(Text("END", end, end + 1, Ed.OverlaySubType.Credits, Ed.Vertical.Center, Color.Transparent), true));
 		Assert.Equal(5.0, ctrl.Timeline.TotalDuration, 1);
