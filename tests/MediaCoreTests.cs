@@ -81,6 +81,16 @@ public class MediaCoreTests : IClassFixture<MediaCoreTests.Clips>
         Assert.Equal(1, vfi.AudioChannels);
         Assert.Equal("160.avi", vfi.File);
         Assert.StartsWith("MJPG {", vfi.VideoGUID);
+
+        // An M4S2 clip's frame rate is measured from the spacing of its frames as the player opens it.
+        string m4s2 = Path.Combine(c.Dir, "m4s2.avi");
+        TestResources.Run("ffmpeg", "-v error -f lavfi -i testsrc=size=160x120:rate=10:duration=2 -c:v mpeg4 -vtag M4S2 " + m4s2);
+        using (var form = new Form())
+        {
+            var player = new MediaPlayer(m4s2, form.Handle, false);
+            try { Assert.InRange(player.FrameRate, 9.95, 10.05); }
+            finally { player.Release(); }
+        }
     }
 
     [Fact]

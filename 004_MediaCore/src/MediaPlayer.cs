@@ -789,10 +789,8 @@ namespace MediaCore
                         if (m_cachedTimePerFrame <= 0)
                         {
                             // The time per frame is the average spacing of the grabbed frames; a
-                            // 1-second span over 25 frames gives 0.04 s. Note that the first
-                            // frame's time is included in the count, so the result is slightly
-                            // lower than the true spacing.
-                            m_cachedTimePerFrame = (last_offset - first_rec) / (double)scanFrameCount;
+                            // 1-second span over 26 frames (25 gaps) gives 0.04 s.
+                            m_cachedTimePerFrame = (last_offset - first_rec) / (double)(scanFrameCount - 1);
                         }
 
                         m_cachedFrameRate = 1.0 / m_cachedTimePerFrame;
