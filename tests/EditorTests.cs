@@ -187,6 +187,13 @@ public class EditorTests : IDisposable
 		Assert.True(TestResources.Until(() => !ctrl.IsPlaying, 5), "still playing at the end: " + ctrl.CurrentTime);
 		Assert.True(Blue(Shown(ctrl).GetPixel(20, 100)), "last frame");
 		Assert.True(TestResources.Until(() => play.Mode == UIControls.StyledControls.PlaybackButton.ButtonType.BUTTON_TYPE_PAUSED, 2), "the button is not Play");
+		// a seek once play has reached the end holds the frame asked for, and Play plays on from there
+		ctrl.Pause(); // as the slider seeks
+		ctrl.CurrentTime = 1.2;
+		TestResources.Pump(1000);
+		Assert.Equal(1.2, ctrl.CurrentTime, 2);
+		TestResources.Click(play);
+		Assert.True(TestResources.Until(() => !ctrl.IsPlaying && ctrl.CurrentTime > 2.9 && play.Mode == UIControls.StyledControls.PlaybackButton.ButtonType.BUTTON_TYPE_PAUSED, 5), "not played on to the end: " + ctrl.CurrentTime);
 		TestResources.Click(play);
 		Assert.True(ctrl.IsPlaying, "one press does not play");
 		Assert.True(TestResources.Until(() => Red(Shown(ctrl).GetPixel(20, 100)), 5), "not played again from the start");
