@@ -230,7 +230,7 @@ public class WizardTests : IDisposable
 			c.DrawToBitmap(bmp, new Rectangle(Point.Empty, c.Size));
 			int n = 0;
 			for (int x = 0; x < bmp.Width; x++)
-				for (int y = 0; y < bmp.Height; y++)
+				for (int y = 50; y < bmp.Height - 23; y++) // between the scroll buttons
 					if (bmp.GetPixel(x, y).ToArgb() == color.ToArgb()) n++;
 			return n > 1000;
 		}
@@ -249,12 +249,18 @@ public class WizardTests : IDisposable
 		Environment.SetEnvironmentVariable("VIDEO_SITE_DIR", site);
 		try
 		{
-			(Solvavio.VideoFinder.VideoFinderManager.MRUVideoFinder = new Solvavio.VideoFinder.MRUVideoFinder(list)).AddVideo(Clip, thumbnail(Color.Red));
+			Solvavio.VideoFinder.VideoFinderManager.MRUVideoFinder = new Solvavio.VideoFinder.MRUVideoFinder(list);
+			foreach (string path in new[] { "a.avi", "b.avi", Clip })
+				Solvavio.VideoFinder.VideoFinderManager.MRUVideoFinder.AddVideo(path, thumbnail(Color.Red));
 			new VideoSite.Site(site).Put(Clip, "Featured", "", null);
 			Launch();
 			var videos = Find<UploadedVideoList>("lstVideos");
 			TestResources.Pump(700); // the featured videos are fetched on a thread of their own
 			Assert.True(videos.Visible && Shows(videos, Color.Red) && !Shows(videos, Color.Silver));
+			// The third video's title (its entry less the 4 px gap) ends above the down button.
+			var shown = (List<Rectangle>)typeof(UploadedVideoList).GetField("m_hit_rects", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(videos);
+			var down = (Rectangle)typeof(UploadedVideoList).GetField("m_scroll_down_ht_rect", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(videos);
+			Assert.True(shown.Count == 3 && shown[2].Top + shown[1].Top - shown[0].Top - 4 <= down.Top);
 			var change = (Rectangle)typeof(UploadedVideoList).GetField("m_mode_switch_rect", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(videos);
 			Cursor.Position = Point.Empty;
 			typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(videos, new object[] { new MouseEventArgs(MouseButtons.Left, 1, change.X + 2, change.Y + 2, 0) });
@@ -369,6 +375,20 @@ public class WizardTests : IDisposable
 		Assert.True(TestResources.Until(() => Find<Control>("btnStabilize").Text == "Stabilize", 30));
 		Assert.Equal("Ready", Find<Control>("lblStabStatus").Text);
 		Assert.True(ed.StabilizationLimits.Count > 0);
+	}
+
+	/// <summary>Start again with the Trim panel open: the intro's Back and Next, and Next goes on.</summary>
+	[Fact]
+	public void StartAgainFromAnOpenPanelGivesTheIntroBackAndNext()
+	{
+		OpenExpert();
+		Click("btnTrim");
+		var restart = Answer(DialogResult.OK);
+		Click("btnStep0");
+		Assert.Contains("Going back to the start", restart());
+		Assert.Equal(Tuple.Create(0, true, "Back", "Next"), Tuple.Create(m_wizard.CurrentPage, m_wizard.ButtonsAreInWizardMode, Find<Control>("cmdBack").Text, Find<Control>("cmdNext").Text));
+		Click("cmdNext");
+		Assert.True(m_wizard.CurrentPage == 1 && Page(1).Visible);
 	}
 
 	string Mode => m_wizard.Mode == WizardMode.Easy ? "Easy" : "Expert";

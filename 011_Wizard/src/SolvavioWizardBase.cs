@@ -714,6 +714,8 @@ namespace Wizard
 
                 if (res == DialogResult.OK)
                 {
+                    if (!ButtonsAreInWizardMode)
+                        cmdBack_Click(sender, e); // closes the open panel as its Cancel does
                     NewSolvavioEditControl0.Visible = false;
                     SetExplicitPage(0, false);
                 }
