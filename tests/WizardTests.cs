@@ -473,6 +473,13 @@ public class WizardTests : IDisposable
 		TestResources.Click(In(props, "btnApply"));
 	}
 
+	/// <summary>Apply's preview: it plays and then stops.</summary>
+	void Previewed()
+	{
+		Assert.True(TestResources.Until(() => m_wizard.EditControl.IsPlaying, 2), "no preview");
+		Assert.True(TestResources.Until(() => !m_wizard.EditControl.IsPlaying, 15), "the preview goes on");
+	}
+
 	string[] Rows(string list)
 	{
 		var items = Find<NewOverlayList>(list).ListView.ListItems;
@@ -511,6 +518,7 @@ public class WizardTests : IDisposable
 		Click("btnTitles");
 		Find<Radio>("rbTitlesFreeze").Checked = true;
 		Apply("titleProperties", "First");
+		Previewed();
 		Select("titleList", -1);
 		Apply("titleProperties", "Second");
 		Assert.Equal(new[] { "First", "Second" }, Texts(T));
@@ -540,6 +548,7 @@ public class WizardTests : IDisposable
 		Click("btnCredits");
 		Find<Radio>("rbCreditsCut").Checked = true;
 		Apply("creditsProperties", "The end");
+		Previewed();
 		Assert.Equal(new[] { "The end" }, Texts(Ed.OverlaySubType.EndCredit));
 		Assert.Equal(Ed.TransitionType.Cut, ed.EndTransition.type);
 		Click("cmdNext");
@@ -577,12 +586,14 @@ public class WizardTests : IDisposable
 		Click("btnSubtitles");
 		ed.CurrentTime = 1.0;
 		Apply("subtitlesProperties", "Typed");
+		Previewed(); // and stands at the subtitle's start again, where Save re-applies it
 		ChooseFiles(subs);
 		TestResources.Click(Sfx("btnLoad"));
 		Click("cmdNext");
 		var sub = ed.Overlays.Values.Where(o => o.subType == Ed.OverlaySubType.Subtitle).ToList();
 		Assert.Equal(new[] { "Loaded one", "Loaded two", "Typed" }, sub.Select(o => o.text.text).OrderBy(t => t));
 		Assert.Equal(Color.Red.ToArgb(), sub.First(o => o.text.text == "Loaded two").text.textColor.ToArgb());
+		Assert.Equal(1.0, sub.First(o => o.text.text == "Typed").appearances[0].startState.timeIndex, 2);
 
 		Click("btnDFace");
 		Assert.True(Sfx("lblDFaceNoExport").Visible); // a trial does not export face blur

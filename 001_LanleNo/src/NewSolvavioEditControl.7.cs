@@ -132,7 +132,9 @@ namespace LanleNo
 		}
 
 		/// <summary>
-		/// Plays an overlay's span from its start and pauses at its end.
+		/// Plays an overlay's span from its start and pauses at its end, back at its start. It
+		/// starts after the current message, so that a list's selection handler that seeks to the
+		/// item's start within the same call does not stop it.
 		/// </summary>
 		public void PreviewOverlay(Overlay o)
 		{
@@ -147,13 +149,17 @@ namespace LanleNo
 				first += shift;
 				last += shift;
 			}
-			Pause();
-			CurrentTime = first;
-			m_dPreviewPlaybackEnd = Math.Min(last, Timeline.TotalDuration);
-			Play(false);
-			m_status = MediaPlayer.MediaStatus.Preview;
-			if (MediaStatusChanged != null)
-				MediaStatusChanged(MediaPlayer.MediaStatus.Preview);
+			BeginInvoke(new MethodInvoker(delegate
+			{
+				Pause();
+				CurrentTime = first;
+				m_dPreviewPlaybackEnd = Math.Min(last, Timeline.TotalDuration);
+				m_dPreviewPlaybackStart = first;
+				Play(false);
+				m_status = MediaPlayer.MediaStatus.Preview;
+				if (MediaStatusChanged != null)
+					MediaStatusChanged(MediaPlayer.MediaStatus.Preview);
+			}));
 		}
 
 		/// <summary>
