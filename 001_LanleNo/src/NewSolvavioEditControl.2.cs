@@ -126,7 +126,7 @@ namespace LanleNo
                 {
                     try
                     {
-                        if (ReplacementAudioFile != null)
+                        if (ReplacementAudioFile != null && prov != null)
                         {
                             audio_props = MediaPlayer.GetAudioProperties(ReplacementAudioFile);
                         }
@@ -160,6 +160,11 @@ namespace LanleNo
                     if (audio_props != null && audio_props.nChannels > 2)
                     {
                         throw new Exception(UIBase.ApplicationConfiguration.ApplicationDefinition.StringTable["IDS_ERROR_EXPORT_AUDIO_SURROUND"]);
+                    }
+
+                    if (filePath == FilePath)
+                    {
+                        throw new Exception(UIBase.ApplicationConfiguration.ApplicationDefinition.StringTable["IDS_ERROR_EXPORT_WRITER"]);
                     }
 
                     // allow overwrite
