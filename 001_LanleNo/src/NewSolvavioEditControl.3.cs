@@ -352,7 +352,6 @@ namespace LanleNo
         /// </summary>
         private void MouseDownBlur(object sender, MouseEventArgs e)
         {
-            this.IsBlurVisible = false;
             if (!this.Enabled || this.CurrentControlMode != NewSolvavioEditControl.ControlMode.DFace || this.m_bPlaying)
             {
                 return;
@@ -365,6 +364,7 @@ namespace LanleNo
             {
                 return;
             }
+            this.IsBlurVisible = false;
             this.Capture = true;
             int num = 0;
             // recalibrate point for top left corner = (0, 0), so that we work in "target space"
@@ -778,6 +778,7 @@ namespace LanleNo
                             SelectedObfuscation = -1;
 
                             this.m_bDragSizing = (this.m_bDragMoving = (this.m_bDragCreating = false));
+                            this.IsBlurVisible = true;
                             this.ForceReCompose();
                             return;
                         }
@@ -916,6 +917,13 @@ namespace LanleNo
                 }
             }
             catch { }
+            finally
+            {
+                if (bitmap != null)
+                {
+                    bitmap.Dispose();
+                }
+            }
         }
     }
 }
