@@ -1064,10 +1064,10 @@ namespace LanleNo
 			/// <param name="r">Whether the overlay is "rolling" or "rotating"</param>
 			public Appearance(AppearanceState start, AppearanceState end, int zLayer, bool r)
 			{
-				// Both states are cloned, so start and end must be non-null. Because the copy
-				// constructor passes through here, copying an Appearance with null states throws.
-				startState = (AppearanceState)start.Clone();
-				endState = (AppearanceState)end.Clone();
+				// Both states are cloned when present; a null state stays null, so copying an
+				// Appearance with null states keeps them null.
+				startState = start != null ? (AppearanceState)start.Clone() : null;
+				endState = end != null ? (AppearanceState)end.Clone() : null;
 				z = zLayer;
 				rolling = r;
 			}
