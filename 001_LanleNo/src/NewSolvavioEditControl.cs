@@ -207,6 +207,8 @@ namespace LanleNo
                         }
                         g.DrawImage(outBmp, new Rectangle(drawPoint, drawSize));
                     }
+                    g.Dispose();
+                    outBmp.Dispose();
                     outBmp = tgtBmp;
                 }
 
