@@ -37,14 +37,13 @@ namespace LanleNo
                 if (axWindowsMediaPlayer1 != null)
                 {
                     // WMP play states 0 and 1 are Undefined and Stopped, so reaching either
-                    // (including the stop issued by the File setter) resets the buttons and clears
-                    // the file so the logo is painted again.
+                    // (including the stop issued by the File setter) resets the buttons and
+                    // repaints, keeping the loaded file so it can still be played.
                     if (e.newState <= 1)
                     {
                         playbackCtrl.ForcePaused();
-                        // Assigning File runs its setter, which stops playback again and calls
-                        // Refresh.
-                        File = "";
+                        // The file is kept, since the File setter's own stop also lands here.
+                        Refresh();
                     }
                 }
             }
