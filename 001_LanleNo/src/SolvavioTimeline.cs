@@ -316,7 +316,7 @@ namespace LanleNo
                     if (end < range.Value)
                     {
                         // Calculate offset now and quit
-                        return offset + (end - range.Key);
+                        return offset + Math.Max(0.0, end - range.Key);
                     }
                     offset += length;
                 }
@@ -592,8 +592,8 @@ namespace LanleNo
                 {
                     // Example: a 196-pixel area for 98 s gives 2 px/s, so range 10→30 becomes x =
                     // r.Left + 20 with a width of 40.
-                    int left = (int)Math.Round(range.Key * pixelsPerSecond);
-                    int right = (int)Math.Round(range.Value * pixelsPerSecond);
+                    int left = (int)Math.Round((range.Key - originalStart) * pixelsPerSecond);
+                    int right = (int)Math.Round((range.Value - originalStart) * pixelsPerSecond);
 
                     Rectangle drawRect = new Rectangle(r.Left + left, r.Top, right - left, r.Height);
 
