@@ -48,6 +48,7 @@ namespace LanleNo
             this.SetStyle(ControlStyles.UserPaint, true);
             this.SetStyle(ControlStyles.AllPaintingInWmPaint, true);
             this.SetStyle(ControlStyles.OptimizedDoubleBuffer, true);
+            this.SetStyle(ControlStyles.ResizeRedraw, true);
         }
 
         /// <summary>
@@ -61,10 +62,11 @@ namespace LanleNo
             if (ctrl != null && ctrl.Timeline != null)
             {
                 // If the cache doesn't exist, create it
-                if (cachedBackground == null)
+                if (cachedBackground == null || cachedBackground.Width != this.Width || cachedBackground.Height != this.Height)
                 {
-                    // The cache is sized to the control when it is created. It is rebuilt only
-                    // after ctrl_OnTimelineReset or SolvavioTimeline_OnLengthChanged set it to null.
+                    // The cache is sized to the control when it is created. It is rebuilt after
+                    // ctrl_OnTimelineReset or SolvavioTimeline_OnLengthChanged set it to null, or
+                    // when the control's size no longer matches it.
                     cachedBackground = new Bitmap(this.Width, this.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
                     // Draw into the cached bitmap
@@ -96,6 +98,12 @@ namespace LanleNo
             }
             set
             {
+                if (ctrl != null)
+                {
+                    ctrl.OnTimelineReset -= new EventHandler(ctrl_OnTimelineReset);
+                    ctrl.OnFrameChanged -= new NewSolvavioEditControl.DoubleValueCallback(ctrl_OnFrameChanged);
+                }
+                SolvavioTimeline.OnLengthChanged -= new NewSolvavioEditControl.DoubleValueCallback(SolvavioTimeline_OnLengthChanged);
                 ctrl = value;
                 // OnLengthChanged is static, so this handler runs when any SolvavioTimeline instance
                 // updates, not only ctrl.Timeline.
