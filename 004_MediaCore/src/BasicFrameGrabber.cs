@@ -278,9 +278,9 @@ namespace MediaCore
 					buffer = new byte[realSize];
 
 					int imageSize = (int)(m_originalFrameWidth * m_originalFrameHeight) * 3;
-					// Rows are copied only when the sample is larger than the unpadded image;
-					// otherwise the returned buffer keeps its zeroed bytes.
-					if (BufferLen > imageSize)
+					// Rows are copied only when the sample is at least as large as the unpadded
+					// image; otherwise the returned buffer keeps its zeroed bytes.
+					if (BufferLen >= imageSize)
 					{
 						int offset = 0;
 						long ptr = pBuffer.ToInt64();
