@@ -705,7 +705,7 @@ namespace MediaCore
                 m_bIsInterlaced = false;
                 m_dPixelAspectRatio = 1;
 
-                m_vfi = GetFileProperties(filename);
+                m_vfi = GetFileProperties(filename) ?? new VideoFileInfo();
 
                 if (m_vfi != null)
                     m_audioProps = m_vfi.AudioProperties;
@@ -827,7 +827,8 @@ namespace MediaCore
                 // player keeps its inverse, so a DV value of 64/45 becomes 45/64, about 0.703.
                 m_dPixelAspectRatio = 1 / m_vfi.PixelAspectRatio;
                 m_bIsInterlaced = m_vfi.Interlaced;
-                m_cachedDuration = m_vfi.Duration;
+                if (m_cachedDuration <= 0)
+                    m_cachedDuration = m_vfi.Duration;
 
                 // The display width is the stored width divided by the inverted ratio and rounded
                 // to the nearest multiple of four, with remainders of two or more rounding up. For
@@ -1463,8 +1464,8 @@ namespace MediaCore
                         {
                             // When padded, each decoded row is copied to the start of a wider
                             // destination row, and any extra bytes the decoder adds after a source
-                            // row are skipped. This works only if the source buffer is larger than
-                            // the unpadded frame; otherwise nothing is copied and the previous
+                            // row are skipped. This works only if the source buffer is at least as
+                            // large as the unpadded frame; otherwise nothing is copied and the previous
                             // contents stay.
                             if (m_bPadding && (m_originalFrameWidth != m_cachedFrameWidth || m_originalFrameHeight != m_cachedFrameHeight))
                             {
@@ -1478,7 +1479,7 @@ namespace MediaCore
                                     buffer = new byte[size];
                                 }
                                 int originalSize = (int)(m_originalFrameWidth * m_originalFrameHeight) * 3;
-                                if (BufferLen > originalSize)
+                                if (BufferLen >= originalSize)
                                 {
                                     // strip out unwanted padding
                                     int sourceOffset = 0;
@@ -1648,6 +1649,8 @@ namespace MediaCore
                         if (amt.formatPtr != IntPtr.Zero)
                         {
                             VideoInfoHeader vih = (VideoInfoHeader)Marshal.PtrToStructure(amt.formatPtr, typeof(VideoInfoHeader));
+                            if (amt.formatType == FormatType.VideoInfo2 || amt.formatType == FormatType.Mpeg2Video)
+                                vih.BmiHeader = ((VideoInfoHeader2)Marshal.PtrToStructure(amt.formatPtr, typeof(VideoInfoHeader2))).BmiHeader;
                             int buffSize = 0;
                             IntPtr picture = IntPtr.Zero;
                             double dur;
