@@ -1190,6 +1190,7 @@ namespace MediaCore
 					ipinComp = DsFindPin.ByDirection(compressor, PinDirection.Input, 0);
 					// Connect output of source filter to input of extra filter
 					hr = m_FilterGraph.ConnectDirect(ipin, ipinComp, null);
+					DsError.ThrowExceptionForHR(hr);
 
 					opCompin = DsFindPin.ByDirection(compressor, PinDirection.Output, 0);
 					muxIn = DsFindPin.ByDirection(muxer, PinDirection.Input, 0);
@@ -1237,6 +1238,7 @@ namespace MediaCore
 							
 							// Connect capture to ACM WRapper Input
 							hr = m_FilterGraph.ConnectDirect(iapin, acmIpin, null);
+							DsError.ThrowExceptionForHR(hr);
 
 							// Force the ACM wrapper output to 44100 Hz sampling to fit the MP3 encoder
 							IAMStreamConfig iamAud = (IAMStreamConfig)acmOpPin;
@@ -1256,6 +1258,7 @@ namespace MediaCore
 							// The output format is set before the wrapper output is connected to
 							// the encoder, so that connection is made at 44100 Hz.
 							hr = iamAud.SetFormat(mAud);
+							DsError.ThrowExceptionForHR(hr);
 
 							// Connect the ACM Wrapper OutpuT->MP3 Audio Encoder Input
 							hr = m_FilterGraph.ConnectDirect(acmOpPin, ipinComp, null);
@@ -1886,6 +1889,7 @@ namespace MediaCore
 							if (m_data.Length > size)
 							{
 								Trace.WriteLine("Buffer size too small: " + m_id, MediaWriter.TraceDescription);
+								mre.Reset();
 								return 0;
 							}
 
