@@ -591,6 +591,11 @@ namespace MediaCore
                         client.Close();
                         client = null;
                     }
+                    if (msgClient != null)
+                    {
+                        msgClient.Close();
+                        msgClient = null;
+                    }
                 }
                 catch (Exception ex)
                 {
