@@ -203,6 +203,8 @@ namespace MediaCore
                 {   //create graph
                     // The graph is rebuilt each time playback starts. ConfigureGSSF needs cb to
                     // exist first, because it registers cb as the sample callback.
+                    if (playing == true)
+                        StopPlayback();
                     gssf = (IBaseFilter)new MediaCore.GenericSampleSourceFilter();
                     cb = new StreamPlayer.RealTimeCompressedFrameProvider("Video");
                     ConfigureGSSF(gssf, m_mediaType);
