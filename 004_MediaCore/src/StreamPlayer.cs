@@ -226,6 +226,11 @@ namespace MediaCore
 			{
 				m_bClosing = true;
 
+				// Stopped before the notify window and owner are cleared, so the graph is no
+				// longer running while the video window is detached.
+				if (m_objMediaControl != null)
+					m_objMediaControl.Stop();
+
 				lock(this)
 				{
 					if (m_rot != null)
@@ -233,11 +238,6 @@ namespace MediaCore
 						m_rot.Dispose();
 						m_rot = null;
 					}
-
-					// Stopped before the notify window and owner are cleared, so the graph is no
-					// longer running while the video window is detached.
-					if (m_objMediaControl != null)
-						m_objMediaControl.Stop();
 
 					if (m_objMediaEventEx != null)
 						m_objMediaEventEx.SetNotifyWindow(IntPtr.Zero, 0, IntPtr.Zero);
@@ -592,6 +592,7 @@ namespace MediaCore
 									if (m_data.Length > lengthOfBuffer)
 									{   
 										System.Diagnostics.Trace.WriteLine("Buffer size too small"+m_id);
+										mre.Reset();
 										return 0;
 									}
 									Marshal.Copy(m_data, 0, ptrToBuffer, m_data.Length);
