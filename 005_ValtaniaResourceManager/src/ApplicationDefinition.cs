@@ -74,16 +74,16 @@ namespace Valtania.ResourceManager
 
 		#region IDisposable Members
 		/// <summary>
-		/// Each manager is disposed unconditionally, so Dispose expects both resource and feature
-		/// initialisation to have run.
+		/// Each manager is disposed only if it was created, so Dispose does not expect both
+		/// resource and feature initialisation to have run.
 		/// </summary>
 		public void Dispose()
 		{
-			m_resources.Dispose();
-			m_string_table.Dispose();
-			m_features.Dispose();
-			m_ui.Dispose();
-			m_menus.Dispose();
+			if(m_resources != null) m_resources.Dispose();
+			if(m_string_table != null) m_string_table.Dispose();
+			if(m_features != null) m_features.Dispose();
+			if(m_ui != null) m_ui.Dispose();
+			if(m_menus != null) m_menus.Dispose();
 		}
 		#endregion
 
