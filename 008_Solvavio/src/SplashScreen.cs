@@ -65,8 +65,8 @@ namespace Solvavio
         {
             RECT r;
             GetWindowRect(Handle, out r);
-            int width = r.right - r.left;
-            int height = r.bottom - r.top;
+            int width = Math.Min(r.right - r.left, splashImage.Width);
+            int height = Math.Min(r.bottom - r.top, splashImage.Height);
             
             IntPtr desktophDC = GetWindowDC(GetDesktopWindow());
 
