@@ -140,9 +140,9 @@ namespace UIControls.HelpSystem
                     }
                     CustomTooltipManager.NotifyTooltipWindowClosed(m_parent);
                 } else {
-                    // Places the tooltip below the cursor, twice the hotspot height down, so it
+                    // Places the tooltip below the cursor, one cursor height down, so it
                     // does not sit under the pointer.
-                    pt.Offset(1, Cursor.HotSpot.Y*2);
+                    pt.Offset(1, Cursor.Size.Height);
                     Location = pt;
                 }
             }
