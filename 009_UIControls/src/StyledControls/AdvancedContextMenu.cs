@@ -40,8 +40,10 @@ namespace UIControls.StyledControls
 
                 // AddStrip slices the image into square icons whose side equals the strip's
                 // height. ImageIndex values refer to those slices.
+                var stripImage = ApplicationDefinition.Resources.GetResourceImage(menu.ImageList).Clone() as Image;
+                imageList.ImageSize = new Size(stripImage.Height, stripImage.Height);
                 imageList.Images.AddStrip(
-                    ApplicationDefinition.Resources.GetResourceImage(menu.ImageList).Clone() as Image
+                    stripImage
                 );
 
                 this.ImageList = imageList;
