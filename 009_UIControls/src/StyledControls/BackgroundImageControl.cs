@@ -54,7 +54,9 @@ namespace UIControls.StyledControls
 				PaintBackground(grph);
 			}
 			// Each rebuild replaces the previous bitmap as the background image.
+			Image old_btm = this.BackgroundImage;
 			this.BackgroundImage = tmpbtm;
+			if (old_btm != null) old_btm.Dispose();
 		}
 
 		protected virtual void DrawBackground(Graphics g)
@@ -192,9 +194,8 @@ namespace UIControls.StyledControls
 		public string MainImageFile
 		{			
 			get {return m_main_image;	}
-			// Unlike the cap setters this only invalidates, so the cached background bitmap is not
-			// rebuilt until a resize or back colour change.
-			set { m_main_image = value; m_main_img = null; this.Invalidate(true);}
+			// Like the cap setters this rebuilds the cached background bitmap.
+			set { m_main_image = value; m_main_img = null; ForceRepaint();}
 		}
 
 		private Image LeftImage
