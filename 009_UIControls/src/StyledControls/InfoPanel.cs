@@ -23,7 +23,7 @@ namespace UIControls.StyledControls
             MainImageFile = "Images.InfoPanel.main.bmp";
 
             LoadPreformedBody();
-            // A blank document is loaded so that Document exists when SetText is first called.
+            // A blank document is loaded so that Document is available for SetText once it has loaded.
             wbInfo.Navigate( "about:blank" );
             wbInfo.Navigating += new WebBrowserNavigatingEventHandler( wbInfo_Navigating );
             // Navigation is turned on after the handler is attached, so every link click passes
@@ -74,6 +74,7 @@ namespace UIControls.StyledControls
             string app_name = ( asm.GetCustomAttributes( typeof( AssemblyTitleAttribute ), false )[0] as AssemblyTitleAttribute ).Title;
             string base_dir = Path.Combine( System.Environment.GetFolderPath( Environment.SpecialFolder.CommonApplicationData ), company_name );
             string filename = Path.Combine( base_dir, "infopanel_background.jpg" );
+            Directory.CreateDirectory( base_dir );
 
             // The embedded background is written to disk under CommonApplicationData\<company>, so
             // the HTML can reference it by file path.
@@ -99,6 +100,11 @@ namespace UIControls.StyledControls
                 s = s.Replace( "_BODY_TEXT_", txt );
 
                 // The browser document is rewritten in full on every call.
+                if ( wbInfo.Document == null )
+                {
+                    wbInfo.DocumentText = s;
+                    return;
+                }
                 wbInfo.Document.OpenNew( true );
                 wbInfo.Document.Write( s );
             }
