@@ -296,7 +296,7 @@ namespace UIControls.StyledControls
                     int r = row_bottom + hdr.Width - m_right_margin;
                     ListStyle this_style = ls;
                     // The selection style overrides any per-cell or whole-row style.
-                    if (list_index == m_selected_index) {
+                    if (list_index >= 0 && list_index == m_selected_index) {
                         this_style = m_selection_style;
                     } else {
                         if (item.Styles.ContainsKey(col)) {
@@ -321,7 +321,7 @@ namespace UIControls.StyledControls
                         }
                     }
                     float item_r = l + item_h.Width > r ? r : l + item_h.Width;
-                    if (list_index == m_selected_index) {
+                    if (list_index >= 0 && list_index == m_selected_index) {
                         g.FillRectangle(Brushes.Orange, new RectangleF(l, top, Width, item_h.Height));
                     }
                     g.DrawString(item_text, this_style.Font, new SolidBrush(this_style.Color), new RectangleF(l, top, Width, item_h.Height));
@@ -379,7 +379,7 @@ namespace UIControls.StyledControls
             if (m_scroll_bar != null) {
                 bool up = m_first_item_index > 0;
                 // Down stays enabled while any item lies beyond the rows drawn.
-                bool down = m_first_item_index + m_rows_in_view < m_list_items.Count;
+                bool down = m_first_item_index + m_rows_in_view < m_list_items.Count - 1;
                 m_scroll_bar.SetScrollEnabler(up, down);
             }
         }
@@ -416,7 +416,7 @@ namespace UIControls.StyledControls
             // m_rows_in_view is only ever set to 0 or more, so this early return never fires.
             if (m_rows_in_view == -1) return;
             int last_index = m_first_item_index + m_rows_in_view;
-            if (last_index < m_list_items.Count) {
+            if (last_index < m_list_items.Count - 1) {
                 m_first_item_index++;
                 Invalidate(true);
             }
