@@ -255,8 +255,8 @@ namespace UIControls.StyledControls
                     Brush b = new SolidBrush(i == m_tab_index ? sm_active_tab_color : sm_inactive_tab_color);
 
                     g.DrawString(txt, sm_title_font, b, x, sm_title_top);
-                    // Rectangles are added only for visible pages, so a hit index equals the page
-                    // index only while every earlier page is visible.
+                    // Hidden pages get an empty rectangle, so a hit index always equals the page
+                    // index.
                     m_tab_rects.Add(new Rectangle(x, sm_title_top, (int)Math.Ceiling(sz.Width), (int)Math.Ceiling(sz.Height)));
                     x += (int)Math.Ceiling(sz.Width);
                     if (draw_divider)
@@ -270,6 +270,8 @@ namespace UIControls.StyledControls
                     }
 
                 }
+                else
+                    m_tab_rects.Add(Rectangle.Empty);
             }
         }
 
