@@ -40,7 +40,7 @@ namespace UIControls.StyledControls
 
             // Kept so the previous bitmap can be disposed once it has been replaced.
             Image old_bg = this.BackgroundImage;
-            if (this.Parent.BackgroundImage == null) {
+            if (this.Parent.BackgroundImage == null || this.Width <= 0 || this.Height <= 0) {
                 this.BackgroundImage = null;
             }
             else {
