@@ -79,7 +79,11 @@ namespace UIControls
 
         private void CacheBackground()
         {
-            // Each rebuild creates a new bitmap without disposing the previous one.
+            // Each rebuild disposes the previous bitmap and creates a new one.
+            if (m_bg != null)
+            {
+                m_bg.Dispose();
+            }
             m_bg = new Bitmap(this.Width, this.Height);
 
             using (Graphics g = Graphics.FromImage(m_bg))
