@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Schema;
@@ -79,8 +80,8 @@ namespace UIControls
 				// The element passed in is the parent, so its TextProperties child is read;
 				// missing required children throw rather than defaulting.
 				elem = elem["TextProperties"];
-				BackColor = Color.FromName(elem["BackColor"].ChildNodes[0].Value);
-				TextColor = Color.FromName(elem["TextColor"].ChildNodes[0].Value);
+				BackColor = ParseColor(elem["BackColor"].ChildNodes[0].Value);
+				TextColor = ParseColor(elem["TextColor"].ChildNodes[0].Value);
 				Style = (FontStyle)Enum.Parse(typeof(FontStyle), elem["Style"].ChildNodes[0].Value);
 				// The size read back here is always 1 point, because no size is stored in the XML;
 				// callers must rescale before drawing.
@@ -127,21 +128,32 @@ namespace UIControls
 			/// </summary>
 			public void ReadXml(XmlReader reader)
 			{
+				reader.ReadStartElement();
 				Animation = reader.ReadElementString("Animation");
-				BackColor = Color.FromName(reader.ReadElementString("BackColor"));
-				TextColor = Color.FromName(reader.ReadElementString("TextColor"));
+				BackColor = ParseColor(reader.ReadElementString("BackColor"));
+				TextColor = ParseColor(reader.ReadElementString("TextColor"));
 				// No size is written, so every font read back is 10 points regardless of what was
 				// saved.
 				Font  = new Font(reader.ReadElementString("Font"), 10f);
 				Style = (FontStyle)Enum.Parse(typeof(FontStyle), reader.ReadElementString("Style"));
 				Outline = bool.Parse(reader.ReadElementString("Outline"));
+				reader.ReadEndElement();
+			}
+
+			private static Color ParseColor(string s)
+			{
+				Color c = Color.FromName(s);
+				int argb;
+				if (!c.IsKnownColor && int.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out argb))
+					c = Color.FromArgb(argb);
+				return c;
 			}
 
 			public void WriteXml(XmlWriter writer)
 			{
 				writer.WriteElementString("Animation", Animation);
-				// Color.Name round-trips through Color.FromName only for named colours; an unnamed
-				// colour is written as hex and reads back as a colour that is not the same.
+				// Color.Name is a name for named colours; an unnamed colour is written as hex, which
+				// ParseColor reads back as the same ARGB value.
 				writer.WriteElementString("BackColor", BackColor.Name);
 				writer.WriteElementString("TextColor", TextColor.Name);
 				writer.WriteElementString("Font", Font.Name);
