@@ -212,10 +212,9 @@ namespace UIControls
                         this.m_bHasChanged = true;
                         pictureBox1.BackgroundImage = Image.FromFile(dialog.FileName);
                         // Loading a new image resets the scale to 100%. The ImageScale setter
-                        // clears the change flag, but line 677's setting still stands, because the
-                        // setter's clear runs first and the flag stays false only if nothing later
-                        // sets it.
+                        // clears the change flag, so the flag is set again after it.
                         this.ImageScale = 1;
+                        this.m_bHasChanged = true;
 
                         // Only the bare file name is kept as the image source. The folder and
                         // extension are dropped.
