@@ -216,9 +216,8 @@ namespace UIControls
 
             int top = 4;
 
-            // Featured text uses the MRU font and brush on purpose, since the styles are keyed to
-            // the other mode.
-            g.DrawString(fv_string, mru_font, mru_brush, left, top);
+            // Featured text uses its own font and brush, which are keyed to the other mode.
+            g.DrawString(fv_string, fv_font, fv_brush, left, top);
             if (m_mode == Mode.MRU)
             {
                 // In MRU mode the featured label becomes the click target that switches modes.
@@ -237,7 +236,7 @@ namespace UIControls
 
             left += internal_space;
 
-            g.DrawString(mru_string, fv_font, fv_brush, left, top);
+            g.DrawString(mru_string, mru_font, mru_brush, left, top);
             if (m_mode == Mode.FeaturedVideos)
             {
                 m_mode_switch_rect = new Rectangle(left, top, (int)mru_size.Width, (int)mru_size.Height);
