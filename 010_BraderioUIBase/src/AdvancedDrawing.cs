@@ -314,7 +314,7 @@ namespace Braderio.UIBase
 
             Image old_image = this.BackgroundImage;
 
-            if (this.Parent.BackgroundImage == null)
+            if (this.Parent.BackgroundImage == null || this.Width <= 0 || this.Height <= 0)
             {
                 this.BackgroundImage = null;
             }
