@@ -319,6 +319,7 @@ namespace Braderio.UIBase
 		//---------------------------------------------------------------------
 		private void ButtonControl_SizeChanged(object sender, EventArgs e)
 		{
+			m_default_image = m_clicked_image = null;
 			Refresh();
 		}
 
