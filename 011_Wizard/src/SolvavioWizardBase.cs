@@ -633,14 +633,27 @@ namespace Wizard
                         
                         NewSolvavioEditControl.FileLoadResult res =
                             NewSolvavioEditControl0.editCtrl.ImportImages((String[])Variables["ImageList"]);
+                        if (res == NewSolvavioEditControl.FileLoadResult.Failure)
+                        {
+                            Variables["CancelFlag"] = true;
+                            NewSolvavioEditControl0.Visible = false;
+                            SetBusyControlVisibility(false);
+                            return false;
+                        }
                         
                         (this.Parent as SolvavioWizardBase).Mode = WizardMode.Expert;
                         SetBusyControlVisibility(false);
                         return true;
                     }
 				}
-				catch
+				catch(Exception exc)
 				{
+					SetBusyControlVisibility(false);
+					ExplicitlyEnableBackButton(true);
+					ExplicitlyEnableNextButton(true);
+					StyledMessageBox.Show(this.Parent, exc.Message,
+						ApplicationConfiguration.ApplicationDefinition.StringTable["IDS_ERROR_TITLE"],
+						MessageBoxButtons.OK, MessageBoxIcon.Error);
 
 				}
 				return false;
@@ -1159,7 +1172,10 @@ namespace Wizard
                                         // Pop the page we came from off the stack and
                                         // show it again
                                         int restore = (int)m_page_history.Pop();
-                                        m_vars["LastPage"] = m_page_history.Peek();
+                                        if (m_page_history.Count > 0)
+                                            m_vars["LastPage"] = m_page_history.Peek();
+                                        else if (m_vars.Contains("LastPage"))
+                                            m_vars.Remove("LastPage");
 										(m_pages[restore] as Control).Visible = true;
 
                                         return; //Don't show a new page
@@ -1507,8 +1523,14 @@ namespace Wizard
 			public void RunToPage(int page_num)
 			{
 				int next = -1;
+				int steps = 0;
 				while(next != page_num)
 				{
+					if(steps++ > m_pages.Count)
+					{
+						ShowCurrentPage(m_page_idx, false, false);
+						return;
+					}
 					Application.DoEvents();
 					
 					m_vars["LastPage"] = m_page_idx;
@@ -1520,6 +1542,12 @@ namespace Wizard
 					if(next != page_num)
 					{
 						ProcessPageNoShow(next);
+						if(m_page_idx != next)
+						{
+							m_page_history.Pop();
+							ShowCurrentPage(m_page_idx, false, false);
+							return;
+						}
 					}
 				}
 				ShowCurrentPage(next, true, true);
