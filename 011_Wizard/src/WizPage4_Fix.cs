@@ -297,9 +297,8 @@ protected StyledGroupBox		InvisibleGroupBox2			{ get { return ControlByName("Inv
 					m_bSlideshowMode = true;
 				}
  
-				// m_backupRotation holds the rotation read by the last DeSerializeRotate, or no
-				// rotation if it has not run yet.
-				ResetBorderButtons(m_backupRotation);
+				// The buttons follow the rotation currently set on the edit control.
+				ResetBorderButtons(ctrl.OrientationFix);
 			}
 			catch
 			{
@@ -793,6 +792,7 @@ protected StyledGroupBox		InvisibleGroupBox2			{ get { return ControlByName("Inv
 			if (this.btnStabilize.Text == ApplicationDefinition.StringTable["IDS_STABILIZE_BUTTON"])
 			{
 				SetActiveHintControls(this.lblStabStep4, null);
+				m_bHasChanged = true;
 				this.lblStabStatus.Text = ApplicationDefinition.StringTable["IDS_STABILIZING"];
 			
 				stabilizeWorker = new System.ComponentModel.BackgroundWorker();
