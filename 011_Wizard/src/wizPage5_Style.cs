@@ -748,9 +748,17 @@ namespace Wizard
 
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    m_bBuildFailed = true;
+                    StyledMessageBox.Show(Parent as IWin32Window
+                        , ex.Message
+                        , Label0.Text
+                        , MessageBoxButtons.OK
+                        , MessageBoxIcon.Error);
+                }
                 // A null result means nothing to apply. In easy mode ApplyTitleEdits then deletes
-                // the title being edited.
+                // the title being edited, unless building the overlay failed.
                 return null;
             }
 
@@ -777,6 +785,7 @@ namespace Wizard
 
             private void ApplyTitleEdits(bool preview)
             {
+                m_bBuildFailed = false;
                 Overlay new_overlay = GetTitleProperties();
                 if (new_overlay != null)
                 {
@@ -815,7 +824,7 @@ namespace Wizard
                 else
                 {
                     // Delete previous edited overlay
-                    if (((Parent.Parent as SolvavioWizardBase).Mode == WizardMode.Easy) && (currentTitleID >= 0))
+                    if (!m_bBuildFailed && ((Parent.Parent as SolvavioWizardBase).Mode == WizardMode.Easy) && (currentTitleID >= 0))
                     {
                         ctrl.DeleteOverlay(currentTitleID, true);
                     }
@@ -1342,7 +1351,15 @@ namespace Wizard
 
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    m_bBuildFailed = true;
+                    StyledMessageBox.Show(Parent as IWin32Window
+                        , ex.Message
+                        , Label2.Text
+                        , MessageBoxButtons.OK
+                        , MessageBoxIcon.Error);
+                }
                 return null;
             }
 
@@ -1369,6 +1386,7 @@ namespace Wizard
 
             private void ApplyCreditsEdits(bool preview)
             {
+                m_bBuildFailed = false;
                 Overlay new_overlay = GetCreditsProperties();
                 if (new_overlay != null)
                 {
@@ -1405,7 +1423,7 @@ namespace Wizard
                 else
                 {
                     // Delete previous edited overlay
-                    if (((Parent.Parent as SolvavioWizardBase).Mode == WizardMode.Easy) && (currentCreditsID >= 0))
+                    if (!m_bBuildFailed && ((Parent.Parent as SolvavioWizardBase).Mode == WizardMode.Easy) && (currentCreditsID >= 0))
                     {
                         ctrl.DeleteOverlay(currentCreditsID, true);
                     }
@@ -1693,6 +1711,7 @@ namespace Wizard
             int m_nTab = 0;
             bool resetting = false;
             bool m_bHasChanged = false;
+            bool m_bBuildFailed = false;
 
 
             #endregion
