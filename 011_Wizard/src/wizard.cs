@@ -58,8 +58,8 @@ namespace Wizard
 		}// static Wizard()
 
 		/// <summary>
-		/// Shows the wizard modally and, once it closes, may offer to save progress. Errors in the
-		/// saving step are swallowed, and the method always returns true.
+		/// Shows the wizard modally and, once it closes, may offer to save progress. Errors in writing
+		/// the state are reported to the user, other errors are swallowed, and the method always returns true.
 		/// </summary>
 		public static bool LaunchWizard(out object wizard, Form splashScreen, bool forceLogo)
 		{
@@ -94,16 +94,26 @@ namespace Wizard
                         {
                             // The edit control writes its own keys first. Template and WizardMode
                             // are added afterwards, so they win over any keys of the same name.
-                            System.Collections.Hashtable state = new Hashtable();
-                            (m_wizard_form as SolvavioWizardBase).EditControl.Serialize(state);
-                            state["Template"] = StyleDefinitionManager.CurrentTemplate;
-                            state["WizardMode"] = (m_wizard_form as SolvavioWizardBase).Mode;
-                            // FileMode.Create replaces any earlier state.bin in the startup
-                            // folder. FinishSuccess deletes this file.
-                            FileStream fs = new FileStream(System.IO.Path.Combine(Application.StartupPath,"state.bin"), FileMode.Create);
-                            BinaryFormatter b = new BinaryFormatter();
-                            b.Serialize(fs, state);
-                            fs.Close();
+                            try
+                            {
+                                System.Collections.Hashtable state = new Hashtable();
+                                (m_wizard_form as SolvavioWizardBase).EditControl.Serialize(state);
+                                state["Template"] = StyleDefinitionManager.CurrentTemplate;
+                                state["WizardMode"] = (m_wizard_form as SolvavioWizardBase).Mode;
+                                // FileMode.Create replaces any earlier state.bin in the startup
+                                // folder. FinishSuccess deletes this file.
+                                using (FileStream fs = new FileStream(System.IO.Path.Combine(Application.StartupPath,"state.bin"), FileMode.Create))
+                                {
+                                    BinaryFormatter b = new BinaryFormatter();
+                                    b.Serialize(fs, state);
+                                    fs.Close();
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                StyledMessageBox.Show(win32Window, ex.Message,
+                                    Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition.StringTable["IDS_SAVESTATE_TITLE"], MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            }
                         }
                     }
                 }
