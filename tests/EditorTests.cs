@@ -168,6 +168,7 @@ public class EditorTests : IDisposable
 		var player = Open(sm_clip);
 		Ed ctrl = player.editCtrl;
 		Assert.True(ctrl.Timeline.CutRange(1.0, 2.0));
+		Assert.Equal(1.0, ctrl.Timeline.ConvertTime(1.5, TimeConversion.RealToVirtual), 3); // a time inside the cut is at the cut
 		ctrl.CurrentTime = 0.5;
 		TestResources.Pump(500);
 		TestResources.Click(Child(player, "cmdPlayPause"));
@@ -212,8 +213,12 @@ public class EditorTests : IDisposable
 	[Fact]
 	public void CutRangeThenExportKeepsTheRest()
 	{
-		Ed ctrl = Open(sm_clip).editCtrl;
+		string own = Path.Combine(Dir, "own.avi");
+		File.Copy(sm_clip, own, true);
+		Ed ctrl = Open(own).editCtrl;
 		Assert.True(ctrl.Timeline.CutRange(1.0, 2.0));
+		Assert.NotNull(Export(ctrl, own)); // not over the clip that is open, which stays whole
+		Assert.Equal(new FileInfo(sm_clip).Length, new FileInfo(own).Length);
 		string file = Exported(ctrl, "cut.mkv");
 		Assert.Equal("50", Probe("stream=nb_read_frames -count_frames -select_streams v", file)); // 2 s
 		Assert.Equal("video,audio", Streams(file));
