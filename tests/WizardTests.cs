@@ -680,7 +680,7 @@ public class WizardTests : IDisposable
 		Solvavio.VideoFinder.VideoFinderManager.MRUVideoFinder = oldMru;
 	}
 
-	/// <summary>Issue 7: export and upload to the site stand-in (VIDEO_SITE_DIR), recorded in the recent videos
+	/// <summary>Export and upload to the site stand-in (VIDEO_SITE_DIR), recorded in the recent videos
 	/// (a list of its own here) with its address; an existing file uploaded; one cancelled from inside Notify.</summary>
 	[Fact]
 	public void PublishUploadsToTheSiteRecordsItsAddressAndCancelsMidUpload()
