@@ -26,81 +26,81 @@ namespace LanleNo
             {
                 // Averages are written to this private copy, so a block's average is never
                 // computed from pixels that were already pixelated.
-                Bitmap bitmap = (Bitmap)source.Clone();
-                BitmapData bitmapData = bitmap.LockBits(new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
-                IntPtr scan0_3 = bitmapData.Scan0;
-                BitmapData bitmapData2 = source.LockBits(new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-                IntPtr scan0 = bitmapData2.Scan0;
-                BitmapData bitmapData3 = editBitmap.LockBits(new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
-                IntPtr scan0_2 = bitmapData3.Scan0;
+                Bitmap averageBitmap = (Bitmap)source.Clone();
+                BitmapData averageData = averageBitmap.LockBits(new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
+                IntPtr averageScan0 = averageData.Scan0;
+                BitmapData sourceData = source.LockBits(new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+                IntPtr sourceScan0 = sourceData.Scan0;
+                BitmapData editData = editBitmap.LockBits(new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
+                IntPtr editScan0 = editData.Scan0;
 
                 try
                 {
-                    // ptr reads the untouched source frame, ptr2 writes the frame being edited,
-                    // and ptr3 holds the block averages.
-                    byte* ptr = (byte*)scan0.ToPointer();
-                    byte* ptr2 = (byte*)scan0_2.ToPointer();
-                    byte* ptr3 = (byte*)scan0_3.ToPointer();
+                    // sourcePixels reads the untouched source frame, editPixels writes the frame
+                    // being edited, and averagePixels holds the block averages.
+                    byte* sourcePixels = (byte*)sourceScan0.ToPointer();
+                    byte* editPixels = (byte*)editScan0.ToPointer();
+                    byte* averagePixels = (byte*)averageScan0.ToPointer();
 
                     // blur the outside of the area if it's an exclude, otherwise blur the inside
                     if (!exclude)
                     {
                         // blur the area inside the boundaries
-                        for (int i = bounds.Left; i < bounds.Right; i += 4)
+                        for (int blockX = bounds.Left; blockX < bounds.Right; blockX += 4)
                         {
                             // Only the top-left pixel of each 4x4 block gets an average. The
                             // second pass copies that value to the other 15 pixels.
-                            for (int j = bounds.Top; j < bounds.Bottom; j += 4)
+                            for (int blockY = bounds.Top; blockY < bounds.Bottom; blockY += 4)
                             {
                                 // Row offsets assume 3 bytes per pixel with rows packed at 3 *
                                 // m_FRAME_WIDTH bytes.
-                                int num = 3 * (this.m_FRAME_WIDTH * j + i);
-                                int num2 = 0;
-                                int num3 = 0;
-                                int num4 = 0;
-                                int num5 = 0;
+                                int averageOffset = 3 * (this.m_FRAME_WIDTH * blockY + blockX);
+                                int sampleCount = 0;
+                                int redSum = 0;
+                                int blueSum = 0;
+                                int greenSum = 0;
                                 // Rows of the window that fall outside bounds are skipped, so
                                 // blocks on an edge average fewer pixels.
-                                for (int k = -this.blurFactor; k <= this.blurFactor; k++)
+                                for (int dy = -this.blurFactor; dy <= this.blurFactor; dy++)
                                 {
-                                    if (j + k >= bounds.Top && j + k < bounds.Bottom)
+                                    if (blockY + dy >= bounds.Top && blockY + dy < bounds.Bottom)
                                     {
                                         // Starts at the left edge of the window row. Columns left
                                         // of bounds only advance the offset so it stays aligned.
-                                        int num6 = 3 * (this.m_FRAME_WIDTH * (j + k) + i - this.blurFactor);
-                                        for (int l = -this.blurFactor; l <= this.blurFactor; l++)
+                                        int sampleOffset = 3 * (this.m_FRAME_WIDTH * (blockY + dy) + blockX - this.blurFactor);
+                                        for (int dx = -this.blurFactor; dx <= this.blurFactor; dx++)
                                         {
-                                            if (i + l < bounds.Left)
+                                            if (blockX + dx < bounds.Left)
                                             {
-                                                num6 += 3;
+                                                sampleOffset += 3;
                                             }
-                                            else if (i + l >= bounds.Left && i + l < bounds.Right)
+                                            else if (blockX + dx >= bounds.Left && blockX + dx < bounds.Right)
                                             {
                                                 // Format24bppRgb stores each pixel as blue, green,
                                                 // red. Channels are summed in that byte order and
                                                 // written back in the same order.
-                                                num4 += (int)ptr[num6++];
-                                                num5 += (int)ptr[num6++];
-                                                num3 += (int)ptr[num6++];
-                                                num2++;
+                                                blueSum += (int)sourcePixels[sampleOffset++];
+                                                greenSum += (int)sourcePixels[sampleOffset++];
+                                                redSum += (int)sourcePixels[sampleOffset++];
+                                                sampleCount++;
                                             }
                                         }
                                     }
                                 }
-                                // num2 is the number of pixels actually sampled. If none fall
+                                // sampleCount is the number of pixels actually sampled. If none fall
                                 // inside bounds, the block is written black instead of dividing by
                                 // zero.
-                                if (num2 > 0)
+                                if (sampleCount > 0)
                                 {
-                                    ptr3[num++] = (byte)(num4 / num2);
-                                    ptr3[num++] = (byte)(num5 / num2);
-                                    ptr3[num++] = (byte)(num3 / num2);
+                                    averagePixels[averageOffset++] = (byte)(blueSum / sampleCount);
+                                    averagePixels[averageOffset++] = (byte)(greenSum / sampleCount);
+                                    averagePixels[averageOffset++] = (byte)(redSum / sampleCount);
                                 }
                                 else
                                 {
-                                    ptr3[num++] = 0;
-                                    ptr3[num++] = 0;
-                                    ptr3[num++] = 0;
+                                    averagePixels[averageOffset++] = 0;
+                                    averagePixels[averageOffset++] = 0;
+                                    averagePixels[averageOffset++] = 0;
                                 }
                             }
                         }
@@ -109,36 +109,36 @@ namespace LanleNo
                     // Half width and half height are the ellipse semi-axes, measured from the
                     // centre of bounds. They are long so that the products below cannot overflow
                     // int.
-                    long num7 = bounds.Width / 2;
-                    long num8 = bounds.Height / 2;
-                    int num9 = 0;
-                    int num11;
-                    // num10/num13 walk every pixel, while num11/num14 stay on the top-left corner
+                    long halfWidth = bounds.Width / 2;
+                    long halfHeight = bounds.Height / 2;
+                    int columnInBlock = 0;
+                    int blockLeft;
+                    // x/y walk every pixel, while blockLeft/blockTop stay on the top-left corner
                     // of the current 4x4 block and jump by 4 after every 4 pixels. Every pixel
-                    // therefore reads its block's average from ptr3.
-                    int num10 = num11 = bounds.Left;
-                    while (num10 < bounds.Right)
+                    // therefore reads its block's average from averagePixels.
+                    int x = blockLeft = bounds.Left;
+                    while (x < bounds.Right)
                     {
-                        if (num9 > 3)
+                        if (columnInBlock > 3)
                         {
-                            num9 = 0;
-                            num11 += 4;
+                            columnInBlock = 0;
+                            blockLeft += 4;
                         }
-                        int num12 = 0;
-                        int num14;
-                        int num13 = num14 = bounds.Top;
-                        while (num13 < bounds.Bottom)
+                        int rowInBlock = 0;
+                        int blockTop;
+                        int y = blockTop = bounds.Top;
+                        while (y < bounds.Bottom)
                         {
-                            if (num12 > 3)
+                            if (rowInBlock > 3)
                             {
-                                num12 = 0;
-                                num14 += 4;
+                                rowInBlock = 0;
+                                blockTop += 4;
                             }
-                            // Offset of the block's averaged pixel in ptr3. num16 is the offset of
-                            // the pixel being written.
-                            int num15 = 3 * (this.m_FRAME_WIDTH * num14 + num11);
-                            int num16 = 3 * (this.m_FRAME_WIDTH * num13 + num10);
-                            if (num10 >= bounds.Left && num10 < bounds.Right && num13 >= bounds.Top && num13 < bounds.Bottom)
+                            // Offset of the block's averaged pixel in averagePixels. pixelOffset is
+                            // the offset of the pixel being written.
+                            int averageOffset = 3 * (this.m_FRAME_WIDTH * blockTop + blockLeft);
+                            int pixelOffset = 3 * (this.m_FRAME_WIDTH * y + x);
+                            if (x >= bounds.Left && x < bounds.Right && y >= bounds.Top && y < bounds.Bottom)
                             {
                                 if (type == NewSolvavioEditControl.ObfuscationType.Rectangle)
                                 {
@@ -146,55 +146,55 @@ namespace LanleNo
                                     {
                                         // Include mode: the averaged block colour replaces the
                                         // pixel.
-                                        ptr2[num16++] = ptr3[num15];
-                                        ptr2[num16++] = ptr3[num15 + 1];
-                                        ptr2[num16++] = ptr3[num15 + 2];
+                                        editPixels[pixelOffset++] = averagePixels[averageOffset];
+                                        editPixels[pixelOffset++] = averagePixels[averageOffset + 1];
+                                        editPixels[pixelOffset++] = averagePixels[averageOffset + 2];
                                     }
                                     else
                                     {
                                         // Exclude mode: the untouched source pixel is copied back,
                                         // which undoes an earlier whole-frame blur inside the
                                         // region.
-                                        ptr2[num16] = ptr[num16++];
-                                        ptr2[num16] = ptr[num16++];
-                                        ptr2[num16] = ptr[num16++];
+                                        editPixels[pixelOffset] = sourcePixels[pixelOffset++];
+                                        editPixels[pixelOffset] = sourcePixels[pixelOffset++];
+                                        editPixels[pixelOffset] = sourcePixels[pixelOffset++];
                                     }
                                 }
                                 else
                                 {
                                     // work out if we're inside the ellipse first
-                                    long num17 = (long)(num10 - bounds.Left) - num7;
+                                    long offsetX = (long)(x - bounds.Left) - halfWidth;
                                     // Uses the integer ellipse test b²x² + a²y² <= a²b², which
                                     // avoids division. For example, with a=10, b=5, the point
                                     // (10,0) gives 25*100 = 2500 <= 100*25 and is inside.
-                                    long num18 = (long)(num13 - bounds.Top) - num8;
-                                    long num19 = num8 * num8 * num17 * num17;
-                                    long num20 = num7 * num7 * num18 * num18;
-                                    long num21 = num7 * num7 * num8 * num8;
+                                    long offsetY = (long)(y - bounds.Top) - halfHeight;
+                                    long xTerm = halfHeight * halfHeight * offsetX * offsetX;
+                                    long yTerm = halfWidth * halfWidth * offsetY * offsetY;
+                                    long limitTerm = halfWidth * halfWidth * halfHeight * halfHeight;
                                     // Pixels outside the ellipse but inside bounds are left
                                     // unchanged.
-                                    if (num19 + num20 <= num21)
+                                    if (xTerm + yTerm <= limitTerm)
                                     {
                                         if (!exclude)
                                         {
-                                            ptr2[num16++] = ptr3[num15];
-                                            ptr2[num16++] = ptr3[num15 + 1];
-                                            ptr2[num16++] = ptr3[num15 + 2];
+                                            editPixels[pixelOffset++] = averagePixels[averageOffset];
+                                            editPixels[pixelOffset++] = averagePixels[averageOffset + 1];
+                                            editPixels[pixelOffset++] = averagePixels[averageOffset + 2];
                                         }
                                         else
                                         {
-                                            ptr2[num16] = ptr[num16++];
-                                            ptr2[num16] = ptr[num16++];
-                                            ptr2[num16] = ptr[num16++];
+                                            editPixels[pixelOffset] = sourcePixels[pixelOffset++];
+                                            editPixels[pixelOffset] = sourcePixels[pixelOffset++];
+                                            editPixels[pixelOffset] = sourcePixels[pixelOffset++];
                                         }
                                     }
                                 }
                             }
-                            num13++;
-                            num12++;
+                            y++;
+                            rowInBlock++;
                         }
-                        num10++;
-                        num9++;
+                        x++;
+                        columnInBlock++;
                     }
                 }
                 catch
@@ -206,10 +206,10 @@ namespace LanleNo
                     // A failure to unlock is swallowed so the outer lock is still left cleanly.
                     try
                     {
-                        source.UnlockBits(bitmapData2);
-                        editBitmap.UnlockBits(bitmapData3);
-                        bitmap.UnlockBits(bitmapData);
-                        bitmap.Dispose();
+                        source.UnlockBits(sourceData);
+                        editBitmap.UnlockBits(editData);
+                        averageBitmap.UnlockBits(averageData);
+                        averageBitmap.Dispose();
                     }
                     catch
                     {
