@@ -219,29 +219,29 @@ namespace LanleNo
         }
 
         /// <summary>
-        /// Linear interpolation of position and size between rectangle r1 at time d1 and rectangle
-        /// r2 at time d2. For example, Left 10 at 0 s and 30 at 2 s gives 20 at 1 s. A result with
-        /// a negative Left or Top is clamped to 0, and its width or height shrinks by the same
-        /// amount so the far edge stays put.
+        /// Linear interpolation of position and size between rectangle startRect at time startDate
+        /// and rectangle endRect at time endDate. For example, Left 10 at 0 s and 30 at 2 s gives
+        /// 20 at 1 s. A result with a negative Left or Top is clamped to 0, and its width or height
+        /// shrinks by the same amount so the far edge stays put.
         /// </summary>
-        private Rectangle ScaleRect(Rectangle r1, DateTime d1, Rectangle r2, DateTime d2, DateTime thisdate)
+        private Rectangle ScaleRect(Rectangle startRect, DateTime startDate, Rectangle endRect, DateTime endDate, DateTime date)
         {
-            int num = (int)((double)r1.Left + (thisdate - d1).TotalMilliseconds / (d2 - d1).TotalMilliseconds * (double)(r2.Left - r1.Left));
-            int num2 = (int)((double)r1.Top + (thisdate - d1).TotalMilliseconds / (d2 - d1).TotalMilliseconds * (double)(r2.Top - r1.Top));
-            int num3 = (int)((double)r1.Width + (thisdate - d1).TotalMilliseconds / (d2 - d1).TotalMilliseconds * (double)(r2.Width - r1.Width));
-            int num4 = (int)((double)r1.Height + (thisdate - d1).TotalMilliseconds / (d2 - d1).TotalMilliseconds * (double)(r2.Height - r1.Height));
+            int left = (int)((double)startRect.Left + (date - startDate).TotalMilliseconds / (endDate - startDate).TotalMilliseconds * (double)(endRect.Left - startRect.Left));
+            int top = (int)((double)startRect.Top + (date - startDate).TotalMilliseconds / (endDate - startDate).TotalMilliseconds * (double)(endRect.Top - startRect.Top));
+            int width = (int)((double)startRect.Width + (date - startDate).TotalMilliseconds / (endDate - startDate).TotalMilliseconds * (double)(endRect.Width - startRect.Width));
+            int height = (int)((double)startRect.Height + (date - startDate).TotalMilliseconds / (endDate - startDate).TotalMilliseconds * (double)(endRect.Height - startRect.Height));
             // With Left -5 and Width 40, the result becomes Left 0 and Width 35.
-            if (num < 0)
+            if (left < 0)
             {
-                num3 += num;
-                num = 0;
+                width += left;
+                left = 0;
             }
-            if (num2 < 0)
+            if (top < 0)
             {
-                num4 += num2;
-                num2 = 0;
+                height += top;
+                top = 0;
             }
-            return new Rectangle(num, num2, num3, num4);
+            return new Rectangle(left, top, width, height);
         }
 
         /// <summary>
