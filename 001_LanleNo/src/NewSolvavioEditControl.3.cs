@@ -268,58 +268,58 @@ namespace LanleNo
                 if (m_ObfuscationDetails[i].time == CurrentAveragedTime)
                 {
                     od = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[i].Clone();
-                    Rectangle rect;
-                    rect = this.m_ObfuscationDetails[i].rect;
+                    Rectangle innerRect;
+                    innerRect = this.m_ObfuscationDetails[i].rect;
                     // The inner rectangle is 8 pixels smaller on each side. The 8-pixel band
                     // between it and the region's rect is the grab area for resizing.
-                    rect.Inflate(-8, -8);
-                    Rectangle rect2;
-                    rect2 = this.m_ObfuscationDetails[i].rect;
+                    innerRect.Inflate(-8, -8);
+                    Rectangle regionRect;
+                    regionRect = this.m_ObfuscationDetails[i].rect;
                     selected_id = this.m_ObfuscationDetails[i].id;
-                    if (rect2.Contains(point))
+                    if (regionRect.Contains(point))
                     {
                         // The ±4 margins keep the ends of each edge band for the corner handles
                         // and not the side handles.
-                        if (point.X >= rect.Left + 4 && point.X <= rect.Right - 4)
+                        if (point.X >= innerRect.Left + 4 && point.X <= innerRect.Right - 4)
                         {
-                            if (point.Y < rect.Top)
+                            if (point.Y < innerRect.Top)
                             {
                                 return NewSolvavioEditControl.Compass.N;
                             }
-                            if (point.Y >= rect.Bottom)
+                            if (point.Y >= innerRect.Bottom)
                             {
                                 return NewSolvavioEditControl.Compass.S;
                             }
                         }
-                        else if (point.Y >= rect.Top + 4 && point.Y <= rect.Bottom - 4)
+                        else if (point.Y >= innerRect.Top + 4 && point.Y <= innerRect.Bottom - 4)
                         {
-                            if (point.X < rect.Left)
+                            if (point.X < innerRect.Left)
                             {
                                 return NewSolvavioEditControl.Compass.W;
                             }
-                            if (point.X >= rect.Right)
+                            if (point.X >= innerRect.Right)
                             {
                                 return NewSolvavioEditControl.Compass.E;
                             }
                         }
-                        else if (point.Y < rect.Top)
+                        else if (point.Y < innerRect.Top)
                         {
-                            if (point.X >= rect.Right)
+                            if (point.X >= innerRect.Right)
                             {
                                 return NewSolvavioEditControl.Compass.NE;
                             }
-                            if (point.X < rect.Left)
+                            if (point.X < innerRect.Left)
                             {
                                 return NewSolvavioEditControl.Compass.NW;
                             }
                         }
-                        else if (point.Y >= rect.Bottom)
+                        else if (point.Y >= innerRect.Bottom)
                         {
-                            if (point.X >= rect.Right)
+                            if (point.X >= innerRect.Right)
                             {
                                 return NewSolvavioEditControl.Compass.SE;
                             }
-                            if (point.X < rect.Left)
+                            if (point.X < innerRect.Left)
                             {
                                 return NewSolvavioEditControl.Compass.SW;
                             }
