@@ -334,14 +334,14 @@ namespace LanleNo
 
         private long GetFirstFreeID()
         {
-            long num = 1L;
-            while (num < 9223372036854775807L)
+            long candidateId = 1L;
+            while (candidateId < 9223372036854775807L)
             {
-                if (!this.m_ObfuscationBounds.ContainsKey(num))
+                if (!this.m_ObfuscationBounds.ContainsKey(candidateId))
                 {
-                    return num;
+                    return candidateId;
                 }
-                num += 1L;
+                candidateId += 1L;
             }
             return -1L;
         }
