@@ -366,11 +366,11 @@ namespace LanleNo
             }
             this.IsBlurVisible = false;
             this.Capture = true;
-            int num = 0;
+            int detailIndex = 0;
             // recalibrate point for top left corner = (0, 0), so that we work in "target space"
-            Point a = this.AdaptPoint(e.Location, this.DrawRectangle, new Rectangle(Point.Empty, this.TargetSize));
+            Point targetPoint = this.AdaptPoint(e.Location, this.DrawRectangle, new Rectangle(Point.Empty, this.TargetSize));
 
-            this.m_ptDragStart = a;
+            this.m_ptDragStart = targetPoint;
             // All three drag modes are reset here so that exactly one of them is set by the
             // branches below.
             this.m_bDragSizing = (this.m_bDragMoving = (this.m_bDragCreating = false));
@@ -378,37 +378,37 @@ namespace LanleNo
             long id;
             // The mouse-down point in target space is kept in m_ptDragStart. Moves are measured
             // from it.
-            NewSolvavioEditControl.Compass compass = this.HitTest(a, out id);
+            NewSolvavioEditControl.Compass compass = this.HitTest(targetPoint, out id);
             this.m_rectDragStart = Rectangle.Empty;
-            int num2 = -1;
-            NewSolvavioEditControl.ObfuscationDetails obfuscationDetails = null;
-            for (num = 0; num < this.m_ObfuscationDetails.Count; num++)
+            int hitIndex = -1;
+            NewSolvavioEditControl.ObfuscationDetails hitDetails = null;
+            for (detailIndex = 0; detailIndex < this.m_ObfuscationDetails.Count; detailIndex++)
             {
-                if (m_ObfuscationDetails[num].time == CurrentAveragedTime && m_ObfuscationDetails[num].id == id)
+                if (m_ObfuscationDetails[detailIndex].time == CurrentAveragedTime && m_ObfuscationDetails[detailIndex].id == id)
                 {
-                    obfuscationDetails = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[num].Clone();
-                    obfuscationDetails.locked = true;
-                    this.m_rectDragStart = obfuscationDetails.rect;
-                    num2 = num;
+                    hitDetails = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[detailIndex].Clone();
+                    hitDetails.locked = true;
+                    this.m_rectDragStart = hitDetails.rect;
+                    hitIndex = detailIndex;
                     break;
                 }
             }
             // The hit region is moved to the end of the list, so it is drawn last (on top) and
             // found first by HitTest. It is marked locked, which makes this frame a keyframe for
             // interpolation.
-            if (num2 >= 0)
+            if (hitIndex >= 0)
             {
-                this.m_ObfuscationDetails.RemoveAt(num2);
-                this.m_ObfuscationDetails.Add(obfuscationDetails);
+                this.m_ObfuscationDetails.RemoveAt(hitIndex);
+                this.m_ObfuscationDetails.Add(hitDetails);
             }
             if (compass != NewSolvavioEditControl.Compass.Miss)
             {
                 this.SelectedObfuscation = id;
-                for (num = 0; num < this.m_ObfuscationDetails.Count; num++)
+                for (detailIndex = 0; detailIndex < this.m_ObfuscationDetails.Count; detailIndex++)
                 {
-                    if (m_ObfuscationDetails[num].id == m_selectedObfuscation && m_ObfuscationDetails[num].time == CurrentAveragedTime)
+                    if (m_ObfuscationDetails[detailIndex].id == m_selectedObfuscation && m_ObfuscationDetails[detailIndex].time == CurrentAveragedTime)
                     {
-                        this.m_typeForNewObfuscations = this.m_ObfuscationDetails[num].shape;
+                        this.m_typeForNewObfuscations = this.m_ObfuscationDetails[detailIndex].shape;
                     }
                 }
             }
@@ -420,37 +420,37 @@ namespace LanleNo
             {
                 // A miss starts a new region at the cursor with zero size, active from the current
                 // frame to the end of the timeline.
-                this.m_rectDragStart = new Rectangle(a.X, a.Y, 0, 0);
+                this.m_rectDragStart = new Rectangle(targetPoint.X, targetPoint.Y, 0, 0);
                 this.m_bDragCreating = true;
-                NewSolvavioEditControl.ObfuscationEffectiveBounds obfuscationEffectiveBounds = new NewSolvavioEditControl.ObfuscationEffectiveBounds();
-                obfuscationEffectiveBounds.start = this.CurrentAveragedTime;
-                obfuscationEffectiveBounds.end = this.ToAveragedTime(this.Timeline.End);
-                obfuscationEffectiveBounds.preciseStart = this.CurrentTime;
-                obfuscationEffectiveBounds.preciseEnd = this.Timeline.End;
-                NewSolvavioEditControl.ObfuscationDetails obfuscationDetails2 = new NewSolvavioEditControl.ObfuscationDetails();
-                obfuscationDetails2.id = (this.SelectedObfuscation = this.GetFirstFreeID());
-                obfuscationDetails2.time = this.CurrentAveragedTime;
-                obfuscationDetails2.locked = true;
-                obfuscationDetails2.shape = this.m_typeForNewObfuscations;
-                obfuscationDetails2.visible = true;
-                obfuscationDetails2.rect = new Rectangle(a.X, a.Y, 0, 0);
+                NewSolvavioEditControl.ObfuscationEffectiveBounds newBounds = new NewSolvavioEditControl.ObfuscationEffectiveBounds();
+                newBounds.start = this.CurrentAveragedTime;
+                newBounds.end = this.ToAveragedTime(this.Timeline.End);
+                newBounds.preciseStart = this.CurrentTime;
+                newBounds.preciseEnd = this.Timeline.End;
+                NewSolvavioEditControl.ObfuscationDetails newDetails = new NewSolvavioEditControl.ObfuscationDetails();
+                newDetails.id = (this.SelectedObfuscation = this.GetFirstFreeID());
+                newDetails.time = this.CurrentAveragedTime;
+                newDetails.locked = true;
+                newDetails.shape = this.m_typeForNewObfuscations;
+                newDetails.visible = true;
+                newDetails.rect = new Rectangle(targetPoint.X, targetPoint.Y, 0, 0);
 
                 // An image region cannot be created without an image to show. The press is ignored
                 // in that case.
-                if (obfuscationDetails2.shape == NewSolvavioEditControl.ObfuscationType.Image)
+                if (newDetails.shape == NewSolvavioEditControl.ObfuscationType.Image)
                 {
                     if (this.ImageForNewImageOverlays == null)
                     {
                         return;
                     }
-                    int value = this.AddImageToList(this.ImageForNewImageOverlays);
-                    obfuscationDetails2.associatedImageIndex = value;
+                    int imageIndex = this.AddImageToList(this.ImageForNewImageOverlays);
+                    newDetails.associatedImageIndex = imageIndex;
                 }
                 // The bounds entry and the detail entry share the new id. The drawing code looks
                 // up bounds by each detail's id.
-                this.m_ObfuscationBounds[obfuscationDetails2.id] = obfuscationEffectiveBounds;
-                this.m_ObfuscationDetails.Add(obfuscationDetails2);
-                this.SelectedObfuscation = obfuscationDetails2.id;
+                this.m_ObfuscationBounds[newDetails.id] = newBounds;
+                this.m_ObfuscationDetails.Add(newDetails);
+                this.SelectedObfuscation = newDetails.id;
             }
             else if (compass > NewSolvavioEditControl.Compass.Miss)
             {
