@@ -480,67 +480,67 @@ namespace LanleNo
                 {
                     return;
                 }
-                int num = 0;
-                int num2 = 0;
+                int selectedIndex = 0;
+                int detailIndex = 0;
                 // recalibrate point for top left corner = (0, 0), so that we work in "target space"
                 point = this.AdaptPoint(point, this.DrawRectangle, new Rectangle(Point.Empty, this.TargetSize));
                 this.m_NumMovesSinceDown++;
-                NewSolvavioEditControl.ObfuscationDetails obfuscationDetails = new NewSolvavioEditControl.ObfuscationDetails();
-                NewSolvavioEditControl.ObfuscationDetails obfuscationDetails2 = new NewSolvavioEditControl.ObfuscationDetails();
-                obfuscationDetails2.id = -1L;
+                NewSolvavioEditControl.ObfuscationDetails editedDetails = new NewSolvavioEditControl.ObfuscationDetails();
+                NewSolvavioEditControl.ObfuscationDetails originalDetails = new NewSolvavioEditControl.ObfuscationDetails();
+                originalDetails.id = -1L;
                 if (this.Capture)
                 {
-                    num = 0;
-                    while (num < this.m_ObfuscationDetails.Count)
+                    selectedIndex = 0;
+                    while (selectedIndex < this.m_ObfuscationDetails.Count)
                     {
-                        if (this.m_ObfuscationDetails[num].id == this.m_selectedObfuscation && m_ObfuscationDetails[num].time == CurrentAveragedTime)
+                        if (this.m_ObfuscationDetails[selectedIndex].id == this.m_selectedObfuscation && m_ObfuscationDetails[selectedIndex].time == CurrentAveragedTime)
                         {
-                            obfuscationDetails2 = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[num].Clone();
-                            obfuscationDetails = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[num].Clone();
+                            originalDetails = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[selectedIndex].Clone();
+                            editedDetails = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[selectedIndex].Clone();
                             // The rectangle grows from the press point in whichever direction the
                             // cursor goes, so its width and height never become negative.
                             if (this.m_bDragCreating)
                             {
-                                int left = obfuscationDetails.rect.Left;
+                                int left = editedDetails.rect.Left;
                                 if (point.X < this.m_rectDragStart.Left)
                                 {
                                     left = point.X;
                                 }
-                                int top = obfuscationDetails.rect.Top;
+                                int top = editedDetails.rect.Top;
                                 if (point.Y < this.m_rectDragStart.Top)
                                 {
                                     top = point.Y;
                                 }
-                                int right = obfuscationDetails.rect.Right;
+                                int right = editedDetails.rect.Right;
                                 if (point.X > this.m_rectDragStart.Left)
                                 {
                                     right = point.X;
                                 }
-                                int bottom = obfuscationDetails.rect.Bottom;
+                                int bottom = editedDetails.rect.Bottom;
                                 if (point.Y > this.m_rectDragStart.Top)
                                 {
                                     bottom = point.Y;
                                 }
-                                Rectangle rect = new Rectangle(left, top, right - left, bottom - top);
-                                obfuscationDetails.rect = rect;
+                                Rectangle newRect = new Rectangle(left, top, right - left, bottom - top);
+                                editedDetails.rect = newRect;
                             }
                             else if (this.m_bDragMoving)
                             {
                                 // A move is applied to the rectangle captured at mouse-down plus
                                 // the total cursor offset. Per-move deltas are not accumulated, so
                                 // there is no drift.
-                                Point p = point;
-                                p.Offset(-this.m_ptDragStart.X, -this.m_ptDragStart.Y);
-                                obfuscationDetails.rect = this.m_rectDragStart;
-                                obfuscationDetails.rect.Offset(p);
-                                obfuscationDetails.locked = true;
+                                Point dragOffset = point;
+                                dragOffset.Offset(-this.m_ptDragStart.X, -this.m_ptDragStart.Y);
+                                editedDetails.rect = this.m_rectDragStart;
+                                editedDetails.rect.Offset(dragOffset);
+                                editedDetails.locked = true;
                             }
                             else if (this.m_bDragSizing)
                             {
-                                int top2 = obfuscationDetails.rect.Top;
-                                int left2 = obfuscationDetails.rect.Left;
-                                int bottom2 = obfuscationDetails.rect.Bottom;
-                                int right2 = obfuscationDetails.rect.Right;
+                                int top = editedDetails.rect.Top;
+                                int left = editedDetails.rect.Left;
+                                int bottom = editedDetails.rect.Bottom;
+                                int right = editedDetails.rect.Right;
                                 // Compass values are tested as bit flags, so a corner such as NE
                                 // resizes along both of its axes. If the edge is dragged past the
                                 // opposite edge, the two edges swap and the size stays positive.
@@ -548,139 +548,139 @@ namespace LanleNo
                                 {
                                     if (point.Y > this.m_rectDragStart.Bottom)
                                     {
-                                        top2 = this.m_rectDragStart.Bottom;
-                                        bottom2 = point.Y;
+                                        top = this.m_rectDragStart.Bottom;
+                                        bottom = point.Y;
                                     }
                                     else
                                     {
-                                        top2 = point.Y;
-                                        bottom2 = this.m_rectDragStart.Bottom;
+                                        top = point.Y;
+                                        bottom = this.m_rectDragStart.Bottom;
                                     }
                                 }
                                 if ((this.m_nDragSizeDirectionUpEquals0 & NewSolvavioEditControl.Compass.N) > NewSolvavioEditControl.Compass.Miss)
                                 {
                                     if (point.Y < this.m_rectDragStart.Top)
                                     {
-                                        top2 = point.Y;
-                                        bottom2 = this.m_rectDragStart.Top;
+                                        top = point.Y;
+                                        bottom = this.m_rectDragStart.Top;
                                     }
                                     else
                                     {
-                                        top2 = this.m_rectDragStart.Top;
-                                        bottom2 = point.Y;
+                                        top = this.m_rectDragStart.Top;
+                                        bottom = point.Y;
                                     }
                                 }
                                 if ((this.m_nDragSizeDirectionUpEquals0 & NewSolvavioEditControl.Compass.E) > NewSolvavioEditControl.Compass.Miss)
                                 {
                                     if (point.X > this.m_rectDragStart.Right)
                                     {
-                                        left2 = this.m_rectDragStart.Right;
-                                        right2 = point.X;
+                                        left = this.m_rectDragStart.Right;
+                                        right = point.X;
                                     }
                                     else
                                     {
-                                        left2 = point.X;
-                                        right2 = this.m_rectDragStart.Right;
+                                        left = point.X;
+                                        right = this.m_rectDragStart.Right;
                                     }
                                 }
                                 if ((this.m_nDragSizeDirectionUpEquals0 & NewSolvavioEditControl.Compass.W) > NewSolvavioEditControl.Compass.Miss)
                                 {
                                     if (point.X < this.m_rectDragStart.Left)
                                     {
-                                        left2 = point.X;
-                                        right2 = this.m_rectDragStart.Left;
+                                        left = point.X;
+                                        right = this.m_rectDragStart.Left;
                                     }
                                     else
                                     {
-                                        left2 = this.m_rectDragStart.Left;
-                                        right2 = point.X;
+                                        left = this.m_rectDragStart.Left;
+                                        right = point.X;
                                     }
                                 }
-                                Rectangle rect2 = new Rectangle(left2, top2, right2 - left2, bottom2 - top2);
-                                obfuscationDetails.rect = rect2;
-                                obfuscationDetails.locked = true;
+                                Rectangle newRect = new Rectangle(left, top, right - left, bottom - top);
+                                editedDetails.rect = newRect;
+                                editedDetails.locked = true;
                             }
                             // Every edited rectangle is passed through ConstrainRect before it is
                             // stored.
-                            obfuscationDetails.rect = this.ConstrainRect(obfuscationDetails.rect);
-                            this.m_ObfuscationDetails[num] = obfuscationDetails;
+                            editedDetails.rect = this.ConstrainRect(editedDetails.rect);
+                            this.m_ObfuscationDetails[selectedIndex] = editedDetails;
                             break;
                         }
-                        num++;
+                        selectedIndex++;
                     }
                     this.ForceReCompose();
-                    if (nFlags == 57069u && obfuscationDetails2.id >= 0L && (this.m_bDragSizing || this.m_bDragMoving))
+                    if (nFlags == 57069u && originalDetails.id >= 0L && (this.m_bDragSizing || this.m_bDragMoving))
                     {
-                        NewSolvavioEditControl.ObfuscationDetails obfuscationDetails3 = new NewSolvavioEditControl.ObfuscationDetails();
-                        obfuscationDetails3.time = -1.0;
+                        NewSolvavioEditControl.ObfuscationDetails previousKeyframe = new NewSolvavioEditControl.ObfuscationDetails();
+                        previousKeyframe.time = -1.0;
                         // Finds the latest locked frame of this region before the current one.
                         // time -1 means none was found.
-                        for (num2 = 0; num2 < this.m_ObfuscationDetails.Count; num2++)
+                        for (detailIndex = 0; detailIndex < this.m_ObfuscationDetails.Count; detailIndex++)
                         {
-                            if (this.m_ObfuscationDetails[num2].id == obfuscationDetails2.id && m_ObfuscationDetails[num2].time < CurrentAveragedTime)
+                            if (this.m_ObfuscationDetails[detailIndex].id == originalDetails.id && m_ObfuscationDetails[detailIndex].time < CurrentAveragedTime)
                             {
-                                if (this.m_ObfuscationDetails[num2].locked && this.m_ObfuscationDetails[num2].time > obfuscationDetails3.time)
+                                if (this.m_ObfuscationDetails[detailIndex].locked && this.m_ObfuscationDetails[detailIndex].time > previousKeyframe.time)
                                 {
-                                    obfuscationDetails3 = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[num2].Clone();
+                                    previousKeyframe = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[detailIndex].Clone();
                                 }
                             }
                         }
 
-                        if (obfuscationDetails3.time >= -1.0)
+                        if (previousKeyframe.time >= -1.0)
                         {
                             // If no earlier locked frame was found, the start point is treated as
                             // time 0.
-                            obfuscationDetails3.time = Math.Max(obfuscationDetails3.time, 0.0);
-                            Rectangle rect3 = obfuscationDetails3.rect;
-                            Rectangle rect4 = obfuscationDetails2.rect;
-                            DateTime d = DateTime.MinValue.AddSeconds(obfuscationDetails3.time);
-                            DateTime d2 = DateTime.MinValue.AddSeconds(this.m_currentTime);
-                            for (num2 = 0; num2 < this.m_ObfuscationDetails.Count; num2++)
+                            previousKeyframe.time = Math.Max(previousKeyframe.time, 0.0);
+                            Rectangle keyframeRect = previousKeyframe.rect;
+                            Rectangle currentRect = originalDetails.rect;
+                            DateTime keyframeDate = DateTime.MinValue.AddSeconds(previousKeyframe.time);
+                            DateTime currentDate = DateTime.MinValue.AddSeconds(this.m_currentTime);
+                            for (detailIndex = 0; detailIndex < this.m_ObfuscationDetails.Count; detailIndex++)
                             {
-                                if (this.m_ObfuscationDetails[num2].id == obfuscationDetails2.id && m_ObfuscationDetails[num2].time > obfuscationDetails3.time && m_ObfuscationDetails[num2].time < CurrentAveragedTime)
+                                if (this.m_ObfuscationDetails[detailIndex].id == originalDetails.id && m_ObfuscationDetails[detailIndex].time > previousKeyframe.time && m_ObfuscationDetails[detailIndex].time < CurrentAveragedTime)
                                 {
-                                    NewSolvavioEditControl.ObfuscationDetails obfuscationDetails4 = this.m_ObfuscationDetails[num2];
-                                    DateTime d3 = DateTime.MinValue.AddSeconds(obfuscationDetails4.time);
+                                    NewSolvavioEditControl.ObfuscationDetails frameDetails = this.m_ObfuscationDetails[detailIndex];
+                                    DateTime frameDate = DateTime.MinValue.AddSeconds(frameDetails.time);
 
                                     // Frames strictly between the earlier keyframe and this one
                                     // are moved onto the straight line between the two rectangles.
-                                    obfuscationDetails4.rect = this.ScaleRect(rect3, d, rect4, d2, d3);
-                                    this.m_ObfuscationDetails[num2] = obfuscationDetails4;
+                                    frameDetails.rect = this.ScaleRect(keyframeRect, keyframeDate, currentRect, currentDate, frameDate);
+                                    this.m_ObfuscationDetails[detailIndex] = frameDetails;
                                 }
                             }
                         }
                     }
-                    if (nFlags == 57069u && obfuscationDetails2.id >= 0L && (this.m_bDragSizing || this.m_bDragMoving))
+                    if (nFlags == 57069u && originalDetails.id >= 0L && (this.m_bDragSizing || this.m_bDragMoving))
                     {
-                        NewSolvavioEditControl.ObfuscationDetails obfuscationDetails3 = new NewSolvavioEditControl.ObfuscationDetails();
+                        NewSolvavioEditControl.ObfuscationDetails nextKeyframe = new NewSolvavioEditControl.ObfuscationDetails();
                         // 999999999 is the "no later locked frame" sentinel for the next search.
-                        obfuscationDetails3.time = 999999999.0;
-                        for (num2 = 0; num2 < this.m_ObfuscationDetails.Count; num2++)
+                        nextKeyframe.time = 999999999.0;
+                        for (detailIndex = 0; detailIndex < this.m_ObfuscationDetails.Count; detailIndex++)
                         {
-                            if (this.m_ObfuscationDetails[num2].id == obfuscationDetails2.id && m_ObfuscationDetails[num2].time > CurrentAveragedTime)
+                            if (this.m_ObfuscationDetails[detailIndex].id == originalDetails.id && m_ObfuscationDetails[detailIndex].time > CurrentAveragedTime)
                             {
-                                if (this.m_ObfuscationDetails[num2].locked && this.m_ObfuscationDetails[num2].time < obfuscationDetails3.time)
+                                if (this.m_ObfuscationDetails[detailIndex].locked && this.m_ObfuscationDetails[detailIndex].time < nextKeyframe.time)
                                 {
-                                    obfuscationDetails3 = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[num2].Clone();
+                                    nextKeyframe = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[detailIndex].Clone();
                                 }
                             }
                         }
-                        if (obfuscationDetails3.time < 999999999.0)
+                        if (nextKeyframe.time < 999999999.0)
                         {
-                            Rectangle rect5 = obfuscationDetails3.rect;
+                            Rectangle keyframeRect = nextKeyframe.rect;
                             // Uses the rectangle as just stored in the list by the drag, not the
                             // copy taken before the edit.
-                            Rectangle rect6 = this.m_ObfuscationDetails[num].rect;
-                            DateTime d = DateTime.MinValue.AddSeconds(obfuscationDetails3.time);
-                            DateTime d2 = DateTime.MinValue.AddSeconds(this.m_currentTime);
-                            for (num2 = 0; num2 < this.m_ObfuscationDetails.Count; num2++)
+                            Rectangle currentRect = this.m_ObfuscationDetails[selectedIndex].rect;
+                            DateTime keyframeDate = DateTime.MinValue.AddSeconds(nextKeyframe.time);
+                            DateTime currentDate = DateTime.MinValue.AddSeconds(this.m_currentTime);
+                            for (detailIndex = 0; detailIndex < this.m_ObfuscationDetails.Count; detailIndex++)
                             {
-                                if (this.m_ObfuscationDetails[num2].id == obfuscationDetails2.id && m_ObfuscationDetails[num2].time < obfuscationDetails3.time && m_ObfuscationDetails[num2].time > CurrentAveragedTime)
+                                if (this.m_ObfuscationDetails[detailIndex].id == originalDetails.id && m_ObfuscationDetails[detailIndex].time < nextKeyframe.time && m_ObfuscationDetails[detailIndex].time > CurrentAveragedTime)
                                 {
-                                    NewSolvavioEditControl.ObfuscationDetails obfuscationDetails5 = this.m_ObfuscationDetails[num2];
-                                    DateTime d3 = DateTime.MinValue.AddSeconds(obfuscationDetails5.time);
-                                    obfuscationDetails5.rect = this.ScaleRect(rect5, d, rect6, d2, d3);
-                                    this.m_ObfuscationDetails[num2] = obfuscationDetails5;
+                                    NewSolvavioEditControl.ObfuscationDetails frameDetails = this.m_ObfuscationDetails[detailIndex];
+                                    DateTime frameDate = DateTime.MinValue.AddSeconds(frameDetails.time);
+                                    frameDetails.rect = this.ScaleRect(keyframeRect, keyframeDate, currentRect, currentDate, frameDate);
+                                    this.m_ObfuscationDetails[detailIndex] = frameDetails;
                                 }
                             }
                         }
@@ -688,13 +688,13 @@ namespace LanleNo
                         {
                             // With no later keyframe, every following frame takes the same
                             // rectangle.
-                            for (num2 = 0; num2 < this.m_ObfuscationDetails.Count; num2++)
+                            for (detailIndex = 0; detailIndex < this.m_ObfuscationDetails.Count; detailIndex++)
                             {
-                                if (this.m_ObfuscationDetails[num2].id == obfuscationDetails2.id && m_ObfuscationDetails[num2].time > CurrentAveragedTime)
+                                if (this.m_ObfuscationDetails[detailIndex].id == originalDetails.id && m_ObfuscationDetails[detailIndex].time > CurrentAveragedTime)
                                 {
-                                    NewSolvavioEditControl.ObfuscationDetails obfuscationDetails5 = this.m_ObfuscationDetails[num2];
-                                    obfuscationDetails5.rect = obfuscationDetails2.rect;
-                                    this.m_ObfuscationDetails[num2] = obfuscationDetails5;
+                                    NewSolvavioEditControl.ObfuscationDetails frameDetails = this.m_ObfuscationDetails[detailIndex];
+                                    frameDetails.rect = originalDetails.rect;
+                                    this.m_ObfuscationDetails[detailIndex] = frameDetails;
                                 }
                             }
                         }
@@ -704,8 +704,8 @@ namespace LanleNo
                 {
                     // No drag in progress: the cursor shape only previews what a press at this
                     // point would do.
-                    long num3 = 0L;
-                    NewSolvavioEditControl.Compass compass = this.HitTest(point, out num3);
+                    long hoverId = 0L;
+                    NewSolvavioEditControl.Compass compass = this.HitTest(point, out hoverId);
                     if (compass == NewSolvavioEditControl.Compass.Middle)
                     {
                         Cursor.Current = Cursors.SizeAll;
