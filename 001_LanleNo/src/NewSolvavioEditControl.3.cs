@@ -782,26 +782,26 @@ namespace LanleNo
                             this.ForceReCompose();
                             return;
                         }
-                        double num = 0d;
+                        double lastCopyTime = 0d;
                         // One unlocked copy is made per frame until the end of the timeline. Only
                         // the drawn frame is locked, so later frames follow interpolation.
-                        for (double num2 = this.CurrentAveragedTime + this.SecondsPerFrame; num2 < this.Timeline.TotalDuration; num2 += this.SecondsPerFrame)
+                        for (double frameTime = this.CurrentAveragedTime + this.SecondsPerFrame; frameTime < this.Timeline.TotalDuration; frameTime += this.SecondsPerFrame)
                         {
-                            NewSolvavioEditControl.ObfuscationDetails obfuscationDetails = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[i].Clone();
+                            NewSolvavioEditControl.ObfuscationDetails frameCopy = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[i].Clone();
                             // Times are rounded to 3 decimals so that they compare equal to
                             // CurrentAveragedTime, which every lookup matches with ==.
-                            double num3 = Math.Round(num2, 3);
-                            obfuscationDetails.time = num3;
-                            obfuscationDetails.locked = false;
-                            this.m_ObfuscationDetails.Add(obfuscationDetails);
-                            num = num3;
+                            double roundedTime = Math.Round(frameTime, 3);
+                            frameCopy.time = roundedTime;
+                            frameCopy.locked = false;
+                            this.m_ObfuscationDetails.Add(frameCopy);
+                            lastCopyTime = roundedTime;
                         }
-                        NewSolvavioEditControl.ObfuscationEffectiveBounds obfuscationEffectiveBounds = (NewSolvavioEditControl.ObfuscationEffectiveBounds)this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id].Clone();
+                        NewSolvavioEditControl.ObfuscationEffectiveBounds updatedBounds = (NewSolvavioEditControl.ObfuscationEffectiveBounds)this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id].Clone();
                         // The region's end becomes the time of its last copied frame. If no frame
                         // follows, it stays 0.
-                        obfuscationEffectiveBounds.end = num;
-                        obfuscationEffectiveBounds.preciseEnd = num;
-                        this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id] = obfuscationEffectiveBounds;
+                        updatedBounds.end = lastCopyTime;
+                        updatedBounds.preciseEnd = lastCopyTime;
+                        this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id] = updatedBounds;
                     }
                 }
             }
