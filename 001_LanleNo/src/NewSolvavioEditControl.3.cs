@@ -825,7 +825,7 @@ namespace LanleNo
         /// </summary>
         private void DrawObfuscationBounds(Bitmap bmp, bool isFrameChange, Graphics gView)
         {
-            Bitmap bitmap = null;
+            Bitmap unblurredCopy = null;
 
             try
             {
@@ -837,24 +837,24 @@ namespace LanleNo
                         {
                             // The unblurred copy is taken before the whole-frame blur. It serves
                             // as the source for restoring the region areas.
-                            bitmap = (Bitmap)bmp.Clone();
+                            unblurredCopy = (Bitmap)bmp.Clone();
                         }
                         if (!this.DFaceIncludeArea)
                         {
-                            bool flag = false;
+                            bool anyRegionActive = false;
                             foreach (NewSolvavioEditControl.ObfuscationEffectiveBounds obfuscationEffectiveBounds in this.m_ObfuscationBounds.Values)
                             {
                                 if (obfuscationEffectiveBounds.start <= CurrentAveragedTime && obfuscationEffectiveBounds.end >= CurrentAveragedTime)
                                 {
-                                    flag = true;
+                                    anyRegionActive = true;
                                     break;
                                 }
                             }
                             // With no region active at this time, the frame is left unblurred and
                             // nothing is drawn.
-                            if (flag)
+                            if (anyRegionActive)
                             {
-                                this.ApplyBlurToArea(bitmap, bmp, new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), NewSolvavioEditControl.ObfuscationType.Rectangle, false);
+                                this.ApplyBlurToArea(unblurredCopy, bmp, new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), NewSolvavioEditControl.ObfuscationType.Rectangle, false);
                             }
                             else
                             {
@@ -863,9 +863,9 @@ namespace LanleNo
                         }
                     }
                     
-                    bool flag2 = false;
-                    long num = -1L;
-                    int index = -1;
+                    bool selectedDrawn = false;
+                    long firstId = -1L;
+                    int firstIndex = -1;
                     Graphics gDrawMask = null;
 
                     if (bmp != null)
@@ -879,19 +879,19 @@ namespace LanleNo
                         {
                             if (this.m_ObfuscationDetails[i].id == this.m_selectedObfuscation)
                             {
-                                DrawObfuscation(gDrawMask, bmp, bitmap, CurrentAveragedTime, this.m_ObfuscationDetails[i], this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id], true, gView);
-                                flag2 = true;
+                                DrawObfuscation(gDrawMask, bmp, unblurredCopy, CurrentAveragedTime, this.m_ObfuscationDetails[i], this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id], true, gView);
+                                selectedDrawn = true;
                             }
                             else
                             {
-                                DrawObfuscation(gDrawMask, bmp, bitmap, CurrentAveragedTime, this.m_ObfuscationDetails[i], this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id], false, gView);
+                                DrawObfuscation(gDrawMask, bmp, unblurredCopy, CurrentAveragedTime, this.m_ObfuscationDetails[i], this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id], false, gView);
                             }
                             // Remembers the first region at this time, for use as a fallback
                             // selection.
-                            if (num == -1L)
+                            if (firstId == -1L)
                             {
-                                num = this.m_ObfuscationDetails[i].id;
-                                index = i;
+                                firstId = this.m_ObfuscationDetails[i].id;
+                                firstIndex = i;
                             }
                         }
                     }
@@ -900,17 +900,17 @@ namespace LanleNo
                     // there is none, and the newly selected region is drawn again as selected.
                     if (isFrameChange)
                     {
-                        if (flag2)
+                        if (selectedDrawn)
                         {
                             this.SelectedObfuscation = m_selectedObfuscation;
                         }
                         else
                         {
-                            this.SelectedObfuscation = num;
-                            if (num > -1L)
+                            this.SelectedObfuscation = firstId;
+                            if (firstId > -1L)
                             {
-                                this.DrawObfuscation(gDrawMask, bmp, bitmap, CurrentAveragedTime, this.m_ObfuscationDetails[index], this.m_ObfuscationBounds[this.m_selectedObfuscation], true, gView);
-                                flag2 = true;
+                                this.DrawObfuscation(gDrawMask, bmp, unblurredCopy, CurrentAveragedTime, this.m_ObfuscationDetails[firstIndex], this.m_ObfuscationBounds[this.m_selectedObfuscation], true, gView);
+                                selectedDrawn = true;
                             }
                         }
                     }
@@ -919,9 +919,9 @@ namespace LanleNo
             catch { }
             finally
             {
-                if (bitmap != null)
+                if (unblurredCopy != null)
                 {
-                    bitmap.Dispose();
+                    unblurredCopy.Dispose();
                 }
             }
         }
