@@ -443,8 +443,7 @@ namespace LanleNo
                     {
                         return;
                     }
-                    int imageIndex = this.AddImageToList(this.ImageForNewImageOverlays);
-                    newDetails.associatedImageIndex = imageIndex;
+                    newDetails.associatedImageIndex = this.AddImageToList(this.ImageForNewImageOverlays);
                 }
                 // The bounds entry and the detail entry share the new id. The drawing code looks
                 // up bounds by each detail's id.
@@ -521,8 +520,7 @@ namespace LanleNo
                                 {
                                     bottom = point.Y;
                                 }
-                                Rectangle newRect = new Rectangle(left, top, right - left, bottom - top);
-                                editedDetails.rect = newRect;
+                                editedDetails.rect = new Rectangle(left, top, right - left, bottom - top);
                             }
                             else if (this.m_bDragMoving)
                             {
@@ -596,8 +594,7 @@ namespace LanleNo
                                         right = point.X;
                                     }
                                 }
-                                Rectangle newRect = new Rectangle(left, top, right - left, bottom - top);
-                                editedDetails.rect = newRect;
+                                editedDetails.rect = new Rectangle(left, top, right - left, bottom - top);
                                 editedDetails.locked = true;
                             }
                             // Every edited rectangle is passed through ConstrainRect before it is
