@@ -843,7 +843,7 @@ namespace LanleNo
 						if (sourceImage != null)
 						{
 							SizeF vidSize = new SizeF(640, 480);
-							float vidRatio = (float)vidSize.Height / (float)vidSize.Width;
+							float vidRatio = vidSize.Height / vidSize.Width;
 							float imgRatio = (float)sourceImage.Height / (float)sourceImage.Width;
 							if (imgRatio > vidRatio)
 							{

@@ -281,7 +281,7 @@ namespace LanleNo
 
 				// With m_lengthSecs still zero this divides by zero and gives Infinity or NaN. For
 				// example, 30 s of 120 s gives 0.25, so the slider is set to 250.
-				double intVal = (double)currentSecs/(double)totalSecs;
+				double intVal = currentSecs/totalSecs;
 				this.SetSliderPosition((int)(intVal * 1000));
 				this.SetDuration(editCtrl.Timeline.TotalDuration);
 
@@ -391,7 +391,7 @@ namespace LanleNo
 				double totalDuration = editCtrl.Timeline.TotalDuration;
 				// This divides by the range, while UpdateDurationLabels divides by Maximum. The
 				// two agree only while Minimum is 0.
-				double currentFrac = (double) ((double)tbSlider.Value / (double)(tbSlider.Maximum-tbSlider.Minimum));
+				double currentFrac = ((double)tbSlider.Value / (double)(tbSlider.Maximum-tbSlider.Minimum));
 				double currentTimeInMSec = currentFrac * totalDuration;
 
 				if(currentTimeInMSec < 0)
@@ -428,7 +428,7 @@ namespace LanleNo
 			{
 				double currentSecs = val;
 				double totalSecs = m_lengthSecs;
-				double intVal = (double)currentSecs/(double)totalSecs;
+				double intVal = currentSecs/totalSecs;
 				// Marks use the same 0 to 1000 scale as the slider. A negative time clears the
 				// mark, which is stored as -1.
 				tbSlider.StartMarking = (int)(intVal * 1000);
@@ -445,7 +445,7 @@ namespace LanleNo
 			{
 				double currentSecs = val;
 				double totalSecs = m_lengthSecs;
-				double intVal = (double)currentSecs/(double)totalSecs;
+				double intVal = currentSecs/totalSecs;
 				tbSlider.EndMarking = (int)(intVal * 1000);
 			}
 			else

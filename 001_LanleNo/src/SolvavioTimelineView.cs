@@ -146,7 +146,7 @@ namespace LanleNo
                     // clip, so the time is converted first. ConvertTime returns -1 inside titles
                     // or credits, which puts the marker left of inner.Left.
                     double time = ctrl.Timeline.ConvertTime(val, TimeConversion.VirtualToReal);
-                    double pixelsPerSecond = (double)inner.Width / (double)ctrl.Timeline.OriginalDuration;
+                    double pixelsPerSecond = (double)inner.Width / ctrl.Timeline.OriginalDuration;
 
                     // Example: a 200-pixel control gives an inner width of 196. With
                     // OriginalDuration 98 s that is 2 px/s, so a real time of 10 s gives 2 + 20 =
