@@ -581,8 +581,7 @@ namespace LanleNo
 			precise = Math.Round(precise, 3) ;
 			double remain = Math.IEEERemainder(precise, this.SecondsPerFrame) ;
 			remain = Math.Round(remain, 3) ;
-			double n = Math.Round(precise - remain, 3) ;
-			return n ;
+			return Math.Round(precise - remain, 3) ;
 		}
 
 		[Browsable(false)]

@@ -542,8 +542,7 @@ namespace LanleNo
 
                 // Subtract startoffset from time
                 double offset = time - startOffset;
-                double converted = GetTimeForOffset(Start, offset);
-                return converted;
+                return GetTimeForOffset(Start, offset);
             }
             else
             {

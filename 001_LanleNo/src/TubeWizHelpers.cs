@@ -29,9 +29,8 @@ namespace LanleNo
 
                     // The id -1 is passed to the overlay; what it stands for is set by
                     // NewSolvavioEditControl. The image logo is tagged with the Caption subtype.
-                    NewSolvavioEditControl.Overlay o = new LanleNo.NewSolvavioEditControl.Overlay(-1, new SizeF(1.0f, 1.0f), horiz, vert,
+                    return new LanleNo.NewSolvavioEditControl.Overlay(-1, new SizeF(1.0f, 1.0f), horiz, vert,
                                 LanleNo.NewSolvavioEditControl.OverlayType.Image, null, img, appearances, false, null, LanleNo.NewSolvavioEditControl.OverlaySubType.Caption);
-                    return o;
                 }
             }
             catch
@@ -59,9 +58,8 @@ namespace LanleNo
                     NewSolvavioEditControl.Appearance app = new LanleNo.NewSolvavioEditControl.Appearance(astate, estate, 0, false);
                     appearances.Add(app);
 
-                    NewSolvavioEditControl.Overlay o = new LanleNo.NewSolvavioEditControl.Overlay(-1, Size.Empty, NewSolvavioEditControl.Horizontal.Center, NewSolvavioEditControl.Vertical.Bottom,
+                    return new LanleNo.NewSolvavioEditControl.Overlay(-1, Size.Empty, NewSolvavioEditControl.Horizontal.Center, NewSolvavioEditControl.Vertical.Bottom,
                                 LanleNo.NewSolvavioEditControl.OverlayType.Text, tp, null, appearances, false, null, LanleNo.NewSolvavioEditControl.OverlaySubType.Caption);
-                    return o;
                 }
             }
             catch
@@ -148,9 +146,8 @@ namespace LanleNo
                             endTime = Math.Min(endTime, ctrl.Timeline.TotalDuration - ctrl.GetEndTitleDuration());
 
                         // Nothing is built without an XML element, even when the text is valid.
-                        NewSolvavioEditControl.Overlay obj = new NewSolvavioEditControl.Overlay(id, elem, startTime, endTime, NewSolvavioEditControl.OverlayType.Text,
+                        return new NewSolvavioEditControl.Overlay(id, elem, startTime, endTime, NewSolvavioEditControl.OverlayType.Text,
                             tp, null, type);
-                        return obj;
                     }
                 }
                 else
