@@ -125,12 +125,12 @@ namespace LanleNo
 
 			// The bounds entry is cloned and replaced. An indexer lookup on a missing key throws,
 			// so this needs a selected overlay that has bounds.
-			ObfuscationEffectiveBounds b = (ObfuscationEffectiveBounds)m_ObfuscationBounds[m_selectedObfuscation].Clone() ;
+			ObfuscationEffectiveBounds bounds = (ObfuscationEffectiveBounds)m_ObfuscationBounds[m_selectedObfuscation].Clone() ;
 			// The end is kept in two forms: end uses the frame-aligned averaged time for
 			// comparisons and preview, and preciseEnd keeps the exact time for jumping.
-			b.end = this.CurrentAveragedTime ;
-			b.preciseEnd = this.CurrentTime ;
-			m_ObfuscationBounds[m_selectedObfuscation] = b ;
+			bounds.end = this.CurrentAveragedTime ;
+			bounds.preciseEnd = this.CurrentTime ;
+			m_ObfuscationBounds[m_selectedObfuscation] = bounds ;
 
 			this.ForceReCompose() ;
 		}
@@ -706,19 +706,19 @@ namespace LanleNo
 					// Only a node with exactly five children is parsed; otherwise the defaults
 					// remain.
 					if (node.ChildNodes.Count == 5) {
-						System.Globalization.NumberFormatInfo n = new System.Globalization.NumberFormatInfo() ;
+						System.Globalization.NumberFormatInfo numberFormat = new System.Globalization.NumberFormatInfo() ;
 						// Only the currency separator is set. Plain float parsing goes by
 						// NumberDecimalSeparator, which in a new NumberFormatInfo is already the
 						// invariant ".".
-						n.CurrencyDecimalSeparator = "." ;
-						float rel = float.Parse(node["Frame"].ChildNodes[0].Value, n) ;
+						numberFormat.CurrencyDecimalSeparator = "." ;
+						float rel = float.Parse(node["Frame"].ChildNodes[0].Value, numberFormat) ;
 						// Frame holds a fraction of the span, e.g. 0.5 over 10–20 s becomes 15 s.
 						this.timeIndex = Math.Round(rel * (endTime - startTime), 2) ;
 						this.timeIndex += startTime ;
 						this.horiz = (Horizontal)Enum.Parse(typeof(Horizontal), node["HorizontalLocation"].ChildNodes[0].Value) ;
 						this.vert = (Vertical)Enum.Parse(typeof(Vertical), node["VerticalLocation"].ChildNodes[0].Value) ;
-						this.opacity = float.Parse(node["Opacity"].ChildNodes[0].Value, n) ;
-						this.scale = float.Parse(node["Scale"].ChildNodes[0].Value, n) ;
+						this.opacity = float.Parse(node["Opacity"].ChildNodes[0].Value, numberFormat) ;
+						this.scale = float.Parse(node["Scale"].ChildNodes[0].Value, numberFormat) ;
 					}
 				} catch {}
 			}
