@@ -827,8 +827,8 @@ namespace LanleNo
         {
             try
             {
-                string path2 = Path.Combine(Application.StartupPath, "Interfaces.dll");
-                Assembly ass = Assembly.LoadFile(path2);
+                string dllPath = Path.Combine(Application.StartupPath, "Interfaces.dll");
+                Assembly ass = Assembly.LoadFile(dllPath);
                 if (ass != null)
                 {
                     MediaCore.MediaPlayer.VideoFileInfo vfi = MediaCore.MediaPlayer.GetFileProperties(path);
@@ -852,8 +852,8 @@ namespace LanleNo
         {
             try
             {
-                string path = Path.Combine(Application.StartupPath, "Interfaces.dll");
-                Assembly ass = Assembly.LoadFile(path);
+                string dllPath = Path.Combine(Application.StartupPath, "Interfaces.dll");
+                Assembly ass = Assembly.LoadFile(dllPath);
                 if (ass != null)
                 {
                     if (vfi != null)
