@@ -71,12 +71,12 @@ namespace LanleNo
                 if (axWindowsMediaPlayer1.URL == null || axWindowsMediaPlayer1.URL == "")
                 {
                     // x, y, width, height
-                    Rectangle rect2 = new Rectangle(axWindowsMediaPlayer1.Location, axWindowsMediaPlayer1.Size);
-                    e.Graphics.FillRectangle(System.Drawing.Brushes.Black, rect2);
+                    Rectangle playerArea = new Rectangle(axWindowsMediaPlayer1.Location, axWindowsMediaPlayer1.Size);
+                    e.Graphics.FillRectangle(System.Drawing.Brushes.Black, playerArea);
                     // Shrinking by 8 on each side leaves a black border around the logo.
-                    rect2.Inflate(-8, -8);
+                    playerArea.Inflate(-8, -8);
 
-                    DrawMainTubeWizLogoToControl(e.Graphics, rect2);
+                    DrawMainTubeWizLogoToControl(e.Graphics, playerArea);
                 }
             }
             catch
