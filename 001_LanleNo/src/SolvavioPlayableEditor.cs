@@ -363,12 +363,12 @@ namespace LanleNo
 				double valInSec = ((double)tbSlider.Value / (double)tbSlider.Maximum) * duration;
 				// Formatting as HH:mm:ss wraps at 24 hours, and a negative duration throws from
 				// AddSeconds.
-				DateTime dt = new DateTime(DateTime.MinValue.AddSeconds(valInSec).Ticks);
+				DateTime sliderTime = new DateTime(DateTime.MinValue.AddSeconds(valInSec).Ticks);
 
-				this.lblTimeInfo.Text	= dt.ToString("HH:mm:ss");
+				this.lblTimeInfo.Text	= sliderTime.ToString("HH:mm:ss");
 			}
 
-			DateTime dt2 = new DateTime(DateTime.MinValue.AddSeconds(duration).Ticks);
+			DateTime totalTime = new DateTime(DateTime.MinValue.AddSeconds(duration).Ticks);
 
 			// Totals under 570 seconds (9.5 minutes) are shown in green and longer ones in red.
 			if(duration < 570)
@@ -380,7 +380,7 @@ namespace LanleNo
 				lblTotalTimeInfo.ForeColor = Color.Red;
 			}
 
-			this.lblTotalTimeInfo.Text = dt2.ToString("HH:mm:ss");
+			this.lblTotalTimeInfo.Text = totalTime.ToString("HH:mm:ss");
 
 		}
 		
