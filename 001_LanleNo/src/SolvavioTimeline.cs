@@ -578,10 +578,10 @@ namespace LanleNo
                 r.Inflate(-2, -2);
 
                 // Given a 'range'
-                Brush b = new SolidBrush(Color.FromArgb(176, 33, 0));
+                Brush cutBrush = new SolidBrush(Color.FromArgb(176, 33, 0));
                 // The whole strip is painted in the cut colour first, and the kept ranges are
                 // painted green over it.
-                g.FillRectangle(b, r);
+                g.FillRectangle(cutBrush, r);
 
                 // Calculate number of pixels per second
                 double pixelsPerSecond = (double)r.Width / (originalEnd - originalStart);
