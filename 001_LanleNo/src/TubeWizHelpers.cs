@@ -165,11 +165,11 @@ namespace LanleNo
                             if (type == LanleNo.NewSolvavioEditControl.OverlaySubType.Caption || type == NewSolvavioEditControl.OverlaySubType.Subtitle)
                                 endTime = Math.Min(endTime, ctrl.Timeline.TotalDuration - ctrl.GetEndTitleDuration());
 
-                            NewSolvavioEditControl.Overlay obj = new NewSolvavioEditControl.Overlay(id, elem, startTime, endTime, NewSolvavioEditControl.OverlayType.Image,
+                            NewSolvavioEditControl.Overlay overlay = new NewSolvavioEditControl.Overlay(id, elem, startTime, endTime, NewSolvavioEditControl.OverlayType.Image,
                                     tp, img, type, imageSource);
                             // The image scale is applied uniformly to both axes.
-                            obj.size = new SizeF(imageScale, imageScale);
-                            return obj;
+                            overlay.size = new SizeF(imageScale, imageScale);
+                            return overlay;
                         }
                     }
                 }
