@@ -35,8 +35,8 @@ namespace LanleNo
 
             processingNewFrame = true;
             exporting = true;
-            ExportTrace lxt = new ExportTrace(MediaWriter.TraceDescription);
-            Trace.Listeners.Add(lxt);
+            ExportTrace exportTrace = new ExportTrace(MediaWriter.TraceDescription);
+            Trace.Listeners.Add(exportTrace);
 
             string criticalException = UIBase.ApplicationConfiguration.ApplicationDefinition.StringTable["IDS_EXPORT_FAIL"];
             
@@ -464,7 +464,7 @@ namespace LanleNo
                 if (IsTubeWiz)
                 {
                     object vfi = GetSourceVideoInfoForReport();
-                    SetVideoInfoTrace(vfi, lxt.ToString());
+                    SetVideoInfoTrace(vfi, exportTrace.ToString());
                     e.Result = new ExportErrorReport(vfi, retException);
                 }
                 else
@@ -515,7 +515,7 @@ namespace LanleNo
                 // reset
                 CurrentTime = 0;
                 
-                Trace.Listeners.Remove(lxt);
+                Trace.Listeners.Remove(exportTrace);
             }
         }
 
