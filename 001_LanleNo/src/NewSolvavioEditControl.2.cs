@@ -35,8 +35,8 @@ namespace LanleNo
 
             processingNewFrame = true;
             exporting = true;
-            ExportTrace lxt = new ExportTrace(MediaWriter.TraceDescription);
-            Trace.Listeners.Add(lxt);
+            ExportTrace exportTrace = new ExportTrace(MediaWriter.TraceDescription);
+            Trace.Listeners.Add(exportTrace);
 
             string criticalException = UIBase.ApplicationConfiguration.ApplicationDefinition.StringTable["IDS_EXPORT_FAIL"];
             
@@ -464,7 +464,7 @@ namespace LanleNo
                 if (IsTubeWiz)
                 {
                     object vfi = GetSourceVideoInfoForReport();
-                    SetVideoInfoTrace(vfi, lxt.ToString());
+                    SetVideoInfoTrace(vfi, exportTrace.ToString());
                     e.Result = new ExportErrorReport(vfi, retException);
                 }
                 else
@@ -515,7 +515,7 @@ namespace LanleNo
                 // reset
                 CurrentTime = 0;
                 
-                Trace.Listeners.Remove(lxt);
+                Trace.Listeners.Remove(exportTrace);
             }
         }
 
@@ -827,8 +827,8 @@ namespace LanleNo
         {
             try
             {
-                string path2 = Path.Combine(Application.StartupPath, "Interfaces.dll");
-                Assembly ass = Assembly.LoadFile(path2);
+                string dllPath = Path.Combine(Application.StartupPath, "Interfaces.dll");
+                Assembly ass = Assembly.LoadFile(dllPath);
                 if (ass != null)
                 {
                     MediaCore.MediaPlayer.VideoFileInfo vfi = MediaCore.MediaPlayer.GetFileProperties(path);
@@ -852,8 +852,8 @@ namespace LanleNo
         {
             try
             {
-                string path = Path.Combine(Application.StartupPath, "Interfaces.dll");
-                Assembly ass = Assembly.LoadFile(path);
+                string dllPath = Path.Combine(Application.StartupPath, "Interfaces.dll");
+                Assembly ass = Assembly.LoadFile(dllPath);
                 if (ass != null)
                 {
                     if (vfi != null)

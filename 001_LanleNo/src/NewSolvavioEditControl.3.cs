@@ -26,81 +26,81 @@ namespace LanleNo
             {
                 // Averages are written to this private copy, so a block's average is never
                 // computed from pixels that were already pixelated.
-                Bitmap bitmap = (Bitmap)source.Clone();
-                BitmapData bitmapData = bitmap.LockBits(new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
-                IntPtr scan0_3 = bitmapData.Scan0;
-                BitmapData bitmapData2 = source.LockBits(new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
-                IntPtr scan0 = bitmapData2.Scan0;
-                BitmapData bitmapData3 = editBitmap.LockBits(new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
-                IntPtr scan0_2 = bitmapData3.Scan0;
+                Bitmap averageBitmap = (Bitmap)source.Clone();
+                BitmapData averageData = averageBitmap.LockBits(new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
+                IntPtr averageScan0 = averageData.Scan0;
+                BitmapData sourceData = source.LockBits(new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+                IntPtr sourceScan0 = sourceData.Scan0;
+                BitmapData editData = editBitmap.LockBits(new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
+                IntPtr editScan0 = editData.Scan0;
 
                 try
                 {
-                    // ptr reads the untouched source frame, ptr2 writes the frame being edited,
-                    // and ptr3 holds the block averages.
-                    byte* ptr = (byte*)scan0.ToPointer();
-                    byte* ptr2 = (byte*)scan0_2.ToPointer();
-                    byte* ptr3 = (byte*)scan0_3.ToPointer();
+                    // sourcePixels reads the untouched source frame, editPixels writes the frame
+                    // being edited, and averagePixels holds the block averages.
+                    byte* sourcePixels = (byte*)sourceScan0.ToPointer();
+                    byte* editPixels = (byte*)editScan0.ToPointer();
+                    byte* averagePixels = (byte*)averageScan0.ToPointer();
 
                     // blur the outside of the area if it's an exclude, otherwise blur the inside
                     if (!exclude)
                     {
                         // blur the area inside the boundaries
-                        for (int i = bounds.Left; i < bounds.Right; i += 4)
+                        for (int blockX = bounds.Left; blockX < bounds.Right; blockX += 4)
                         {
                             // Only the top-left pixel of each 4x4 block gets an average. The
                             // second pass copies that value to the other 15 pixels.
-                            for (int j = bounds.Top; j < bounds.Bottom; j += 4)
+                            for (int blockY = bounds.Top; blockY < bounds.Bottom; blockY += 4)
                             {
                                 // Row offsets assume 3 bytes per pixel with rows packed at 3 *
                                 // m_FRAME_WIDTH bytes.
-                                int num = 3 * (this.m_FRAME_WIDTH * j + i);
-                                int num2 = 0;
-                                int num3 = 0;
-                                int num4 = 0;
-                                int num5 = 0;
+                                int averageOffset = 3 * (this.m_FRAME_WIDTH * blockY + blockX);
+                                int sampleCount = 0;
+                                int redSum = 0;
+                                int blueSum = 0;
+                                int greenSum = 0;
                                 // Rows of the window that fall outside bounds are skipped, so
                                 // blocks on an edge average fewer pixels.
-                                for (int k = -this.blurFactor; k <= this.blurFactor; k++)
+                                for (int dy = -this.blurFactor; dy <= this.blurFactor; dy++)
                                 {
-                                    if (j + k >= bounds.Top && j + k < bounds.Bottom)
+                                    if (blockY + dy >= bounds.Top && blockY + dy < bounds.Bottom)
                                     {
                                         // Starts at the left edge of the window row. Columns left
                                         // of bounds only advance the offset so it stays aligned.
-                                        int num6 = 3 * (this.m_FRAME_WIDTH * (j + k) + i - this.blurFactor);
-                                        for (int l = -this.blurFactor; l <= this.blurFactor; l++)
+                                        int sampleOffset = 3 * (this.m_FRAME_WIDTH * (blockY + dy) + blockX - this.blurFactor);
+                                        for (int dx = -this.blurFactor; dx <= this.blurFactor; dx++)
                                         {
-                                            if (i + l < bounds.Left)
+                                            if (blockX + dx < bounds.Left)
                                             {
-                                                num6 += 3;
+                                                sampleOffset += 3;
                                             }
-                                            else if (i + l >= bounds.Left && i + l < bounds.Right)
+                                            else if (blockX + dx >= bounds.Left && blockX + dx < bounds.Right)
                                             {
                                                 // Format24bppRgb stores each pixel as blue, green,
                                                 // red. Channels are summed in that byte order and
                                                 // written back in the same order.
-                                                num4 += (int)ptr[num6++];
-                                                num5 += (int)ptr[num6++];
-                                                num3 += (int)ptr[num6++];
-                                                num2++;
+                                                blueSum += (int)sourcePixels[sampleOffset++];
+                                                greenSum += (int)sourcePixels[sampleOffset++];
+                                                redSum += (int)sourcePixels[sampleOffset++];
+                                                sampleCount++;
                                             }
                                         }
                                     }
                                 }
-                                // num2 is the number of pixels actually sampled. If none fall
+                                // sampleCount is the number of pixels actually sampled. If none fall
                                 // inside bounds, the block is written black instead of dividing by
                                 // zero.
-                                if (num2 > 0)
+                                if (sampleCount > 0)
                                 {
-                                    ptr3[num++] = (byte)(num4 / num2);
-                                    ptr3[num++] = (byte)(num5 / num2);
-                                    ptr3[num++] = (byte)(num3 / num2);
+                                    averagePixels[averageOffset++] = (byte)(blueSum / sampleCount);
+                                    averagePixels[averageOffset++] = (byte)(greenSum / sampleCount);
+                                    averagePixels[averageOffset++] = (byte)(redSum / sampleCount);
                                 }
                                 else
                                 {
-                                    ptr3[num++] = 0;
-                                    ptr3[num++] = 0;
-                                    ptr3[num++] = 0;
+                                    averagePixels[averageOffset++] = 0;
+                                    averagePixels[averageOffset++] = 0;
+                                    averagePixels[averageOffset++] = 0;
                                 }
                             }
                         }
@@ -109,36 +109,36 @@ namespace LanleNo
                     // Half width and half height are the ellipse semi-axes, measured from the
                     // centre of bounds. They are long so that the products below cannot overflow
                     // int.
-                    long num7 = bounds.Width / 2;
-                    long num8 = bounds.Height / 2;
-                    int num9 = 0;
-                    int num11;
-                    // num10/num13 walk every pixel, while num11/num14 stay on the top-left corner
+                    long halfWidth = bounds.Width / 2;
+                    long halfHeight = bounds.Height / 2;
+                    int columnInBlock = 0;
+                    int blockLeft;
+                    // x/y walk every pixel, while blockLeft/blockTop stay on the top-left corner
                     // of the current 4x4 block and jump by 4 after every 4 pixels. Every pixel
-                    // therefore reads its block's average from ptr3.
-                    int num10 = num11 = bounds.Left;
-                    while (num10 < bounds.Right)
+                    // therefore reads its block's average from averagePixels.
+                    int x = blockLeft = bounds.Left;
+                    while (x < bounds.Right)
                     {
-                        if (num9 > 3)
+                        if (columnInBlock > 3)
                         {
-                            num9 = 0;
-                            num11 += 4;
+                            columnInBlock = 0;
+                            blockLeft += 4;
                         }
-                        int num12 = 0;
-                        int num14;
-                        int num13 = num14 = bounds.Top;
-                        while (num13 < bounds.Bottom)
+                        int rowInBlock = 0;
+                        int blockTop;
+                        int y = blockTop = bounds.Top;
+                        while (y < bounds.Bottom)
                         {
-                            if (num12 > 3)
+                            if (rowInBlock > 3)
                             {
-                                num12 = 0;
-                                num14 += 4;
+                                rowInBlock = 0;
+                                blockTop += 4;
                             }
-                            // Offset of the block's averaged pixel in ptr3. num16 is the offset of
-                            // the pixel being written.
-                            int num15 = 3 * (this.m_FRAME_WIDTH * num14 + num11);
-                            int num16 = 3 * (this.m_FRAME_WIDTH * num13 + num10);
-                            if (num10 >= bounds.Left && num10 < bounds.Right && num13 >= bounds.Top && num13 < bounds.Bottom)
+                            // Offset of the block's averaged pixel in averagePixels. pixelOffset is
+                            // the offset of the pixel being written.
+                            int averageOffset = 3 * (this.m_FRAME_WIDTH * blockTop + blockLeft);
+                            int pixelOffset = 3 * (this.m_FRAME_WIDTH * y + x);
+                            if (x >= bounds.Left && x < bounds.Right && y >= bounds.Top && y < bounds.Bottom)
                             {
                                 if (type == NewSolvavioEditControl.ObfuscationType.Rectangle)
                                 {
@@ -146,55 +146,55 @@ namespace LanleNo
                                     {
                                         // Include mode: the averaged block colour replaces the
                                         // pixel.
-                                        ptr2[num16++] = ptr3[num15];
-                                        ptr2[num16++] = ptr3[num15 + 1];
-                                        ptr2[num16++] = ptr3[num15 + 2];
+                                        editPixels[pixelOffset++] = averagePixels[averageOffset];
+                                        editPixels[pixelOffset++] = averagePixels[averageOffset + 1];
+                                        editPixels[pixelOffset++] = averagePixels[averageOffset + 2];
                                     }
                                     else
                                     {
                                         // Exclude mode: the untouched source pixel is copied back,
                                         // which undoes an earlier whole-frame blur inside the
                                         // region.
-                                        ptr2[num16] = ptr[num16++];
-                                        ptr2[num16] = ptr[num16++];
-                                        ptr2[num16] = ptr[num16++];
+                                        editPixels[pixelOffset] = sourcePixels[pixelOffset++];
+                                        editPixels[pixelOffset] = sourcePixels[pixelOffset++];
+                                        editPixels[pixelOffset] = sourcePixels[pixelOffset++];
                                     }
                                 }
                                 else
                                 {
                                     // work out if we're inside the ellipse first
-                                    long num17 = (long)(num10 - bounds.Left) - num7;
+                                    long offsetX = (long)(x - bounds.Left) - halfWidth;
                                     // Uses the integer ellipse test b²x² + a²y² <= a²b², which
                                     // avoids division. For example, with a=10, b=5, the point
                                     // (10,0) gives 25*100 = 2500 <= 100*25 and is inside.
-                                    long num18 = (long)(num13 - bounds.Top) - num8;
-                                    long num19 = num8 * num8 * num17 * num17;
-                                    long num20 = num7 * num7 * num18 * num18;
-                                    long num21 = num7 * num7 * num8 * num8;
+                                    long offsetY = (long)(y - bounds.Top) - halfHeight;
+                                    long xTerm = halfHeight * halfHeight * offsetX * offsetX;
+                                    long yTerm = halfWidth * halfWidth * offsetY * offsetY;
+                                    long limitTerm = halfWidth * halfWidth * halfHeight * halfHeight;
                                     // Pixels outside the ellipse but inside bounds are left
                                     // unchanged.
-                                    if (num19 + num20 <= num21)
+                                    if (xTerm + yTerm <= limitTerm)
                                     {
                                         if (!exclude)
                                         {
-                                            ptr2[num16++] = ptr3[num15];
-                                            ptr2[num16++] = ptr3[num15 + 1];
-                                            ptr2[num16++] = ptr3[num15 + 2];
+                                            editPixels[pixelOffset++] = averagePixels[averageOffset];
+                                            editPixels[pixelOffset++] = averagePixels[averageOffset + 1];
+                                            editPixels[pixelOffset++] = averagePixels[averageOffset + 2];
                                         }
                                         else
                                         {
-                                            ptr2[num16] = ptr[num16++];
-                                            ptr2[num16] = ptr[num16++];
-                                            ptr2[num16] = ptr[num16++];
+                                            editPixels[pixelOffset] = sourcePixels[pixelOffset++];
+                                            editPixels[pixelOffset] = sourcePixels[pixelOffset++];
+                                            editPixels[pixelOffset] = sourcePixels[pixelOffset++];
                                         }
                                     }
                                 }
                             }
-                            num13++;
-                            num12++;
+                            y++;
+                            rowInBlock++;
                         }
-                        num10++;
-                        num9++;
+                        x++;
+                        columnInBlock++;
                     }
                 }
                 catch
@@ -206,10 +206,10 @@ namespace LanleNo
                     // A failure to unlock is swallowed so the outer lock is still left cleanly.
                     try
                     {
-                        source.UnlockBits(bitmapData2);
-                        editBitmap.UnlockBits(bitmapData3);
-                        bitmap.UnlockBits(bitmapData);
-                        bitmap.Dispose();
+                        source.UnlockBits(sourceData);
+                        editBitmap.UnlockBits(editData);
+                        averageBitmap.UnlockBits(averageData);
+                        averageBitmap.Dispose();
                     }
                     catch
                     {
@@ -219,29 +219,29 @@ namespace LanleNo
         }
 
         /// <summary>
-        /// Linear interpolation of position and size between rectangle r1 at time d1 and rectangle
-        /// r2 at time d2. For example, Left 10 at 0 s and 30 at 2 s gives 20 at 1 s. A result with
-        /// a negative Left or Top is clamped to 0, and its width or height shrinks by the same
-        /// amount so the far edge stays put.
+        /// Linear interpolation of position and size between rectangle startRect at time startDate
+        /// and rectangle endRect at time endDate. For example, Left 10 at 0 s and 30 at 2 s gives
+        /// 20 at 1 s. A result with a negative Left or Top is clamped to 0, and its width or height
+        /// shrinks by the same amount so the far edge stays put.
         /// </summary>
-        private Rectangle ScaleRect(Rectangle r1, DateTime d1, Rectangle r2, DateTime d2, DateTime thisdate)
+        private Rectangle ScaleRect(Rectangle startRect, DateTime startDate, Rectangle endRect, DateTime endDate, DateTime date)
         {
-            int num = (int)((double)r1.Left + (thisdate - d1).TotalMilliseconds / (d2 - d1).TotalMilliseconds * (double)(r2.Left - r1.Left));
-            int num2 = (int)((double)r1.Top + (thisdate - d1).TotalMilliseconds / (d2 - d1).TotalMilliseconds * (double)(r2.Top - r1.Top));
-            int num3 = (int)((double)r1.Width + (thisdate - d1).TotalMilliseconds / (d2 - d1).TotalMilliseconds * (double)(r2.Width - r1.Width));
-            int num4 = (int)((double)r1.Height + (thisdate - d1).TotalMilliseconds / (d2 - d1).TotalMilliseconds * (double)(r2.Height - r1.Height));
+            int left = (int)((double)startRect.Left + (date - startDate).TotalMilliseconds / (endDate - startDate).TotalMilliseconds * (double)(endRect.Left - startRect.Left));
+            int top = (int)((double)startRect.Top + (date - startDate).TotalMilliseconds / (endDate - startDate).TotalMilliseconds * (double)(endRect.Top - startRect.Top));
+            int width = (int)((double)startRect.Width + (date - startDate).TotalMilliseconds / (endDate - startDate).TotalMilliseconds * (double)(endRect.Width - startRect.Width));
+            int height = (int)((double)startRect.Height + (date - startDate).TotalMilliseconds / (endDate - startDate).TotalMilliseconds * (double)(endRect.Height - startRect.Height));
             // With Left -5 and Width 40, the result becomes Left 0 and Width 35.
-            if (num < 0)
+            if (left < 0)
             {
-                num3 += num;
-                num = 0;
+                width += left;
+                left = 0;
             }
-            if (num2 < 0)
+            if (top < 0)
             {
-                num4 += num2;
-                num2 = 0;
+                height += top;
+                top = 0;
             }
-            return new Rectangle(num, num2, num3, num4);
+            return new Rectangle(left, top, width, height);
         }
 
         /// <summary>
@@ -268,58 +268,58 @@ namespace LanleNo
                 if (m_ObfuscationDetails[i].time == CurrentAveragedTime)
                 {
                     od = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[i].Clone();
-                    Rectangle rect;
-                    rect = this.m_ObfuscationDetails[i].rect;
+                    Rectangle innerRect;
+                    innerRect = this.m_ObfuscationDetails[i].rect;
                     // The inner rectangle is 8 pixels smaller on each side. The 8-pixel band
                     // between it and the region's rect is the grab area for resizing.
-                    rect.Inflate(-8, -8);
-                    Rectangle rect2;
-                    rect2 = this.m_ObfuscationDetails[i].rect;
+                    innerRect.Inflate(-8, -8);
+                    Rectangle regionRect;
+                    regionRect = this.m_ObfuscationDetails[i].rect;
                     selected_id = this.m_ObfuscationDetails[i].id;
-                    if (rect2.Contains(point))
+                    if (regionRect.Contains(point))
                     {
                         // The ±4 margins keep the ends of each edge band for the corner handles
                         // and not the side handles.
-                        if (point.X >= rect.Left + 4 && point.X <= rect.Right - 4)
+                        if (point.X >= innerRect.Left + 4 && point.X <= innerRect.Right - 4)
                         {
-                            if (point.Y < rect.Top)
+                            if (point.Y < innerRect.Top)
                             {
                                 return NewSolvavioEditControl.Compass.N;
                             }
-                            if (point.Y >= rect.Bottom)
+                            if (point.Y >= innerRect.Bottom)
                             {
                                 return NewSolvavioEditControl.Compass.S;
                             }
                         }
-                        else if (point.Y >= rect.Top + 4 && point.Y <= rect.Bottom - 4)
+                        else if (point.Y >= innerRect.Top + 4 && point.Y <= innerRect.Bottom - 4)
                         {
-                            if (point.X < rect.Left)
+                            if (point.X < innerRect.Left)
                             {
                                 return NewSolvavioEditControl.Compass.W;
                             }
-                            if (point.X >= rect.Right)
+                            if (point.X >= innerRect.Right)
                             {
                                 return NewSolvavioEditControl.Compass.E;
                             }
                         }
-                        else if (point.Y < rect.Top)
+                        else if (point.Y < innerRect.Top)
                         {
-                            if (point.X >= rect.Right)
+                            if (point.X >= innerRect.Right)
                             {
                                 return NewSolvavioEditControl.Compass.NE;
                             }
-                            if (point.X < rect.Left)
+                            if (point.X < innerRect.Left)
                             {
                                 return NewSolvavioEditControl.Compass.NW;
                             }
                         }
-                        else if (point.Y >= rect.Bottom)
+                        else if (point.Y >= innerRect.Bottom)
                         {
-                            if (point.X >= rect.Right)
+                            if (point.X >= innerRect.Right)
                             {
                                 return NewSolvavioEditControl.Compass.SE;
                             }
-                            if (point.X < rect.Left)
+                            if (point.X < innerRect.Left)
                             {
                                 return NewSolvavioEditControl.Compass.SW;
                             }
@@ -334,14 +334,14 @@ namespace LanleNo
 
         private long GetFirstFreeID()
         {
-            long num = 1L;
-            while (num < 9223372036854775807L)
+            long candidateId = 1L;
+            while (candidateId < 9223372036854775807L)
             {
-                if (!this.m_ObfuscationBounds.ContainsKey(num))
+                if (!this.m_ObfuscationBounds.ContainsKey(candidateId))
                 {
-                    return num;
+                    return candidateId;
                 }
-                num += 1L;
+                candidateId += 1L;
             }
             return -1L;
         }
@@ -366,11 +366,11 @@ namespace LanleNo
             }
             this.IsBlurVisible = false;
             this.Capture = true;
-            int num = 0;
+            int detailIndex = 0;
             // recalibrate point for top left corner = (0, 0), so that we work in "target space"
-            Point a = this.AdaptPoint(e.Location, this.DrawRectangle, new Rectangle(Point.Empty, this.TargetSize));
+            Point targetPoint = this.AdaptPoint(e.Location, this.DrawRectangle, new Rectangle(Point.Empty, this.TargetSize));
 
-            this.m_ptDragStart = a;
+            this.m_ptDragStart = targetPoint;
             // All three drag modes are reset here so that exactly one of them is set by the
             // branches below.
             this.m_bDragSizing = (this.m_bDragMoving = (this.m_bDragCreating = false));
@@ -378,37 +378,37 @@ namespace LanleNo
             long id;
             // The mouse-down point in target space is kept in m_ptDragStart. Moves are measured
             // from it.
-            NewSolvavioEditControl.Compass compass = this.HitTest(a, out id);
+            NewSolvavioEditControl.Compass compass = this.HitTest(targetPoint, out id);
             this.m_rectDragStart = Rectangle.Empty;
-            int num2 = -1;
-            NewSolvavioEditControl.ObfuscationDetails obfuscationDetails = null;
-            for (num = 0; num < this.m_ObfuscationDetails.Count; num++)
+            int hitIndex = -1;
+            NewSolvavioEditControl.ObfuscationDetails hitDetails = null;
+            for (detailIndex = 0; detailIndex < this.m_ObfuscationDetails.Count; detailIndex++)
             {
-                if (m_ObfuscationDetails[num].time == CurrentAveragedTime && m_ObfuscationDetails[num].id == id)
+                if (m_ObfuscationDetails[detailIndex].time == CurrentAveragedTime && m_ObfuscationDetails[detailIndex].id == id)
                 {
-                    obfuscationDetails = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[num].Clone();
-                    obfuscationDetails.locked = true;
-                    this.m_rectDragStart = obfuscationDetails.rect;
-                    num2 = num;
+                    hitDetails = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[detailIndex].Clone();
+                    hitDetails.locked = true;
+                    this.m_rectDragStart = hitDetails.rect;
+                    hitIndex = detailIndex;
                     break;
                 }
             }
             // The hit region is moved to the end of the list, so it is drawn last (on top) and
             // found first by HitTest. It is marked locked, which makes this frame a keyframe for
             // interpolation.
-            if (num2 >= 0)
+            if (hitIndex >= 0)
             {
-                this.m_ObfuscationDetails.RemoveAt(num2);
-                this.m_ObfuscationDetails.Add(obfuscationDetails);
+                this.m_ObfuscationDetails.RemoveAt(hitIndex);
+                this.m_ObfuscationDetails.Add(hitDetails);
             }
             if (compass != NewSolvavioEditControl.Compass.Miss)
             {
                 this.SelectedObfuscation = id;
-                for (num = 0; num < this.m_ObfuscationDetails.Count; num++)
+                for (detailIndex = 0; detailIndex < this.m_ObfuscationDetails.Count; detailIndex++)
                 {
-                    if (m_ObfuscationDetails[num].id == m_selectedObfuscation && m_ObfuscationDetails[num].time == CurrentAveragedTime)
+                    if (m_ObfuscationDetails[detailIndex].id == m_selectedObfuscation && m_ObfuscationDetails[detailIndex].time == CurrentAveragedTime)
                     {
-                        this.m_typeForNewObfuscations = this.m_ObfuscationDetails[num].shape;
+                        this.m_typeForNewObfuscations = this.m_ObfuscationDetails[detailIndex].shape;
                     }
                 }
             }
@@ -420,37 +420,36 @@ namespace LanleNo
             {
                 // A miss starts a new region at the cursor with zero size, active from the current
                 // frame to the end of the timeline.
-                this.m_rectDragStart = new Rectangle(a.X, a.Y, 0, 0);
+                this.m_rectDragStart = new Rectangle(targetPoint.X, targetPoint.Y, 0, 0);
                 this.m_bDragCreating = true;
-                NewSolvavioEditControl.ObfuscationEffectiveBounds obfuscationEffectiveBounds = new NewSolvavioEditControl.ObfuscationEffectiveBounds();
-                obfuscationEffectiveBounds.start = this.CurrentAveragedTime;
-                obfuscationEffectiveBounds.end = this.ToAveragedTime(this.Timeline.End);
-                obfuscationEffectiveBounds.preciseStart = this.CurrentTime;
-                obfuscationEffectiveBounds.preciseEnd = this.Timeline.End;
-                NewSolvavioEditControl.ObfuscationDetails obfuscationDetails2 = new NewSolvavioEditControl.ObfuscationDetails();
-                obfuscationDetails2.id = (this.SelectedObfuscation = this.GetFirstFreeID());
-                obfuscationDetails2.time = this.CurrentAveragedTime;
-                obfuscationDetails2.locked = true;
-                obfuscationDetails2.shape = this.m_typeForNewObfuscations;
-                obfuscationDetails2.visible = true;
-                obfuscationDetails2.rect = new Rectangle(a.X, a.Y, 0, 0);
+                NewSolvavioEditControl.ObfuscationEffectiveBounds newBounds = new NewSolvavioEditControl.ObfuscationEffectiveBounds();
+                newBounds.start = this.CurrentAveragedTime;
+                newBounds.end = this.ToAveragedTime(this.Timeline.End);
+                newBounds.preciseStart = this.CurrentTime;
+                newBounds.preciseEnd = this.Timeline.End;
+                NewSolvavioEditControl.ObfuscationDetails newDetails = new NewSolvavioEditControl.ObfuscationDetails();
+                newDetails.id = (this.SelectedObfuscation = this.GetFirstFreeID());
+                newDetails.time = this.CurrentAveragedTime;
+                newDetails.locked = true;
+                newDetails.shape = this.m_typeForNewObfuscations;
+                newDetails.visible = true;
+                newDetails.rect = new Rectangle(targetPoint.X, targetPoint.Y, 0, 0);
 
                 // An image region cannot be created without an image to show. The press is ignored
                 // in that case.
-                if (obfuscationDetails2.shape == NewSolvavioEditControl.ObfuscationType.Image)
+                if (newDetails.shape == NewSolvavioEditControl.ObfuscationType.Image)
                 {
                     if (this.ImageForNewImageOverlays == null)
                     {
                         return;
                     }
-                    int value = this.AddImageToList(this.ImageForNewImageOverlays);
-                    obfuscationDetails2.associatedImageIndex = value;
+                    newDetails.associatedImageIndex = this.AddImageToList(this.ImageForNewImageOverlays);
                 }
                 // The bounds entry and the detail entry share the new id. The drawing code looks
                 // up bounds by each detail's id.
-                this.m_ObfuscationBounds[obfuscationDetails2.id] = obfuscationEffectiveBounds;
-                this.m_ObfuscationDetails.Add(obfuscationDetails2);
-                this.SelectedObfuscation = obfuscationDetails2.id;
+                this.m_ObfuscationBounds[newDetails.id] = newBounds;
+                this.m_ObfuscationDetails.Add(newDetails);
+                this.SelectedObfuscation = newDetails.id;
             }
             else if (compass > NewSolvavioEditControl.Compass.Miss)
             {
@@ -480,67 +479,66 @@ namespace LanleNo
                 {
                     return;
                 }
-                int num = 0;
-                int num2 = 0;
+                int selectedIndex = 0;
+                int detailIndex = 0;
                 // recalibrate point for top left corner = (0, 0), so that we work in "target space"
                 point = this.AdaptPoint(point, this.DrawRectangle, new Rectangle(Point.Empty, this.TargetSize));
                 this.m_NumMovesSinceDown++;
-                NewSolvavioEditControl.ObfuscationDetails obfuscationDetails = new NewSolvavioEditControl.ObfuscationDetails();
-                NewSolvavioEditControl.ObfuscationDetails obfuscationDetails2 = new NewSolvavioEditControl.ObfuscationDetails();
-                obfuscationDetails2.id = -1L;
+                NewSolvavioEditControl.ObfuscationDetails editedDetails = new NewSolvavioEditControl.ObfuscationDetails();
+                NewSolvavioEditControl.ObfuscationDetails originalDetails = new NewSolvavioEditControl.ObfuscationDetails();
+                originalDetails.id = -1L;
                 if (this.Capture)
                 {
-                    num = 0;
-                    while (num < this.m_ObfuscationDetails.Count)
+                    selectedIndex = 0;
+                    while (selectedIndex < this.m_ObfuscationDetails.Count)
                     {
-                        if (this.m_ObfuscationDetails[num].id == this.m_selectedObfuscation && m_ObfuscationDetails[num].time == CurrentAveragedTime)
+                        if (this.m_ObfuscationDetails[selectedIndex].id == this.m_selectedObfuscation && m_ObfuscationDetails[selectedIndex].time == CurrentAveragedTime)
                         {
-                            obfuscationDetails2 = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[num].Clone();
-                            obfuscationDetails = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[num].Clone();
+                            originalDetails = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[selectedIndex].Clone();
+                            editedDetails = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[selectedIndex].Clone();
                             // The rectangle grows from the press point in whichever direction the
                             // cursor goes, so its width and height never become negative.
                             if (this.m_bDragCreating)
                             {
-                                int left = obfuscationDetails.rect.Left;
+                                int left = editedDetails.rect.Left;
                                 if (point.X < this.m_rectDragStart.Left)
                                 {
                                     left = point.X;
                                 }
-                                int top = obfuscationDetails.rect.Top;
+                                int top = editedDetails.rect.Top;
                                 if (point.Y < this.m_rectDragStart.Top)
                                 {
                                     top = point.Y;
                                 }
-                                int right = obfuscationDetails.rect.Right;
+                                int right = editedDetails.rect.Right;
                                 if (point.X > this.m_rectDragStart.Left)
                                 {
                                     right = point.X;
                                 }
-                                int bottom = obfuscationDetails.rect.Bottom;
+                                int bottom = editedDetails.rect.Bottom;
                                 if (point.Y > this.m_rectDragStart.Top)
                                 {
                                     bottom = point.Y;
                                 }
-                                Rectangle rect = new Rectangle(left, top, right - left, bottom - top);
-                                obfuscationDetails.rect = rect;
+                                editedDetails.rect = new Rectangle(left, top, right - left, bottom - top);
                             }
                             else if (this.m_bDragMoving)
                             {
                                 // A move is applied to the rectangle captured at mouse-down plus
                                 // the total cursor offset. Per-move deltas are not accumulated, so
                                 // there is no drift.
-                                Point p = point;
-                                p.Offset(-this.m_ptDragStart.X, -this.m_ptDragStart.Y);
-                                obfuscationDetails.rect = this.m_rectDragStart;
-                                obfuscationDetails.rect.Offset(p);
-                                obfuscationDetails.locked = true;
+                                Point dragOffset = point;
+                                dragOffset.Offset(-this.m_ptDragStart.X, -this.m_ptDragStart.Y);
+                                editedDetails.rect = this.m_rectDragStart;
+                                editedDetails.rect.Offset(dragOffset);
+                                editedDetails.locked = true;
                             }
                             else if (this.m_bDragSizing)
                             {
-                                int top2 = obfuscationDetails.rect.Top;
-                                int left2 = obfuscationDetails.rect.Left;
-                                int bottom2 = obfuscationDetails.rect.Bottom;
-                                int right2 = obfuscationDetails.rect.Right;
+                                int top = editedDetails.rect.Top;
+                                int left = editedDetails.rect.Left;
+                                int bottom = editedDetails.rect.Bottom;
+                                int right = editedDetails.rect.Right;
                                 // Compass values are tested as bit flags, so a corner such as NE
                                 // resizes along both of its axes. If the edge is dragged past the
                                 // opposite edge, the two edges swap and the size stays positive.
@@ -548,139 +546,138 @@ namespace LanleNo
                                 {
                                     if (point.Y > this.m_rectDragStart.Bottom)
                                     {
-                                        top2 = this.m_rectDragStart.Bottom;
-                                        bottom2 = point.Y;
+                                        top = this.m_rectDragStart.Bottom;
+                                        bottom = point.Y;
                                     }
                                     else
                                     {
-                                        top2 = point.Y;
-                                        bottom2 = this.m_rectDragStart.Bottom;
+                                        top = point.Y;
+                                        bottom = this.m_rectDragStart.Bottom;
                                     }
                                 }
                                 if ((this.m_nDragSizeDirectionUpEquals0 & NewSolvavioEditControl.Compass.N) > NewSolvavioEditControl.Compass.Miss)
                                 {
                                     if (point.Y < this.m_rectDragStart.Top)
                                     {
-                                        top2 = point.Y;
-                                        bottom2 = this.m_rectDragStart.Top;
+                                        top = point.Y;
+                                        bottom = this.m_rectDragStart.Top;
                                     }
                                     else
                                     {
-                                        top2 = this.m_rectDragStart.Top;
-                                        bottom2 = point.Y;
+                                        top = this.m_rectDragStart.Top;
+                                        bottom = point.Y;
                                     }
                                 }
                                 if ((this.m_nDragSizeDirectionUpEquals0 & NewSolvavioEditControl.Compass.E) > NewSolvavioEditControl.Compass.Miss)
                                 {
                                     if (point.X > this.m_rectDragStart.Right)
                                     {
-                                        left2 = this.m_rectDragStart.Right;
-                                        right2 = point.X;
+                                        left = this.m_rectDragStart.Right;
+                                        right = point.X;
                                     }
                                     else
                                     {
-                                        left2 = point.X;
-                                        right2 = this.m_rectDragStart.Right;
+                                        left = point.X;
+                                        right = this.m_rectDragStart.Right;
                                     }
                                 }
                                 if ((this.m_nDragSizeDirectionUpEquals0 & NewSolvavioEditControl.Compass.W) > NewSolvavioEditControl.Compass.Miss)
                                 {
                                     if (point.X < this.m_rectDragStart.Left)
                                     {
-                                        left2 = point.X;
-                                        right2 = this.m_rectDragStart.Left;
+                                        left = point.X;
+                                        right = this.m_rectDragStart.Left;
                                     }
                                     else
                                     {
-                                        left2 = this.m_rectDragStart.Left;
-                                        right2 = point.X;
+                                        left = this.m_rectDragStart.Left;
+                                        right = point.X;
                                     }
                                 }
-                                Rectangle rect2 = new Rectangle(left2, top2, right2 - left2, bottom2 - top2);
-                                obfuscationDetails.rect = rect2;
-                                obfuscationDetails.locked = true;
+                                editedDetails.rect = new Rectangle(left, top, right - left, bottom - top);
+                                editedDetails.locked = true;
                             }
                             // Every edited rectangle is passed through ConstrainRect before it is
                             // stored.
-                            obfuscationDetails.rect = this.ConstrainRect(obfuscationDetails.rect);
-                            this.m_ObfuscationDetails[num] = obfuscationDetails;
+                            editedDetails.rect = this.ConstrainRect(editedDetails.rect);
+                            this.m_ObfuscationDetails[selectedIndex] = editedDetails;
                             break;
                         }
-                        num++;
+                        selectedIndex++;
                     }
                     this.ForceReCompose();
-                    if (nFlags == 57069u && obfuscationDetails2.id >= 0L && (this.m_bDragSizing || this.m_bDragMoving))
+                    if (nFlags == 57069u && originalDetails.id >= 0L && (this.m_bDragSizing || this.m_bDragMoving))
                     {
-                        NewSolvavioEditControl.ObfuscationDetails obfuscationDetails3 = new NewSolvavioEditControl.ObfuscationDetails();
-                        obfuscationDetails3.time = -1.0;
+                        NewSolvavioEditControl.ObfuscationDetails previousKeyframe = new NewSolvavioEditControl.ObfuscationDetails();
+                        previousKeyframe.time = -1.0;
                         // Finds the latest locked frame of this region before the current one.
                         // time -1 means none was found.
-                        for (num2 = 0; num2 < this.m_ObfuscationDetails.Count; num2++)
+                        for (detailIndex = 0; detailIndex < this.m_ObfuscationDetails.Count; detailIndex++)
                         {
-                            if (this.m_ObfuscationDetails[num2].id == obfuscationDetails2.id && m_ObfuscationDetails[num2].time < CurrentAveragedTime)
+                            if (this.m_ObfuscationDetails[detailIndex].id == originalDetails.id && m_ObfuscationDetails[detailIndex].time < CurrentAveragedTime)
                             {
-                                if (this.m_ObfuscationDetails[num2].locked && this.m_ObfuscationDetails[num2].time > obfuscationDetails3.time)
+                                if (this.m_ObfuscationDetails[detailIndex].locked && this.m_ObfuscationDetails[detailIndex].time > previousKeyframe.time)
                                 {
-                                    obfuscationDetails3 = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[num2].Clone();
+                                    previousKeyframe = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[detailIndex].Clone();
                                 }
                             }
                         }
 
-                        if (obfuscationDetails3.time >= -1.0)
+                        if (previousKeyframe.time >= -1.0)
                         {
                             // If no earlier locked frame was found, the start point is treated as
                             // time 0.
-                            obfuscationDetails3.time = Math.Max(obfuscationDetails3.time, 0.0);
-                            Rectangle rect3 = obfuscationDetails3.rect;
-                            Rectangle rect4 = obfuscationDetails2.rect;
-                            DateTime d = DateTime.MinValue.AddSeconds(obfuscationDetails3.time);
-                            DateTime d2 = DateTime.MinValue.AddSeconds(this.m_currentTime);
-                            for (num2 = 0; num2 < this.m_ObfuscationDetails.Count; num2++)
+                            previousKeyframe.time = Math.Max(previousKeyframe.time, 0.0);
+                            Rectangle keyframeRect = previousKeyframe.rect;
+                            Rectangle currentRect = originalDetails.rect;
+                            DateTime keyframeDate = DateTime.MinValue.AddSeconds(previousKeyframe.time);
+                            DateTime currentDate = DateTime.MinValue.AddSeconds(this.m_currentTime);
+                            for (detailIndex = 0; detailIndex < this.m_ObfuscationDetails.Count; detailIndex++)
                             {
-                                if (this.m_ObfuscationDetails[num2].id == obfuscationDetails2.id && m_ObfuscationDetails[num2].time > obfuscationDetails3.time && m_ObfuscationDetails[num2].time < CurrentAveragedTime)
+                                if (this.m_ObfuscationDetails[detailIndex].id == originalDetails.id && m_ObfuscationDetails[detailIndex].time > previousKeyframe.time && m_ObfuscationDetails[detailIndex].time < CurrentAveragedTime)
                                 {
-                                    NewSolvavioEditControl.ObfuscationDetails obfuscationDetails4 = this.m_ObfuscationDetails[num2];
-                                    DateTime d3 = DateTime.MinValue.AddSeconds(obfuscationDetails4.time);
+                                    NewSolvavioEditControl.ObfuscationDetails frameDetails = this.m_ObfuscationDetails[detailIndex];
+                                    DateTime frameDate = DateTime.MinValue.AddSeconds(frameDetails.time);
 
                                     // Frames strictly between the earlier keyframe and this one
                                     // are moved onto the straight line between the two rectangles.
-                                    obfuscationDetails4.rect = this.ScaleRect(rect3, d, rect4, d2, d3);
-                                    this.m_ObfuscationDetails[num2] = obfuscationDetails4;
+                                    frameDetails.rect = this.ScaleRect(keyframeRect, keyframeDate, currentRect, currentDate, frameDate);
+                                    this.m_ObfuscationDetails[detailIndex] = frameDetails;
                                 }
                             }
                         }
                     }
-                    if (nFlags == 57069u && obfuscationDetails2.id >= 0L && (this.m_bDragSizing || this.m_bDragMoving))
+                    if (nFlags == 57069u && originalDetails.id >= 0L && (this.m_bDragSizing || this.m_bDragMoving))
                     {
-                        NewSolvavioEditControl.ObfuscationDetails obfuscationDetails3 = new NewSolvavioEditControl.ObfuscationDetails();
+                        NewSolvavioEditControl.ObfuscationDetails nextKeyframe = new NewSolvavioEditControl.ObfuscationDetails();
                         // 999999999 is the "no later locked frame" sentinel for the next search.
-                        obfuscationDetails3.time = 999999999.0;
-                        for (num2 = 0; num2 < this.m_ObfuscationDetails.Count; num2++)
+                        nextKeyframe.time = 999999999.0;
+                        for (detailIndex = 0; detailIndex < this.m_ObfuscationDetails.Count; detailIndex++)
                         {
-                            if (this.m_ObfuscationDetails[num2].id == obfuscationDetails2.id && m_ObfuscationDetails[num2].time > CurrentAveragedTime)
+                            if (this.m_ObfuscationDetails[detailIndex].id == originalDetails.id && m_ObfuscationDetails[detailIndex].time > CurrentAveragedTime)
                             {
-                                if (this.m_ObfuscationDetails[num2].locked && this.m_ObfuscationDetails[num2].time < obfuscationDetails3.time)
+                                if (this.m_ObfuscationDetails[detailIndex].locked && this.m_ObfuscationDetails[detailIndex].time < nextKeyframe.time)
                                 {
-                                    obfuscationDetails3 = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[num2].Clone();
+                                    nextKeyframe = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[detailIndex].Clone();
                                 }
                             }
                         }
-                        if (obfuscationDetails3.time < 999999999.0)
+                        if (nextKeyframe.time < 999999999.0)
                         {
-                            Rectangle rect5 = obfuscationDetails3.rect;
+                            Rectangle keyframeRect = nextKeyframe.rect;
                             // Uses the rectangle as just stored in the list by the drag, not the
                             // copy taken before the edit.
-                            Rectangle rect6 = this.m_ObfuscationDetails[num].rect;
-                            DateTime d = DateTime.MinValue.AddSeconds(obfuscationDetails3.time);
-                            DateTime d2 = DateTime.MinValue.AddSeconds(this.m_currentTime);
-                            for (num2 = 0; num2 < this.m_ObfuscationDetails.Count; num2++)
+                            Rectangle currentRect = this.m_ObfuscationDetails[selectedIndex].rect;
+                            DateTime keyframeDate = DateTime.MinValue.AddSeconds(nextKeyframe.time);
+                            DateTime currentDate = DateTime.MinValue.AddSeconds(this.m_currentTime);
+                            for (detailIndex = 0; detailIndex < this.m_ObfuscationDetails.Count; detailIndex++)
                             {
-                                if (this.m_ObfuscationDetails[num2].id == obfuscationDetails2.id && m_ObfuscationDetails[num2].time < obfuscationDetails3.time && m_ObfuscationDetails[num2].time > CurrentAveragedTime)
+                                if (this.m_ObfuscationDetails[detailIndex].id == originalDetails.id && m_ObfuscationDetails[detailIndex].time < nextKeyframe.time && m_ObfuscationDetails[detailIndex].time > CurrentAveragedTime)
                                 {
-                                    NewSolvavioEditControl.ObfuscationDetails obfuscationDetails5 = this.m_ObfuscationDetails[num2];
-                                    DateTime d3 = DateTime.MinValue.AddSeconds(obfuscationDetails5.time);
-                                    obfuscationDetails5.rect = this.ScaleRect(rect5, d, rect6, d2, d3);
-                                    this.m_ObfuscationDetails[num2] = obfuscationDetails5;
+                                    NewSolvavioEditControl.ObfuscationDetails frameDetails = this.m_ObfuscationDetails[detailIndex];
+                                    DateTime frameDate = DateTime.MinValue.AddSeconds(frameDetails.time);
+                                    frameDetails.rect = this.ScaleRect(keyframeRect, keyframeDate, currentRect, currentDate, frameDate);
+                                    this.m_ObfuscationDetails[detailIndex] = frameDetails;
                                 }
                             }
                         }
@@ -688,13 +685,13 @@ namespace LanleNo
                         {
                             // With no later keyframe, every following frame takes the same
                             // rectangle.
-                            for (num2 = 0; num2 < this.m_ObfuscationDetails.Count; num2++)
+                            for (detailIndex = 0; detailIndex < this.m_ObfuscationDetails.Count; detailIndex++)
                             {
-                                if (this.m_ObfuscationDetails[num2].id == obfuscationDetails2.id && m_ObfuscationDetails[num2].time > CurrentAveragedTime)
+                                if (this.m_ObfuscationDetails[detailIndex].id == originalDetails.id && m_ObfuscationDetails[detailIndex].time > CurrentAveragedTime)
                                 {
-                                    NewSolvavioEditControl.ObfuscationDetails obfuscationDetails5 = this.m_ObfuscationDetails[num2];
-                                    obfuscationDetails5.rect = obfuscationDetails2.rect;
-                                    this.m_ObfuscationDetails[num2] = obfuscationDetails5;
+                                    NewSolvavioEditControl.ObfuscationDetails frameDetails = this.m_ObfuscationDetails[detailIndex];
+                                    frameDetails.rect = originalDetails.rect;
+                                    this.m_ObfuscationDetails[detailIndex] = frameDetails;
                                 }
                             }
                         }
@@ -704,8 +701,8 @@ namespace LanleNo
                 {
                     // No drag in progress: the cursor shape only previews what a press at this
                     // point would do.
-                    long num3 = 0L;
-                    NewSolvavioEditControl.Compass compass = this.HitTest(point, out num3);
+                    long hoverId = 0L;
+                    NewSolvavioEditControl.Compass compass = this.HitTest(point, out hoverId);
                     if (compass == NewSolvavioEditControl.Compass.Middle)
                     {
                         Cursor.Current = Cursors.SizeAll;
@@ -782,26 +779,26 @@ namespace LanleNo
                             this.ForceReCompose();
                             return;
                         }
-                        double num = 0d;
+                        double lastCopyTime = 0d;
                         // One unlocked copy is made per frame until the end of the timeline. Only
                         // the drawn frame is locked, so later frames follow interpolation.
-                        for (double num2 = this.CurrentAveragedTime + this.SecondsPerFrame; num2 < this.Timeline.TotalDuration; num2 += this.SecondsPerFrame)
+                        for (double frameTime = this.CurrentAveragedTime + this.SecondsPerFrame; frameTime < this.Timeline.TotalDuration; frameTime += this.SecondsPerFrame)
                         {
-                            NewSolvavioEditControl.ObfuscationDetails obfuscationDetails = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[i].Clone();
+                            NewSolvavioEditControl.ObfuscationDetails frameCopy = (NewSolvavioEditControl.ObfuscationDetails)this.m_ObfuscationDetails[i].Clone();
                             // Times are rounded to 3 decimals so that they compare equal to
                             // CurrentAveragedTime, which every lookup matches with ==.
-                            double num3 = Math.Round(num2, 3);
-                            obfuscationDetails.time = num3;
-                            obfuscationDetails.locked = false;
-                            this.m_ObfuscationDetails.Add(obfuscationDetails);
-                            num = num3;
+                            double roundedTime = Math.Round(frameTime, 3);
+                            frameCopy.time = roundedTime;
+                            frameCopy.locked = false;
+                            this.m_ObfuscationDetails.Add(frameCopy);
+                            lastCopyTime = roundedTime;
                         }
-                        NewSolvavioEditControl.ObfuscationEffectiveBounds obfuscationEffectiveBounds = (NewSolvavioEditControl.ObfuscationEffectiveBounds)this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id].Clone();
+                        NewSolvavioEditControl.ObfuscationEffectiveBounds updatedBounds = (NewSolvavioEditControl.ObfuscationEffectiveBounds)this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id].Clone();
                         // The region's end becomes the time of its last copied frame. If no frame
                         // follows, it stays 0.
-                        obfuscationEffectiveBounds.end = num;
-                        obfuscationEffectiveBounds.preciseEnd = num;
-                        this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id] = obfuscationEffectiveBounds;
+                        updatedBounds.end = lastCopyTime;
+                        updatedBounds.preciseEnd = lastCopyTime;
+                        this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id] = updatedBounds;
                     }
                 }
             }
@@ -825,7 +822,7 @@ namespace LanleNo
         /// </summary>
         private void DrawObfuscationBounds(Bitmap bmp, bool isFrameChange, Graphics gView)
         {
-            Bitmap bitmap = null;
+            Bitmap unblurredCopy = null;
 
             try
             {
@@ -837,24 +834,24 @@ namespace LanleNo
                         {
                             // The unblurred copy is taken before the whole-frame blur. It serves
                             // as the source for restoring the region areas.
-                            bitmap = (Bitmap)bmp.Clone();
+                            unblurredCopy = (Bitmap)bmp.Clone();
                         }
                         if (!this.DFaceIncludeArea)
                         {
-                            bool flag = false;
+                            bool anyRegionActive = false;
                             foreach (NewSolvavioEditControl.ObfuscationEffectiveBounds obfuscationEffectiveBounds in this.m_ObfuscationBounds.Values)
                             {
                                 if (obfuscationEffectiveBounds.start <= CurrentAveragedTime && obfuscationEffectiveBounds.end >= CurrentAveragedTime)
                                 {
-                                    flag = true;
+                                    anyRegionActive = true;
                                     break;
                                 }
                             }
                             // With no region active at this time, the frame is left unblurred and
                             // nothing is drawn.
-                            if (flag)
+                            if (anyRegionActive)
                             {
-                                this.ApplyBlurToArea(bitmap, bmp, new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), NewSolvavioEditControl.ObfuscationType.Rectangle, false);
+                                this.ApplyBlurToArea(unblurredCopy, bmp, new Rectangle(0, 0, this.m_FRAME_WIDTH, this.m_FRAME_HEIGHT), NewSolvavioEditControl.ObfuscationType.Rectangle, false);
                             }
                             else
                             {
@@ -863,9 +860,9 @@ namespace LanleNo
                         }
                     }
                     
-                    bool flag2 = false;
-                    long num = -1L;
-                    int index = -1;
+                    bool selectedDrawn = false;
+                    long firstId = -1L;
+                    int firstIndex = -1;
                     Graphics gDrawMask = null;
 
                     if (bmp != null)
@@ -879,19 +876,19 @@ namespace LanleNo
                         {
                             if (this.m_ObfuscationDetails[i].id == this.m_selectedObfuscation)
                             {
-                                DrawObfuscation(gDrawMask, bmp, bitmap, CurrentAveragedTime, this.m_ObfuscationDetails[i], this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id], true, gView);
-                                flag2 = true;
+                                DrawObfuscation(gDrawMask, bmp, unblurredCopy, CurrentAveragedTime, this.m_ObfuscationDetails[i], this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id], true, gView);
+                                selectedDrawn = true;
                             }
                             else
                             {
-                                DrawObfuscation(gDrawMask, bmp, bitmap, CurrentAveragedTime, this.m_ObfuscationDetails[i], this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id], false, gView);
+                                DrawObfuscation(gDrawMask, bmp, unblurredCopy, CurrentAveragedTime, this.m_ObfuscationDetails[i], this.m_ObfuscationBounds[this.m_ObfuscationDetails[i].id], false, gView);
                             }
                             // Remembers the first region at this time, for use as a fallback
                             // selection.
-                            if (num == -1L)
+                            if (firstId == -1L)
                             {
-                                num = this.m_ObfuscationDetails[i].id;
-                                index = i;
+                                firstId = this.m_ObfuscationDetails[i].id;
+                                firstIndex = i;
                             }
                         }
                     }
@@ -900,17 +897,17 @@ namespace LanleNo
                     // there is none, and the newly selected region is drawn again as selected.
                     if (isFrameChange)
                     {
-                        if (flag2)
+                        if (selectedDrawn)
                         {
                             this.SelectedObfuscation = m_selectedObfuscation;
                         }
                         else
                         {
-                            this.SelectedObfuscation = num;
-                            if (num > -1L)
+                            this.SelectedObfuscation = firstId;
+                            if (firstId > -1L)
                             {
-                                this.DrawObfuscation(gDrawMask, bmp, bitmap, CurrentAveragedTime, this.m_ObfuscationDetails[index], this.m_ObfuscationBounds[this.m_selectedObfuscation], true, gView);
-                                flag2 = true;
+                                this.DrawObfuscation(gDrawMask, bmp, unblurredCopy, CurrentAveragedTime, this.m_ObfuscationDetails[firstIndex], this.m_ObfuscationBounds[this.m_selectedObfuscation], true, gView);
+                                selectedDrawn = true;
                             }
                         }
                     }
@@ -919,9 +916,9 @@ namespace LanleNo
             catch { }
             finally
             {
-                if (bitmap != null)
+                if (unblurredCopy != null)
                 {
-                    bitmap.Dispose();
+                    unblurredCopy.Dispose();
                 }
             }
         }

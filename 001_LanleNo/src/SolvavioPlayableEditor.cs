@@ -281,7 +281,7 @@ namespace LanleNo
 
 				// With m_lengthSecs still zero this divides by zero and gives Infinity or NaN. For
 				// example, 30 s of 120 s gives 0.25, so the slider is set to 250.
-				double intVal = (double)currentSecs/(double)totalSecs;
+				double intVal = currentSecs/totalSecs;
 				this.SetSliderPosition((int)(intVal * 1000));
 				this.SetDuration(editCtrl.Timeline.TotalDuration);
 
@@ -363,12 +363,12 @@ namespace LanleNo
 				double valInSec = ((double)tbSlider.Value / (double)tbSlider.Maximum) * duration;
 				// Formatting as HH:mm:ss wraps at 24 hours, and a negative duration throws from
 				// AddSeconds.
-				DateTime dt = new DateTime(DateTime.MinValue.AddSeconds(valInSec).Ticks);
+				DateTime sliderTime = new DateTime(DateTime.MinValue.AddSeconds(valInSec).Ticks);
 
-				this.lblTimeInfo.Text	= dt.ToString("HH:mm:ss");
+				this.lblTimeInfo.Text	= sliderTime.ToString("HH:mm:ss");
 			}
 
-			DateTime dt2 = new DateTime(DateTime.MinValue.AddSeconds(duration).Ticks);
+			DateTime totalTime = new DateTime(DateTime.MinValue.AddSeconds(duration).Ticks);
 
 			// Totals under 570 seconds (9.5 minutes) are shown in green and longer ones in red.
 			if(duration < 570)
@@ -380,7 +380,7 @@ namespace LanleNo
 				lblTotalTimeInfo.ForeColor = Color.Red;
 			}
 
-			this.lblTotalTimeInfo.Text = dt2.ToString("HH:mm:ss");
+			this.lblTotalTimeInfo.Text = totalTime.ToString("HH:mm:ss");
 
 		}
 		
@@ -391,7 +391,7 @@ namespace LanleNo
 				double totalDuration = editCtrl.Timeline.TotalDuration;
 				// This divides by the range, while UpdateDurationLabels divides by Maximum. The
 				// two agree only while Minimum is 0.
-				double currentFrac = (double) ((double)tbSlider.Value / (double)(tbSlider.Maximum-tbSlider.Minimum));
+				double currentFrac = ((double)tbSlider.Value / (double)(tbSlider.Maximum-tbSlider.Minimum));
 				double currentTimeInMSec = currentFrac * totalDuration;
 
 				if(currentTimeInMSec < 0)
@@ -428,7 +428,7 @@ namespace LanleNo
 			{
 				double currentSecs = val;
 				double totalSecs = m_lengthSecs;
-				double intVal = (double)currentSecs/(double)totalSecs;
+				double intVal = currentSecs/totalSecs;
 				// Marks use the same 0 to 1000 scale as the slider. A negative time clears the
 				// mark, which is stored as -1.
 				tbSlider.StartMarking = (int)(intVal * 1000);
@@ -445,7 +445,7 @@ namespace LanleNo
 			{
 				double currentSecs = val;
 				double totalSecs = m_lengthSecs;
-				double intVal = (double)currentSecs/(double)totalSecs;
+				double intVal = currentSecs/totalSecs;
 				tbSlider.EndMarking = (int)(intVal * 1000);
 			}
 			else
