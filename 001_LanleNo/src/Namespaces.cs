@@ -1,8 +1,8 @@
-// NewSolvavioEditControl.2.cs writes UIBase.ApplicationConfiguration... under `using Braderio;`,
+// NewSolvavioEditControl.Export.cs writes UIBase.ApplicationConfiguration... under `using Braderio;`,
 // which imports no namespaces; this alias makes UIBase name the Braderio.UIBase namespace.
 global using UIBase = Braderio.UIBase;
 
-// Namespaces that NewSolvavioEditControl.4.cs imports but that hold nothing the program uses.
+// Namespaces that NewSolvavioEditControl.Obfuscations.cs imports but that hold nothing the program uses.
 namespace Braderio.Core.Application.Licensing { }
 namespace Braderio.Core.Application.Outcomes.API { }
 namespace Braderio.Core.Application.Configuration { }
