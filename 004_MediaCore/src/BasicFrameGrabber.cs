@@ -120,16 +120,16 @@ namespace MediaCore
 				IBaseFilter vidRenderer = FilterGraphTools.FindFilterByName(m_objGraphBuilder, "Video Renderer");
 				if (vidRenderer != null)
 				{
-					IPin nullVideoRendererPinToDisconnect = DsFindPin.ByDirection(vidRenderer, PinDirection.Input, 0);
+					IPin rendererInput = DsFindPin.ByDirection(vidRenderer, PinDirection.Input, 0);
 					IPin renderSourcePin;
-					hr = nullVideoRendererPinToDisconnect.ConnectedTo(out renderSourcePin);
+					hr = rendererInput.ConnectedTo(out renderSourcePin);
 					hr = renderSourcePin.Disconnect();
 					hr = m_objGraphBuilder.RemoveFilter(vidRenderer);
 					nullVideoRenderer = new NullRenderer() as IBaseFilter;
 					hr = m_objGraphBuilder.AddFilter(nullVideoRenderer, "Null Video Renderer");
-					nullVideoRendererPinToDisconnect = null;
-					nullVideoRendererPinToDisconnect = DsFindPin.ByDirection(nullVideoRenderer, PinDirection.Input, 0);
-					hr = renderSourcePin.Connect(nullVideoRendererPinToDisconnect, null);
+					rendererInput = null;
+					rendererInput = DsFindPin.ByDirection(nullVideoRenderer, PinDirection.Input, 0);
+					hr = renderSourcePin.Connect(rendererInput, null);
 				}
 
 				// -10000 is the lowest DirectShow volume, in hundredths of a decibel, which

@@ -289,14 +289,14 @@ namespace MediaCore
                     // Width is scaled by the pixel aspect ratio and rounded to the nearest
                     // multiple of four. For example, 720 / 1.2 = 600, 600 % 4 = 0, so it stays
                     // 600. A result of 602 has a remainder of 2 and rounds up to 604.
-                    int tmp = (int)Math.Round((double)m_cachedFrameWidth / m_dPixelAspectRatio);
-                    int mod4 = tmp % 4;
+                    int scaledWidth = (int)Math.Round((double)m_cachedFrameWidth / m_dPixelAspectRatio);
+                    int mod4 = scaledWidth % 4;
                     if (mod4 >= 2)
-                        tmp += 4 - mod4;
+                        scaledWidth += 4 - mod4;
                     else
-                        tmp -= mod4;
+                        scaledWidth -= mod4;
 
-                    m_cachedFrameWidth = (uint)Math.Abs(tmp);
+                    m_cachedFrameWidth = (uint)Math.Abs(scaledWidth);
                 }
 
                 m_bPadding = false;
@@ -572,12 +572,12 @@ namespace MediaCore
         {
             // Seconds are converted to 100-nanosecond reference-time units. For example, 2.5 s
             // becomes 25,000,000.
-            DsLong l = new DsLong((long)(start * 1E7));
-            DsLong r = new DsLong((long)(end * 1E7));
+            DsLong startPosition = new DsLong((long)(start * 1E7));
+            DsLong endPosition = new DsLong((long)(end * 1E7));
 
-            int hr = (m_objFilterGraph as IMediaSeeking).SetPositions(l,
+            int hr = (m_objFilterGraph as IMediaSeeking).SetPositions(startPosition,
                 AMSeekingSeekingFlags.AbsolutePositioning,
-                r, AMSeekingSeekingFlags.AbsolutePositioning);
+                endPosition, AMSeekingSeekingFlags.AbsolutePositioning);
         }
 
         public double FrameRate
@@ -697,7 +697,7 @@ namespace MediaCore
 
         public int BufferCB(BufferType type, double SampleTime, IntPtr pBuffer, int BufferLen)
         {
-            int curr = 0;
+            int result = 0;
 			try
 			{
                 if (m_bStop)
@@ -712,7 +712,7 @@ namespace MediaCore
                     {
                         // Get the buffer
                         if (OnNewFrame != null)
-                            curr = OnNewFrame(type, SampleTime, null);
+                            result = OnNewFrame(type, SampleTime, null);
                         // With frame passing off, the callback gets a null buffer, and the
                         // streaming thread waits up to ten seconds for the next request before
                         // going on.
@@ -727,7 +727,7 @@ namespace MediaCore
                                 byte[] buf = new byte[BufferLen];
                                 Marshal.Copy(pBuffer, buf, 0, BufferLen);
                                 if (OnNewFrame != null)
-                                    curr = OnNewFrame(type, SampleTime, buf);
+                                    result = OnNewFrame(type, SampleTime, buf);
                                 // The streaming thread blocks here until RequestNextAudioFrame or
                                 // StopGrab signals, so the caller sets the pace of delivery.
                                 aGrabLock.WaitOne();
@@ -782,7 +782,7 @@ namespace MediaCore
                                     }
 
                                     if (OnNewFrame != null)
-                                        curr = OnNewFrame(type, SampleTime, frame);
+                                        result = OnNewFrame(type, SampleTime, frame);
                                 }
                                 // The wait happens even when pBuffer is null, so every video
                                 // sample needs a request before streaming continues.
@@ -795,7 +795,7 @@ namespace MediaCore
 			catch
 			{
 			}
-            return curr;
+            return result;
         }
 
         public event NewRGB24FrameCallback OnNewFrame;
@@ -872,9 +872,9 @@ namespace MediaCore
             {
                 IntPtr intptr;
                 pSample.GetPointer(out intptr);
-                long star, end;
-                pSample.GetMediaTime(out star, out end);
-                pSample.GetTime(out star, out end);
+                long start, end;
+                pSample.GetMediaTime(out start, out end);
+                pSample.GetTime(out start, out end);
                 int preroll = pSample.IsPreroll();
                 int disc = pSample.IsDiscontinuity();
                 ret = m_parent.BufferCB(

@@ -649,7 +649,7 @@ namespace MediaCore
         [DllImport("Kernel32.dll", EntryPoint = "RtlMoveMemory")]
         public static extern void MoveMemory(IntPtr dest, IntPtr src, int size);
 
-        private PlayerStateCallback h = null;
+        private PlayerStateCallback m_statusHandlers = null;
         #endregion
 
         /// <summary>
@@ -673,12 +673,12 @@ namespace MediaCore
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                h += value;
+                m_statusHandlers += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                h -= value;
+                m_statusHandlers -= value;
             }
         }
 
@@ -739,18 +739,18 @@ namespace MediaCore
                 IBaseFilter videoRenderer = FilterGraphTools.FindFilterByName(m_objGraphBuilder, "Video Renderer");
                 if (videoRenderer != null)
                 {
-                    IPin throwaway = DsFindPin.ByDirection(videoRenderer, PinDirection.Input, 0);
+                    IPin rendererInput = DsFindPin.ByDirection(videoRenderer, PinDirection.Input, 0);
                     IPin upstream;
-                    hr = throwaway.ConnectedTo(out upstream);
+                    hr = rendererInput.ConnectedTo(out upstream);
                     hr = upstream.Disconnect();
 
                     hr = m_objGraphBuilder.RemoveFilter(videoRenderer);
 
                     nullVideoRenderer = (IBaseFilter)new NullRenderer();
                     hr = m_objGraphBuilder.AddFilter(nullVideoRenderer, "Null Video Renderer");
-                    throwaway = null;
-                    throwaway = DsFindPin.ByDirection(nullVideoRenderer, PinDirection.Input, 0);
-                    hr = upstream.Connect(throwaway, null);
+                    rendererInput = null;
+                    rendererInput = DsFindPin.ByDirection(nullVideoRenderer, PinDirection.Input, 0);
+                    hr = upstream.Connect(rendererInput, null);
                 }
                 #endregion
 
@@ -835,17 +835,17 @@ namespace MediaCore
                 // example, 720 / 0.703125 = 1024, which is already a multiple of four.
                 if (m_dPixelAspectRatio != 1.0)
                 {
-                    int t = (int)Math.Round((double)m_cachedFrameWidth / m_dPixelAspectRatio);
-                    int m4 = t % 4;
+                    int scaledWidth = (int)Math.Round((double)m_cachedFrameWidth / m_dPixelAspectRatio);
+                    int m4 = scaledWidth % 4;
                     if (m4 >= 2)
                     {
-                        t = t + 4 - m4;
+                        scaledWidth = scaledWidth + 4 - m4;
                     }
                     else
                     {
-                        t = t - m4;
+                        scaledWidth = scaledWidth - m4;
                     }
-                    m_cachedFrameWidth = (uint)Math.Abs(t);
+                    m_cachedFrameWidth = (uint)Math.Abs(scaledWidth);
                 }
 
                 // pad the frame dimensions to multiples of four
@@ -885,15 +885,15 @@ namespace MediaCore
 
                 #region Test for multiple keyframes per timestamp
                 // Duration is in seconds while IMediaSeeking works in 100-nanosecond units, so a
-                // 10-second clip gives L = 5 * 10,000,000 = 50,000,000.
-                long L = (long)((Duration / 2.0) * TICKS);
+                // 10-second clip gives midpoint = 5 * 10,000,000 = 50,000,000.
+                long midpoint = (long)((Duration / 2.0) * TICKS);
                 // SetPositions writes the position it actually used back into val; if that differs
                 // from the requested midpoint the source snapped to a key frame, so later stepping
                 // cannot rely on exact seeks.
-                DsLong val = new DsLong(L);
+                DsLong val = new DsLong(midpoint);
                 m_objMediaSeeking.SetPositions(val, AMSeekingSeekingFlags.AbsolutePositioning | AMSeekingSeekingFlags.NoFlush,
                     null, AMSeekingSeekingFlags.NoPositioning);
-                if (val.ToInt64() != L)
+                if (val.ToInt64() != midpoint)
                 {
                     m_bSnapsToKeyFrame = true;
                 }
@@ -1348,9 +1348,9 @@ namespace MediaCore
                     {
                         if (m_objBasicVideo != null)
                         {
-                            int b;
-                            m_objBasicVideo.get_VideoWidth(out b);
-                            m_cachedFrameWidth = (uint)Math.Abs(b);
+                            int width;
+                            m_objBasicVideo.get_VideoWidth(out width);
+                            m_cachedFrameWidth = (uint)Math.Abs(width);
                         }
                     }
 
@@ -1377,9 +1377,9 @@ namespace MediaCore
                     {
                         if (m_objBasicVideo != null)
                         {
-                            int b;
-                            m_objBasicVideo.get_VideoHeight(out b);
-                            m_cachedFrameHeight = (uint)Math.Abs(b);
+                            int height;
+                            m_objBasicVideo.get_VideoHeight(out height);
+                            m_cachedFrameHeight = (uint)Math.Abs(height);
                         }
                     }
 
@@ -1537,9 +1537,9 @@ namespace MediaCore
             set
             {
                 m_CurrentStatus = value;
-                if (h != null)
+                if (m_statusHandlers != null)
                 {
-                    h(m_CurrentStatus);
+                    m_statusHandlers(m_CurrentStatus);
                 }
             }
         }
@@ -1682,18 +1682,18 @@ namespace MediaCore
                                         // The preview is rescaled vertically by the inverse pixel
                                         // aspect, and the new height is rounded to the nearest
                                         // multiple of four.
-                                        int m4 = (int)Math.Round((double)vih.BmiHeader.Height * (1 / vfi.PixelAspectRatio));
-                                        int t = m4 % 4;
-                                        if (t >= 2)
+                                        int scaledHeight = (int)Math.Round((double)vih.BmiHeader.Height * (1 / vfi.PixelAspectRatio));
+                                        int mod4 = scaledHeight % 4;
+                                        if (mod4 >= 2)
                                         {
-                                            m4 = m4 + 4 - t;
+                                            scaledHeight = scaledHeight + 4 - mod4;
                                         }
                                         else
                                         {
-                                            m4 = m4 - t;
+                                            scaledHeight = scaledHeight - mod4;
                                         }
 
-                                        int h = Math.Abs(m4);
+                                        int h = Math.Abs(scaledHeight);
 
                                         Bitmap bmp2 = new Bitmap(vih.BmiHeader.Width, h, PixelFormat.Format24bppRgb);
                                         using (Graphics gDest = Graphics.FromImage(bmp2))

@@ -753,8 +753,8 @@ namespace MediaCore
 		/// A null callback leaves that stream out of the graph entirely: no source filter, and for
 		/// WMV no audio stream in the profile.
 		/// </summary>
-		private IGenericSampleCB m_req = null;
-		private IGenericSampleCB m_reqa = null;
+		private IGenericSampleCB m_videoCallback = null;
+		private IGenericSampleCB m_audioCallback = null;
 
 		private double m_frameRate = 25.0;
 		/// <summary>
@@ -789,8 +789,8 @@ namespace MediaCore
 		/// </summary>
 		private IBaseFilter muxer = null;
 		private ICaptureGraphBuilder2 capGraph = null;
-		private IBaseFilter ipsab = null;
-		private IBaseFilter ipsb = null;
+		private IBaseFilter audioSourceFilter = null;
+		private IBaseFilter videoSourceFilter = null;
 		private IBaseFilter acompressor = null;
 		private IFileSinkFilter sink = null;
 		private IBaseFilter compressor = null;
@@ -861,8 +861,8 @@ namespace MediaCore
 		public MediaWriter(double frameRate, IGenericSampleCB handler, IGenericSampleCB audioHandler, Bitmap bmp, WaveFormatEx wfx, 
 			string szOutputFileName, OutputPreset format)
 		{
-			m_req = handler;
-			m_reqa = audioHandler;
+			m_videoCallback = handler;
+			m_audioCallback = audioHandler;
 
 			m_frameRate = frameRate;
 			// A null bitmap leaves m_bih null, which suits only graphs without a video stream.
@@ -1008,20 +1008,20 @@ namespace MediaCore
 			// A source filter is created only for a non-null callback. Each output pin is
 			// configured before its filter joins the graph, so the pin already carries its media
 			// type when connections are made.
-			if (m_req != null)
+			if (m_videoCallback != null)
 			{
-				ipsb = (IBaseFilter) new GenericSampleSourceFilter();
-				ipin = DsFindPin.ByDirection(ipsb, PinDirection.Output, 0);
+				videoSourceFilter = (IBaseFilter) new GenericSampleSourceFilter();
+				ipin = DsFindPin.ByDirection(videoSourceFilter, PinDirection.Output, 0);
 				ConfigurePusher((IGenericSampleConfig)ipin);
-				hr = m_FilterGraph.AddFilter(ipsb, "VideoSampleSourceFilter");
+				hr = m_FilterGraph.AddFilter(videoSourceFilter, "VideoSampleSourceFilter");
 			}
 
-			if (m_reqa != null)
+			if (m_audioCallback != null)
 			{
-				ipsab = (IBaseFilter)new GenericSampleSourceFilter();
-				iapin = DsFindPin.ByDirection(ipsab, PinDirection.Output, 0);
+				audioSourceFilter = (IBaseFilter)new GenericSampleSourceFilter();
+				iapin = DsFindPin.ByDirection(audioSourceFilter, PinDirection.Output, 0);
 				ConfigureAudio((IGenericSampleConfig)iapin, m_wfx);
-				hr = m_FilterGraph.AddFilter(ipsab, "AudioSampleSourceFilter");
+				hr = m_FilterGraph.AddFilter(audioSourceFilter, "AudioSampleSourceFilter");
 			}
 
 			Marshal.ThrowExceptionForHR(hr);
@@ -1144,7 +1144,7 @@ namespace MediaCore
 
 				// The PCM AVI presets add no audio encoder, so their audio source is wired
 				// straight to the mux below.
-				if ((m_reqa != null) && (m_format != OutputPreset.AVI_MP42_PCM) && (m_format != OutputPreset.AVI_MJPEG_PCM))
+				if ((m_audioCallback != null) && (m_format != OutputPreset.AVI_MP42_PCM) && (m_format != OutputPreset.AVI_MJPEG_PCM))
 				{
 					switch (m_format)
 					{
@@ -1210,7 +1210,7 @@ namespace MediaCore
 					ipinComp = DsFindPin.ByDirection(acompressor, PinDirection.Input, 0);
 					// Video takes mux input 0 in the wiring above, so audio uses input 1 when a
 					// video source exists and input 0 when audio is the only stream.
-					if (m_req != null)
+					if (m_videoCallback != null)
 						muxIn = DsFindPin.ByDirection(muxer, PinDirection.Input, 1);
 					else
 						muxIn = DsFindPin.ByDirection(muxer, PinDirection.Input, 0);
@@ -1328,16 +1328,16 @@ namespace MediaCore
 		/// </returns>
 		public static Size GetRatioAsSizeFromDecimal(double num)
 		{
-			// The first two decimals of num go into speci, the next two into minor, and the rest
-			// is truncated. For num = 1.5: speci = 150, minor = 0, width = 150 x 100 x 99 =
+			// The first two decimals of num go into major, the next two into minor, and the rest
+			// is truncated. For num = 1.5: major = 150, minor = 0, width = 150 x 100 x 99 =
 			// 1,485,000 and height = 990,000, a ratio of 1.5. Unchecked int arithmetic wraps once
 			// num goes past about 2169.
 			double dW = num * 100.0;
-			int speci = (int)dW;
-			double dMinor = dW - speci;
+			int major = (int)dW;
+			double dMinor = dW - major;
 			int minor = (int)(100.0 * dMinor);
 			int dominator = 99;
-			int width = (speci * 100 * (dominator)) + minor;
+			int width = (major * 100 * (dominator)) + minor;
 			int height = (dominator) * 100 * 100;
 			return new Size(width, height);
 		}
@@ -1422,7 +1422,7 @@ namespace MediaCore
 			// zero gives an infinite double, so the rate must be positive.
 			hr = ips.SetMediaTypeFromBitmap(m_bih, (long)(UNIT / m_frameRate));
 
-			hr = ips.SetBitmapCB(m_req);
+			hr = ips.SetBitmapCB(m_videoCallback);
 
 			DsError.ThrowExceptionForHR(hr);
 		}
@@ -1459,7 +1459,7 @@ namespace MediaCore
 
 			hr = ips.SetMediaTypeEx(mt, 1280000);
 			
-			hr = ips.SetBitmapCB(m_reqa);
+			hr = ips.SetBitmapCB(m_audioCallback);
 
 			DsError.ThrowExceptionForHR(hr);
 		}
@@ -1504,7 +1504,7 @@ namespace MediaCore
 					Guid id;
 					ppConfig.GetStreamType(out id);
 					// If we did not config the audio capture device, remove it from the stream list
-					if (m_reqa == null)
+					if (m_audioCallback == null)
 					{
 						// Without an audio callback the audio stream is dropped, so the writer has
 						// no audio input that nothing feeds.
@@ -1520,11 +1520,11 @@ namespace MediaCore
 						((IWMMediaProps)ppConfig).GetMediaType(IntPtr.Zero, ref pcbType);
 						// A two-call pattern: the first GetMediaType call with a zero pointer only
 						// reports the size needed, and this buffer holds that many bytes.
-						IntPtr intPtr2 = Marshal.AllocCoTaskMem((int)pcbType);
+						IntPtr mediaTypeBuffer = Marshal.AllocCoTaskMem((int)pcbType);
 						try
 						{
-							((IWMMediaProps)ppConfig).GetMediaType(intPtr2, ref pcbType);
-							var wm = (WM_MEDIA_TYPE)Marshal.PtrToStructure((IntPtr)intPtr2, typeof(WM_MEDIA_TYPE));
+							((IWMMediaProps)ppConfig).GetMediaType(mediaTypeBuffer, ref pcbType);
+							var wm = (WM_MEDIA_TYPE)Marshal.PtrToStructure((IntPtr)mediaTypeBuffer, typeof(WM_MEDIA_TYPE));
 							// Get the video info header
 							VideoInfoHeader vid = new VideoInfoHeader();
 							Marshal.PtrToStructure((IntPtr)wm.pbFormat, vid);
@@ -1546,7 +1546,7 @@ namespace MediaCore
 						{
 							// The buffer is freed only after SetMediaType has consumed the edited
 							// format.
-							Marshal.FreeCoTaskMem(intPtr2);
+							Marshal.FreeCoTaskMem(mediaTypeBuffer);
 						}
 						// An edited config counts only once it is added back. The old stream
 						// number is removed first so the profile never holds two streams with one
@@ -1593,9 +1593,9 @@ namespace MediaCore
 				if (capDevices[i].Name == sName)
 				{
 					Guid gbf = typeof(IBaseFilter).GUID;
-					object ooo;
-					capDevices[i].Mon.BindToObject(null, null, ref gbf, out ooo);
-					ret = ooo as IBaseFilter;
+					object boundObject;
+					capDevices[i].Mon.BindToObject(null, null, ref gbf, out boundObject);
+					ret = boundObject as IBaseFilter;
 					break;
 				}
 			}
@@ -1619,9 +1619,9 @@ namespace MediaCore
 				if (capDevices[i].Name == sName)
 				{
 					Guid gbf = typeof(IBaseFilter).GUID;
-					object ooo;
-					capDevices[i].Mon.BindToObject(null, null, ref gbf, out ooo);
-					ret = ooo as IBaseFilter;
+					object boundObject;
+					capDevices[i].Mon.BindToObject(null, null, ref gbf, out boundObject);
+					ret = boundObject as IBaseFilter;
 					break;
 				}
 			}
@@ -1686,15 +1686,15 @@ namespace MediaCore
 				capGraph = null;
 			}
 
-			if (ipsab != null)
+			if (audioSourceFilter != null)
 			{
-				Marshal.ReleaseComObject(ipsab);
-				ipsab =null;
+				Marshal.ReleaseComObject(audioSourceFilter);
+				audioSourceFilter =null;
 			}
-			if (ipsb != null)
+			if (videoSourceFilter != null)
 			{
-				Marshal.ReleaseComObject(ipsb);
-				ipsb = null;
+				Marshal.ReleaseComObject(videoSourceFilter);
+				videoSourceFilter = null;
 			}
 			if (acompressor != null)
 			{
@@ -1721,9 +1721,9 @@ namespace MediaCore
 				Marshal.ReleaseComObject(fileWriter);
 				fileWriter = null;
 			}
-			if (m_req != null)
+			if (m_videoCallback != null)
 			{
-				m_req = null;
+				m_videoCallback = null;
 			}
 		}
 

@@ -619,25 +619,25 @@ namespace MediaCore
                             // A receive timeout after 500 ms throws into the catch below, so an
                             // idle stream of at least 500 ms stops a video listener and marks the
                             // owner Failed.
-                            byte[] rem = client.Receive(ref ep);
+                            byte[] packet = client.Receive(ref ep);
                             lock (buffer)
                             {
                                 // Packets of 12 bytes or fewer carry no payload beyond the fixed
                                 // RTP header and are ignored. CSRC lists and extensions are not
                                 // skipped, so the payload is taken to start at byte 12.
-                                if (rem.Length > 12 && !stopStreaming)
+                                if (packet.Length > 12 && !stopStreaming)
                                 {
                                     // The sequence number is big-endian in bytes 2-3 and the SSRC
                                     // in bytes 8-11; both are kept for receiver reports.
-                                    UInt16 seq = (UInt16)((rem[2] << 8) | rem[3]);
-                                    sourceID = (UInt32)((rem[8] << 24) + (rem[9] << 16) + (rem[10] << 8) + rem[11]);
+                                    UInt16 seq = (UInt16)((packet[2] << 8) | packet[3]);
+                                    sourceID = (UInt32)((packet[8] << 24) + (packet[9] << 16) + (packet[10] << 8) + packet[11]);
 
                                     //add bytes to buffer
-                                    buffer.Write(rem, 12, rem.Length - 12);
+                                    buffer.Write(packet, 12, packet.Length - 12);
                                     // The RTP marker bit ends a frame: everything buffered since
                                     // the last marker is handed on as one frame and the buffer is
                                     // then cleared.
-                                    if ((rem[1] & 0x80) > 0) //packet with Marker flag
+                                    if ((packet[1] & 0x80) > 0) //packet with Marker flag
                                     {
                                         if (m_listenerType == MediaType.Video)
                                         {

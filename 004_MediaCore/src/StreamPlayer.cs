@@ -113,10 +113,10 @@ namespace MediaCore
 				{
 					//get the render for output port
 					IPin ConnectedPin;
-					IPin renderOutPin = DsFindPin.ByDirection(existingRenderer, PinDirection.Input, 0);
+					IPin existingRendererIn = DsFindPin.ByDirection(existingRenderer, PinDirection.Input, 0);
 					// The upstream pin must be read while still connected, because removing the
 					// renderer breaks that connection.
-					hr = renderOutPin.ConnectedTo(out ConnectedPin);
+					hr = existingRendererIn.ConnectedTo(out ConnectedPin);
 					
 					//remove the existing
 					hr = m_objFilterGraph.RemoveFilter(existingRenderer);
@@ -408,7 +408,7 @@ namespace MediaCore
 		{
 			get
 			{
-				int r;
+				int h;
 				try
 				{
 					// Same caching rule as SourceWidth. Returns 0 when there is no IBasicVideo or
@@ -417,8 +417,8 @@ namespace MediaCore
 					{
 						if (m_objBasicVideo != null)
 						{
-							m_objBasicVideo.get_VideoHeight(out r);
-							m_cachedFrameHeight = (uint)r;
+							m_objBasicVideo.get_VideoHeight(out h);
+							m_cachedFrameHeight = (uint)h;
 						}
 					}
 					return m_cachedFrameHeight;
