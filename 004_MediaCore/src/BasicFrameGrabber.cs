@@ -339,7 +339,7 @@ namespace MediaCore
 						m_bStopRequested = true;
 						// After the parent returns a nonzero result, all later samples are
 						// ignored.
-						return unchecked((int)-1);
+						return -1;
 					}
 				}
 				return 0;

@@ -572,8 +572,8 @@ namespace MediaCore
         {
             // Seconds are converted to 100-nanosecond reference-time units. For example, 2.5 s
             // becomes 25,000,000.
-            DsLong startPosition = new DsLong((long)(start * 1E7));
-            DsLong endPosition = new DsLong((long)(end * 1E7));
+            DsLong startPosition = new DsLong((long)(start * MediaPlayer.TICKS));
+            DsLong endPosition = new DsLong((long)(end * MediaPlayer.TICKS));
 
             int hr = (m_objFilterGraph as IMediaSeeking).SetPositions(startPosition,
                 AMSeekingSeekingFlags.AbsolutePositioning,
@@ -768,7 +768,7 @@ namespace MediaCore
                                                 // destination row that is m_cachedFrameWidth pixels
                                                 // wide, leaving the padded tail of each row and the
                                                 // extra rows zero.
-                                                int offset = (int)i * (int)m_cachedFrameWidth * 3;
+                                                int offset = i * (int)m_cachedFrameWidth * 3;
                                                 Marshal.Copy(new IntPtr(addr + pos), frame, offset, len);
 
                                                 pos += len + padlen;

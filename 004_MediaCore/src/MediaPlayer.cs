@@ -162,7 +162,7 @@ namespace MediaCore
                         // A missing key or value, or a failed lookup, makes the getter fall back
                         // to its default: true here.
                         Microsoft.Win32.RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(sm_key).OpenSubKey("DecoderSettings");
-                        val = (int)regKey.GetValue("DefaultWidescreenDV", (int)1);
+                        val = (int)regKey.GetValue("DefaultWidescreenDV", 1);
                         return (val == 1);
                     }
                     catch
@@ -188,7 +188,7 @@ namespace MediaCore
                             PopulateKey();
                         // Any failure in the lookup returns false.
                         Microsoft.Win32.RegistryKey regKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(sm_key).OpenSubKey("DecoderSettings");
-                        val = (int)regKey.GetValue("ForceInterlaced", (int)0);
+                        val = (int)regKey.GetValue("ForceInterlaced", 0);
                         return (val == 1);
                     }
                     catch
@@ -223,7 +223,7 @@ namespace MediaCore
                             // AvgTimePerFrame is in 100-nanosecond units, so 400,000 gives 25.00
                             // fps. The result is rounded to two decimals and left unchanged when
                             // the value is zero.
-                            this.FrameRate = Math.Round(10000000.0 / (double)v.AvgTimePerFrame, 2);
+                            this.FrameRate = Math.Round(TICKS / (double)v.AvgTimePerFrame, 2);
                         }
 
                         if (ForceInterlaced)
@@ -257,7 +257,7 @@ namespace MediaCore
                         this.VideoGUID = sDataFormat + " {" + amt.subType.ToString() + "}";
                         if (v.AvgTimePerFrame > 0)
                         {
-                            this.FrameRate = Math.Round(10000000.0 / (double)v.AvgTimePerFrame, 2);
+                            this.FrameRate = Math.Round(TICKS / (double)v.AvgTimePerFrame, 2);
                         }
 
                         if (ForceInterlaced)
@@ -1086,7 +1086,7 @@ namespace MediaCore
                 ((m_objFilterGraph as IBasicAudio)).get_Volume(out retval);
                 // Volume maps linearly onto DirectShow's hundredths of a decibel, where 1.0 is 0
                 // and 0.0 is -10000; 0.5 corresponds to -5000.
-                return 1.0f - (float)((float)retval / (float)-10000.0f);
+                return 1.0f - (float)((float)retval / -10000.0f);
             }
             set
             {

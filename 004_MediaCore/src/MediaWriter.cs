@@ -1393,7 +1393,7 @@ namespace MediaCore
 				case OutputPreset.FLV_FFDSHOW_LAME:
 				case OutputPreset.FLV_FFDSHOW_MP3:
 					key.SetValue("codecId", 18);
-					key.SetValue("fourcc", (int)0x31564C46);
+					key.SetValue("fourcc", 0x31564C46);
 					break;
 				case OutputPreset.MP4_FFDSHOW_AAC:
 					key.SetValue("codecId", 8);
@@ -1524,10 +1524,10 @@ namespace MediaCore
 						try
 						{
 							((IWMMediaProps)ppConfig).GetMediaType(mediaTypeBuffer, ref pcbType);
-							var wm = (WM_MEDIA_TYPE)Marshal.PtrToStructure((IntPtr)mediaTypeBuffer, typeof(WM_MEDIA_TYPE));
+							var wm = (WM_MEDIA_TYPE)Marshal.PtrToStructure(mediaTypeBuffer, typeof(WM_MEDIA_TYPE));
 							// Get the video info header
 							VideoInfoHeader vid = new VideoInfoHeader();
-							Marshal.PtrToStructure((IntPtr)wm.pbFormat, vid);
+							Marshal.PtrToStructure(wm.pbFormat, vid);
 							// Set the cropping and rescaling to that of original bitmap
 							vid.SrcRect = new Rectangle(0, 0, m_bih.Width, m_bih.Height);
 							vid.TargetRect = new Rectangle(0, 0, m_bih.Width, m_bih.Height);
