@@ -90,10 +90,10 @@ namespace Logic
             // and only shows a notice, so setup still succeeds.
             try
             {
-                ProcessStartInfo info_ = new ProcessStartInfo(Path.Combine(Context.Parameters["targetDir"], "ffdshow.exe"), "/VERYSILENT /SUPPRESSMSGBOXES /NOCANCEL /NORESTART");
+                ProcessStartInfo startInfo = new ProcessStartInfo(Path.Combine(Context.Parameters["targetDir"], "ffdshow.exe"), "/VERYSILENT /SUPPRESSMSGBOXES /NOCANCEL /NORESTART");
                 // Blocks setup until the codec installer exits. The flags keep it from prompting,
                 // being cancelled or restarting Windows.
-                Process.Start(info_).WaitForExit();
+                Process.Start(startInfo).WaitForExit();
             }
             catch
             {
