@@ -950,14 +950,14 @@ namespace Valtania.ResourceManager
 			if (m_size_map.ContainsKey(name))
 			{
 				// The property node is a size consisting of two ints..
-				string width = property_node.InnerText;
+				string size_text = property_node.InnerText;
 				// split it up
-				string [] split = width.Split(new char [] { ',' });
+				string [] split = size_text.Split(new char [] { ',' });
 				// Expects "width,height", e.g. "120,30" gives Size(120, 30); fewer than two parts
 				// throws IndexOutOfRangeException and extra parts are ignored.
 				int x = int.Parse(split[0]);
 				int y = int.Parse(split[1]);
-				Size pnt = new Size(x, y);
+				Size size = new Size(x, y);
 
 				// Call the method with the parent and value.
 				parent.GetType().InvokeMember(
@@ -965,7 +965,7 @@ namespace Valtania.ResourceManager
 					BindingFlags.Default | BindingFlags.SetProperty,
 					null,
 					parent,
-					new object[1] { pnt });
+					new object[1] { size });
 				return true;
 			}
 			return false;
@@ -989,9 +989,9 @@ namespace Valtania.ResourceManager
 			if (m_point_map.ContainsKey(name))
 			{
 				// The property node is a point consisting of two ints..
-				string width = property_node.InnerText;
+				string point_text = property_node.InnerText;
 				// split it up
-				string [] split = width.Split(new char [] { ',' });
+				string [] split = point_text.Split(new char [] { ',' });
 				// Expects "x,y", e.g. "8,16" gives Point(8, 16); fewer than two parts throws and
 				// extra parts are ignored.
 				int x = int.Parse(split[0]);
