@@ -388,16 +388,16 @@ namespace MIVEVIA.Core
 				}
 				else
 				{
-					string str1 = p.ToString();
-					if ( str1.IndexOf(";") >= 0 )
+					string sValue = p.ToString();
+					if ( sValue.IndexOf(";") >= 0 )
 					{
 						str.Append( "<:<" );
-						str.Append( str1 );
+						str.Append( sValue );
 						str.Append( ">:>" );
 					}
 					else
 					{
-						str.Append( str1 );
+						str.Append( sValue );
 					}
 					
 				}

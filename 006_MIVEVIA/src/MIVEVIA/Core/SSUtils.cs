@@ -109,7 +109,7 @@ namespace MIVEVIA.Core
 		{
 			Delegate d = null;
 			Delegate[] DelegateList = null;
-			Delegate dbad = null;
+			Delegate remaining = null;
 			bool failed = false;
 
 			// Firing events can be quite slow, so we can't have the Lock applying to the 
@@ -151,12 +151,12 @@ namespace MIVEVIA.Core
 				if (!ok)
 				{
 					failed = true;
-					// Failed handlers are removed from the snapshot d, so dbad holds the snapshot
+					// Failed handlers are removed from the snapshot d, so remaining holds the snapshot
 					// minus all failures seen this round.
-					if (dbad == null)
-						dbad = Delegate.Remove(d, dd);
+					if (remaining == null)
+						remaining = Delegate.Remove(d, dd);
 					else
-						dbad = Delegate.Remove(dbad, dd);
+						remaining = Delegate.Remove(remaining, dd);
 				}
 			}
 
@@ -166,7 +166,7 @@ namespace MIVEVIA.Core
 				{
 					// Only written when something failed, so a round where every handler succeeds
 					// leaves the stored chain as it was.
-					if (dbad != null) events[eventKey] = dbad;
+					if (remaining != null) events[eventKey] = remaining;
 					else events.Remove(eventKey);
 				}
 			}
