@@ -97,14 +97,14 @@ namespace Solvavio
                             *(dptr + (x*4)+2) = dr;
                         }
                         else {
-                            float i = sa / 255f;
-                            int outb = dr + (int)((sr - dr) * i);
-                            int outg = dg + (int)((sg - dg) * i);
-                            int outr = db + (int)((sb - db) * i);
+                            float opacity = sa / 255f;
+                            int outr = dr + (int)((sr - dr) * opacity);
+                            int outg = dg + (int)((sg - dg) * opacity);
+                            int outb = db + (int)((sb - db) * opacity);
 
-                            *(dptr + x*4) = (byte)outr;
+                            *(dptr + x*4) = (byte)outb;
                             *(dptr + (x*4)+1) = (byte)outg;
-                            *(dptr + (x*4)+2) = (byte)outb;
+                            *(dptr + (x*4)+2) = (byte)outr;
                         }
                     }
                 }

@@ -16,11 +16,11 @@ namespace Solvavio.Settings
 		{
 			if(sm_path == null)
 			{
-				Assembly ass = Assembly.GetEntryAssembly();
+				Assembly assembly = Assembly.GetEntryAssembly();
 
 				// Throws if the entry assembly lacks a company or title attribute.
-				string company = (ass.GetCustomAttributes(typeof(AssemblyCompanyAttribute),false)[0] as AssemblyCompanyAttribute).Company;
-				string title = (ass.GetCustomAttributes(typeof(AssemblyTitleAttribute),false)[0] as AssemblyTitleAttribute).Title;
+				string company = (assembly.GetCustomAttributes(typeof(AssemblyCompanyAttribute),false)[0] as AssemblyCompanyAttribute).Company;
+				string title = (assembly.GetCustomAttributes(typeof(AssemblyTitleAttribute),false)[0] as AssemblyTitleAttribute).Title;
 
 				string path = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),company);
 
