@@ -41,10 +41,10 @@ namespace UIControls
 							// user's locale.
 							info.CurrencyDecimalSeparator = ".";
 							
-							double lefty = Double.Parse( (string)x.Data[1], info );
-							double righty = Double.Parse( (string)y.Data[1], info );
+							double xStart = Double.Parse( (string)x.Data[1], info );
+							double yStart = Double.Parse( (string)y.Data[1], info );
 
-							return lefty.CompareTo( righty );
+							return xStart.CompareTo( yStart );
 						}
 					}
 					catch

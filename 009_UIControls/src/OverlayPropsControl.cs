@@ -218,11 +218,11 @@ namespace UIControls
         public void SetFocusToTextEntry()
         {
             TabPageIndex = 0;
-            Control tablet = GetTabPage(0).Contents;
+            Control contents = GetTabPage(0).Contents;
 
-            if (tablet is TitleSetControl)
+            if (contents is TitleSetControl)
             {
-                (tablet as TitleSetControl).FocusOnText();
+                (contents as TitleSetControl).FocusOnText();
             }
         }
         #endregion

@@ -40,24 +40,24 @@ namespace UIControls
         {
             const int minFontSize = 6;
             float originalFontSize = f.Size;
-            SizeF f2 = g.MeasureString(text, f);
+            SizeF textSize = g.MeasureString(text, f);
             // The smaller of the two ratios wins so both dimensions fit, e.g. a 100x20 box and
             // 200x10 text give 0.5 and 2, so a 12 pt font becomes 6 pt.
-            float h2diff = layoutSize.Height / f2.Height;
-            float w2diff = layoutSize.Width / f2.Width;
-            float diff = h2diff > w2diff ? w2diff : h2diff;
-            float g1diff = f.Size * diff;
+            float heightRatio = layoutSize.Height / textSize.Height;
+            float widthRatio = layoutSize.Width / textSize.Width;
+            float ratio = heightRatio > widthRatio ? widthRatio : heightRatio;
+            float newFontSize = f.Size * ratio;
             // The upper clamp means text is only ever shrunk, never enlarged past the control's
             // font.
-            if (g1diff < minFontSize) g1diff = minFontSize;
-            else if (g1diff > originalFontSize) g1diff = originalFontSize;
+            if (newFontSize < minFontSize) newFontSize = minFontSize;
+            else if (newFontSize > originalFontSize) newFontSize = originalFontSize;
 
             // A new Font is made on every call, including when the size is unchanged.
-            f = new Font(f.FontFamily, g1diff, f.Style);
+            f = new Font(f.FontFamily, newFontSize, f.Style);
 
-            f2 = g.MeasureString(text, f);
+            textSize = g.MeasureString(text, f);
 
-            return f2;
+            return textSize;
         }
 
         private void InitializeComponent()

@@ -162,7 +162,7 @@ namespace UIControls
         {
             base.OnPaint(e);
 
-            List<Solvavio.VideoFinder.IFoundVideo> m_active_video_list = m_mode == Mode.MRU ? m_mru_list : m_videos;
+            List<Solvavio.VideoFinder.IFoundVideo> active_video_list = m_mode == Mode.MRU ? m_mru_list : m_videos;
             // Reset before every paint so a stale switch rectangle cannot be clicked when the
             // selector is not drawn.
             m_mode_switch_rect = new Rectangle(-2, -2, 1, 1);
@@ -173,7 +173,7 @@ namespace UIControls
             {
                 PaintModeSelector(e.Graphics);
 
-                PaintVideos(e.Graphics, m_active_video_list);
+                PaintVideos(e.Graphics, active_video_list);
 
                 PaintScrollButtons(e.Graphics);
             }
@@ -336,12 +336,12 @@ namespace UIControls
                     gr.DrawRectangle(Pens.Black, 0, 0, desired_width - 1, height - 1);
 
                     string text = "?";
-                    Font google = new Font("Trebuchet", 18f, FontStyle.Bold);
-                    SizeF text_size = gr.MeasureString(text, google);
+                    Font placeholder_font = new Font("Trebuchet", 18f, FontStyle.Bold);
+                    SizeF text_size = gr.MeasureString(text, placeholder_font);
                     int offset_y = (height - (int)text_size.Height) / 2;
                     int offset_x = (desired_width - (int)text_size.Width) / 2;
 
-                    gr.DrawString(text, google, Brushes.Black, offset_x, offset_y);
+                    gr.DrawString(text, placeholder_font, Brushes.Black, offset_x, offset_y);
                 }
             }
             
@@ -357,19 +357,19 @@ namespace UIControls
             string desc = video.Title;
             Font desc_f = new Font("Trebuchet", 10f, FontStyle.Regular);
 
-            SizeF text_size2 = g.MeasureString(desc, desc_f);
+            SizeF desc_size = g.MeasureString(desc, desc_f);
             // Cuts the title one character at a time until it fits with 4 px of margin.
-            while (text_size2.Width > (this.Width - 8))
+            while (desc_size.Width > (this.Width - 8))
             {
                 desc = desc.Substring(0, desc.Length - 1);
-                text_size2 = g.MeasureString(desc, desc_f);
+                desc_size = g.MeasureString(desc, desc_f);
             }
 
-            int offset_x2 = (this.Width - (int)text_size2.Width) / 2;
+            int desc_x = (this.Width - (int)desc_size.Width) / 2;
             Brush desc_brush = new SolidBrush(Color.FromArgb(102, 102, 102));
-            g.DrawString(desc, desc_f, desc_brush, offset_x2, top);
+            g.DrawString(desc, desc_f, desc_brush, desc_x, top);
 
-            top += (int)text_size2.Height;
+            top += (int)desc_size.Height;
             top += 4;
 
             return top;

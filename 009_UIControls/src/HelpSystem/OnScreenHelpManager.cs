@@ -77,8 +77,8 @@ namespace UIControls.HelpSystem
         /// </summary>
         private static Dictionary<string, string> GetTextLookup( XmlDocument doc, string id )
         {
-            Dictionary<string, string> r = new Dictionary<string, string>();
-            Dictionary<string, string> tt = new Dictionary<string, string>();
+            Dictionary<string, string> texts = new Dictionary<string, string>();
+            Dictionary<string, string> tooltips = new Dictionary<string, string>();
             Dictionary<string, string> helpurls = new Dictionary<string, string>();
 
             // Pulls the text between the CDATA markers out of the element's inner XML, dropping
@@ -103,7 +103,7 @@ namespace UIControls.HelpSystem
                         // With no CDATA section, the match fails and Groups[1] is empty, so the
                         // control gets an empty string rather than raw markup.
                         string filtered_html = re.Match( html ).Groups[1].Value;
-                        r[controlid] = filtered_html;
+                        texts[controlid] = filtered_html;
                     }
                     catch
                     {
@@ -112,7 +112,7 @@ namespace UIControls.HelpSystem
 
                 if ( tooltip.Length > 0 )
                 {
-                    tt[controlid] = tooltip;
+                    tooltips[controlid] = tooltip;
                 }
 
                 if ( helpurl.Length > 0 )
@@ -121,10 +121,10 @@ namespace UIControls.HelpSystem
                 }
             }
 
-            sm_tooltip_table[id] = tt;
+            sm_tooltip_table[id] = tooltips;
             sm_help_page_table[id] = helpurls;
 
-            return r;
+            return texts;
         }
 
         /// <summary>

@@ -69,10 +69,10 @@ namespace UIControls.StyledControls
 		{
 			try
 			{
-				SolidBrush bkGnrdBrsh = new SolidBrush(this.BackColor);
+				SolidBrush background_brush = new SolidBrush(this.BackColor);
 				if ( m_solid_background )
 				{
-					g.FillRectangle(bkGnrdBrsh, this.ClientRectangle);
+					g.FillRectangle(background_brush, this.ClientRectangle);
 				}
 				else
 				{
@@ -115,7 +115,7 @@ namespace UIControls.StyledControls
 					// not show through transparent cap pixels.
 					if ( m_solid_background )
 					{
-						g.FillRectangle(bkGnrdBrsh, side_region);
+						g.FillRectangle(background_brush, side_region);
 					}
 					g.DrawImageUnscaledAndClipped(left_img, side_region);
 				}
@@ -125,7 +125,7 @@ namespace UIControls.StyledControls
 					side_region = new Rectangle(this.Width - right_img.Width, 0, right_img.Width, right_img.Height);
 					if ( m_solid_background )
 					{
-						g.FillRectangle(bkGnrdBrsh, side_region);
+						g.FillRectangle(background_brush, side_region);
 					}
 					g.DrawImageUnscaledAndClipped(right_img, side_region);
 				}

@@ -44,11 +44,11 @@ namespace UIControls.StyledControls
 		{
 			try
 			{
-				string tmp = string.Format("Images.Buttons.ControlBar.{0}", this.m_mode);
-				m_normal	= Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition.Resources.GetResourceImage(string.Format("{0}.normal.bmp", tmp));
-				m_hover		= Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition.Resources.GetResourceImage(string.Format("{0}.hover.bmp", tmp));
-				m_click		= Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition.Resources.GetResourceImage(string.Format("{0}.click.bmp", tmp));
-				m_disabled	= Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition.Resources.GetResourceImage(string.Format("{0}.disabled.bmp", tmp));
+				string basepath = string.Format("Images.Buttons.ControlBar.{0}", this.m_mode);
+				m_normal	= Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition.Resources.GetResourceImage(string.Format("{0}.normal.bmp", basepath));
+				m_hover		= Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition.Resources.GetResourceImage(string.Format("{0}.hover.bmp", basepath));
+				m_click		= Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition.Resources.GetResourceImage(string.Format("{0}.click.bmp", basepath));
+				m_disabled	= Braderio.UIBase.ApplicationConfiguration.ApplicationDefinition.Resources.GetResourceImage(string.Format("{0}.disabled.bmp", basepath));
 			}
 			catch {}
 		}

@@ -123,10 +123,10 @@ namespace UIControls.StyledControls
 			if (m_show_border)
 			{
 				// The pen and the font and brush below are created on every paint.
-				Pen blue = new Pen(Color.FromArgb(191, 141, 1), 1);
-				e.Graphics.DrawLine(blue, new Point(0, 0), new Point(0, this.Height));
+				Pen borderPen = new Pen(Color.FromArgb(191, 141, 1), 1);
+				e.Graphics.DrawLine(borderPen, new Point(0, 0), new Point(0, this.Height));
 				// The right line sits at Width minus 2, one pixel inside the last column.
-				e.Graphics.DrawLine(blue, new Point(this.Width - 2, 0), new Point(this.Width - 2, this.Height));
+				e.Graphics.DrawLine(borderPen, new Point(this.Width - 2, 0), new Point(this.Width - 2, this.Height));
 			}
 
 			if (m_control_text.Length > 0)

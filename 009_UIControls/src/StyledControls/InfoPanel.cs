@@ -60,8 +60,8 @@ namespace UIControls.StyledControls
                         ApplicationDefinition.Resources.GetResourceStream( "HTML.infopanel.htm" )
                     );
 
-            string r;
-            r = sr.ReadToEnd();
+            string body;
+            body = sr.ReadToEnd();
             sr.Close();
 
             Image bg = ApplicationDefinition.Resources.GetResourceImage(
@@ -85,10 +85,10 @@ namespace UIControls.StyledControls
             while ( image_ref.IndexOf( '\\' ) > -1 )
                 image_ref = image_ref.Replace( '\\', '/' );
 
-            while ( r.IndexOf( "_BACKGROUND_IMAGE_" ) > -1 )
-                r = r.Replace( "_BACKGROUND_IMAGE_", image_ref );
+            while ( body.IndexOf( "_BACKGROUND_IMAGE_" ) > -1 )
+                body = body.Replace( "_BACKGROUND_IMAGE_", image_ref );
 
-            m_preformed_body = r;
+            m_preformed_body = body;
         }
 
         public void SetText( string txt )

@@ -110,12 +110,12 @@ namespace UIControls.StyledControls
                 float x = ( this.Width - s.Width ) / 2;
                 float y = ( this.Height - s.Height ) / 2;
 
-                SolidBrush b = new SolidBrush( fore_color );
-                SolidBrush b2 = new SolidBrush( fore_shadow_color );
+                SolidBrush text_brush = new SolidBrush( fore_color );
+                SolidBrush shadow_brush = new SolidBrush( fore_shadow_color );
 
                 // The shadow is drawn 1px lower first, so the main text lands on top of it.
-                e.Graphics.DrawString( this.Text, f, b2, x, y + 1 );
-                e.Graphics.DrawString( this.Text, f, b, x, y );
+                e.Graphics.DrawString( this.Text, f, shadow_brush, x, y + 1 );
+                e.Graphics.DrawString( this.Text, f, text_brush, x, y );
             }
             catch { }
         }

@@ -58,12 +58,12 @@ namespace UIControls.StyledControls
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            Image i = m_normal;
+            Image img = m_normal;
             if (m_mouse_hover) {
-                i = m_hover;
+                img = m_hover;
             }
-            if (i != null) {
-                e.Graphics.DrawImage(i, 0, 0);
+            if (img != null) {
+                e.Graphics.DrawImage(img, 0, 0);
             }
         }
     }
@@ -127,16 +127,16 @@ namespace UIControls.StyledControls
         protected override void OnPaint(PaintEventArgs e)
         {
             base.OnPaint(e);
-            Image i = m_normal;
+            Image img = m_normal;
             // Value takes priority over hover, so a set button keeps its click image under the
             // mouse.
             if (m_value) {
-                i = m_click;
+                img = m_click;
             } else if (m_mouse_hover) {
-                i = m_hover;
+                img = m_hover;
             }
-            if (i != null) {
-                e.Graphics.DrawImage(i, 0, 0);
+            if (img != null) {
+                e.Graphics.DrawImage(img, 0, 0);
             }
         }
 

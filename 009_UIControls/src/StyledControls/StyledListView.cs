@@ -214,14 +214,14 @@ namespace UIControls.StyledControls
             if (m_bg_image == null) {
                 m_bg_image = new Bitmap(Width, Height);
                 using (Graphics gb = Graphics.FromImage(m_bg_image)) {
-                    using (Brush colBrush = new LinearGradientBrush(new Rectangle(0, 0, Width, Height), Color.Black, Color.DarkGray, LinearGradientMode.Vertical)) {
-                        using (Brush linBrush = new SolidBrush(Color.FromArgb(255, 250, 156))) {
-                            gb.FillRectangle(linBrush, 0, 0, Width, Height);
+                    using (Brush gradient_brush = new LinearGradientBrush(new Rectangle(0, 0, Width, Height), Color.Black, Color.DarkGray, LinearGradientMode.Vertical)) {
+                        using (Brush fill_brush = new SolidBrush(Color.FromArgb(255, 250, 156))) {
+                            gb.FillRectangle(fill_brush, 0, 0, Width, Height);
                         }
                         // With a scroll bar attached the rounded shape runs 20 pixels past the
                         // right edge, so its right corners are not rounded.
                         int w = m_scroll_bar == null ? Width - 1 : Width+20;
-                        AdvancedDrawingLibrary.FillRoundRectangle(gb, colBrush, new Rectangle(0, 0, w, Height - 1), 4);
+                        AdvancedDrawingLibrary.FillRoundRectangle(gb, gradient_brush, new Rectangle(0, 0, w, Height - 1), 4);
                     }
                 }
                 BackgroundImage = m_bg_image;
@@ -254,16 +254,16 @@ namespace UIControls.StyledControls
         {
             m_rows_in_view = 0;
             m_row_positions.Clear();
-            int b = 0;
+            int row_height = 0;
             if (m_list_items.Count > 1) {
                 for (int i = m_first_item_index; i < m_list_items.Count - 1; i++) {
-                    int X = DrawListItem(g, i - m_first_item_index, m_list_items[i], top, i, false);
-                    // b is the height of the row just drawn, used as the estimate for whether the
+                    int row_bottom = DrawListItem(g, i - m_first_item_index, m_list_items[i], top, i, false);
+                    // row_height is the height of the row just drawn, used as the estimate for whether the
                     // next one fits.
-                    b = X - top;
-                    top = X;
+                    row_height = row_bottom - top;
+                    top = row_bottom;
                     m_rows_in_view = i - m_first_item_index+1;
-                    if (top > Height - b) {
+                    if (top > Height - row_height) {
                         break;
                     }
                 }
@@ -281,7 +281,7 @@ namespace UIControls.StyledControls
         /// </summary>
         private int DrawListItem(Graphics g, int idx, ListItem item, int top, int list_index, bool dontAdd)
         {
-            int row_bottom = 0;
+            int col_left = 0;
             top += m_top_margin;
             // Even rows use the normal style, odd rows the alternate style, counted from the first
             // visible row.
@@ -291,9 +291,9 @@ namespace UIControls.StyledControls
             foreach (var hdr in m_column_headers) {
                 if (col < item.Data.Count && item.Data[col] != null && item.Data[col].Length > 0) {
                     string item_text = item.Data[col];
-                    // row_bottom holds the running left x of the current column, not a row bottom.
-                    int l = row_bottom + m_left_margin;
-                    int r = row_bottom + hdr.Width - m_right_margin;
+                    // col_left holds the running left x of the current column.
+                    int l = col_left + m_left_margin;
+                    int r = col_left + hdr.Width - m_right_margin;
                     ListStyle this_style = ls;
                     // The selection style overrides any per-cell or whole-row style.
                     if (list_index >= 0 && list_index == m_selected_index) {
@@ -305,13 +305,13 @@ namespace UIControls.StyledControls
                             this_style = item.Styles[-1];
                         }
                     }
-                    SizeF item_h = g.MeasureString(item_text, this_style.Font);
-                    if (l + item_h.Width > r) {
+                    SizeF item_size = g.MeasureString(item_text, this_style.Font);
+                    if (l + item_size.Width > r) {
                         // Cuts one character at a time until the text fits the column, for example
                         // 20 characters may shrink to 14.
-                        while (l + item_h.Width > r) {
+                        while (l + item_size.Width > r) {
                             item_text = item_text.Substring(0, item_text.Length - 1);
-                            item_h = g.MeasureString(item_text, this_style.Font);
+                            item_size = g.MeasureString(item_text, this_style.Font);
                         }
                         // The last three kept characters are replaced by "...", so the result can
                         // still be a little wider than the measured fit.
@@ -320,14 +320,14 @@ namespace UIControls.StyledControls
                             item_text += "...";
                         }
                     }
-                    float item_r = l + item_h.Width > r ? r : l + item_h.Width;
+                    float item_r = l + item_size.Width > r ? r : l + item_size.Width;
                     if (list_index >= 0 && list_index == m_selected_index) {
-                        g.FillRectangle(Brushes.Orange, new RectangleF(l, top, Width, item_h.Height));
+                        g.FillRectangle(Brushes.Orange, new RectangleF(l, top, Width, item_size.Height));
                     }
-                    g.DrawString(item_text, this_style.Font, new SolidBrush(this_style.Color), new RectangleF(l, top, Width, item_h.Height));
-                    h = Math.Max(h, (int)item_h.Height);
+                    g.DrawString(item_text, this_style.Font, new SolidBrush(this_style.Color), new RectangleF(l, top, Width, item_size.Height));
+                    h = Math.Max(h, (int)item_size.Height);
                 }
-                row_bottom += hdr.Width;
+                col_left += hdr.Width;
                 col++;
             }
             // Row height is the tallest non-empty cell; a row with no text gets no grid line.
@@ -449,11 +449,11 @@ namespace UIControls.StyledControls
             int prev = SelectedIndex;
             if (list_idx > -1) {
                 // The index is taken before the scroll so the clicked row itself is selected.
-                int une_normal_list_idx = m_first_item_index;
+                int first_visible_index = m_first_item_index;
                 if (scroll) {
                     m_first_item_index++;
                 }
-                SelectedIndex = une_normal_list_idx + list_idx;
+                SelectedIndex = first_visible_index + list_idx;
             } else if (m_clear_selection_on_empty_click) {
                 SelectedIndex = -1;
             } else {

@@ -130,8 +130,8 @@ namespace UIControls.StyledControls
                         int imageX = System.Math.Max(0, (xoff - m_image.Width) / 2);
                         // Image and text are stacked as one block with a 2 pixel gap, e.g. a 32 px
                         // image and 16 px text give 50 px, centred on the control height.
-                        int tmpHeight = m_image.Height + (int)fontSize.Height + 2;
-                        int imageY = (this.Height - tmpHeight) / 2;
+                        int blockHeight = m_image.Height + (int)fontSize.Height + 2;
+                        int imageY = (this.Height - blockHeight) / 2;
 
                         textYOff = imageY + m_image.Height + 2;
 
@@ -167,8 +167,8 @@ namespace UIControls.StyledControls
                         // The image is centred on the whole control width but never begins left of
                         // the text start, so it cannot overlap the skin.
                         int imageX = System.Math.Max(origTextXOff, (this.Width - m_image.Width) / 2);
-                        int tmpHeight = m_image.Height + (int)fontSize.Height + 2;
-                        int imageY = (this.Height - tmpHeight) / 2;
+                        int blockHeight = m_image.Height + (int)fontSize.Height + 2;
+                        int imageY = (this.Height - blockHeight) / 2;
 
                         textYOff = imageY + m_image.Height + 2;
 

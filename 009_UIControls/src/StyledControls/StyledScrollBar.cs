@@ -61,8 +61,8 @@ namespace UIControls.StyledControls
             int cx = r.Left + r.Width / 2;
             int half = Math.Max(2, r.Width / 4);
             int tip = up ? r.Top + r.Height / 2 - half / 2 : r.Top + r.Height / 2 + half / 2;
-            int bas = up ? tip + half : tip - half;
-            Point[] pts = { new Point(cx - half, bas), new Point(cx + half, bas), new Point(cx, tip) };
+            int baseY = up ? tip + half : tip - half;
+            Point[] pts = { new Point(cx - half, baseY), new Point(cx + half, baseY), new Point(cx, tip) };
             g.FillPolygon(enabled ? Brushes.White : Brushes.DimGray, pts);
         }
 

@@ -138,9 +138,9 @@ namespace UIControls.StyledControls
                         Color.Black, Color.DarkGray, LinearGradientMode.Vertical))
                     {
                         // Corners outside the rounded rectangle keep this flat fill.
-                        using (SolidBrush bnormal = new SolidBrush(Color.FromArgb(255, 250, 156)))
+                        using (SolidBrush flat_brush = new SolidBrush(Color.FromArgb(255, 250, 156)))
                         {
-                            g2.FillRectangle(bnormal, 0, 0, this.Width, this.Height);
+                            g2.FillRectangle(flat_brush, 0, 0, this.Width, this.Height);
                         }
                         AdvancedDrawingLibrary.FillRoundRectangle(g2, gb,
                             new Rectangle(0, 0, this.Width - 1, this.Height - 1), 4);

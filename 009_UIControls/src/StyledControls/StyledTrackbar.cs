@@ -183,10 +183,10 @@ namespace UIControls.StyledControls
                     // on a 220px control with range 0..1000 gives 200px of travel, and x = 110
                     // maps to 500.
                     double total = Maximum - Minimum;
-                    double avaliable = slider_center_right - slider_center;
-                    double m_offset_from_center = m_mouse_pos - ( m_slider_image.Width / 2 );
+                    double available = slider_center_right - slider_center;
+                    double offset_from_center = m_mouse_pos - ( m_slider_image.Width / 2 );
 
-                    double prop = m_offset_from_center / avaliable;
+                    double prop = offset_from_center / available;
 
                     double value = prop * total;
 
@@ -201,7 +201,7 @@ namespace UIControls.StyledControls
             double total_offset = pixels_per_unit * value_offset_from_min;
 
             int x = slider_center + (int)Math.Round( total_offset, 0 );
-            int l = x - ( m_slider_image.Width / 2 );
+            int slider_left = x - ( m_slider_image.Width / 2 );
 
             // The marking is shown only when both ends are set to 0 or more. -1 hides it.
             if ( StartMarking >= 0 && EndMarking >= 0 )
@@ -215,9 +215,9 @@ namespace UIControls.StyledControls
                 g.FillRectangle( new SolidBrush( Color.FromArgb( 80, Color.Red ) ), marking_rect );
             }
 
-            g.DrawImageUnscaled( m_slider_image, l, 0 );
+            g.DrawImageUnscaled( m_slider_image, slider_left, 0 );
 
-            m_slider_rect = new Rectangle( l, 0, m_slider_image.Width, m_slider_image.Height );
+            m_slider_rect = new Rectangle( slider_left, 0, m_slider_image.Width, m_slider_image.Height );
         }
 
         protected override void OnMouseDown( MouseEventArgs e )
@@ -287,10 +287,10 @@ namespace UIControls.StyledControls
             else
             {
                 double total = Maximum - Minimum;
-                double avaliable = slider_center_right - slider_center;
-                double m_offset_from_center = x - ( m_slider_image.Width / 2 );
+                double available = slider_center_right - slider_center;
+                double offset_from_center = x - ( m_slider_image.Width / 2 );
 
-                double prop = m_offset_from_center / avaliable;
+                double prop = offset_from_center / available;
 
                 double value = prop * total;
 
