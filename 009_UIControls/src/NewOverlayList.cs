@@ -41,8 +41,8 @@ namespace UIControls
 							// user's locale.
 							info.CurrencyDecimalSeparator = ".";
 							
-							double xStart = Double.Parse( (string)x.Data[1], info );
-							double yStart = Double.Parse( (string)y.Data[1], info );
+							double xStart = Double.Parse( x.Data[1], info );
+							double yStart = Double.Parse( y.Data[1], info );
 
 							return xStart.CompareTo( yStart );
 						}

@@ -290,7 +290,7 @@ namespace UIControls
             {
                 get
                 {
-                    return this.pictureBox1.BackgroundImage as Image;
+                    return this.pictureBox1.BackgroundImage;
                 }
                 set
                 {
