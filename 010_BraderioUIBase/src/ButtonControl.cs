@@ -184,22 +184,22 @@ namespace Braderio.UIBase
 					StringFormat sf = new StringFormat();
 					sf.Alignment = StringAlignment.Center;
 
-					RectangleF r_textin = new RectangleF((float) ((this.Size.Width - wh.Width) / 2), (float) ((this.Size.Height - wh.Height) / 2), wh.Width, wh.Height);
+					RectangleF text_rect = new RectangleF((float) ((this.Size.Width - wh.Width) / 2), (float) ((this.Size.Height - wh.Height) / 2), wh.Width, wh.Height);
 					
 					//
 
-					r_textin.X = r_textin.X + 1;
+					text_rect.X = text_rect.X + 1;
 					// Gray copy one pixel down and right as a shadow, then the text at the base
 					// position.
-					r_textin.Y = r_textin.Y + 1;
+					text_rect.Y = text_rect.Y + 1;
 						
 					//Colour up
-					g.DrawString(Text, f, text_brush_up, r_textin, sf);
+					g.DrawString(Text, f, text_brush_up, text_rect, sf);
 
-					r_textin.X = r_textin.X - 1;
-					r_textin.Y = r_textin.Y - 1;
+					text_rect.X = text_rect.X - 1;
+					text_rect.Y = text_rect.Y - 1;
 
-					g.DrawString(Text, f, text_brush_down, r_textin, sf);
+					g.DrawString(Text, f, text_brush_down, text_rect, sf);
 				}
 			}
 
