@@ -184,7 +184,7 @@ namespace Braderio.UIBase
 					StringFormat sf = new StringFormat();
 					sf.Alignment = StringAlignment.Center;
 
-					RectangleF text_rect = new RectangleF((float) ((this.Size.Width - wh.Width) / 2), (float) ((this.Size.Height - wh.Height) / 2), wh.Width, wh.Height);
+					RectangleF text_rect = new RectangleF((this.Size.Width - wh.Width) / 2, (this.Size.Height - wh.Height) / 2, wh.Width, wh.Height);
 					
 					//
 
