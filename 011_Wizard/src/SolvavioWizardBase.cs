@@ -505,10 +505,10 @@ namespace Wizard
                             {
                                 foreach (String path in FileNames)
                                 {
-                                    String ext = path.ToLower();
+                                    String lowerPath = path.ToLower();
 
-                                    if (ext.EndsWith(".bmp") || ext.EndsWith(".jpg") ||
-                                        ext.EndsWith(".gif") || ext.EndsWith(".png"))
+                                    if (lowerPath.EndsWith(".bmp") || lowerPath.EndsWith(".jpg") ||
+                                        lowerPath.EndsWith(".gif") || lowerPath.EndsWith(".png"))
                                     {
                                         hasImages = true;
                                         break;
@@ -517,10 +517,10 @@ namespace Wizard
                             }
                             else
                             {
-                                String ext = FileName.ToLower();
+                                String lowerPath = FileName.ToLower();
 
-                                if (ext.EndsWith(".bmp") || ext.EndsWith(".jpg") ||
-                                    ext.EndsWith(".gif") || ext.EndsWith(".png"))
+                                if (lowerPath.EndsWith(".bmp") || lowerPath.EndsWith(".jpg") ||
+                                    lowerPath.EndsWith(".gif") || lowerPath.EndsWith(".png"))
                                 {
                                     hasImages = true;
                                 }
@@ -818,7 +818,7 @@ namespace Wizard
                     return DialogResult.Cancel;
                 }
                 bool notified = false;
-                DialogResult ans_back_match = DialogResult.No;
+                DialogResult jump_answer = DialogResult.No;
                 if (notify && m_page_idx != 5)
                 {
                     if (!ButtonsAreInWizardMode)
@@ -828,23 +828,23 @@ namespace Wizard
                         {
                             notified = true;
 
-                            ans_back_match = StyledMessageBox.Show(this.Parent,
+                            jump_answer = StyledMessageBox.Show(this.Parent,
                                 ApplicationConfiguration.ApplicationDefinition.StringTable["IDS_JUMPCONFIRM_MSG"],
                                 ApplicationConfiguration.ApplicationDefinition.StringTable["IDS_JUMPCONFIRM_TITLE"],
                                 MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
                         }
                     }
                 }
-                if (ans_back_match == DialogResult.Yes || ans_back_match == DialogResult.No)
+                if (jump_answer == DialogResult.Yes || jump_answer == DialogResult.No)
                 {
                     ShowSaveButton = true;
 
                     m_vars["LastPage"] = m_page_idx;
                     m_page_history.Push(m_page_idx);
                     (m_pages[m_page_idx] as Control).Visible = false;
-                    ShowCurrentPage(page_idx, ans_back_match == DialogResult.Yes, notified);
+                    ShowCurrentPage(page_idx, jump_answer == DialogResult.Yes, notified);
                 }
-                return ans_back_match;
+                return jump_answer;
             }
             private void SetExplicitButton(MainStructureButton btn)
             {
@@ -969,9 +969,9 @@ namespace Wizard
 							Application.DoEvents();
 
 							System.IO.FileStream fstr = new System.IO.FileStream(path, System.IO.FileMode.Open);
-							System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bFor =
+							System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter =
 								new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-							IDictionary nvars = (IDictionary)bFor.Deserialize(fstr);
+							IDictionary nvars = (IDictionary)formatter.Deserialize(fstr);
 							fstr.Close();
 
 							//Delete the file:
@@ -1110,9 +1110,9 @@ namespace Wizard
 				AddPage(intro);
 
 				//Loop the rest:
-				foreach(WizardBase.IWizardPage __page in provider.MainPages)
+				foreach(WizardBase.IWizardPage main_page in provider.MainPages)
 				{
-					IExtendedWizardPage page = (IExtendedWizardPage)__page;
+					IExtendedWizardPage page = (IExtendedWizardPage)main_page;
 					AddPage(page);
 				}
 

@@ -532,10 +532,10 @@ using Braderio.UIBase.ApplicationConfiguration;
                     if (reader.NodeType == XmlNodeType.Element)
                     {
                         string fileName = reader.GetAttribute("FileName");
-                        string fName = reader.GetAttribute("FriendlyName");
+                        string friendlyName = reader.GetAttribute("FriendlyName");
 
                         // A duplicate friendly name in the file throws and aborts the whole read.
-                        Styles.Add(fName, fileName);
+                        Styles.Add(friendlyName, fileName);
                     }
                     reader.Read();
                 }

@@ -47,14 +47,14 @@ namespace Wizard
         private void MyOpenFileDialogControl_FileNameChanged(IWin32Window sender, string filePath)
         {
 
-            int loc=-1;
-            if((loc=filePath.IndexOf('"'))>=0)
+            int openQuote=-1;
+            if((openQuote=filePath.IndexOf('"'))>=0)
             {
-                int loc2=filePath.IndexOf('"',loc+1);
-                if(loc2>loc)
+                int closeQuote=filePath.IndexOf('"',openQuote+1);
+                if(closeQuote>openQuote)
                 {
-                    string d=filePath.Substring(0,loc);
-                    filePath=	d+filePath.Substring(loc+1,loc2-(loc+1));
+                    string prefix=filePath.Substring(0,openQuote);
+                    filePath=	prefix+filePath.Substring(openQuote+1,closeQuote-(openQuote+1));
                 }
             }
 

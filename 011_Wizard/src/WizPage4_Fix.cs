@@ -380,9 +380,9 @@ protected StyledGroupBox		InvisibleGroupBox2			{ get { return ControlByName("Inv
 		/// </summary>
 		private string ComplexTimeString(double time)
 		{
-			DateTime kk = DateTime.MinValue;
-			kk = kk.AddSeconds(time);
-			return kk.ToString("HH:mm:ss.fff");
+			DateTime timeOfDay = DateTime.MinValue;
+			timeOfDay = timeOfDay.AddSeconds(time);
+			return timeOfDay.ToString("HH:mm:ss.fff");
 		}
 		
 		public void btnCut_Click(object sender, System.EventArgs e)
@@ -393,13 +393,13 @@ protected StyledGroupBox		InvisibleGroupBox2			{ get { return ControlByName("Inv
 			{
 				// Start and end are playhead times, so they are converted with
 				// TimeConversion.Actual before being passed to CutRange.
-				double sSt = ctrl.Timeline.ConvertTime(start, TimeConversion.Actual);
-				double sEn = ctrl.Timeline.ConvertTime(end, TimeConversion.Actual);
+				double actualStart = ctrl.Timeline.ConvertTime(start, TimeConversion.Actual);
+				double actualEnd = ctrl.Timeline.ConvertTime(end, TimeConversion.Actual);
 
 				// The clone is pushed before CutRange changes the timeline, so each stack entry is
 				// the state just before one cut. Each undo therefore reverses exactly one cut.
 				m_undoTimelines.Push(ctrl.Timeline.Clone() as SolvavioTimeline);
-				ctrl.Timeline.CutRange(sSt, sEn);
+				ctrl.Timeline.CutRange(actualStart, actualEnd);
 
 				// Both markers go back to "not set" after a cut. The next cut then needs a fresh
 				// start and end.

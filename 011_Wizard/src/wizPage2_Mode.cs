@@ -309,19 +309,19 @@ namespace Wizard
                         TextProperties titleProps = style.GetStylePropertiesForPage("Titles");
                             
                         XmlDocument animationXml = (Parent.Parent as SolvavioWizardBase).AnimManager.GetXmlFromFriendlyName(titleProps.Animation, "Titles");
-                        NewSolvavioEditControl.Overlay g1 = TubeWizHelpers.GetGeneralOverlay(ctrl, animationXml.DocumentElement, -1,0, "My Film", titleProps, NewSolvavioEditControl.OverlaySubType.Slideshow);
+                        NewSolvavioEditControl.Overlay overlay = TubeWizHelpers.GetGeneralOverlay(ctrl, animationXml.DocumentElement, -1,0, "My Film", titleProps, NewSolvavioEditControl.OverlaySubType.Slideshow);
 
-                        if (g1 != null)
-                            ctrl.AddOverlay(g1, true);
+                        if (overlay != null)
+                            ctrl.AddOverlay(overlay, true);
 
                         // Add the Credits
                         titleProps = style.GetStylePropertiesForPage("Credits");
                             
                         animationXml = (Parent.Parent as SolvavioWizardBase).AnimManager.GetXmlFromFriendlyName(titleProps.Animation, "Credits");
-                        g1 = TubeWizHelpers.GetGeneralOverlay(ctrl, animationXml.DocumentElement, -1, ctrl.Timeline.TotalDuration, "The End", titleProps, NewSolvavioEditControl.OverlaySubType.Credits);
+                        overlay = TubeWizHelpers.GetGeneralOverlay(ctrl, animationXml.DocumentElement, -1, ctrl.Timeline.TotalDuration, "The End", titleProps, NewSolvavioEditControl.OverlaySubType.Credits);
 
-                        if (g1 != null)
-                            ctrl.AddOverlay(g1, true);
+                        if (overlay != null)
+                            ctrl.AddOverlay(overlay, true);
 
                         // The backup is set only in the slideshow branch, so captions and
                         // subtitles are added only for video.
@@ -333,24 +333,24 @@ namespace Wizard
                             titleProps = style.GetStylePropertiesForPage("Captions");
                             
                             animationXml = (Parent.Parent as SolvavioWizardBase).AnimManager.GetXmlFromFriendlyName(titleProps.Animation, "Captions");
-                            g1 = TubeWizHelpers.GetGeneralOverlay(ctrl, animationXml.DocumentElement, -1, start, "Caption", titleProps, NewSolvavioEditControl.OverlaySubType.Caption);
+                            overlay = TubeWizHelpers.GetGeneralOverlay(ctrl, animationXml.DocumentElement, -1, start, "Caption", titleProps, NewSolvavioEditControl.OverlaySubType.Caption);
 
-                            if (g1 != null)
-                                ctrl.AddOverlay(g1, true);
+                            if (overlay != null)
+                                ctrl.AddOverlay(overlay, true);
 
                             // Add the Subtitles
                             titleProps = style.GetStylePropertiesForPage("Subtitles");
                             
                             animationXml = (Parent.Parent as SolvavioWizardBase).AnimManager.GetXmlFromFriendlyName(titleProps.Animation, "Subtitles");
                             double dummy, end;
-                            // g1 still holds the caption here. The subtitle starts 0.5 s after the
+                            // overlay still holds the caption here. The subtitle starts 0.5 s after the
                             // caption ends, for example 8 s becomes 8.5 s. If the caption is null,
                             // this throws and the outer catch abandons the rest of the preview.
-                            g1.GetExtentOfAppearance(out dummy, out end);
-                            g1 = TubeWizHelpers.GetGeneralOverlay(ctrl, animationXml.DocumentElement, -1, end+0.5, "Subtitle", titleProps, NewSolvavioEditControl.OverlaySubType.Subtitle);
+                            overlay.GetExtentOfAppearance(out dummy, out end);
+                            overlay = TubeWizHelpers.GetGeneralOverlay(ctrl, animationXml.DocumentElement, -1, end+0.5, "Subtitle", titleProps, NewSolvavioEditControl.OverlaySubType.Subtitle);
 
-                            if (g1 != null)
-                                ctrl.AddOverlay(g1, true);
+                            if (overlay != null)
+                                ctrl.AddOverlay(overlay, true);
                         }
 
                         ctrl.Logo = TubeWizHelpers.GetLogoOverlay(ctrl, style.Logo, style.LogoHorizontal, style.LogoVertical);

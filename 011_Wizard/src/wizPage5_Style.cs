@@ -335,11 +335,11 @@ namespace Wizard
             {
                 try
                 {
-                    Control ctrl = sender as Control;
+                    Control styleControl = sender as Control;
                     // The handler climbs three parents from the sender to reach the owning
                     // OverlayPropsControl. If the nesting changes, the cast yields null, nothing
                     // matches in SetAnimationPropsFromCtrl, and no style is applied.
-                    SetAnimationPropsFromCtrl(ctrl.Parent.Parent.Parent as OverlayPropsControl);
+                    SetAnimationPropsFromCtrl(styleControl.Parent.Parent.Parent as OverlayPropsControl);
                 }
                 catch { }
             }
@@ -1005,10 +1005,10 @@ namespace Wizard
                             // Image scale is read back from the overlay width.
                             titleProperties.ImageScale = o.size.Width;
 
-                            double y;
+                            double end;
                             // The title's start time is remembered so the playhead jumps there and
                             // re-applying keeps it in place.
-                            o.GetExtentOfAppearance(out currentTitleStart, out y);
+                            o.GetExtentOfAppearance(out currentTitleStart, out end);
 
                             currentTitleID = o.id;
                         }
@@ -1201,8 +1201,8 @@ namespace Wizard
                         if (!resetting)
                         {
                             double time;
-                            double d2;
-                            o.GetExtentOfAppearance(out time, out d2);
+                            double end;
+                            o.GetExtentOfAppearance(out time, out end);
                             ctrl.Pause();
                             ctrl.CurrentTime = time;
                         }
@@ -1586,8 +1586,8 @@ namespace Wizard
                             creditsProperties.ImageSource = o.imageReferenceName;
                             creditsProperties.ImageScale = o.size.Width;
 
-                            double y;
-                            o.GetExtentOfAppearance(out currentCreditsStart, out y);
+                            double end;
+                            o.GetExtentOfAppearance(out currentCreditsStart, out end);
 
                             currentCreditsID = o.id;
                         }

@@ -797,13 +797,13 @@ namespace Wizard
                     {
                         if ((this.Parent.Parent as SolvavioWizardBase).EditControl.IsTubeWiz)
                         {
-                            NewSolvavioEditControl.ExportErrorReport ser = e.Result as NewSolvavioEditControl.ExportErrorReport;
+                            NewSolvavioEditControl.ExportErrorReport report = e.Result as NewSolvavioEditControl.ExportErrorReport;
 
                             // error occurred
-                            DialogResult dr = StyledMessageBox.Show(this.Parent, ser.Exception.Message + Environment.NewLine + ApplicationDefinition.StringTable["IDS_ERROR_SUBMIT"], ApplicationDefinition.StringTable["IDS_FAILED"], MessageBoxButtons.YesNo, MessageBoxIcon.Error);
+                            DialogResult dr = StyledMessageBox.Show(this.Parent, report.Exception.Message + Environment.NewLine + ApplicationDefinition.StringTable["IDS_ERROR_SUBMIT"], ApplicationDefinition.StringTable["IDS_FAILED"], MessageBoxButtons.YesNo, MessageBoxIcon.Error);
                             if (dr == DialogResult.Yes)
                             {
-                                (this.Parent.Parent as SolvavioWizardBase).SafeReportTubeWizError(ser.Exception, ser.Vfi);
+                                (this.Parent.Parent as SolvavioWizardBase).SafeReportTubeWizError(report.Exception, report.Vfi);
                             }
                         }
                     }
@@ -1129,19 +1129,19 @@ namespace Wizard
             /// </summary>
             public void SerializeAudio()
             {
-                bool bPlaceHolder = false;
+                bool bReplaced = false;
                 try
                 {
                     if (radioAudioReplace.Checked && File.Exists(txtAudioFile.Text))
                     {
                         ctrl.ReplacementAudioFile = txtAudioFile.Text;
-                        bPlaceHolder = true;
+                        bReplaced = true;
                     }
                 }
                 catch
                 {
                 }
-                if (!bPlaceHolder)
+                if (!bReplaced)
                 {
                     ctrl.ReplacementAudioFile = null;
                 }
@@ -1705,18 +1705,18 @@ namespace Wizard
                 try
                 {
                     Type t = typeof(Color);
-                    PropertyInfo[] arr = t.GetProperties();
-                    for (int i = 0; i < arr.Length; ++i)
+                    PropertyInfo[] properties = t.GetProperties();
+                    for (int i = 0; i < properties.Length; ++i)
                     {
                         // Only Color-typed static properties are read, so instance properties such
                         // as R or IsEmpty are skipped before GetValue is called with a null
                         // target.
-                        if (arr[i].PropertyType == typeof(Color))
+                        if (properties[i].PropertyType == typeof(Color))
                         {
-                            Color t2 = (Color)arr[i].GetValue(null, null);
-                            if (t2.Name.ToLower() == col)
+                            Color color = (Color)properties[i].GetValue(null, null);
+                            if (color.Name.ToLower() == col)
                             {
-                                return t2;
+                                return color;
                             }
                         }
                     }
@@ -1739,18 +1739,18 @@ namespace Wizard
                 try
                 {
                     XmlDocument xd = (this.Parent.Parent as SolvavioWizardBase).AnimManager.GetXmlFromFriendlyName(subtitlesProperties.Style.Animation, "Subtitles");
-                    XmlElement xdd = xd.DocumentElement;
+                    XmlElement root = xd.DocumentElement;
                     // The style is copied from the animation only when its root has exactly nine
                     // child nodes; any other shape leaves the current style unchanged.
-                    if (xdd.ChildNodes.Count == 9)
+                    if (root.ChildNodes.Count == 9)
                     {
                         UIControls.TextStyleControl.TextProperties tp = new UIControls.TextStyleControl.TextProperties();
-                        tp.BackColor = Color.FromName(xdd["BackColor"].ChildNodes[0].Value);
-                        tp.TextColor = Color.FromName(xdd["TextColor"].ChildNodes[0].Value);
-                        tp.Style = (FontStyle)Enum.Parse(typeof(FontStyle), xdd["Style"].ChildNodes[0].Value);
+                        tp.BackColor = Color.FromName(root["BackColor"].ChildNodes[0].Value);
+                        tp.TextColor = Color.FromName(root["TextColor"].ChildNodes[0].Value);
+                        tp.Style = (FontStyle)Enum.Parse(typeof(FontStyle), root["Style"].ChildNodes[0].Value);
                         // The font size of 1 is a placeholder; only the family name is taken from
                         // the animation XML.
-                        tp.Font = new Font(xdd["Font"].ChildNodes[0].Value, 1f);
+                        tp.Font = new Font(root["Font"].ChildNodes[0].Value, 1f);
                         // The animation name is carried over so replacing Style does not reset the
                         // selected animation.
                         tp.Animation = subtitlesProperties.Style.Animation;
@@ -1850,10 +1850,10 @@ namespace Wizard
                         // selection, not during a list rebuild.
                         if(!resetting)
                         {
-                            double a, b;
-                            ov.GetExtentOfAppearance(out a, out b);
+                            double start, end;
+                            ov.GetExtentOfAppearance(out start, out end);
                             ctrl.Pause();
-                            ctrl.CurrentTime = a;
+                            ctrl.CurrentTime = start;
                         }
                     }
                 }
@@ -1896,11 +1896,11 @@ namespace Wizard
                 try
                 {
                     subtitlesList.Clear();
-                    // t and g are computed but not used for filtering; every subtitle overlay is
+                    // totalDur and titleDuration are computed but not used for filtering; every subtitle overlay is
                     // listed.
-                    double t = ctrl.Timeline.TotalDuration;
-                    t -= ctrl.GetEndTitleDuration();
-                    double g = ctrl.GetStartTitleDuration();
+                    double totalDur = ctrl.Timeline.TotalDuration;
+                    totalDur -= ctrl.GetEndTitleDuration();
+                    double titleDuration = ctrl.GetStartTitleDuration();
                     foreach (KeyValuePair<int, NewSolvavioEditControl.Overlay> kvp in ctrl.Overlays)
                     {
                         if (kvp.Value.subType == NewSolvavioEditControl.OverlaySubType.Subtitles)
@@ -1916,9 +1916,9 @@ namespace Wizard
                                 strText = initial[0].Trim() + "...";
                             }
 
-                            double a, b;
-                            kvp.Value.GetExtentOfAppearance(out a, out b);
-                            StyledControls.StyledListView.ListItem li = new StyledControls.StyledListView.ListItem(strText, a.ToString(), b.ToString());
+                            double start, end;
+                            kvp.Value.GetExtentOfAppearance(out start, out end);
+                            StyledControls.StyledListView.ListItem li = new StyledControls.StyledListView.ListItem(strText, start.ToString(), end.ToString());
                             // The overlay id is stored as the tag; the selection handler treats a
                             // string tag "New" as the add-new row and any other tag as an int id.
                             li.Tag = kvp.Value.id;

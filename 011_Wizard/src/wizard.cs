@@ -104,8 +104,8 @@ namespace Wizard
                                 // folder. FinishSuccess deletes this file.
                                 using (FileStream fs = new FileStream(System.IO.Path.Combine(Application.StartupPath,"state.bin"), FileMode.Create))
                                 {
-                                    BinaryFormatter b = new BinaryFormatter();
-                                    b.Serialize(fs, state);
+                                    BinaryFormatter formatter = new BinaryFormatter();
+                                    formatter.Serialize(fs, state);
                                     fs.Close();
                                 }
                             }
