@@ -1280,7 +1280,7 @@ namespace Wizard
             /// </summary>
             public void DeSerializeBranding()
             {
-                ((WizardButtonEnablerCallback)m_forward_enabler)(this, true);
+                m_forward_enabler(this, true);
 
                 // While m_bIniting is true, setting the text box and colour picker does not mark
                 // the page as changed.
