@@ -95,10 +95,10 @@ namespace WizardBase
 				if(m_pvType != null)
 					return m_pvType;
 
-				System.Reflection.Assembly ass = System.Reflection.Assembly.LoadFile(GetProVideoDLLPath());
-				if(ass != null)
+				System.Reflection.Assembly assembly = System.Reflection.Assembly.LoadFile(GetProVideoDLLPath());
+				if(assembly != null)
 				{
-					Type[] list = ass.GetExportedTypes();
+					Type[] list = assembly.GetExportedTypes();
 					foreach(Type t in list)
 					{
 						if(t.Name == "Encoder")
