@@ -11,10 +11,8 @@ namespace Valtania.ResourceManager
 			// constructor then throws.
 			string[] r = assembly.GetManifestResourceNames();
             
-			Stream s_in = assembly.GetManifestResourceStream(
-				filename);
-
-			return new StreamReader(s_in);	
+			return new StreamReader(assembly.GetManifestResourceStream(
+				filename));	
 		}
 
 	}

@@ -110,9 +110,7 @@ namespace Valtania.ResourceManager
 			ret.XmlResolver = null;
 
 			// The name is used verbatim, without the resource prefix, unlike GetResourceStream.
-			Stream s_in = GetResourceStreamExplicitFilename(filename);
-
-			ret.Load(s_in);
+			ret.Load(GetResourceStreamExplicitFilename(filename));
 
 			return ret;
 		}
