@@ -5,7 +5,7 @@ set -e
 here="$(cd "$(dirname "$0")" && pwd)"
 cd "$here/bin"
 mono NotificationServer.exe --port 8642 --version "${LATEST_VERSION:-2.0.0.0}" --update-url http://webservices.example/update \
-	--trial-image "$here/008_Solvavio/src/Properties/splash.png" --trial-map "$here/stubs/NotificationServer/trial.spm" \
+	--trial-image "$here/Solvavio/src/Properties/splash.png" --trial-map "$here/stubs/NotificationServer/trial.spm" \
 	--log "$here/bin/error-reports.log" > /dev/null &
 server=$!
 trap 'kill $server' EXIT

@@ -62,7 +62,7 @@ public class WebServiceTests : IDisposable
 		m_port = ((IPEndPoint)probe.LocalEndpoint).Port;
 		probe.Stop();
 		var p = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" --port {1} --version {2} --update-url http://webservices.example/update --trial-image \"{3}\" --trial-map \"{4}\" --log \"{5}\"",
-			Path.Combine(Bin, "NotificationServer.exe"), m_port, version, Path.Combine(Bin, "../../008_Solvavio/src/Properties/splash.png"), Path.Combine(Dir, "trial.spm"), Log)) { UseShellExecute = false, RedirectStandardOutput = true });
+			Path.Combine(Bin, "NotificationServer.exe"), m_port, version, Path.Combine(Bin, "../../Solvavio/src/Properties/splash.png"), Path.Combine(Dir, "trial.spm"), Log)) { UseShellExecute = false, RedirectStandardOutput = true });
 		m_children.Add(p);
 		Assert.StartsWith("listening", p.StandardOutput.ReadLine());
 		WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + m_port);

@@ -1,7 +1,7 @@
 namespace UIControls.LayoutSystem
 {
     /// <summary>
-    /// 011_Wizard/src/wizPage5_Style.cs imports this namespace but uses no type from it; this type
+    /// Wizard/src/wizPage5_Style.cs imports this namespace but uses no type from it; this type
     /// only makes the namespace exist.
     /// </summary>
     internal static class NamespaceMarker
