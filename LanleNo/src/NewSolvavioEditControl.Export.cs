@@ -162,6 +162,8 @@ namespace LanleNo
                         throw new Exception(UIBase.ApplicationConfiguration.ApplicationDefinition.StringTable["IDS_ERROR_EXPORT_AUDIO_SURROUND"]);
                     }
 
+                    // Writing over the source file is rejected (same file error), before the
+                    // overwrite below could delete it.
                     if (filePath == FilePath)
                     {
                         throw new Exception(UIBase.ApplicationConfiguration.ApplicationDefinition.StringTable["IDS_ERROR_EXPORT_WRITER"]);
@@ -183,14 +185,6 @@ namespace LanleNo
                     // start writer:
                     try
                     {
-                        // Writing over the source file is rejected. Because the check sits inside
-                        // this try, it is reported as IDS_ERROR_EXPORT_WRITER.
-                        if (filePath == FilePath)
-                        {
-                            // same file error
-                            throw new Exception();
-                        }
-
                         // AVI QT - IDS_EXPORT_FORMAT_AVI_QT
                         if (filext == ".avi")
                         {
