@@ -707,8 +707,7 @@ namespace MediaCore
 
                 m_vfi = GetFileProperties(filename) ?? new VideoFileInfo();
 
-                if (m_vfi != null)
-                    m_audioProps = m_vfi.AudioProperties;
+                m_audioProps = m_vfi.AudioProperties;
 
                 SetUpObjects();
 
