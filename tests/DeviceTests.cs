@@ -34,6 +34,16 @@ public class DeviceTests
         Assert.True(back.GetBoolProperty("On"));
         Assert.Equal(when, back.GetProperty("When"));
         Assert.Equal(7, back.GetIntegerProperty("Missing", 7));
+
+        // from a stream that hands over one byte a read, as a network stream may
+        var read = (SSPropertySet)SerializeHelper.DeSerializeObject(new Trickle(bytes), typeof(SSPropertySet), bytes.Length);
+        Assert.Equal(back.AsString, read.AsString);
+    }
+
+    class Trickle : System.IO.MemoryStream
+    {
+        public Trickle(byte[] data) : base(data) { }
+        public override int Read(byte[] buffer, int offset, int count) { return base.Read(buffer, offset, Math.Min(1, count)); }
     }
 
     [Fact]

@@ -341,6 +341,37 @@ public class EditorTests : IDisposable
 		}
 	}
 
+	[Fact]
+	public void FaceBlurPressOnEmptySpaceStartsANewRegionOnlyAndDeletingAnImageRegionKeepsTheOthersImage()
+	{
+		Ed ctrl = Open(sm_clip).editCtrl;
+		ctrl.CurrentControlMode = Ed.ControlMode.DFace;
+		ctrl.ImageForNewImageOverlays = new Bitmap(8, 8);
+		ctrl.ImageForNewImageOverlays = null;
+		Assert.Null(ctrl.ImageForNewImageOverlays);
+		double t = ctrl.CurrentAveragedTime;
+		ctrl.ObfuscationImages = new List<Image> { new Bitmap(8, 8), new Bitmap(16, 16) };
+		ctrl.Obfuscations = new List<Ed.ObfuscationDetails> {
+			new Ed.ObfuscationDetails(t, 1, new Rectangle(10, 10, 30, 30), false, true, Ed.ObfuscationType.Image, 0),
+			new Ed.ObfuscationDetails(t, 2, new Rectangle(100, 60, 30, 30), false, true, Ed.ObfuscationType.Image, 1) };
+		ctrl.ObfuscationBounds = new SortedList<long, Ed.ObfuscationEffectiveBounds> {
+			{ 1, new Ed.ObfuscationEffectiveBounds(t, 3.0, t, 3.0) }, { 2, new Ed.ObfuscationEffectiveBounds(t, 3.0, t, 3.0) } };
+
+		// a press at target 70,100, away from both regions, starts region 3 and leaves 1 and 2 as they were
+		Rectangle draw = ctrl.DrawRectangle;
+		var at = new MouseEventArgs(MouseButtons.Left, 1, draw.X + 70 * draw.Width / ctrl.TargetSize.Width, draw.Y + 100 * draw.Height / ctrl.TargetSize.Height, 0);
+		const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;
+		typeof(Control).GetMethod("OnMouseDown", Own).Invoke(ctrl, new object[] { at });
+		Assert.Equal(3L, ctrl.SelectedObfuscation);
+		Assert.Equal(new[] { "1 False", "2 False" }, ctrl.Obfuscations.Where(o => o.id < 3).Select(o => o.id + " " + o.locked));
+		typeof(Control).GetMethod("OnMouseUp", Own).Invoke(ctrl, new object[] { at });
+
+		// the region with the first image goes, and the other still shows its own image
+		Assert.True(ctrl.DeleteObfuscation(1));
+		Assert.Equal(16, ctrl.ObfuscationImages.Single().Width);
+		Assert.Equal(0, ctrl.Obfuscations.Single().associatedImageIndex);
+	}
+
 	// average spread of the middle 2x2 pixels of the 4x4 blocks of a 36x36 area
 	static double BlockSpread(Bitmap b, int left, int top)
 	{

@@ -594,12 +594,26 @@ public class WizardTests : IDisposable
 		Assert.Equal(new[] { "Loaded one", "Loaded two", "Typed" }, sub.Select(o => o.text.text).OrderBy(t => t));
 		Assert.Equal(Color.Red.ToArgb(), sub.First(o => o.text.text == "Loaded two").text.textColor.ToArgb());
 		Assert.Equal(1.0, sub.First(o => o.text.text == "Typed").appearances[0].startState.timeIndex, 2);
+		// Cancel puts back a deleted subtitle, and takes out those a file loaded
+		Click("btnSubtitles");
+		Menu("subtitlesList", 0, "DELETE");
+		Click("cmdBack");
+		Assert.Equal(3, Texts(Ed.OverlaySubType.Subtitle).Length);
+		Click("btnSubtitles");
+		ChooseFiles(subs);
+		TestResources.Click(Sfx("btnLoad"));
+		Click("cmdBack");
+		Assert.Equal(3, Texts(Ed.OverlaySubType.Subtitle).Length);
 
 		Click("btnDFace");
 		Assert.True(Sfx("lblDFaceNoExport").Visible); // a trial does not export face blur
 		Assert.Equal(Ed.ControlMode.EditDFace, ed.CurrentControlMode);
 		Click("cmdNext");
 
+		Click("btnAudio");
+		((Radio)Sfx("radioAudioRemove")).Checked = true;
+		Click("cmdBack"); // Cancel keeps the sound
+		Assert.False(ed.ExcludeAudio);
 		Click("btnAudio");
 		((Radio)Sfx("radioAudioReplace")).Checked = true;
 		ChooseFiles(tone);
@@ -637,6 +651,9 @@ public class WizardTests : IDisposable
 		Control page = Page(5);
 		Click("btnUpload");
 		((Radio)In(page, "rdoExportOnly")).Checked = true;
+		ChooseFiles(Path.Combine(Clip, "x.avi")); // a name under a file: writing it fails at the end
+		TestResources.Click(In(page, "cmdStart"));
+		Assert.True(TestResources.Until(() => In(page, "cmdStart").Visible, 60), "Start is back after a failed export");
 		foreach (var ext in new[] { "avi", "wmv" })
 		{
 			string output = Path.Combine(Dir, "out." + ext);

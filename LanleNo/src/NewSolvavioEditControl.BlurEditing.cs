@@ -251,8 +251,8 @@ namespace LanleNo
         /// </summary>
         private NewSolvavioEditControl.Compass HitTest(Point point, out long selected_id)
         {
-            // selected_id is overwritten for each region at the current time that is examined. It
-            // can therefore hold an id even when the result is Miss.
+            // selected_id is overwritten for each region at the current time that is examined, and
+            // is -1 again when the result is Miss.
             selected_id = -1L;
 
             // Points beyond the frame never hit. Negative coordinates are not filtered here.
@@ -329,6 +329,7 @@ namespace LanleNo
                     }
                 }
             }
+            selected_id = -1L;
             return NewSolvavioEditControl.Compass.Miss;
         }
 

@@ -354,8 +354,9 @@ namespace LanleNo
 					trackGrabber = new SequentialFrameGrabber(player.FileName, SequentialFrameGrabber.GrabberType.Qedit, true) ;
 					trackGrabber.OnNewFrame += new SequentialFrameGrabber.NewRGB24FrameCallback(trackGrabber_OnNewFrame) ;
 					trackGrabber.StartGrab(CurrentTime) ;
-					// Blocks until the grabber has delivered the first frame at the start time.
-					trackLock.WaitOne() ;
+					// Waits for the grabber to deliver the first frame at the start time; a timeout
+					// ends tracking.
+					if (trackLock.WaitOne(5000, false) == false) return ;
 
 					// begin
 					if (snipped_current != null) {
@@ -511,8 +512,8 @@ namespace LanleNo
 				if (this.m_imgForNewImageOverlays != value) {
 					// A clone of the assigned image is stored and rotated 180° with an X flip, so
 					// the caller's image is left unchanged.
-					m_imgForNewImageOverlays = (Image)value.Clone() ;
-					m_imgForNewImageOverlays.RotateFlip(RotateFlipType.Rotate180FlipX) ;
+					m_imgForNewImageOverlays = (Image)value?.Clone() ;
+					m_imgForNewImageOverlays?.RotateFlip(RotateFlipType.Rotate180FlipX) ;
 				}
 			}
 		}
@@ -531,13 +532,16 @@ namespace LanleNo
 		private void DeleteImageFromListIfUnused(int index) {
 			try {
 				foreach(ObfuscationDetails details in m_ObfuscationDetails) {
-					// An image still referenced by any keyframe is kept; removing it would shift
-					// the indexes that keyframes store.
+					// An image still referenced by any keyframe is kept.
 					if (details.associatedImageIndex == index) {
 						return ;
 					}
 				} 
 				m_images.RemoveAt(index) ;				
+				// The images after it have moved down one place, and so do the indexes that refer to them.
+				foreach(ObfuscationDetails details in m_ObfuscationDetails) {
+					if (details.associatedImageIndex > index) --details.associatedImageIndex ;
+				}
 			} catch {}	
 		}
 

@@ -276,6 +276,8 @@ namespace MediaCore
 
 
                 }
+                else if (nullAudioRenderer != null)
+                    hr = DsFindPin.ByDirection(nullAudioRenderer, PinDirection.Input, 0).ConnectionMediaType(audType);
 
 				m_cachedFrameWidth = m_originalFrameWidth = (uint)videoInfo.Dimensions.Width;
 				m_cachedFrameHeight = m_originalFrameHeight = (uint)videoInfo.Dimensions.Height;

@@ -306,9 +306,13 @@ using Braderio.UIBase.ApplicationConfiguration;
 
                             if (node["URLColor"] != null && node["URLColor"].ChildNodes.Count > 0)
                             {
-                                // An unknown colour name yields a colour whose components are all
-                                // zero rather than an error.
-                                m_URLColor = Color.FromName(node["URLColor"].ChildNodes[0].Value);
+                                // A hex ARGB value is the name of an unnamed colour. An unknown colour
+                                // name yields a colour whose components are all zero rather than an error.
+                                string colorName = node["URLColor"].ChildNodes[0].Value;
+                                int argb;
+                                m_URLColor = Color.FromName(colorName);
+                                if (!m_URLColor.IsKnownColor && int.TryParse(colorName, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out argb))
+                                    m_URLColor = Color.FromArgb(argb);
                             }
 
                             // LogoHorizontal and LogoVertical are required; a missing element
@@ -322,7 +326,7 @@ using Braderio.UIBase.ApplicationConfiguration;
                                 if (imageBits != null)
                                 {
                                     MemoryStream ms = new MemoryStream(Convert.FromBase64String(imageBits));
-                                    this.m_Logo = Image.FromStream(ms);
+                                    this.m_Logo = new Bitmap(Image.FromStream(ms));
                                     ms.Close();
                                 }
                             }
@@ -460,7 +464,7 @@ using Braderio.UIBase.ApplicationConfiguration;
                 if (imageBits != null)
                 {
                     MemoryStream ms = new MemoryStream(Convert.FromBase64String(imageBits));
-                    this.m_Logo = Image.FromStream(ms);
+                    this.m_Logo = new Bitmap(Image.FromStream(ms));
                     ms.Close();
                 }
             }
@@ -471,7 +475,8 @@ using Braderio.UIBase.ApplicationConfiguration;
                 writer.WriteStartElement("BrandingProperties");
                 {
                     writer.WriteElementString("URL", this.URL);
-                    // The colour is stored by name so Color.FromName can restore it on load.
+                    // The colour is stored by name (an unnamed colour's name is its ARGB value in hex),
+                    // which the loader reads back.
                     writer.WriteElementString("URLColor", this.URLColor.Name);
                     writer.WriteElementString("LogoHorizontal", this.LogoHorizontal.ToString());
                     writer.WriteElementString("LogoVertical", this.LogoVertical.ToString());

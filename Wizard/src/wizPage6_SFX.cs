@@ -628,7 +628,7 @@ namespace Wizard
             }
 
             /// <summary>
-            /// Exclusion is set on the control immediately; CancelAudio does not undo it.
+            /// Exclusion is set on the control immediately; CancelAudio undoes it.
             /// </summary>
             void radioAudioRemove_CheckedChanged(object sender, EventArgs e)
             {
@@ -1090,6 +1090,7 @@ namespace Wizard
                     }
 
                     m_backupAudioFile = ctrl.ReplacementAudioFile;
+                    m_backupExcludeAudio = ctrl.ExcludeAudio;
                     txtAudioFile.Text = m_backupAudioFile;
 
                     // A replacement file wins over ExcludeAudio when both are set.
@@ -1115,12 +1116,12 @@ namespace Wizard
             }
 
             /// <summary>
-            /// Only the replacement file is restored; ExcludeAudio as changed by the radios is
-            /// kept.
+            /// Restores the replacement file and ExcludeAudio as they were when the panel opened.
             /// </summary>
             void CancelAudio()
             {
                 ctrl.ReplacementAudioFile = m_backupAudioFile;
+                ctrl.ExcludeAudio = m_backupExcludeAudio;
             }
 
             /// <summary>
@@ -1693,6 +1694,7 @@ namespace Wizard
                     }
 
                     ResetSubtitlesList();
+                    m_bHasChanged = true;
                 }
             }
 
@@ -1870,6 +1872,7 @@ namespace Wizard
                     ctrl.DeleteOverlay(currentSubtitlesID, true);
                     ResetSubtitlesList();
                     SwitchToAddSubtitlesMode();
+                    m_bHasChanged = true;
                 }
             }
 
@@ -2118,6 +2121,7 @@ namespace Wizard
             bool m_backupObInclude = true;
 
             string m_backupAudioFile = null;
+            bool m_backupExcludeAudio = false;
 
             bool m_bSlideshow = false;
             bool m_bIniting = false;

@@ -903,7 +903,10 @@ namespace Wizard
                     // it in the recent list. It uploads only when "export only" is not checked.
                     this.DoUpload();
                 }
-                catch {}
+                catch
+                {
+                    ExportUploadFinished();
+                }
 			}
 
 			private void DoUpload()

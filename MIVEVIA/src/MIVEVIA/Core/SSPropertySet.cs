@@ -69,7 +69,8 @@ namespace MIVEVIA.Core
 			if ( type.GetInterface("IOptimizedSerialize") != null )
 			{
 				byte[] arr = new byte[ maxlen ];
-				ser.Read( arr, 0, maxlen );
+				int got = 0, n;
+				while ( got < maxlen && ( n = ser.Read( arr, got, maxlen - got ) ) > 0 ) got += n;
 				return DeSerializeObject( arr, type );
 			}
 			else
