@@ -140,7 +140,7 @@ namespace UIControls
 				reader.ReadEndElement();
 			}
 
-			private static Color ParseColor(string s)
+			public static Color ParseColor(string s)
 			{
 				Color c = Color.FromName(s);
 				int argb;

@@ -308,11 +308,7 @@ using Braderio.UIBase.ApplicationConfiguration;
                             {
                                 // A hex ARGB value is the name of an unnamed colour. An unknown colour
                                 // name yields a colour whose components are all zero rather than an error.
-                                string colorName = node["URLColor"].ChildNodes[0].Value;
-                                int argb;
-                                m_URLColor = Color.FromName(colorName);
-                                if (!m_URLColor.IsKnownColor && int.TryParse(colorName, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out argb))
-                                    m_URLColor = Color.FromArgb(argb);
+                                m_URLColor = TextStyleControl.TextProperties.ParseColor(node["URLColor"].ChildNodes[0].Value);
                             }
 
                             // LogoHorizontal and LogoVertical are required; a missing element
